@@ -1,0 +1,12 @@
+/*
+ * Export file formats; Text is zero, so it is the default value.
+ */
+namespace App
+{
+    public enum ExportFormat
+    {
+        Text,
+        Csv,
+        Json,
+    }
+}
