@@ -1,0 +1,22 @@
+using System.IO;
+using Xunit;
+
+namespace Tests
+{
+    public class HostTests
+    {
+        [Fact]
+        public void HostLoadsPluginAndEraseLotsRemovesOnlyLotLayerEntities()
+        {
+            var input = new StringReader("PLINE\nlayer PS\n0,0\n40,0\n40,25\nclose\nPLINE\n100,0\n130,0\n130,20\nclose\nCYLAVEL_BORRARLOTES\n");
+            var output = new StringWriter();
+            int failed = Host.Program.Run(input, output);
+            var text = output.ToString();
+            Assert.Equal(0, failed);
+            Assert.Contains("Loading TORRINOR", text);
+            var drawing = text.Substring(text.IndexOf("Drawing:"));
+            Assert.DoesNotContain("layer=PS", drawing);
+            Assert.Contains("Polyline layer=0", drawing);
+        }
+    }
+}
