@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices
@@ -248,14 +249,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public FontDescriptor Font { get; set; }
     }
 
-    public struct FontDescriptor
-    {
-        public string TypeFace { get; }
-        public bool Bold { get; }
-        public bool Italic { get; }
-        public FontDescriptor(string typeFace, bool bold, bool italic, int charset, int pitch) { TypeFace = typeFace; Bold = bold; Italic = italic; }
-    }
-
     public class DimStyleTableRecord : SymbolTableRecord
     {
         public double Dimtxt { get; set; } = 2.5;
@@ -355,6 +348,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId MLeaderStyleDictionaryId { get; }
         public ObjectId PlotSettingsDictionaryId { get; }
         public ObjectId Clayer { get; set; }
+        public LayerManager.LayerFilterTree LayerFilters { get; set; } = new LayerManager.LayerFilterTree();
         public ObjectId Textstyle { get; set; }
         public ObjectId Dimstyle { get; set; }
         public ObjectId Celtype { get; set; }
