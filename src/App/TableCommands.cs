@@ -204,7 +204,7 @@ namespace App
 
         /// <summary>
         /// Draws the per-lot tables, the lot summary and both area tables together, in the current
-        /// layout or model space. The outline can come from DrawingSettings.FirstLayerId, so the
+        /// layout or model space. The outline can come from DrawingSettings.FirstLayerId(), so the
         /// user may not need to pick anything.
         /// </summary>
         public static void BuildSummaryTables()
@@ -220,17 +220,17 @@ namespace App
             // as paper space, and the tables are then placed in that layout.
             var inPaperSpace = !currentLayout.Equals(ResourceStrings.ak(), StringComparison.OrdinalIgnoreCase);
             Point3d insertPoint;
-            // In paper space, a nonzero DrawingSettings.Width or Radius (beyond 1e-6) is used as
+            // In paper space, a nonzero DrawingSettings.Width() or Radius (beyond 1e-6) is used as
             // the insertion point and the prompt is skipped. Only when both are near zero, or in
             // model space, is the user asked for a point.
-            if (inPaperSpace && (Math.Abs(DrawingSettings.Width) > 1e-6 || Math.Abs(DrawingSettings.Radius) > 1e-6)) insertPoint = new Point3d(DrawingSettings.Width, DrawingSettings.Radius, 0);
+            if (inPaperSpace && (Math.Abs(DrawingSettings.Width()) > 1e-6 || Math.Abs(DrawingSettings.Radius()) > 1e-6)) insertPoint = new Point3d(DrawingSettings.Width(), DrawingSettings.Radius(), 0);
             else
             {
                 var pointResult = editor.GetPoint(new PromptPointOptions(ResourceStrings.aeK()));
                 if (pointResult.Status != PromptStatus.OK) return;
                 insertPoint = new Point3d(pointResult.Value.X, pointResult.Value.Y, 0);
             }
-            var boundaryId = DrawingSettings.FirstLayerId;
+            var boundaryId = DrawingSettings.FirstLayerId();
             // A stored outline id that is null or erased falls back to an interactive pick.
             if (boundaryId.IsNull || boundaryId.IsErased)
             {

@@ -72,34 +72,34 @@ namespace App
                     TextAndTableSetup.BuildDrawingStandards();
                     ParcelCommands.EnsureParcelXData(perimetroId);
 
-                    DrawingSettings.FirstLayerId = perimetroId;
+                    DrawingSettings.FirstLayerId(perimetroId);
                     // Non-positive lengths fall back to defaults: a MinimumLength of 0 gives
                     // DefaultWidth 500, and a MaximumLength of -1 gives MaxLength 5000.
-                    DrawingSettings.DefaultWidth = opciones.MinimumLength > 0.0 ? opciones.MinimumLength : 500.0;
-                    DrawingSettings.MaxLength = opciones.MaximumLength > 0.0 ? opciones.MaximumLength : 5000.0;
-                    DrawingSettings.Opacity = opciones.Offset;
-                    DrawingSettings.Description = opciones.Revision;
-                    DrawingSettings.Comment = opciones.Stamp;
-                    DrawingSettings.Notes = opciones.Creator;
-                    DrawingSettings.Summary = opciones.Notes;
+                    DrawingSettings.DefaultWidth(opciones.MinimumLength > 0.0 ? opciones.MinimumLength : 500.0);
+                    DrawingSettings.MaxLength(opciones.MaximumLength > 0.0 ? opciones.MaximumLength : 5000.0);
+                    DrawingSettings.Opacity(opciones.Offset);
+                    DrawingSettings.Description(opciones.Revision);
+                    DrawingSettings.Comment(opciones.Stamp);
+                    DrawingSettings.Notes(opciones.Creator);
+                    DrawingSettings.Summary(opciones.Notes);
                     // Enabled picks which group of DrawingSettings receives Identifier, Width,
                     // Height and Reference; the other group keeps whatever an earlier run left
                     // there. A blank Template falls back to a text from ResourceStrings.
                     if (opciones.Enabled)
                     {
-                        DrawingSettings.Token = string.IsNullOrWhiteSpace(opciones.Template) ? ResourceStrings.JG() : opciones.Template;
-                        DrawingSettings.Code = opciones.Identifier;
-                        DrawingSettings.InitialCount = opciones.Width;
-                        DrawingSettings.MaxCount = opciones.Height;
-                        DrawingSettings.Identifier = opciones.Reference;
+                        DrawingSettings.Token(string.IsNullOrWhiteSpace(opciones.Template) ? ResourceStrings.JG() : opciones.Template);
+                        DrawingSettings.Code(opciones.Identifier);
+                        DrawingSettings.InitialCount(opciones.Width);
+                        DrawingSettings.MaxCount(opciones.Height);
+                        DrawingSettings.Identifier(opciones.Reference);
                     }
                     else
                     {
-                        DrawingSettings.FilePath = opciones.Path;
-                        DrawingSettings.FolderPath = opciones.Identifier;
-                        DrawingSettings.CopyCount = opciones.Width;
-                        DrawingSettings.RetryCount = opciones.Height;
-                        DrawingSettings.Category = opciones.Reference;
+                        DrawingSettings.FilePath(opciones.Path);
+                        DrawingSettings.FolderPath(opciones.Identifier);
+                        DrawingSettings.CopyCount(opciones.Width);
+                        DrawingSettings.RetryCount(opciones.Height);
+                        DrawingSettings.Category(opciones.Reference);
                     }
 
                     List<Point2d> geometriaPerimetro;
@@ -149,8 +149,8 @@ namespace App
 
                     // The centroid, not the extents centre, becomes the DrawingSettings offset.
                     StandardsManager.IsMetric = opciones.Enabled;
-                    DrawingSettings.OffsetX = puntoOrigenGeometria.X;
-                    DrawingSettings.OffsetY = puntoOrigenGeometria.Y;
+                    DrawingSettings.OffsetX(puntoOrigenGeometria.X);
+                    DrawingSettings.OffsetY(puntoOrigenGeometria.Y);
                     opciones.Hidden = false;
 
                     string nombreLayout;

@@ -187,10 +187,10 @@ public static partial class TitleBlockDrawer
                         // Fallback chain for the height: alto 0 with DefaultWidth 300 gives 300,
                         // and alto 0 with DefaultWidth 0 gives 500. The width follows the same
                         // pattern, with MaxLength and then 5000.
-                        double altoAttr = alto > 0 ? alto : (DrawingSettings.DefaultWidth > 0 ? DrawingSettings.DefaultWidth : 500.0);
+                        double altoAttr = alto > 0 ? alto : (DrawingSettings.DefaultWidth() > 0 ? DrawingSettings.DefaultWidth() : 500.0);
                         double anchoAttr = ancho > 0
                             ? ancho
-                            : (DrawingSettings.MaxLength > 0 ? DrawingSettings.MaxLength : 5000.0);
+                            : (DrawingSettings.MaxLength() > 0 ? DrawingSettings.MaxLength() : 5000.0);
                         // An empty case-insensitive dictionary is passed, so FillAttributes gets
                         // no extra attribute values from this call.
                         FillAttributes(nuevaRef, uuid, tr, new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase),
@@ -205,22 +205,22 @@ public static partial class TitleBlockDrawer
             // belongs to the database when it is passed on.
             if (clave == ResourceStrings.bG() && !nuevoBloqueId.IsNull)
             {
-                var vpId = DrawingSettings.ThirdLayerId;
+                var vpId = DrawingSettings.ThirdLayerId();
                 if (!vpId.IsNull)
                 {
-                    vpId = DrawingSettings.ThirdLayerId;
+                    vpId = DrawingSettings.ThirdLayerId();
                     if (!vpId.IsErased)
                     {
                         try
                         {
                             // The scale is 0.1 when ColorIndex is 1, and 0.05 for any other value.
-                            double escala = (DrawingSettings.ColorIndex == 1) ? 0.1 : 0.05;
+                            double escala = (DrawingSettings.ColorIndex() == 1) ? 0.1 : 0.05;
 
                             // Any exception from the link is swallowed. The committed block stays
                             // in place and the method still reports success.
                             TORRINOR.VinculoNorteGrilla.VincularNorteYViewport(
                                 db,
-                                DrawingSettings.ThirdLayerId,
+                                DrawingSettings.ThirdLayerId(),
                                 nuevoBloqueId,
                                 escala,
                                 1.75,

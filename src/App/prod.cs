@@ -103,7 +103,7 @@ namespace App
             var left = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.PageBackground, Padding = new Padding(0, 0, 8, 0) };
             var searchRow = new Panel { Dock = DockStyle.Top, Height = 36, BackColor = ThemeManager.PageBackground };
 
-            searchBox = ThemeManager.CreateTextBox(ResourceStrings.EmptyText, false);
+            searchBox = ThemeManager.CreateTextBox(ResourceStrings.EmptyText(), false);
             Utilities.AttachCueBanner(searchBox, ResourceStrings.SearchHint);
             searchBox.TextChanged += OnSearchTextChanged;
             searchRow.Controls.Add(searchBox);
@@ -121,7 +121,7 @@ namespace App
 
             var right = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.CardBackground, Padding = new Padding(12) };
             nameLabel = new Label { Text = PickerKey, Dock = DockStyle.Top, Height = 28, Font = ThemeManager.TitleFont, ForeColor = ThemeManager.AccentLight, TextAlign = ContentAlignment.MiddleCenter };
-            descriptionLabel = new Label { Text = ResourceStrings.EmptyText, Dock = DockStyle.Bottom, Height = 46, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.MutedTextColor, TextAlign = ContentAlignment.MiddleCenter };
+            descriptionLabel = new Label { Text = ResourceStrings.EmptyText(), Dock = DockStyle.Bottom, Height = 46, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.MutedTextColor, TextAlign = ContentAlignment.MiddleCenter };
             previewPanel = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Margin = new Padding(8) };
             previewPanel.Paint += OnPreviewPaint;
 
@@ -144,7 +144,7 @@ namespace App
         private void ApplyFilter()
         {
             // Whitespace-only input trims to empty and shows every pattern.
-            var raw = (searchBox.Text ?? ResourceStrings.EmptyText).Trim();
+            var raw = (searchBox.Text ?? ResourceStrings.EmptyText()).Trim();
             // Matches are case-insensitive substrings of either the label or the description
             // (Kind), so "net" matches a label or a description that contains "NET".
             filteredPatterns = string.IsNullOrEmpty(raw)
@@ -385,10 +385,10 @@ namespace App
         public string Author { get { return _author; } set { _author = value; } }
 
         private string _title = ResourceStrings.DefaultReportTitle;
-        private string _subtitle = ResourceStrings.EmptyText;
-        private string _footer = ResourceStrings.EmptyText;
+        private string _subtitle = ResourceStrings.EmptyText();
+        private string _footer = ResourceStrings.EmptyText();
         private string _caption = ResourceStrings.DefaultCaption;
-        private string _notes = ResourceStrings.EmptyText;
-        private string _author = ResourceStrings.EmptyText;
+        private string _notes = ResourceStrings.EmptyText();
+        private string _author = ResourceStrings.EmptyText();
     }
 }

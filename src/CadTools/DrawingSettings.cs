@@ -1,5 +1,5 @@
 /*
- * Holds session-wide drawing defaults as static auto-properties with public setters, so any
+ * Holds session-wide drawing defaults as static values with public getter and setter methods, so any
  * command can overwrite a value and every later reader in the process sees that change. Layer ids
  * start unset, numeric settings start from literal defaults, and text settings start from resource
  * calls that run once, when the type is first touched. ResolveLabel looks up a resource string
@@ -26,202 +26,202 @@ namespace CadTools
         /// Callers should test IsNull before opening an id, because an unassigned slot holds no
         /// layer.
         /// </summary>
-        public static ObjectId FirstLayerId { get; set; } = ObjectId.Null;
+        private static ObjectId firstLayerId = ObjectId.Null; public static ObjectId FirstLayerId() => firstLayerId; public static void FirstLayerId(ObjectId value) => firstLayerId = value;
 
-        public static ObjectId SecondLayerId { get; set; } = ObjectId.Null;
+        private static ObjectId secondLayerId = ObjectId.Null; public static ObjectId SecondLayerId() => secondLayerId; public static void SecondLayerId(ObjectId value) => secondLayerId = value;
 
-        public static ObjectId ThirdLayerId { get; set; } = ObjectId.Null;
+        private static ObjectId thirdLayerId = ObjectId.Null; public static ObjectId ThirdLayerId() => thirdLayerId; public static void ThirdLayerId(ObjectId value) => thirdLayerId = value;
 
-        public static ObjectId FourthLayerId { get; set; } = ObjectId.Null;
+        private static ObjectId fourthLayerId = ObjectId.Null; public static ObjectId FourthLayerId() => fourthLayerId; public static void FourthLayerId(ObjectId value) => fourthLayerId = value;
 
-        public static ObjectId FifthLayerId { get; set; } = ObjectId.Null;
+        private static ObjectId fifthLayerId = ObjectId.Null; public static ObjectId FifthLayerId() => fifthLayerId; public static void FifthLayerId(ObjectId value) => fifthLayerId = value;
 
-        public static double DefaultWidth { get; set; } = 500.0;
+        private static double defaultWidth = 500.0; public static double DefaultWidth() => defaultWidth; public static void DefaultWidth(double value) => defaultWidth = value;
 
         /// <summary>
         /// The setters accept any value. Nothing here keeps MinLength (default 1000) at or below
         /// MaxLength (default 5000), so code that reads both must not assume that order.
         /// </summary>
-        public static double MaxLength { get; set; } = 5000.0;
+        private static double maxLength = 5000.0; public static double MaxLength() => maxLength; public static void MaxLength(double value) => maxLength = value;
 
-        public static double MinLength { get; set; } = 1000.0;
+        private static double minLength = 1000.0; public static double MinLength() => minLength; public static void MinLength(double value) => minLength = value;
 
-        public static double DefaultHeight { get; set; } = 1000.0;
+        private static double defaultHeight = 1000.0; public static double DefaultHeight() => defaultHeight; public static void DefaultHeight(double value) => defaultHeight = value;
 
-        public static double OffsetX { get; set; } = 0.0;
+        private static double offsetX = 0.0; public static double OffsetX() => offsetX; public static void OffsetX(double value) => offsetX = value;
 
-        public static double OffsetY { get; set; } = 0.0;
+        private static double offsetY = 0.0; public static double OffsetY() => offsetY; public static void OffsetY(double value) => offsetY = value;
 
-        public static double OffsetZ { get; set; } = 0.0;
+        private static double offsetZ = 0.0; public static double OffsetZ() => offsetZ; public static void OffsetZ(double value) => offsetZ = value;
 
-        public static double Tolerance { get; set; } = 0.0;
+        private static double tolerance = 0.0; public static double Tolerance() => tolerance; public static void Tolerance(double value) => tolerance = value;
 
-        public static double Spacing { get; set; } = 0.0;
+        private static double spacing = 0.0; public static double Spacing() => spacing; public static void Spacing(double value) => spacing = value;
 
-        public static double Margin { get; set; } = 0.0;
+        private static double margin = 0.0; public static double Margin() => margin; public static void Margin(double value) => margin = value;
 
-        public static double Padding { get; set; } = 100.0;
+        private static double padding = 100.0; public static double Padding() => padding; public static void Padding(double value) => padding = value;
 
-        public static double Scale { get; set; } = 2.0;
+        private static double scale = 2.0; public static double Scale() => scale; public static void Scale(double value) => scale = value;
 
         /// <summary>
         /// This property is a short, unlike the int ColorIndex below it, so assigning an int
         /// expression to it needs an explicit cast.
         /// </summary>
-        public static short LineWeightIndex { get; set; } = 250;
+        private static short lineWeightIndex = 250; public static short LineWeightIndex() => lineWeightIndex; public static void LineWeightIndex(short value) => lineWeightIndex = value;
 
-        public static int ColorIndex { get; set; } = 1;
+        private static int colorIndex = 1; public static int ColorIndex() => colorIndex; public static void ColorIndex(int value) => colorIndex = value;
 
-        public static double Angle { get; set; } = 50.0;
+        private static double angle = 50.0; public static double Angle() => angle; public static void Angle(double value) => angle = value;
 
-        public static double Ratio { get; set; } = 50.0;
+        private static double ratio = 50.0; public static double Ratio() => ratio; public static void Ratio(double value) => ratio = value;
 
-        public static double Elevation { get; set; } = 0.0;
+        private static double elevation = 0.0; public static double Elevation() => elevation; public static void Elevation(double value) => elevation = value;
 
-        public static double Thickness { get; set; } = 0.0;
+        private static double thickness = 0.0; public static double Thickness() => thickness; public static void Thickness(double value) => thickness = value;
 
         /// <summary>
         /// String initializers like this one run in the type initializer before the first access to
         /// any member. If one of these resource calls throws, every later use of DrawingSettings
         /// throws TypeInitializationException.
         /// </summary>
-        public static string TemplateName { get; set; } = Resources.ResourceStrings.C();
+        private static string templateName = Resources.ResourceStrings.C(); public static string TemplateName() => templateName; public static void TemplateName(string value) => templateName = value;
 
-        public static double Gap { get; set; } = 0.0;
+        private static double gap = 0.0; public static double Gap() => gap; public static void Gap(double value) => gap = value;
 
-        public static double Inset { get; set; } = 0.0;
+        private static double inset = 0.0; public static double Inset() => inset; public static void Inset(double value) => inset = value;
 
-        public static double Offset { get; set; } = 0.0;
+        private static double offset = 0.0; public static double Offset() => offset; public static void Offset(double value) => offset = value;
 
-        public static double Gain { get; set; } = 0.0;
+        private static double gain = 0.0; public static double Gain() => gain; public static void Gain(double value) => gain = value;
 
-        public static double Weight { get; set; } = 0.0;
+        private static double weight = 0.0; public static double Weight() => weight; public static void Weight(double value) => weight = value;
 
-        public static double Density { get; set; } = 0.0;
+        private static double density = 0.0; public static double Density() => density; public static void Density(double value) => density = value;
 
-        public static double Depth { get; set; } = 0.0;
+        private static double depth = 0.0; public static double Depth() => depth; public static void Depth(double value) => depth = value;
 
-        public static double Height { get; set; } = 0.0;
+        private static double height = 0.0; public static double Height() => height; public static void Height(double value) => height = value;
 
-        public static double Width { get; set; } = 0.0;
+        private static double width = 0.0; public static double Width() => width; public static void Width(double value) => width = value;
 
-        public static double Radius { get; set; } = 0.0;
+        private static double radius = 0.0; public static double Radius() => radius; public static void Radius(double value) => radius = value;
 
-        public static double Diameter { get; set; } = 0.0;
+        private static double diameter = 0.0; public static double Diameter() => diameter; public static void Diameter(double value) => diameter = value;
 
-        public static double Length { get; set; } = 0.0;
+        private static double length = 0.0; public static double Length() => length; public static void Length(double value) => length = value;
 
-        public static double Pitch { get; set; } = 0.0;
+        private static double pitch = 0.0; public static double Pitch() => pitch; public static void Pitch(double value) => pitch = value;
 
-        public static double Slope { get; set; } = 0.0;
+        private static double slope = 0.0; public static double Slope() => slope; public static void Slope(double value) => slope = value;
 
-        public static double Precision { get; set; } = 0.0;
+        private static double precision = 0.0; public static double Precision() => precision; public static void Precision(double value) => precision = value;
 
-        public static double Threshold { get; set; } = 0.0;
+        private static double threshold = 0.0; public static double Threshold() => threshold; public static void Threshold(double value) => threshold = value;
 
-        public static int MajorVersion { get; set; } = 1;
+        private static int majorVersion = 1; public static int MajorVersion() => majorVersion; public static void MajorVersion(int value) => majorVersion = value;
 
-        public static int MinorVersion { get; set; } = 2;
+        private static int minorVersion = 2; public static int MinorVersion() => minorVersion; public static void MinorVersion(int value) => minorVersion = value;
 
-        public static int BuildNumber { get; set; } = 3;
+        private static int buildNumber = 3; public static int BuildNumber() => buildNumber; public static void BuildNumber(int value) => buildNumber = value;
 
-        public static int RevisionNumber { get; set; } = 4;
+        private static int revisionNumber = 4; public static int RevisionNumber() => revisionNumber; public static void RevisionNumber(int value) => revisionNumber = value;
 
-        public static int SortOrder { get; set; } = 5;
+        private static int sortOrder = 5; public static int SortOrder() => sortOrder; public static void SortOrder(int value) => sortOrder = value;
 
-        public static int Priority { get; set; } = 6;
+        private static int priority = 6; public static int Priority() => priority; public static void Priority(int value) => priority = value;
 
-        public static int Rank { get; set; } = 7;
+        private static int rank = 7; public static int Rank() => rank; public static void Rank(int value) => rank = value;
 
-        public static int Level { get; set; } = 8;
+        private static int level = 8; public static int Level() => level; public static void Level(int value) => level = value;
 
-        public static string PrimaryLabel { get; set; } = Resources.ResourceStrings.PK();
+        private static string primaryLabel = Resources.ResourceStrings.PK(); public static string PrimaryLabel() => primaryLabel; public static void PrimaryLabel(string value) => primaryLabel = value;
 
-        public static string SecondaryLabel { get; set; } = Resources.ResourceStrings.Pk();
+        private static string secondaryLabel = Resources.ResourceStrings.Pk(); public static string SecondaryLabel() => secondaryLabel; public static void SecondaryLabel(string value) => secondaryLabel = value;
 
-        public static string TertiaryLabel { get; set; } = Resources.ResourceStrings.PL();
+        private static string tertiaryLabel = Resources.ResourceStrings.PL(); public static string TertiaryLabel() => tertiaryLabel; public static void TertiaryLabel(string value) => tertiaryLabel = value;
 
-        public static string Caption { get; set; } = Resources.ResourceStrings.Pl();
+        private static string caption = Resources.ResourceStrings.Pl(); public static string Caption() => caption; public static void Caption(string value) => caption = value;
 
-        public static string Footer { get; set; } = Resources.ResourceStrings.cj();
+        private static string footer = Resources.ResourceStrings.cj(); public static string Footer() => footer; public static void Footer(string value) => footer = value;
 
-        public static string Header { get; set; } = Resources.ResourceStrings.KP();
+        private static string header = Resources.ResourceStrings.KP(); public static string Header() => header; public static void Header(string value) => header = value;
 
-        public static string Prefix { get; set; } = Resources.ResourceStrings.PM();
+        private static string prefix = Resources.ResourceStrings.PM(); public static string Prefix() => prefix; public static void Prefix(string value) => prefix = value;
 
-        public static string Suffix { get; set; } = Resources.ResourceStrings.Pm();
+        private static string suffix = Resources.ResourceStrings.Pm(); public static string Suffix() => suffix; public static void Suffix(string value) => suffix = value;
 
         /// <summary>
         /// Description, Comment, Notes, Summary, Url, Key and TemplateName all take their starting
         /// text from the same resource call, so they begin equal until a command changes one of
         /// them.
         /// </summary>
-        public static string Description { get; set; } = Resources.ResourceStrings.C();
+        private static string description = Resources.ResourceStrings.C(); public static string Description() => description; public static void Description(string value) => description = value;
 
-        public static string Comment { get; set; } = Resources.ResourceStrings.C();
+        private static string comment = Resources.ResourceStrings.C(); public static string Comment() => comment; public static void Comment(string value) => comment = value;
 
-        public static string Notes { get; set; } = Resources.ResourceStrings.C();
+        private static string notes = Resources.ResourceStrings.C(); public static string Notes() => notes; public static void Notes(string value) => notes = value;
 
-        public static string Summary { get; set; } = Resources.ResourceStrings.C();
+        private static string summary = Resources.ResourceStrings.C(); public static string Summary() => summary; public static void Summary(string value) => summary = value;
 
-        public static double Opacity { get; set; } = 0.0;
+        private static double opacity = 0.0; public static double Opacity() => opacity; public static void Opacity(double value) => opacity = value;
 
-        public static string Url { get; set; } = Resources.ResourceStrings.C();
+        private static string url = Resources.ResourceStrings.C(); public static string Url() => url; public static void Url(string value) => url = value;
 
-        public static string FilePath { get; set; } = Resources.ResourceStrings.be();
+        private static string filePath = Resources.ResourceStrings.be(); public static string FilePath() => filePath; public static void FilePath(string value) => filePath = value;
 
-        public static string FolderPath { get; set; } = Resources.ResourceStrings.Hf();
+        private static string folderPath = Resources.ResourceStrings.Hf(); public static string FolderPath() => folderPath; public static void FolderPath(string value) => folderPath = value;
 
-        public static int CopyCount { get; set; } = 2;
+        private static int copyCount = 2; public static int CopyCount() => copyCount; public static void CopyCount(int value) => copyCount = value;
 
-        public static int RetryCount { get; set; } = 4;
+        private static int retryCount = 4; public static int RetryCount() => retryCount; public static void RetryCount(int value) => retryCount = value;
 
-        public static string Category { get; set; } = Resources.ResourceStrings.gz();
+        private static string category = Resources.ResourceStrings.gz(); public static string Category() => category; public static void Category(string value) => category = value;
 
-        public static int Flags { get; set; } = 1;
+        private static int flags = 1; public static int Flags() => flags; public static void Flags(int value) => flags = value;
 
-        public static string Separator { get; set; } = Resources.ResourceStrings.PN();
+        private static string separator = Resources.ResourceStrings.PN(); public static string Separator() => separator; public static void Separator(string value) => separator = value;
 
-        public static double Factor { get; set; } = 0.5;
+        private static double factor = 0.5; public static double Factor() => factor; public static void Factor(double value) => factor = value;
 
-        public static int Steps { get; set; } = 2;
+        private static int steps = 2; public static int Steps() => steps; public static void Steps(int value) => steps = value;
 
-        public static double Multiplier { get; set; } = 1.0;
+        private static double multiplier = 1.0; public static double Multiplier() => multiplier; public static void Multiplier(double value) => multiplier = value;
 
-        public static string Alias { get; set; } = Resources.ResourceStrings.Pn();
+        private static string alias = Resources.ResourceStrings.Pn(); public static string Alias() => alias; public static void Alias(string value) => alias = value;
 
-        public static string Key { get; set; } = Resources.ResourceStrings.C();
+        private static string key = Resources.ResourceStrings.C(); public static string Key() => key; public static void Key(string value) => key = value;
 
-        public static string Token { get; set; } = Resources.ResourceStrings.JG();
+        private static string token = Resources.ResourceStrings.JG(); public static string Token() => token; public static void Token(string value) => token = value;
 
-        public static string Code { get; set; } = Resources.ResourceStrings.Hf();
+        private static string code = Resources.ResourceStrings.Hf(); public static string Code() => code; public static void Code(string value) => code = value;
 
-        public static int InitialCount { get; set; } = 2;
+        private static int initialCount = 2; public static int InitialCount() => initialCount; public static void InitialCount(int value) => initialCount = value;
 
-        public static int MaxCount { get; set; } = 4;
+        private static int maxCount = 4; public static int MaxCount() => maxCount; public static void MaxCount(int value) => maxCount = value;
 
-        public static string Identifier { get; set; } = Resources.ResourceStrings.gz();
+        private static string identifier = Resources.ResourceStrings.gz(); public static string Identifier() => identifier; public static void Identifier(string value) => identifier = value;
 
-        public static string Name { get; set; } = Resources.ResourceStrings.JW();
+        private static string name = Resources.ResourceStrings.JW(); public static string Name() => name; public static void Name(string value) => name = value;
 
-        public static int ItemCount { get; set; } = 2;
+        private static int itemCount = 2; public static int ItemCount() => itemCount; public static void ItemCount(int value) => itemCount = value;
 
-        public static int BatchSize { get; set; } = 4;
+        private static int batchSize = 4; public static int BatchSize() => batchSize; public static void BatchSize(int value) => batchSize = value;
 
-        public static string Title { get; set; } = Resources.ResourceStrings.gz();
+        private static string title = Resources.ResourceStrings.gz(); public static string Title() => title; public static void Title(string value) => title = value;
 
-        public static string Subtitle { get; set; } = Resources.ResourceStrings.Jw();
+        private static string subtitle = Resources.ResourceStrings.Jw(); public static string Subtitle() => subtitle; public static void Subtitle(string value) => subtitle = value;
 
-        public static double Fraction { get; set; } = 0.0;
+        private static double fraction = 0.0; public static double Fraction() => fraction; public static void Fraction(double value) => fraction = value;
 
         /// <summary>
         /// The two flags start in opposite states: IsEnabled is true and IsVisible is false.
         /// </summary>
-        public static bool IsEnabled { get; set; } = true;
+        private static bool isEnabled = true; public static bool IsEnabled() => isEnabled; public static void IsEnabled(bool value) => isEnabled = value;
 
-        public static bool IsVisible { get; set; } = false;
+        private static bool isVisible = false; public static bool IsVisible() => isVisible; public static void IsVisible(bool value) => isVisible = value;
 
-        public static int Index { get; set; } = 1;
+        private static int index = 1; public static int Index() => index; public static void Index(int value) => index = value;
 
         /// <summary>
         /// Returns true without reading any stored setting, so a caller that branches on it always

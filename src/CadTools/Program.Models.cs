@@ -14,6 +14,15 @@ namespace CadTools
         public double Width { get; set; } = 0.0;
         public double Height { get; set; } = 0.0;
         public double Depth { get; set; } = 0.0;
+
+        public string GetLabel() => Label;
+        public void SetLabel(string value) => Label = value;
+        public double GetWidth() => Width;
+        public void SetWidth(double value) => Width = value;
+        public double GetHeight() => Height;
+        public void SetHeight(double value) => Height = value;
+        public double GetDepth() => Depth;
+        public void SetDepth(double value) => Depth = value;
     }
 
     public sealed class Node
@@ -24,17 +33,28 @@ namespace CadTools
         public string Kind { get; set; } = "";
         public bool Visible { get; set; } = true;
         public string Tag { get; set; } = "";
+
+        public int GetLevel() => Level;
+        public void SetLevel(int value) => Level = value;
+        public string GetTitle() => Title;
+        public void SetTitle(string value) => Title = value;
+        public List<Frame> GetChildren() => Children;
+        public void SetChildren(List<Frame> value) => Children = value;
+        public string GetKind() => Kind;
+        public void SetKind(string value) => Kind = value;
+        public void SetVisible(bool value) => Visible = value;
+        public string GetTag() => Tag;
+        public void SetTag(string value) => Tag = value;
     }
 
     public sealed class Curve2
     {
-        public S Source { get; set; }
+        public ShapeKind Source { get; set; }
         /// <summary>
         /// Each tuple stores Y before X, so positional tuples must pass the vertical coordinate
-        /// first. The list can only be replaced during initialization, but its contents stay
-        /// mutable.
+        /// first. The list can be replaced and its contents stay mutable.
         /// </summary>
-        public List<(double Y, double X)> Points { get; init; } = new List<(double Y, double X)>();
+        public List<(double Y, double X)> Points { get; set; } = new List<(double Y, double X)>();
         public byte Opacity { get; set; } = 0;
         public byte Layer { get; set; } = 0;
         public byte Order { get; set; } = 0;
@@ -46,6 +66,25 @@ namespace CadTools
         /// Unlike Speed, this has no default, so a new curve starts with Scale 0.
         /// </summary>
         public double Scale { get; set; }
+
+        public ShapeKind GetSource() => Source;
+        public void SetSource(ShapeKind value) => Source = value;
+        public byte GetOpacity() => Opacity;
+        public void SetOpacity(byte value) => Opacity = value;
+        public byte GetLayer() => Layer;
+        public void SetLayer(byte value) => Layer = value;
+        public byte GetOrder() => Order;
+        public void SetOrder(byte value) => Order = value;
+        public bool GetClosed() => Closed;
+        public void SetClosed(bool value) => Closed = value;
+        public double GetTension() => Tension;
+        public void SetTension(double value) => Tension = value;
+        public string GetCaption() => Caption;
+        public void SetCaption(string value) => Caption = value;
+        public double GetSpeed() => Speed;
+        public void SetSpeed(double value) => Speed = value;
+        public double GetScale() => Scale;
+        public void SetScale(double value) => Scale = value;
     }
 
     public sealed class Panel2
@@ -63,6 +102,23 @@ namespace CadTools
         /// </summary>
         public double Width => Math.Max(1e-6, EndX - StartX);
         public double Height => Math.Max(1e-6, EndY - StartY);
+
+        public double GetStartX() => StartX;
+        public void SetStartX(double value) => StartX = value;
+        public double GetEndX() => EndX;
+        public void SetEndX(double value) => EndX = value;
+        public double GetEndY() => EndY;
+        public void SetEndY(double value) => EndY = value;
+        public double GetStartY() => StartY;
+        public void SetStartY(double value) => StartY = value;
+        public string GetName() => Name;
+        public void SetName(string value) => Name = value;
+        public bool GetEnabled() => Enabled;
+        public void SetEnabled(bool value) => Enabled = value;
+        public List<Curve2> GetCurves() => Curves;
+        public void SetCurves(List<Curve2> value) => Curves = value;
+        public double GetWidth() => Width;
+        public double GetHeight() => Height;
     }
 
     public sealed class Options
@@ -76,5 +132,22 @@ namespace CadTools
         public string Footer { get; set; } = "Simplex";
         public bool ShowLegend { get; set; } = true;
         public bool Animate { get; set; } = true;
+
+        public string GetTitle() => Title;
+        public void SetTitle(string value) => Title = value;
+        public string GetSubtitle() => Subtitle;
+        public void SetSubtitle(string value) => Subtitle = value;
+        public double GetMargin() => Margin;
+        public void SetMargin(double value) => Margin = value;
+        public bool GetShowGrid() => ShowGrid;
+        public void SetShowGrid(bool value) => ShowGrid = value;
+        public double GetTimeout() => Timeout;
+        public void SetTimeout(double value) => Timeout = value;
+        public string GetFooter() => Footer;
+        public void SetFooter(string value) => Footer = value;
+        public bool GetShowLegend() => ShowLegend;
+        public void SetShowLegend(bool value) => ShowLegend = value;
+        public bool GetAnimate() => Animate;
+        public void SetAnimate(bool value) => Animate = value;
     }
 }

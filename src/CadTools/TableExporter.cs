@@ -29,7 +29,7 @@ namespace CadTools
         /// </summary>
         public static void Export()
         {
-            if (!DrawingSettings.CanEdit) return;
+            if (!DrawingSettings.CanEdit()) return;
 
             TextAndTableSetup.BuildDrawingStandards();
             var doc = AcadApp.DocumentManager.MdiActiveDocument;
@@ -38,13 +38,13 @@ namespace CadTools
             Editor ed = doc.Editor;
             Database db = doc.Database;
 
-            string unitProyecto = (Convert.ToString(DrawingSettings.Name, CultureInfo.InvariantCulture) ?? Resources.ResourceStrings.JW()).Trim();
+            string unitProyecto = (Convert.ToString(DrawingSettings.Name(), CultureInfo.InvariantCulture) ?? Resources.ResourceStrings.JW()).Trim();
             // Decimal counts for distances and coordinates come from settings and are turned into
             // numeric format strings by FormatoDecimales.
-            string fmtDist = FormatoDecimales(DrawingSettings.ItemCount);
-            string fmtCoord = FormatoDecimales(DrawingSettings.BatchSize);
-            string prefND = (Convert.ToString(DrawingSettings.Title, CultureInfo.InvariantCulture) ?? Resources.ResourceStrings.gz()).Trim();
-            string prefLado = (Convert.ToString(DrawingSettings.Subtitle, CultureInfo.InvariantCulture) ?? Resources.ResourceStrings.Jw()).Trim();
+            string fmtDist = FormatoDecimales(DrawingSettings.ItemCount());
+            string fmtCoord = FormatoDecimales(DrawingSettings.BatchSize());
+            string prefND = (Convert.ToString(DrawingSettings.Title(), CultureInfo.InvariantCulture) ?? Resources.ResourceStrings.gz()).Trim();
+            string prefLado = (Convert.ToString(DrawingSettings.Subtitle(), CultureInfo.InvariantCulture) ?? Resources.ResourceStrings.Jw()).Trim();
 
             LayoutManager lm = LayoutManager.Current;
             string layoutOrig = lm.CurrentLayout;
@@ -57,14 +57,14 @@ namespace CadTools
             // Stored coordinates are used only on a specific layout and only when Width or Radius
             // is non-zero beyond 1e-6; if both are 0 the user is asked for a point.
             bool usarCoordSelec = enLayoutEspecifico
-                && (Math.Abs(DrawingSettings.Width) > 1e-6 || Math.Abs(DrawingSettings.Radius) > 1e-6);
+                && (Math.Abs(DrawingSettings.Width()) > 1e-6 || Math.Abs(DrawingSettings.Radius()) > 1e-6);
 
             if (usarCoordSelec)
             {
-                origen = new Point3d(DrawingSettings.Width, DrawingSettings.Radius, 0);
+                origen = new Point3d(DrawingSettings.Width(), DrawingSettings.Radius(), 0);
                 // Summary column widths add to 80 (15+20+15+15+15), so starting at Diameter - 80
                 // makes the summary span up to X = Diameter.
-                origenResumen = new Point3d(DrawingSettings.Diameter - 80.0, DrawingSettings.Length, 0);
+                origenResumen = new Point3d(DrawingSettings.Diameter() - 80.0, DrawingSettings.Length(), 0);
             }
             else
             {

@@ -4116,12 +4116,3 @@ namespace Resources
         public static string zz(params object[] values) => Get("zz", values);
     }
 }
-
-namespace App
-{
-    /// <summary>The plug-in's resource strings as the App forms read them, where EmptyText is a property.</summary>
-    public class ResourceStrings : Resources.ResourceStrings
-    {
-        public new static string EmptyText => "EmptyText";
-    }
-}

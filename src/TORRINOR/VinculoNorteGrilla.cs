@@ -737,11 +737,11 @@ namespace TORRINOR
             // Grid values come from DrawingSettings: factor is 0.1 when ColorIndex is 1 and 0.05
             // otherwise; size is Scale when positive, else 2.0; color is LineWeightIndex when
             // positive, else 250.
-            double factor = (DrawingSettings.ColorIndex == 1) ? 0.1 : 0.05;
-            double tamano = (DrawingSettings.Scale > 0)
-                ? DrawingSettings.Scale : 2.0;
-            short color = (DrawingSettings.LineWeightIndex > 0)
-                ? DrawingSettings.LineWeightIndex : (short)250;
+            double factor = (DrawingSettings.ColorIndex() == 1) ? 0.1 : 0.05;
+            double tamano = (DrawingSettings.Scale() > 0)
+                ? DrawingSettings.Scale() : 2.0;
+            short color = (DrawingSettings.LineWeightIndex() > 0)
+                ? DrawingSettings.LineWeightIndex() : (short)250;
 
             // External texts off, immediate regeneration, line color 0, no line type and line
             // scale 0.

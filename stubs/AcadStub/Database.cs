@@ -481,6 +481,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
         public ObjectId AddDBObject(DBObject o) { Register(o); return o.ObjectId; }
+
+        /// <summary>Raised when a transaction that opened an object for write commits.</summary>
+        public event ObjectEventHandler ObjectModified;
+        internal void RaiseModified(DBObject o) => ObjectModified?.Invoke(this, new ObjectEventArgs(o));
+    }
+
+    public delegate void ObjectEventHandler(object sender, ObjectEventArgs e);
+    public class ObjectEventArgs : EventArgs
+    {
+        public ObjectEventArgs(DBObject o) { DBObject = o; }
+        public DBObject DBObject { get; }
     }
 
     public enum DwgVersion { Current = 0, AC1800 = 23, AC1024 = 29, AC1027 = 31, AC1032 = 33, Newest = 33 }
@@ -528,6 +539,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly Database db;
         private readonly TransactionManager tm;
         private readonly List<DBObject> added = new List<DBObject>();
+        private readonly List<DBObject> written = new List<DBObject>();
         private bool done;
         internal Transaction(Database d, TransactionManager m) { db = d; tm = m; }
         public TransactionManager TransactionManager => tm;
@@ -537,10 +549,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (id.IsNull) throw new Runtime.Exception(ErrorStatus.NullObjectId);
             if (id.IsErased && !openErased) throw new Runtime.Exception(ErrorStatus.WasErased);
+            if (mode == OpenMode.ForWrite && !written.Contains(id.Obj)) written.Add(id.Obj);
             return id.Obj;
         }
         public void AddNewlyCreatedDBObject(DBObject o, bool add) { if (add) added.Add(o); }
-        public void Commit() { done = true; tm.Ended(this); }
+        public void Commit()
+        {
+            done = true; tm.Ended(this);
+            foreach (var o in written) if (!added.Contains(o)) db.RaiseModified(o);
+        }
         public void Abort()
         {
             if (done) return;
