@@ -284,8 +284,8 @@ namespace App
             MaximizeBox = false;
             MinimizeBox = true;
             Size = new Size(790, 740);
-            BackColor = ThemeManager.PageBackground;
-            ForeColor = ThemeManager.TextColor;
+            BackColor = ThemeManager.PageBackground();
+            ForeColor = ThemeManager.TextColor();
             // Creates every control, so it must run before LoadSettings, which reads and writes
             // those controls with no null checks.
             BuildTabs(_config);
@@ -308,27 +308,27 @@ namespace App
         /// </summary>
         private void BuildTabs(ConfigLotizarDividir cfg)
         {
-            Panel header = new Panel { Dock = DockStyle.Top, Height = 62, BackColor = ThemeManager.SidebarBackground, Padding = new Padding(14, 8, 14, 6) };
-            Label title = new Label { Text = Resources.ResourceStrings.anv(), Dock = DockStyle.Top, Height = 25, Font = ThemeManager.TitleFont, ForeColor = ThemeManager.TextColor, TextAlign = ContentAlignment.MiddleLeft };
+            Panel header = new Panel { Dock = DockStyle.Top, Height = 62, BackColor = ThemeManager.SidebarBackground(), Padding = new Padding(14, 8, 14, 6) };
+            Label title = new Label { Text = Resources.ResourceStrings.anv(), Dock = DockStyle.Top, Height = 25, Font = ThemeManager.TitleFont, ForeColor = ThemeManager.TextColor(), TextAlign = ContentAlignment.MiddleLeft };
             Label subtitle = new Label { Text = Resources.ResourceStrings.anW(), Dock = DockStyle.Top, Height = 20, Font = ThemeManager.BodyFont, ForeColor = Color.FromArgb(175, 228, 252), TextAlign = ContentAlignment.MiddleLeft };
-            Panel accent = new Panel { Dock = DockStyle.Bottom, Height = 2, BackColor = ThemeManager.IsLightTheme ? ThemeManager.DividerColor : ThemeManager.AccentLight };
+            Panel accent = new Panel { Dock = DockStyle.Bottom, Height = 2, BackColor = ThemeManager.IsLightTheme() ? ThemeManager.DividerColor() : ThemeManager.AccentLight() };
             ThemeManager.SetControlRole(title, Resources.ResourceStrings.agg());
             ThemeManager.SetControlRole(subtitle, Resources.ResourceStrings.agH());
             ThemeManager.SetControlRole(accent, Resources.ResourceStrings.agh());
-            subtitle.ForeColor = ThemeManager.MutedTextColor;
+            subtitle.ForeColor = ThemeManager.MutedTextColor();
             header.Controls.Add(subtitle);
             header.Controls.Add(title);
             header.Controls.Add(accent);
             ThemeManager.SetControlRole(header, Resources.ResourceStrings.Sa());
 
-            Panel tabsHost = new Panel { Dock = DockStyle.Top, Height = 44, BackColor = ThemeManager.InsetBackground, Padding = new Padding(10, 6, 10, 6) };
+            Panel tabsHost = new Panel { Dock = DockStyle.Top, Height = 44, BackColor = ThemeManager.InsetBackground(), Padding = new Padding(10, 6, 10, 6) };
             ThemeManager.SetControlRole(tabsHost, Resources.ResourceStrings.agi());
             TableLayoutPanel tabsGrid = new TableLayoutPanel
             {
                 Dock = DockStyle.Fill,
                 ColumnCount = 3,
                 RowCount = 1,
-                BackColor = ThemeManager.InsetBackground
+                BackColor = ThemeManager.InsetBackground()
             };
             ThemeManager.SetControlRole(tabsGrid, Resources.ResourceStrings.agi());
             tabsGrid.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
@@ -346,7 +346,7 @@ namespace App
                     Dock = DockStyle.Fill,
                     Cursor = Cursors.Hand,
                     Margin = new Padding(i == 0 ? 0 : 3, 0, i == 2 ? 0 : 3, 0),
-                    BackColor = ThemeManager.InsetBackground
+                    BackColor = ThemeManager.InsetBackground()
                 };
                 ThemeManager.SetControlRole(tabPanel, Resources.ResourceStrings.agi());
                 tabPanel.Click += delegate { SelectPage(tabIndex); };
@@ -362,11 +362,11 @@ namespace App
             }
             tabsHost.Controls.Add(tabsGrid);
 
-            Panel pageHost = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.PageBackground, Padding = new Padding(8) };
+            Panel pageHost = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.PageBackground(), Padding = new Padding(8) };
             for (int p = 0; p < 3; p++)
             {
                 // Only the first page starts visible; SelectPage later switches visibility.
-                _pages[p] = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.PageBackground, Visible = p == 0 };
+                _pages[p] = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.PageBackground(), Visible = p == 0 };
                 pageHost.Controls.Add(_pages[p]);
             }
 
@@ -408,20 +408,20 @@ namespace App
         /// </summary>
         private void BuildDivisionPage(Panel page, ConfigLotizarDividir cfg)
         {
-            Panel infoPanel = new Panel { Dock = DockStyle.Top, Height = 44, BackColor = ThemeManager.InfoBackground, Padding = new Padding(12, 6, 12, 6) };
+            Panel infoPanel = new Panel { Dock = DockStyle.Top, Height = 44, BackColor = ThemeManager.InfoBackground(), Padding = new Padding(12, 6, 12, 6) };
             _lotInfoLabel = new Label { Text = Resources.ResourceStrings.anY(), Dock = DockStyle.Fill, Font = ThemeManager.ButtonFont, ForeColor = Color.FromArgb(253, 224, 71), TextAlign = ContentAlignment.MiddleLeft };
             infoPanel.Controls.Add(_lotInfoLabel);
 
-            Panel footer = new Panel { Dock = DockStyle.Bottom, Height = 60, BackColor = ThemeManager.CardBackground, Padding = new Padding(8, 8, 8, 8) };
-            TableLayoutPanel footerGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1, BackColor = ThemeManager.CardBackground };
+            Panel footer = new Panel { Dock = DockStyle.Bottom, Height = 60, BackColor = ThemeManager.CardBackground(), Padding = new Padding(8, 8, 8, 8) };
+            TableLayoutPanel footerGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1, BackColor = ThemeManager.CardBackground() };
             footerGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 32F));
             footerGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 32F));
             footerGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 22F));
             footerGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 14F));
             footerGrid.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
-            _pickLotButton = ThemeManager.CreateButton(Resources.ResourceStrings.any(), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 40);
+            _pickLotButton = ThemeManager.CreateButton(Resources.ResourceStrings.any(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 40);
             _pickLotButton.Click += delegate { PickLot(); };
-            _subdivideButton = ThemeManager.CreateButton(Resources.ResourceStrings.anZ(), ThemeManager.SuccessColor, ThemeManager.SuccessLightColor, false, 40);
+            _subdivideButton = ThemeManager.CreateButton(Resources.ResourceStrings.anZ(), ThemeManager.SuccessColor(), ThemeManager.SuccessLightColor(), false, 40);
             // Both arguments are false, so the form hides while the drawing is changed and
             // SubdivideLot is told it is not running in a layout.
             _subdivideButton.Click += delegate { ExecuteSubdivision(false, false); };
@@ -441,17 +441,17 @@ namespace App
             footerGrid.Controls.Add(closeButton, 3, 0);
             footer.Controls.Add(footerGrid);
 
-            TableLayoutPanel split = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = ThemeManager.PageBackground, Padding = new Padding(0, 6, 0, 0) };
+            TableLayoutPanel split = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = ThemeManager.PageBackground(), Padding = new Padding(0, 6, 0, 0) };
             // The left column keeps a fixed 245-pixel width for the mode list; the right column
             // takes all remaining width.
             split.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 245F));
             split.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
             split.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
 
-            Panel leftPanel = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.CardBackground, Padding = new Padding(8) };
-            Label leftTitle = new Label { Text = Resources.ResourceStrings.aOA(), Dock = DockStyle.Top, Height = 26, Font = ThemeManager.HeadingFont, ForeColor = ThemeManager.AccentLight };
+            Panel leftPanel = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.CardBackground(), Padding = new Padding(8) };
+            Label leftTitle = new Label { Text = Resources.ResourceStrings.aOA(), Dock = DockStyle.Top, Height = 26, Font = ThemeManager.HeadingFont, ForeColor = ThemeManager.AccentLight() };
             string[] modeTitles = { Resources.ResourceStrings.aOa(), Resources.ResourceStrings.aOB(), Resources.ResourceStrings.aOb(), Resources.ResourceStrings.aOC(), Resources.ResourceStrings.aOc() };
-            TableLayoutPanel modeGrid = new TableLayoutPanel { Dock = DockStyle.Top, Height = 240, ColumnCount = 1, RowCount = 5, BackColor = ThemeManager.CardBackground };
+            TableLayoutPanel modeGrid = new TableLayoutPanel { Dock = DockStyle.Top, Height = 240, ColumnCount = 1, RowCount = 5, BackColor = ThemeManager.CardBackground() };
             modeGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
             for (int i = 0; i < 5; i++)
             {
@@ -463,20 +463,20 @@ namespace App
                 _modeButtons[i] = modeButton;
                 modeGrid.Controls.Add(modeButton, 0, i);
             }
-            Panel hintPanel = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.InfoBackground, Padding = new Padding(8), Margin = new Padding(0, 8, 0, 0) };
-            Label hintLabel = new Label { Text = Resources.ResourceStrings.aOD(), Dock = DockStyle.Fill, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.TextColor, TextAlign = ContentAlignment.TopLeft };
+            Panel hintPanel = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.InfoBackground(), Padding = new Padding(8), Margin = new Padding(0, 8, 0, 0) };
+            Label hintLabel = new Label { Text = Resources.ResourceStrings.aOD(), Dock = DockStyle.Fill, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.TextColor(), TextAlign = ContentAlignment.TopLeft };
             hintPanel.Controls.Add(hintLabel);
             leftPanel.Controls.Add(hintPanel);
             leftPanel.Controls.Add(modeGrid);
             leftPanel.Controls.Add(leftTitle);
 
-            Panel rightPanel = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.PageBackground, Padding = new Padding(8, 0, 0, 0) };
-            Panel optionsPanel = new Panel { Dock = DockStyle.Top, Height = 260, BackColor = ThemeManager.CardBackground, Padding = new Padding(10, 8, 10, 6) };
-            _modeTitleLabel = new Label { Text = Resources.ResourceStrings.aOd(), Dock = DockStyle.Top, Height = 23, Font = ThemeManager.HeadingFont, ForeColor = ThemeManager.AccentLight };
-            _modeDescriptionLabel = new Label { Text = Resources.ResourceStrings.C(), Dock = DockStyle.Top, Height = 32, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.MutedTextColor };
+            Panel rightPanel = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.PageBackground(), Padding = new Padding(8, 0, 0, 0) };
+            Panel optionsPanel = new Panel { Dock = DockStyle.Top, Height = 260, BackColor = ThemeManager.CardBackground(), Padding = new Padding(10, 8, 10, 6) };
+            _modeTitleLabel = new Label { Text = Resources.ResourceStrings.aOd(), Dock = DockStyle.Top, Height = 23, Font = ThemeManager.HeadingFont, ForeColor = ThemeManager.AccentLight() };
+            _modeDescriptionLabel = new Label { Text = Resources.ResourceStrings.C(), Dock = DockStyle.Top, Height = 32, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.MutedTextColor() };
 
-            _countPanel = new Panel { Dock = DockStyle.Top, Height = 36, BackColor = ThemeManager.CardBackground };
-            TableLayoutPanel countGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 5, RowCount = 1, BackColor = ThemeManager.CardBackground };
+            _countPanel = new Panel { Dock = DockStyle.Top, Height = 36, BackColor = ThemeManager.CardBackground() };
+            TableLayoutPanel countGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 5, RowCount = 1, BackColor = ThemeManager.CardBackground() };
             countGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 130F));
             countGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 45F));
             countGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 135F));
@@ -489,7 +489,7 @@ namespace App
             _countTextBox.TextChanged += delegate { OnCountChanged(); };
             _percentTextBox = ThemeManager.CreateTextBox(Resources.ResourceStrings.aOE(), false);
             _percentTextBox.TextChanged += delegate { OnPercentChanged(); };
-            Button countRecalcButton = ThemeManager.CreateButton(Resources.ResourceStrings.aOe(), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 28);
+            Button countRecalcButton = ThemeManager.CreateButton(Resources.ResourceStrings.aOe(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 28);
             countRecalcButton.Margin = new Padding(6, 2, 0, 2);
             // The count, value and mixed panels each have their own recalculate button, and all
             // three call the same RecalculateSublots, which reads whichever inputs the current
@@ -506,15 +506,15 @@ namespace App
 
             // The value and mixed panels start hidden; SelectMode decides which of the three input
             // panels is visible.
-            _valuePanel = new Panel { Dock = DockStyle.Top, Height = 36, BackColor = ThemeManager.CardBackground, Visible = false };
-            TableLayoutPanel valueGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, BackColor = ThemeManager.CardBackground };
+            _valuePanel = new Panel { Dock = DockStyle.Top, Height = 36, BackColor = ThemeManager.CardBackground(), Visible = false };
+            TableLayoutPanel valueGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, BackColor = ThemeManager.CardBackground() };
             valueGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 180F));
             valueGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
             valueGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 130F));
             valueGrid.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
             _valueLabel = ThemeManager.CreateFieldLabel(Resources.ResourceStrings.aOG(), true);
             _valueTextBox = ThemeManager.CreateTextBox(Resources.ResourceStrings.aOg(), false);
-            Button valueRecalcButton = ThemeManager.CreateButton(Resources.ResourceStrings.aOe(), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 28);
+            Button valueRecalcButton = ThemeManager.CreateButton(Resources.ResourceStrings.aOe(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 28);
             valueRecalcButton.Margin = new Padding(6, 2, 0, 2);
             valueRecalcButton.Click += delegate { RecalculateSublots(); };
             valueGrid.Controls.Add(_valueLabel, 0, 0);
@@ -522,8 +522,8 @@ namespace App
             valueGrid.Controls.Add(valueRecalcButton, 2, 0);
             _valuePanel.Controls.Add(valueGrid);
 
-            _mixedPanel = new Panel { Dock = DockStyle.Top, Height = 68, BackColor = ThemeManager.CardBackground, Visible = false };
-            TableLayoutPanel mixedGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 5, RowCount = 2, BackColor = ThemeManager.CardBackground };
+            _mixedPanel = new Panel { Dock = DockStyle.Top, Height = 68, BackColor = ThemeManager.CardBackground(), Visible = false };
+            TableLayoutPanel mixedGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 5, RowCount = 2, BackColor = ThemeManager.CardBackground() };
             mixedGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 118F));
             mixedGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 58F));
             mixedGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 38F));
@@ -532,15 +532,15 @@ namespace App
             mixedGrid.RowStyles.Add(new RowStyle(SizeType.Absolute, 34F));
             mixedGrid.RowStyles.Add(new RowStyle(SizeType.Absolute, 34F));
             _cutValueTextBox = ThemeManager.CreateTextBox(Resources.ResourceStrings.aes(), false);
-            Button cutButton = ThemeManager.CreateButton(Resources.ResourceStrings.aOH(), ThemeManager.SuccessColor, ThemeManager.SuccessLightColor, false, 28);
+            Button cutButton = ThemeManager.CreateButton(Resources.ResourceStrings.aOH(), ThemeManager.SuccessColor(), ThemeManager.SuccessLightColor(), false, 28);
             cutButton.Margin = new Padding(5, 2, 2, 2);
             cutButton.Click += delegate { CutLot(); };
-            Button cutStreetButton = ThemeManager.CreateButton(Resources.ResourceStrings.aOh(), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 28);
+            Button cutStreetButton = ThemeManager.CreateButton(Resources.ResourceStrings.aOh(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 28);
             cutStreetButton.Margin = new Padding(2, 2, 2, 2);
             // The two street buttons differ only in the flag passed to
             // LotDivider.DivideLotWithStreet.
             cutStreetButton.Click += delegate { CutLotWithStreet(false); };
-            Button cutStreetAltButton = ThemeManager.CreateButton(Resources.ResourceStrings.aOI(), ThemeManager.TealColor, ThemeManager.GreenColor, false, 28);
+            Button cutStreetAltButton = ThemeManager.CreateButton(Resources.ResourceStrings.aOI(), ThemeManager.TealColor(), ThemeManager.GreenColor(), false, 28);
             cutStreetAltButton.Margin = new Padding(2, 2, 0, 2);
             cutStreetAltButton.Click += delegate { CutLotWithStreet(true); };
             mixedGrid.Controls.Add(ThemeManager.CreateFieldLabel(Resources.ResourceStrings.aOi(), true), 0, 0);
@@ -553,7 +553,7 @@ namespace App
             // rows at once.
             _mixedModeCombo.SelectedIndexChanged += delegate { OnMixedModeChanged(); };
             _mixedValueTextBox = ThemeManager.CreateTextBox(Resources.ResourceStrings.aOg(), false);
-            Button mixedRecalcButton = ThemeManager.CreateButton(Resources.ResourceStrings.aOe(), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 28);
+            Button mixedRecalcButton = ThemeManager.CreateButton(Resources.ResourceStrings.aOe(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 28);
             mixedRecalcButton.Margin = new Padding(4, 2, 0, 2);
             mixedRecalcButton.Click += delegate { RecalculateSublots(); };
             mixedGrid.Controls.Add(_mixedModeCombo, 0, 1);
@@ -564,7 +564,7 @@ namespace App
             mixedGrid.Controls.Add(mixedRecalcButton, 4, 1);
             _mixedPanel.Controls.Add(mixedGrid);
 
-            TableLayoutPanel optionsGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 4, BackColor = ThemeManager.CardBackground };
+            TableLayoutPanel optionsGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 4, BackColor = ThemeManager.CardBackground() };
             optionsGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 180F));
             optionsGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
             optionsGrid.RowStyles.Add(new RowStyle(SizeType.Absolute, 32F));
@@ -580,7 +580,7 @@ namespace App
             optionsGrid.Controls.Add(ThemeManager.CreateFieldLabel(Resources.ResourceStrings.aOO(), false), 0, 1);
             optionsGrid.Controls.Add(_repeatCombo, 1, 1);
             optionsGrid.RowStyles.Add(new RowStyle(SizeType.Absolute, 32F));
-            TableLayoutPanel prefixGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = ThemeManager.CardBackground };
+            TableLayoutPanel prefixGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = ThemeManager.CardBackground() };
             prefixGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 52F));
             prefixGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 48F));
             prefixGrid.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
@@ -594,7 +594,7 @@ namespace App
             optionsGrid.Controls.Add(ThemeManager.CreateFieldLabel(Resources.ResourceStrings.aOp(), false), 0, 2);
             optionsGrid.Controls.Add(prefixGrid, 1, 2);
             optionsGrid.RowStyles.Add(new RowStyle(SizeType.Absolute, 26F));
-            TableLayoutPanel checksGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1, BackColor = ThemeManager.CardBackground };
+            TableLayoutPanel checksGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1, BackColor = ThemeManager.CardBackground() };
             checksGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25F));
             checksGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 23F));
             checksGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 26F));
@@ -622,20 +622,20 @@ namespace App
             optionsPanel.Controls.Add(_modeDescriptionLabel);
             optionsPanel.Controls.Add(_modeTitleLabel);
 
-            Panel gridPanel = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.CardBackground, Padding = new Padding(10, 6, 10, 8), Margin = new Padding(0, 6, 0, 0) };
-            Panel gridHeader = new Panel { Dock = DockStyle.Top, Height = 32, BackColor = ThemeManager.CardBackground };
-            _gridStatusLabel = new Label { Text = Resources.ResourceStrings.aOr(), Dock = DockStyle.Fill, Font = ThemeManager.ButtonFont, ForeColor = ThemeManager.AccentLight, TextAlign = ContentAlignment.MiddleLeft };
-            _mergeButton = ThemeManager.CreateButton(Resources.ResourceStrings.aOS(), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 26);
+            Panel gridPanel = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.CardBackground(), Padding = new Padding(10, 6, 10, 8), Margin = new Padding(0, 6, 0, 0) };
+            Panel gridHeader = new Panel { Dock = DockStyle.Top, Height = 32, BackColor = ThemeManager.CardBackground() };
+            _gridStatusLabel = new Label { Text = Resources.ResourceStrings.aOr(), Dock = DockStyle.Fill, Font = ThemeManager.ButtonFont, ForeColor = ThemeManager.AccentLight(), TextAlign = ContentAlignment.MiddleLeft };
+            _mergeButton = ThemeManager.CreateButton(Resources.ResourceStrings.aOS(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 26);
             _mergeButton.Dock = DockStyle.Right;
             _mergeButton.Width = 112;
             _mergeButton.Enabled = false;
             _mergeButton.Click += delegate { MergeSublots(); };
-            _removeButton = ThemeManager.CreateButton(Resources.ResourceStrings.all(), ThemeManager.InputBackground, ThemeManager.DividerColor, false, 26);
+            _removeButton = ThemeManager.CreateButton(Resources.ResourceStrings.all(), ThemeManager.InputBackground(), ThemeManager.DividerColor(), false, 26);
             _removeButton.Dock = DockStyle.Right;
             _removeButton.Width = 74;
             _removeButton.Enabled = false;
             _removeButton.Click += delegate { RemoveSublot(); };
-            _splitButton = ThemeManager.CreateButton(Resources.ResourceStrings.aMz(), ThemeManager.TealColor, ThemeManager.GreenColor, false, 26);
+            _splitButton = ThemeManager.CreateButton(Resources.ResourceStrings.aMz(), ThemeManager.TealColor(), ThemeManager.GreenColor(), false, 26);
             _splitButton.Dock = DockStyle.Right;
             _splitButton.Width = 68;
             _splitButton.Enabled = false;
@@ -656,18 +656,18 @@ namespace App
                 RowHeadersVisible = false,
                 SelectionMode = DataGridViewSelectionMode.CellSelect,
                 EditMode = DataGridViewEditMode.EditOnEnter,
-                BackgroundColor = ThemeManager.PageBackground,
-                GridColor = ThemeManager.DividerColor,
+                BackgroundColor = ThemeManager.PageBackground(),
+                GridColor = ThemeManager.DividerColor(),
                 BorderStyle = BorderStyle.FixedSingle,
                 AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
                 EnableHeadersVisualStyles = false,
                 ColumnHeadersHeight = 28
             };
-            _sublotGrid.ColumnHeadersDefaultCellStyle.BackColor = ThemeManager.SidebarBackground;
-            _sublotGrid.ColumnHeadersDefaultCellStyle.ForeColor = ThemeManager.TextColor;
+            _sublotGrid.ColumnHeadersDefaultCellStyle.BackColor = ThemeManager.SidebarBackground();
+            _sublotGrid.ColumnHeadersDefaultCellStyle.ForeColor = ThemeManager.TextColor();
             _sublotGrid.ColumnHeadersDefaultCellStyle.Font = ThemeManager.ButtonFont;
-            _sublotGrid.DefaultCellStyle.BackColor = ThemeManager.CardBackground;
-            _sublotGrid.DefaultCellStyle.ForeColor = ThemeManager.TextColor;
+            _sublotGrid.DefaultCellStyle.BackColor = ThemeManager.CardBackground();
+            _sublotGrid.DefaultCellStyle.ForeColor = ThemeManager.TextColor();
             _sublotGrid.DefaultCellStyle.Font = ThemeManager.InputFont;
             // Cells are looked up later by these column names. RefreshGrid and OnGridCellEndEdit
             // call the same resource methods, so the names must stay identical in all three
@@ -784,10 +784,10 @@ namespace App
             // throws.
             _scaleCombo.SelectedIndex = 4;
             _scaleCombo.SelectedIndexChanged += delegate { if (!_loadingSettings) UpdateReferenceInfo(); };
-            Button applySizesButton = ThemeManager.CreateButton(Resources.ResourceStrings.aOZ(), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 32);
+            Button applySizesButton = ThemeManager.CreateButton(Resources.ResourceStrings.aOZ(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 32);
             applySizesButton.Margin = new Padding(8, 1, 0, 1);
             applySizesButton.Click += delegate { ApplyReferenceSizes(); };
-            _referenceInfoLabel = new Label { Text = Resources.ResourceStrings.C(), Dock = DockStyle.Fill, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.SecondaryTextColor, TextAlign = ContentAlignment.MiddleLeft };
+            _referenceInfoLabel = new Label { Text = Resources.ResourceStrings.C(), Dock = DockStyle.Fill, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.SecondaryTextColor(), TextAlign = ContentAlignment.MiddleLeft };
             referenceGrid.Controls.Add(ThemeManager.CreateFieldLabel(Resources.ResourceStrings.aOz(), true), 0, 0);
             referenceGrid.Controls.Add(_sheetTypeCombo, 1, 0);
             referenceGrid.Controls.Add(ThemeManager.CreateFieldLabel(Resources.ResourceStrings.aoA(), true), 2, 0);
@@ -797,8 +797,8 @@ namespace App
             referenceGrid.SetColumnSpan(_referenceInfoLabel, 5);
             referencePanel.Controls.Add(referenceGrid);
 
-            Panel tabsPanel = new Panel { Dock = DockStyle.Top, Height = 40, BackColor = ThemeManager.CardBackground, Padding = new Padding(8, 4, 8, 4) };
-            TableLayoutPanel tabsGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 6, RowCount = 1, BackColor = ThemeManager.CardBackground };
+            Panel tabsPanel = new Panel { Dock = DockStyle.Top, Height = 40, BackColor = ThemeManager.CardBackground(), Padding = new Padding(8, 4, 8, 4) };
+            TableLayoutPanel tabsGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 6, RowCount = 1, BackColor = ThemeManager.CardBackground() };
             string[] tabTitles = { Resources.ResourceStrings.aoa(), Resources.ResourceStrings.aOQ(), Resources.ResourceStrings.ald(), Resources.ResourceStrings.aoB(), Resources.ResourceStrings.aob(), Resources.ResourceStrings.aoC() };
             // Icon ids per sub-tab. SelectSettingsTab repeats the same array to redraw icons, so
             // both copies must stay in step.
@@ -807,7 +807,7 @@ namespace App
             {
                 int modeIndex = i;
                 tabsGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 16.66F));
-                Button tabButton = ThemeManager.CreateButton(tabTitles[i], ThemeManager.ToolbarBackground, ThemeManager.DividerColor, false, 30);
+                Button tabButton = ThemeManager.CreateButton(tabTitles[i], ThemeManager.ToolbarBackground(), ThemeManager.DividerColor(), false, 30);
                 tabButton.AutoEllipsis = false;
                 tabButton.Image = ThemeManager.CreateIcon(iconIds[i], i == 0);
                 tabButton.ImageAlign = ContentAlignment.MiddleLeft;
@@ -821,17 +821,17 @@ namespace App
             }
             tabsPanel.Controls.Add(tabsGrid);
 
-            Panel footer = new Panel { Dock = DockStyle.Bottom, Height = 58, BackColor = ThemeManager.CardBackground, Padding = new Padding(10, 8, 10, 8) };
-            TableLayoutPanel footerGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, BackColor = ThemeManager.CardBackground };
+            Panel footer = new Panel { Dock = DockStyle.Bottom, Height = 58, BackColor = ThemeManager.CardBackground(), Padding = new Padding(10, 8, 10, 8) };
+            TableLayoutPanel footerGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, BackColor = ThemeManager.CardBackground() };
             footerGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 46F));
             footerGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 32F));
             footerGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 22F));
             footerGrid.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
-            Button saveApplyButton = ThemeManager.CreateButton(Resources.ResourceStrings.aoc(), ThemeManager.SuccessColor, ThemeManager.SuccessLightColor, true, 38);
+            Button saveApplyButton = ThemeManager.CreateButton(Resources.ResourceStrings.aoc(), ThemeManager.SuccessColor(), ThemeManager.SuccessLightColor(), true, 38);
             // Saves and then also applies: text styles, layout grid, re-subdivision or a summary
             // dialog. The middle button only saves.
             saveApplyButton.Click += delegate { SaveSettings(); };
-            Button saveButton = ThemeManager.CreateButton(Resources.ResourceStrings.aoD(), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 38);
+            Button saveButton = ThemeManager.CreateButton(Resources.ResourceStrings.aoD(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 38);
             // Saves the normalized config and confirms. It skips the drawing updates that
             // SaveSettings performs.
             saveButton.Click += delegate
@@ -847,13 +847,13 @@ namespace App
             footerGrid.Controls.Add(closeButton, 2, 0);
             footer.Controls.Add(footerGrid);
 
-            Panel content = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.PageBackground, Padding = new Padding(6, 8, 6, 6) };
+            Panel content = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.PageBackground(), Padding = new Padding(6, 8, 6, 6) };
             // Text style names are read once here for all four style combos. Later changes in the
             // drawing are picked up by RefreshTextStyles.
             List<string> textStyles = StandardsManager.GetTextStyleNames();
             for (int i = 0; i < 6; i++)
             {
-                _settingsPages[i] = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = ThemeManager.PageBackground, Visible = i == 0 };
+                _settingsPages[i] = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = ThemeManager.PageBackground(), Visible = i == 0 };
                 content.Controls.Add(_settingsPages[i]);
             }
             BuildLabelSettings(_settingsPages[0], textStyles);
@@ -881,9 +881,9 @@ namespace App
             {
                 bool selected = i == _settingsTab;
                 _settingsPages[i].Visible = selected;
-                _settingsTabButtons[i].BackColor = selected ? ThemeManager.AccentColor : ThemeManager.ButtonBackground;
-                _settingsTabButtons[i].ForeColor = selected ? Color.White : ThemeManager.TextColor;
-                _settingsTabButtons[i].FlatAppearance.BorderColor = selected ? ThemeManager.AccentLight : ThemeManager.DividerColor;
+                _settingsTabButtons[i].BackColor = selected ? ThemeManager.AccentColor() : ThemeManager.ButtonBackground();
+                _settingsTabButtons[i].ForeColor = selected ? Color.White : ThemeManager.TextColor();
+                _settingsTabButtons[i].FlatAppearance.BorderColor = selected ? ThemeManager.AccentLight() : ThemeManager.DividerColor();
                 _settingsTabButtons[i].FlatAppearance.BorderSize = selected ? 2 : 1;
                 _settingsTabButtons[i].Image = ThemeManager.CreateIcon(iconIds[i], selected);
                 ThemeManager.SetControlRole(_settingsTabButtons[i], selected ? Resources.ResourceStrings.agO() : Resources.ResourceStrings.agq());
@@ -1018,12 +1018,12 @@ namespace App
             _keepMatrixSettingCheck = CreateCheckBox(Resources.ResourceStrings.aPB(), true);
             _matrixColorButton = CreateColorButton(() => _matrixColor, value => _matrixColor = value);
             _applyHatchCheck = CreateCheckBox(Resources.ResourceStrings.aPb(), false);
-            TableLayoutPanel patternGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = ThemeManager.CardBackground };
+            TableLayoutPanel patternGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = ThemeManager.CardBackground() };
             patternGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 48F));
             patternGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 52F));
             patternGrid.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
             _hatchPatternTextBox = ThemeManager.CreateTextBox(Resources.ResourceStrings.Ha(), false);
-            Button patternButton = ThemeManager.CreateButton(Resources.ResourceStrings.aPC(), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 30);
+            Button patternButton = ThemeManager.CreateButton(Resources.ResourceStrings.aPC(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 30);
             patternButton.Margin = new Padding(6, 2, 0, 2);
             // Opens the pattern picker seeded with the current text and copies back its key only
             // when the user confirms with OK.
@@ -1124,7 +1124,7 @@ namespace App
             _gridPerimeterSpacingCombo = ThemeManager.CreateComboBox(new[] { Resources.ResourceStrings.aPW(), Resources.ResourceStrings.aPw(), Resources.ResourceStrings.aPX() });
             _gridLocationSpacingCombo = ThemeManager.CreateComboBox(new[] { Resources.ResourceStrings.aPW(), Resources.ResourceStrings.aPw(), Resources.ResourceStrings.aPX() });
             _gridExternalTextCombo = ThemeManager.CreateComboBox(new[] { Resources.ResourceStrings.aPx(), Resources.ResourceStrings.aPY() });
-            Button applyGridButton = ThemeManager.CreateButton(Resources.ResourceStrings.aPy(), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 30);
+            Button applyGridButton = ThemeManager.CreateButton(Resources.ResourceStrings.aPy(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 30);
             // Saves the current settings, then applies the grid to viewports. The dialog shows the
             // success or failure wording depending on whether any viewport was updated.
             applyGridButton.Click += delegate
@@ -1535,21 +1535,21 @@ namespace App
         /// </summary>
         private void BuildLayoutPage(Panel page, ConfigLotizarDividir cfg)
         {
-            Panel footer = new Panel { Dock = DockStyle.Bottom, Height = 56, BackColor = ThemeManager.CardBackground, Padding = new Padding(10, 8, 10, 8) };
+            Panel footer = new Panel { Dock = DockStyle.Bottom, Height = 56, BackColor = ThemeManager.CardBackground(), Padding = new Padding(10, 8, 10, 8) };
             ThemeManager.SetControlRole(footer, Resources.ResourceStrings.agj());
-            TableLayoutPanel buttons = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1, BackColor = ThemeManager.CardBackground };
+            TableLayoutPanel buttons = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1, BackColor = ThemeManager.CardBackground() };
             ThemeManager.SetControlRole(buttons, Resources.ResourceStrings.agj());
             buttons.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 118F));
             buttons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 43F));
             buttons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 41F));
             buttons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 16F));
             buttons.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
-            _openAfterCheck = new CheckBox { Text = Resources.ResourceStrings.apL(), Checked = false, Dock = DockStyle.Fill, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.MutedTextColor, BackColor = ThemeManager.CardBackground };
-            Button confirm = ThemeManager.CreateButton(Resources.ResourceStrings.apl(), ThemeManager.AccentColor, ThemeManager.AccentLight, true, 38);
+            _openAfterCheck = new CheckBox { Text = Resources.ResourceStrings.apL(), Checked = false, Dock = DockStyle.Fill, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.MutedTextColor(), BackColor = ThemeManager.CardBackground() };
+            Button confirm = ThemeManager.CreateButton(Resources.ResourceStrings.apl(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), true, 38);
             // The confirm button builds the sheet layout from the lot, the current subdivision
             // children and the page settings.
             confirm.Click += delegate { BuildLayout(); };
-            Button export = ThemeManager.CreateButton(Resources.ResourceStrings.apM(), ThemeManager.TealColor, ThemeManager.SuccessLightColor, false, 38);
+            Button export = ThemeManager.CreateButton(Resources.ResourceStrings.apM(), ThemeManager.TealColor(), ThemeManager.SuccessLightColor(), false, 38);
             // Export asks for a file name and writes the report through ReportExporter.
             export.Click += delegate { ExportReport(); };
             Button cancel = ThemeManager.CreateButton(Resources.ResourceStrings.agW(), ThemeManager.DangerColor, ThemeManager.DangerHoverColor, false, 38);
@@ -1560,7 +1560,7 @@ namespace App
             buttons.Controls.Add(cancel, 3, 0);
             footer.Controls.Add(buttons);
 
-            Panel scroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = ThemeManager.PageBackground, Padding = new Padding(4, 2, 10, 8) };
+            Panel scroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = ThemeManager.PageBackground(), Padding = new Padding(4, 2, 10, 8) };
 
             Panel summaryPanel = new Panel
             {
@@ -1573,12 +1573,12 @@ namespace App
             ThemeManager.SetControlRole(summaryPanel, Resources.ResourceStrings.agl());
             summaryPanel.Paint += delegate(object sender, PaintEventArgs e)
             {
-                using (Pen pn = new Pen(ThemeManager.DividerColor, 1f))
+                using (Pen pn = new Pen(ThemeManager.DividerColor(), 1f))
                 {
                     e.Graphics.DrawRectangle(pn, 0, 0, summaryPanel.Width - 1, summaryPanel.Height - 1);
                 }
             };
-            Label summaryTitle = new Label { Text = Resources.ResourceStrings.apm(), Dock = DockStyle.Top, Height = 20, Font = ThemeManager.HeadingFont, ForeColor = ThemeManager.TextColor };
+            Label summaryTitle = new Label { Text = Resources.ResourceStrings.apm(), Dock = DockStyle.Top, Height = 20, Font = ThemeManager.HeadingFont, ForeColor = ThemeManager.TextColor() };
             ThemeManager.SetControlRole(summaryTitle, Resources.ResourceStrings.agN());
 
             TableLayoutPanel paperRow = new TableLayoutPanel { Dock = DockStyle.Top, Height = 34, ColumnCount = 5, RowCount = 1, BackColor = ThemeManager.ControlBackground };
@@ -1596,7 +1596,7 @@ namespace App
             // Orientation changes re-pick the default drawing file, because file choice depends on
             // the orientation token.
             _paperOrientationCombo.SelectedIndexChanged += delegate { SelectDefaultDrawingFile(); };
-            Button refreshButton = ThemeManager.CreateButton(Resources.ResourceStrings.apN(), ThemeManager.AmberColor, ThemeManager.YellowColor, false, 28);
+            Button refreshButton = ThemeManager.CreateButton(Resources.ResourceStrings.apN(), ThemeManager.AmberColor(), ThemeManager.YellowColor(), false, 28);
             ThemeManager.ApplyIconButtonStyle(refreshButton);
             // The button passes itself as the anchor so the recommendation popup can be placed
             // next to it.
@@ -1670,7 +1670,7 @@ namespace App
             scaleRow.Controls.Add(ThemeManager.CreateFieldLabel(Resources.ResourceStrings.apP(), false), 3, 0);
             scaleRow.Controls.Add(_secondaryPresetCombo, 4, 0);
             scaleRow.Controls.Add(_secondaryScaleTextBox, 5, 0);
-            _recommendationLabel = new Label { Text = Resources.ResourceStrings.app(), Dock = DockStyle.Fill, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.SecondaryTextColor, TextAlign = ContentAlignment.MiddleLeft };
+            _recommendationLabel = new Label { Text = Resources.ResourceStrings.app(), Dock = DockStyle.Fill, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.SecondaryTextColor(), TextAlign = ContentAlignment.MiddleLeft };
             ThemeManager.SetControlRole(_recommendationLabel, Resources.ResourceStrings.agM());
             summaryPanel.Controls.Add(_recommendationLabel);
             summaryPanel.Controls.Add(scaleRow);
@@ -1681,7 +1681,7 @@ namespace App
             Panel templateSection = ThemeManager.CreateSectionPanel(Resources.ResourceStrings.apQ(), out templateContent);
             templateContent.ColumnCount = 1;
             templateContent.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
-            TableLayoutPanel templateGrid = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, RowCount = 2, BackColor = ThemeManager.CardBackground };
+            TableLayoutPanel templateGrid = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, RowCount = 2, BackColor = ThemeManager.CardBackground() };
             templateGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 145F));
             templateGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
             templateGrid.RowStyles.Add(new RowStyle(SizeType.Absolute, 33F));
@@ -1695,21 +1695,21 @@ namespace App
                 UpdateTemplateSourceState();
             };
             _drawingFileCombo = ThemeManager.CreateComboBox(Array.Empty<string>());
-            TableLayoutPanel sourceGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = ThemeManager.CardBackground };
+            TableLayoutPanel sourceGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = ThemeManager.CardBackground() };
             sourceGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
             sourceGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 74F));
             sourceGrid.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
-            Button reloadFilesButton = ThemeManager.CreateButton(Resources.ResourceStrings.apr(), ThemeManager.InputBackground, ThemeManager.DividerColor, false, 28);
+            Button reloadFilesButton = ThemeManager.CreateButton(Resources.ResourceStrings.apr(), ThemeManager.InputBackground(), ThemeManager.DividerColor(), false, 28);
             reloadFilesButton.AutoEllipsis = false;
             reloadFilesButton.Margin = new Padding(5, 2, 0, 2);
             reloadFilesButton.Click += delegate { LoadDrawingFiles(); };
             sourceGrid.Controls.Add(_templateSourceCombo, 0, 0);
             sourceGrid.Controls.Add(reloadFilesButton, 1, 0);
-            TableLayoutPanel fileGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = ThemeManager.CardBackground };
+            TableLayoutPanel fileGrid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = ThemeManager.CardBackground() };
             fileGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
             fileGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 74F));
             fileGrid.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
-            _openTemplateButton = ThemeManager.CreateButton(Resources.ResourceStrings.apS(), ThemeManager.InputBackground, ThemeManager.AccentLight, false, 28);
+            _openTemplateButton = ThemeManager.CreateButton(Resources.ResourceStrings.apS(), ThemeManager.InputBackground(), ThemeManager.AccentLight(), false, 28);
             _openTemplateButton.AutoEllipsis = false;
             _openTemplateButton.Margin = new Padding(5, 2, 0, 2);
             // Opens a template document. It uses the file picked in the combo, and when none maps
@@ -1738,7 +1738,7 @@ namespace App
             Panel titleBlockSection = ThemeManager.CreateSectionPanel(Resources.ResourceStrings.apt(), out titleBlockContent);
             titleBlockContent.ColumnCount = 1;
             titleBlockContent.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
-            TableLayoutPanel detailsTable = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 4, RowCount = 5, BackColor = ThemeManager.CardBackground };
+            TableLayoutPanel detailsTable = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 4, RowCount = 5, BackColor = ThemeManager.CardBackground() };
             detailsTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 18F));
             detailsTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 32F));
             detailsTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 18F));
@@ -1800,7 +1800,7 @@ namespace App
             {
                 _tableStyleCombo.SelectedItem = cfg.EstiloTabla;
             }
-            Button reloadStylesButton = ThemeManager.CreateButton(Resources.ResourceStrings.aHq(), ThemeManager.InputBackground, ThemeManager.DividerColor, false, 30);
+            Button reloadStylesButton = ThemeManager.CreateButton(Resources.ResourceStrings.aHq(), ThemeManager.InputBackground(), ThemeManager.DividerColor(), false, 30);
             reloadStylesButton.AutoEllipsis = false;
             reloadStylesButton.Padding = new Padding(0);
             // Reloads the style list with the same fallback, keeps the previous choice when it is
@@ -1822,9 +1822,9 @@ namespace App
                     _tableStyleCombo.SelectedIndex = 0;
                 }
             };
-            Button areaTableButton = ThemeManager.CreateButton(Resources.ResourceStrings.aQb(), ThemeManager.SuccessColor, ThemeManager.SuccessLightColor, false, 32);
+            Button areaTableButton = ThemeManager.CreateButton(Resources.ResourceStrings.aQb(), ThemeManager.SuccessColor(), ThemeManager.SuccessLightColor(), false, 32);
             areaTableButton.Click += delegate { DrawAreaTable(); };
-            Button applyStyleButton = ThemeManager.CreateButton(Resources.ResourceStrings.aQC(), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 32);
+            Button applyStyleButton = ThemeManager.CreateButton(Resources.ResourceStrings.aQC(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 32);
             // Applies the named table style and shows the success or failure format depending on
             // the result.
             applyStyleButton.Click += delegate
@@ -1833,7 +1833,7 @@ namespace App
                 bool applied = LotDivider.ApplyTableStyleByName(_tableStyleCombo.Text, out message);
                 InfoDialog.Show(Resources.ResourceStrings.aYP(), _tableStyleCombo.Text, message, null, applied ? ExportFormat.Text : ExportFormat.Json);
             };
-            Button summaryTableButton = ThemeManager.CreateButton(Resources.ResourceStrings.aQc(), ThemeManager.TealColor, ThemeManager.GreenColor, false, 32);
+            Button summaryTableButton = ThemeManager.CreateButton(Resources.ResourceStrings.aQc(), ThemeManager.TealColor(), ThemeManager.GreenColor(), false, 32);
             summaryTableButton.Click += delegate { DrawSummaryTable(); };
             tablesContent.Controls.Add(ThemeManager.CreateFieldLabel(Resources.ResourceStrings.aQD(), true), 0, 1);
             tablesContent.Controls.Add(_tableStyleCombo, 1, 1);
@@ -1851,7 +1851,7 @@ namespace App
             labelsContent.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 46F));
             labelsContent.RowStyles.Add(new RowStyle(SizeType.Absolute, 36F));
             _relabelCheck = CreateCheckBox(Resources.ResourceStrings.aQE(), false);
-            Button labelButton = ThemeManager.CreateButton(Resources.ResourceStrings.aQe(), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 32);
+            Button labelButton = ThemeManager.CreateButton(Resources.ResourceStrings.aQe(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 32);
             labelButton.Click += delegate { LabelSublots(); };
             labelsContent.Controls.Add(_relabelCheck, 0, 0);
             labelsContent.Controls.Add(labelButton, 1, 0);
@@ -2034,7 +2034,7 @@ namespace App
         /// </summary>
         private static CheckBox CreateCheckBox(string text, bool isChecked)
         {
-            return new CheckBox { Text = text, Checked = isChecked, Dock = DockStyle.Fill, ForeColor = ThemeManager.TextColor, Font = ThemeManager.InputFont };
+            return new CheckBox { Text = text, Checked = isChecked, Dock = DockStyle.Fill, ForeColor = ThemeManager.TextColor(), Font = ThemeManager.InputFont };
         }
 
         /// <summary>
@@ -2068,9 +2068,9 @@ namespace App
             for (int i = 0; i < _modeButtons.Length; i++)
             {
                 bool selected = i == _divisionMode;
-                _modeButtons[i].BackColor = selected ? ThemeManager.AccentColor : ThemeManager.ButtonBackground;
-                _modeButtons[i].ForeColor = selected ? Color.White : ThemeManager.TextColor;
-                _modeButtons[i].FlatAppearance.BorderColor = selected ? ThemeManager.AccentLight : ThemeManager.DividerColor;
+                _modeButtons[i].BackColor = selected ? ThemeManager.AccentColor() : ThemeManager.ButtonBackground();
+                _modeButtons[i].ForeColor = selected ? Color.White : ThemeManager.TextColor();
+                _modeButtons[i].FlatAppearance.BorderColor = selected ? ThemeManager.AccentLight() : ThemeManager.DividerColor();
                 _modeButtons[i].FlatAppearance.BorderSize = selected ? 2 : 1;
                 ThemeManager.SetControlRole(_modeButtons[i], selected ? Resources.ResourceStrings.agO() : Resources.ResourceStrings.agq());
             }
@@ -2190,7 +2190,7 @@ namespace App
                     _lotInfoLabel.Text = lot.IsClosed
                         ? string.Format(Resources.ResourceStrings.aQm(), lot.Height, lot.Depth, lot.Elevation, lot.Rotation)
                         : string.Format(Resources.ResourceStrings.aQM(), lot.Height, lot.Depth, lot.Elevation);
-                    _lotInfoLabel.ForeColor = ThemeManager.SecondaryTextColor;
+                    _lotInfoLabel.ForeColor = ThemeManager.SecondaryTextColor();
                     RecalculateSublots();
                     UpdatePaperRecommendation();
                     return;
@@ -2247,7 +2247,7 @@ namespace App
                     _removeButton.Enabled = IsAreaBasedMode();
                     _mergeButton.Enabled = true;
                     _lotInfoLabel.Text = message;
-                    _lotInfoLabel.ForeColor = ThemeManager.SecondaryTextColor;
+                    _lotInfoLabel.ForeColor = ThemeManager.SecondaryTextColor();
                     RecalculateSublots();
                     return;
                 }
@@ -2300,7 +2300,7 @@ namespace App
                     // loops.
                     int loopCount = newLot.Loops.Count;
                     _lotInfoLabel.Text = string.Format(Resources.ResourceStrings.aQs(), newLot.Length, newLot.Width, loopCount, newLot.Height);
-                    _lotInfoLabel.ForeColor = ThemeManager.SecondaryTextColor;
+                    _lotInfoLabel.ForeColor = ThemeManager.SecondaryTextColor();
                     RecalculateSublots();
                     return;
                 }
@@ -3275,7 +3275,7 @@ namespace App
         /// </summary>
         private static TableLayoutPanel CreateGrid(int rows)
         {
-            TableLayoutPanel grid = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, ColumnCount = 2, RowCount = rows, BackColor = ThemeManager.CardBackground };
+            TableLayoutPanel grid = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, ColumnCount = 2, RowCount = rows, BackColor = ThemeManager.CardBackground() };
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 215F));
             grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
             for (int i = 0; i < rows; i++)
@@ -3300,7 +3300,7 @@ namespace App
         /// </summary>
         private static ComboBox CreateStyleCombo(IEnumerable<string> items)
         {
-            ComboBox combo = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDown, AutoCompleteMode = AutoCompleteMode.SuggestAppend, AutoCompleteSource = AutoCompleteSource.ListItems, MaxDropDownItems = 14, BackColor = ThemeManager.InputBackground, ForeColor = ThemeManager.TextColor, FlatStyle = FlatStyle.Flat, Font = ThemeManager.InputFont, Margin = new Padding(0, 3, 0, 3) };
+            ComboBox combo = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDown, AutoCompleteMode = AutoCompleteMode.SuggestAppend, AutoCompleteSource = AutoCompleteSource.ListItems, MaxDropDownItems = 14, BackColor = ThemeManager.InputBackground(), ForeColor = ThemeManager.TextColor(), FlatStyle = FlatStyle.Flat, Font = ThemeManager.InputFont, Margin = new Padding(0, 3, 0, 3) };
             foreach (string item in items)
             {
                 combo.Items.Add(item);
@@ -3319,16 +3319,16 @@ namespace App
                 Dock = DockStyle.Fill,
                 ColumnCount = 3,
                 RowCount = 1,
-                BackColor = ThemeManager.CardBackground,
+                BackColor = ThemeManager.CardBackground(),
                 ColumnStyles = { new ColumnStyle(SizeType.Percent, 100F), new ColumnStyle(SizeType.Absolute, 36F), new ColumnStyle(SizeType.Absolute, 32F) },
                 RowStyles = { new RowStyle(SizeType.Percent, 100F) }
             };
             ToolTip toolTip = new ToolTip();
-            Button styleButton = ThemeManager.CreateButton(Resources.ResourceStrings.aqV(), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 28);
+            Button styleButton = ThemeManager.CreateButton(Resources.ResourceStrings.aqV(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 28);
             styleButton.Margin = new Padding(4, 2, 0, 2);
             toolTip.SetToolTip(styleButton, Resources.ResourceStrings.aqv());
             styleButton.Click += delegate { StandardsManager.RunStyleCommand(); };
-            Button refreshButton = ThemeManager.CreateButton(Resources.ResourceStrings.aHq(), ThemeManager.InputBackground, ThemeManager.DividerColor, false, 28);
+            Button refreshButton = ThemeManager.CreateButton(Resources.ResourceStrings.aHq(), ThemeManager.InputBackground(), ThemeManager.DividerColor(), false, 28);
             refreshButton.AutoEllipsis = false;
             refreshButton.Padding = new Padding(0);
             refreshButton.Margin = new Padding(3, 2, 0, 2);
@@ -3365,7 +3365,7 @@ namespace App
                 Dock = DockStyle.Fill,
                 ColumnCount = 2,
                 RowCount = 1,
-                BackColor = ThemeManager.CardBackground,
+                BackColor = ThemeManager.CardBackground(),
                 ColumnStyles = { new ColumnStyle(SizeType.Percent, 50F), new ColumnStyle(SizeType.Percent, 50F) },
                 RowStyles = { new RowStyle(SizeType.Percent, 100F) },
                 Controls = { { first, 0, 0 }, { second, 1, 0 } }
@@ -3382,7 +3382,7 @@ namespace App
                 Dock = DockStyle.Fill,
                 ColumnCount = 2,
                 RowCount = 1,
-                BackColor = ThemeManager.CardBackground,
+                BackColor = ThemeManager.CardBackground(),
                 ColumnStyles = { new ColumnStyle(SizeType.Percent, 42F), new ColumnStyle(SizeType.Percent, 58F) },
                 RowStyles = { new RowStyle(SizeType.Percent, 100F) }
             };
@@ -3402,7 +3402,7 @@ namespace App
                 Dock = DockStyle.Fill,
                 ColumnCount = 2,
                 RowCount = 1,
-                BackColor = ThemeManager.CardBackground,
+                BackColor = ThemeManager.CardBackground(),
                 ColumnStyles = { new ColumnStyle(SizeType.Percent, 50F), new ColumnStyle(SizeType.Percent, 50F) },
                 RowStyles = { new RowStyle(SizeType.Percent, 100F) }
             };

@@ -1,8 +1,7 @@
 /*
  * Keeps one bundle of export settings in private fields. Each field is read and written through a
- * pair of same-named overloads: the one with no argument returns the field, and the one-argument
- * version overwrites it. Records is the only real C# property, and it exposes the annotation list
- * itself. Fields get their start values from initializers at the bottom of the class, most of them
+ * property of the same name; Records exposes the annotation list itself.
+ * Fields get their start values from initializers at the bottom of the class, most of them
  * strings from ResourceStrings calls, plus fixed numbers, flags and a null ObjectId. No member
  * reads another field, so values can be set in any order and nothing keeps them consistent with
  * each other.
@@ -38,247 +37,291 @@ namespace App
         /// </summary>
         private bool enabled;
 
-        public bool Enabled()
-        {
-            return this.enabled;
-        }
-
         /// <summary>
-        /// The overloads differ only by parameter list: Enabled() reads and Enabled(bool) writes.
-        /// Because these are methods rather than a property, callers cannot set them in an object
-        /// initializer.
+        /// A plain property, so callers can also set it in an object initializer.
         /// </summary>
-        public void Enabled(bool value)
+        public bool Enabled
         {
-            this.enabled = value;
-        }
-
-        public string Caption()
-        {
-            return this.caption;
+            get
+            {
+                return this.enabled;
+            }
+            set
+            {
+                this.enabled = value;
+            }
         }
 
         /// <summary>
         /// Like each string setter in this class, it stores null or empty text without checking. A
         /// later reader may then get null instead of the resource-based default.
         /// </summary>
-        public void Caption(string value)
+        public string Caption
         {
-            this.caption = value;
+            get
+            {
+                return this.caption;
+            }
+            set
+            {
+                this.caption = value;
+            }
         }
 
-        public string Prefix()
+        public string Prefix
         {
-            return this.prefix;
+            get
+            {
+                return this.prefix;
+            }
+            set
+            {
+                this.prefix = value;
+            }
         }
 
-        public void Prefix(string value)
+        public string Suffix
         {
-            this.prefix = value;
+            get
+            {
+                return this.suffix;
+            }
+            set
+            {
+                this.suffix = value;
+            }
         }
 
-        public string Suffix()
+        public string Format
         {
-            return this.suffix;
+            get
+            {
+                return this.format;
+            }
+            set
+            {
+                this.format = value;
+            }
         }
 
-        public void Suffix(string value)
+        public string Template
         {
-            this.suffix = value;
+            get
+            {
+                return this.template;
+            }
+            set
+            {
+                this.template = value;
+            }
         }
 
-        public string Format()
+        public string Label
         {
-            return this.format;
+            get
+            {
+                return this.label;
+            }
+            set
+            {
+                this.label = value;
+            }
         }
 
-        public void Format(string value)
+        public string Description
         {
-            this.format = value;
+            get
+            {
+                return this.description;
+            }
+            set
+            {
+                this.description = value;
+            }
         }
 
-        public string Template()
+        public string Unit
         {
-            return this.template;
+            get
+            {
+                return this.unit;
+            }
+            set
+            {
+                this.unit = value;
+            }
         }
 
-        public void Template(string value)
+        public string Code
         {
-            this.template = value;
+            get
+            {
+                return this.code;
+            }
+            set
+            {
+                this.code = value;
+            }
         }
 
-        public string Label()
+        public string Tag
         {
-            return this.label;
+            get
+            {
+                return this.tag;
+            }
+            set
+            {
+                this.tag = value;
+            }
         }
 
-        public void Label(string value)
+        public string Owner
         {
-            this.label = value;
+            get
+            {
+                return this.owner;
+            }
+            set
+            {
+                this.owner = value;
+            }
         }
 
-        public string Description()
+        public string Category
         {
-            return this.description;
+            get
+            {
+                return this.category;
+            }
+            set
+            {
+                this.category = value;
+            }
         }
 
-        public void Description(string value)
+        public string Key
         {
-            this.description = value;
+            get
+            {
+                return this.key;
+            }
+            set
+            {
+                this.key = value;
+            }
         }
 
-        public string Unit()
+        public string Alias
         {
-            return this.unit;
+            get
+            {
+                return this.alias;
+            }
+            set
+            {
+                this.alias = value;
+            }
         }
 
-        public void Unit(string value)
+        public string Source
         {
-            this.unit = value;
+            get
+            {
+                return this.source;
+            }
+            set
+            {
+                this.source = value;
+            }
         }
 
-        public string Code()
+        public string Mode
         {
-            return this.code;
+            get
+            {
+                return this.mode;
+            }
+            set
+            {
+                this.mode = value;
+            }
         }
 
-        public void Code(string value)
+        public string Scope
         {
-            this.code = value;
+            get
+            {
+                return this.scope;
+            }
+            set
+            {
+                this.scope = value;
+            }
         }
 
-        public string Tag()
+        public string Kind
         {
-            return this.tag;
+            get
+            {
+                return this.kind;
+            }
+            set
+            {
+                this.kind = value;
+            }
         }
 
-        public void Tag(string value)
+        public string Note
         {
-            this.tag = value;
+            get
+            {
+                return this.note;
+            }
+            set
+            {
+                this.note = value;
+            }
         }
 
-        public string Owner()
+        public string Selector
         {
-            return this.owner;
+            get
+            {
+                return this.selector;
+            }
+            set
+            {
+                this.selector = value;
+            }
         }
 
-        public void Owner(string value)
+        public string Filter
         {
-            this.owner = value;
-        }
-
-        public string Category()
-        {
-            return this.category;
-        }
-
-        public void Category(string value)
-        {
-            this.category = value;
-        }
-
-        public string Key()
-        {
-            return this.key;
-        }
-
-        public void Key(string value)
-        {
-            this.key = value;
-        }
-
-        public string Alias()
-        {
-            return this.alias;
-        }
-
-        public void Alias(string value)
-        {
-            this.alias = value;
-        }
-
-        public string Source()
-        {
-            return this.source;
-        }
-
-        public void Source(string value)
-        {
-            this.source = value;
-        }
-
-        public string Mode()
-        {
-            return this.mode;
-        }
-
-        public void Mode(string value)
-        {
-            this.mode = value;
-        }
-
-        public string Scope()
-        {
-            return this.scope;
-        }
-
-        public void Scope(string value)
-        {
-            this.scope = value;
-        }
-
-        public string Kind()
-        {
-            return this.kind;
-        }
-
-        public void Kind(string value)
-        {
-            this.kind = value;
-        }
-
-        public string Note()
-        {
-            return this.note;
-        }
-
-        public void Note(string value)
-        {
-            this.note = value;
-        }
-
-        public string Selector()
-        {
-            return this.selector;
-        }
-
-        public void Selector(string value)
-        {
-            this.selector = value;
-        }
-
-        public string Filter()
-        {
-            return this.filter;
-        }
-
-        public void Filter(string value)
-        {
-            this.filter = value;
+            get
+            {
+                return this.filter;
+            }
+            set
+            {
+                this.filter = value;
+            }
         }
 
         /// <summary>
         /// Returns 0.0 unless a value was set, because the field has no initializer. Negative
         /// values are stored as given.
         /// </summary>
-        public double Tolerance()
+        public double Tolerance
         {
-            return this.tolerance;
-        }
-
-        public void Tolerance(double value)
-        {
-            this.tolerance = value;
+            get
+            {
+                return this.tolerance;
+            }
+            set
+            {
+                this.tolerance = value;
+            }
         }
 
         /// <summary>
@@ -299,45 +342,46 @@ namespace App
         }
 
         /// <summary>
-        /// Holds its own value with no link to Hidden(). Both flags can be true at once, and
+        /// Holds its own value with no link to Hidden. Both flags can be true at once, and
         /// deciding which one wins is up to the caller.
         /// </summary>
-        public bool Visible()
+        public bool Visible
         {
-            return this.visible;
+            get
+            {
+                return this.visible;
+            }
+            set
+            {
+                this.visible = value;
+            }
         }
 
-        public void Visible(bool value)
+        public string Path
         {
-            this.visible = value;
-        }
-
-        public string Path()
-        {
-            return this.path;
-        }
-
-        public void Path(string value)
-        {
-            this.path = value;
+            get
+            {
+                return this.path;
+            }
+            set
+            {
+                this.path = value;
+            }
         }
 
         /// <summary>
         /// Starts true, so automatic scaling is on unless a caller turns it off.
         /// </summary>
-        public bool Autoscale()
+        public bool Autoscale
         {
-            return this.autoscale;
-        }
-
-        public void Autoscale(bool value)
-        {
-            this.autoscale = value;
-        }
-
-        public double MinimumLength()
-        {
-            return this.minimumLength;
+            get
+            {
+                return this.autoscale;
+            }
+            set
+            {
+                this.autoscale = value;
+            }
         }
 
         /// <summary>
@@ -345,285 +389,340 @@ namespace App
         /// exceeding the maximum: MinimumLength(6000) with the default maximum of 5000 leaves min
         /// greater than max.
         /// </summary>
-        public void MinimumLength(double value)
+        public double MinimumLength
         {
-            this.minimumLength = value;
-        }
-
-        public double MaximumLength()
-        {
-            return this.maximumLength;
+            get
+            {
+                return this.minimumLength;
+            }
+            set
+            {
+                this.minimumLength = value;
+            }
         }
 
         /// <summary>
-        /// Any value is accepted, including one below MinimumLength(). A caller that needs an
+        /// Any value is accepted, including one below MinimumLength. A caller that needs an
         /// ordered range must check it.
         /// </summary>
-        public void MaximumLength(double value)
+        public double MaximumLength
         {
-            this.maximumLength = value;
+            get
+            {
+                return this.maximumLength;
+            }
+            set
+            {
+                this.maximumLength = value;
+            }
         }
 
-        public bool Hidden()
+        public bool Hidden
         {
-            return this.hidden;
+            get
+            {
+                return this.hidden;
+            }
+            set
+            {
+                this.hidden = value;
+            }
         }
 
-        public void Hidden(bool value)
+        public string Heading
         {
-            this.hidden = value;
-        }
-
-        public string Heading()
-        {
-            return this.heading;
-        }
-
-        public void Heading(string value)
-        {
-            this.heading = value;
+            get
+            {
+                return this.heading;
+            }
+            set
+            {
+                this.heading = value;
+            }
         }
 
         /// <summary>
         /// Starts true, unlike Hidden and Dirty, which start false.
         /// </summary>
-        public bool Highlighted()
+        public bool Highlighted
         {
-            return this.highlighted;
-        }
-
-        public void Highlighted(bool value)
-        {
-            this.highlighted = value;
+            get
+            {
+                return this.highlighted;
+            }
+            set
+            {
+                this.highlighted = value;
+            }
         }
 
         /// <summary>
-        /// Nothing in this class raises this flag. Calling Caption(string) or any other setter
-        /// leaves Dirty() unchanged, so callers must call Dirty(true) after a change and
-        /// Dirty(false) once it has been handled.
+        /// Nothing in this class raises this flag. Setting Caption or any other property
+        /// leaves Dirty unchanged, so callers must set Dirty to true after a change and
+        /// to false once it has been handled.
         /// </summary>
-        public bool Dirty()
+        public bool Dirty
         {
-            return this.dirty;
+            get
+            {
+                return this.dirty;
+            }
+            set
+            {
+                this.dirty = value;
+            }
         }
 
-        public void Dirty(bool value)
+        public string Prompt
         {
-            this.dirty = value;
+            get
+            {
+                return this.prompt;
+            }
+            set
+            {
+                this.prompt = value;
+            }
         }
 
-        public string Prompt()
+        public string Message
         {
-            return this.prompt;
+            get
+            {
+                return this.message;
+            }
+            set
+            {
+                this.message = value;
+            }
         }
 
-        public void Prompt(string value)
+        public string Hint
         {
-            this.prompt = value;
+            get
+            {
+                return this.hint;
+            }
+            set
+            {
+                this.hint = value;
+            }
         }
 
-        public string Message()
+        public string Title
         {
-            return this.message;
+            get
+            {
+                return this.title;
+            }
+            set
+            {
+                this.title = value;
+            }
         }
 
-        public void Message(string value)
+        public string Footer
         {
-            this.message = value;
-        }
-
-        public string Hint()
-        {
-            return this.hint;
-        }
-
-        public void Hint(string value)
-        {
-            this.hint = value;
-        }
-
-        public string Title()
-        {
-            return this.title;
-        }
-
-        public void Title(string value)
-        {
-            this.title = value;
-        }
-
-        public string Footer()
-        {
-            return this.footer;
-        }
-
-        public void Footer(string value)
-        {
-            this.footer = value;
+            get
+            {
+                return this.footer;
+            }
+            set
+            {
+                this.footer = value;
+            }
         }
 
         /// <summary>
         /// Returns 0.0 until set, because the offset field has no initializer. Spacing below works
         /// the same way.
         /// </summary>
-        public double Offset()
+        public double Offset
         {
-            return this.offset;
+            get
+            {
+                return this.offset;
+            }
+            set
+            {
+                this.offset = value;
+            }
         }
 
-        public void Offset(double value)
+        public double Spacing
         {
-            this.offset = value;
+            get
+            {
+                return this.spacing;
+            }
+            set
+            {
+                this.spacing = value;
+            }
         }
 
-        public double Spacing()
+        public string Comment
         {
-            return this.spacing;
+            get
+            {
+                return this.comment;
+            }
+            set
+            {
+                this.comment = value;
+            }
         }
 
-        public void Spacing(double value)
+        public string Theme
         {
-            this.spacing = value;
+            get
+            {
+                return this.theme;
+            }
+            set
+            {
+                this.theme = value;
+            }
         }
 
-        public string Comment()
+        public string Revision
         {
-            return this.comment;
+            get
+            {
+                return this.revision;
+            }
+            set
+            {
+                this.revision = value;
+            }
         }
 
-        public void Comment(string value)
+        public string Stamp
         {
-            this.comment = value;
+            get
+            {
+                return this.stamp;
+            }
+            set
+            {
+                this.stamp = value;
+            }
         }
 
-        public string Theme()
+        public string Creator
         {
-            return this.theme;
+            get
+            {
+                return this.creator;
+            }
+            set
+            {
+                this.creator = value;
+            }
         }
 
-        public void Theme(string value)
+        public string Notes
         {
-            this.theme = value;
+            get
+            {
+                return this.notes;
+            }
+            set
+            {
+                this.notes = value;
+            }
         }
 
-        public string Revision()
+        public string Identifier
         {
-            return this.revision;
+            get
+            {
+                return this.identifier;
+            }
+            set
+            {
+                this.identifier = value;
+            }
         }
 
-        public void Revision(string value)
+        public string Reference
         {
-            this.revision = value;
-        }
-
-        public string Stamp()
-        {
-            return this.stamp;
-        }
-
-        public void Stamp(string value)
-        {
-            this.stamp = value;
-        }
-
-        public string Creator()
-        {
-            return this.creator;
-        }
-
-        public void Creator(string value)
-        {
-            this.creator = value;
-        }
-
-        public string Notes()
-        {
-            return this.notes;
-        }
-
-        public void Notes(string value)
-        {
-            this.notes = value;
-        }
-
-        public string Identifier()
-        {
-            return this.identifier;
-        }
-
-        public void Identifier(string value)
-        {
-            this.identifier = value;
-        }
-
-        public string Reference()
-        {
-            return this.reference;
-        }
-
-        public void Reference(string value)
-        {
-            this.reference = value;
+            get
+            {
+                return this.reference;
+            }
+            set
+            {
+                this.reference = value;
+            }
         }
 
         /// <summary>
         /// Stored as an int with a default of 2. Zero or negative values are kept without
         /// complaint.
         /// </summary>
-        public int Width()
+        public int Width
         {
-            return this.width;
-        }
-
-        public void Width(int value)
-        {
-            this.width = value;
+            get
+            {
+                return this.width;
+            }
+            set
+            {
+                this.width = value;
+            }
         }
 
         /// <summary>
-        /// Stored as an int with a default of 4, independent of Width().
+        /// Stored as an int with a default of 4, independent of Width.
         /// </summary>
-        public int Height()
+        public int Height
         {
-            return this.height;
+            get
+            {
+                return this.height;
+            }
+            set
+            {
+                this.height = value;
+            }
         }
 
-        public void Height(int value)
+        public string Location
         {
-            this.height = value;
-        }
-
-        public string Location()
-        {
-            return this.location;
-        }
-
-        public void Location(string value)
-        {
-            this.location = value;
+            get
+            {
+                return this.location;
+            }
+            set
+            {
+                this.location = value;
+            }
         }
 
         /// <summary>
         /// Returns ObjectId.Null until a value is set. Callers should test IsNull before using the
         /// result, because a null id refers to no database object.
         /// </summary>
-        public ObjectId Anchor()
-        {
-            return this.anchor;
-        }
-
         /// <summary>
         /// ObjectId is a struct, so the value is copied in. Later changes to the caller's variable
         /// do not reach this field.
         /// </summary>
-        public void Anchor(ObjectId value)
+        public ObjectId Anchor
         {
-            this.anchor = value;
+            get
+            {
+                return this.anchor;
+            }
+            set
+            {
+                this.anchor = value;
+            }
         }
 
         /// <summary>
         /// Field initializers run in textual order before any constructor body, so their place
-        /// after the methods makes no difference. Many fields share the same ResourceStrings call
+        /// after the properties makes no difference. Many fields share the same ResourceStrings call
         /// and so start with the same text as each other.
         /// </summary>
         private string caption = ResourceStrings.C();

@@ -1208,7 +1208,7 @@ public static partial class ParcelCommands
     public static bool TryLabelPolylineWithTable(PageSettings settings, out string message)
     {
         message = ResourceStrings.C();
-        if (settings.Anchor().IsNull || settings.Anchor().IsErased)
+        if (settings.Anchor.IsNull || settings.Anchor.IsErased)
         {
             message = ResourceStrings.uH();
             return false;
@@ -1236,7 +1236,7 @@ public static partial class ParcelCommands
                 // Orientation runs before the vertices are read in the transaction below, so the
                 // table follows the final order. An untagged anchor is reoriented
                 // counter-clockwise.
-                EnsureParcelXData(settings.Anchor());
+                EnsureParcelXData(settings.Anchor);
 
                 PromptPointResult ppr = ed.GetPoint(new PromptPointOptions(ResourceStrings.uM()));
                 if (ppr.Status != PromptStatus.OK)
@@ -1247,18 +1247,18 @@ public static partial class ParcelCommands
 
                 // A positive MinimumLength() is the scale. Otherwise Enabled() picks 1000 or 200,
                 // and the factor below becomes 1 or 0.2.
-                double scale = settings.MinimumLength() > 0
-                    ? settings.MinimumLength()
-                    : settings.Enabled() ? 1000.0 : 200.0;
+                double scale = settings.MinimumLength > 0
+                    ? settings.MinimumLength
+                    : settings.Enabled ? 1000.0 : 200.0;
                 // Here the factor is scale / 1000, the reverse of DrawScaledParcel: scale 200
                 // gives 0.2 and shrinks all table dimensions to a fifth.
                 double factor = scale / 1000.0;
-                string distanceFormat = DrawingSettings.ResolveLabel(settings.Width());
-                string coordFormat = DrawingSettings.ResolveLabel(settings.Height());
+                string distanceFormat = DrawingSettings.ResolveLabel(settings.Width);
+                string coordFormat = DrawingSettings.ResolveLabel(settings.Height);
 
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
-                    if (tr.GetObject(settings.Anchor(), OpenMode.ForRead) is not Polyline pl || pl.NumberOfVertices < 3)
+                    if (tr.GetObject(settings.Anchor, OpenMode.ForRead) is not Polyline pl || pl.NumberOfVertices < 3)
                     {
                         message = ResourceStrings.uN();
                         return false;
@@ -1302,7 +1302,7 @@ public static partial class ParcelCommands
                     for (int c = 0; c < 6; c++)
                         table.Columns[c].Width = cw[c] * factor;
 
-                    table.Cells[0, 0].TextString = ResourceStrings.un() + settings.Mode();
+                    table.Cells[0, 0].TextString = ResourceStrings.un() + settings.Mode;
                     string[] headers =
                     {
                         ResourceStrings.Fd(), ResourceStrings.FE(), ResourceStrings.Fe(),
@@ -1318,8 +1318,8 @@ public static partial class ParcelCommands
                         Point2d pNext = verts[(i + 1) % n];
                         double dist = pCurr.GetDistanceTo(pNext);
                         double interior = InteriorAngle(pPrev, pCurr, pNext, isCW);
-                        string lbl0 = VertexLabel(settings.Identifier(), settings.Reference(), i);
-                        string lbl1 = VertexLabel(settings.Identifier(), settings.Reference(), (i + 1) % n);
+                        string lbl0 = VertexLabel(settings.Identifier, settings.Reference, i);
+                        string lbl1 = VertexLabel(settings.Identifier, settings.Reference, (i + 1) % n);
 
                         int r = i + 2;
                         table.Cells[r, 0].TextString = lbl0;
@@ -1345,7 +1345,7 @@ public static partial class ParcelCommands
                     // With Enabled() the area row uses a format with three arguments: area /
                     // 10,000, the raw area and the formatted perimeter. Otherwise it uses a format
                     // with the raw area and perimeter only.
-                    table.Cells[rArea, 0].TextString = settings.Enabled()
+                    table.Cells[rArea, 0].TextString = settings.Enabled
                         ? string.Format(ResourceStrings.up(), area / 10000.0, area, perimeter.ToString(distanceFormat, CultureInfo.InvariantCulture))
                         : string.Format(ResourceStrings.uP(), area, perimeter.ToString(distanceFormat, CultureInfo.InvariantCulture));
 

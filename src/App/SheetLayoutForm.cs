@@ -323,8 +323,8 @@ namespace App
             MaximizeBox = false;
             MinimizeBox = true;
             Size = new Size(760, 740);
-            BackColor = ThemeManager.PageBackground;
-            ForeColor = ThemeManager.TextColor;
+            BackColor = ThemeManager.PageBackground();
+            ForeColor = ThemeManager.TextColor();
             BuildLayout();
             LoadConfigIntoControls(_config);
             RefreshBlockLists();
@@ -367,7 +367,7 @@ namespace App
                 _mainButtonsPanel.Visible = true;
                 _layoutButtonsPanel.Visible = false;
                 _primaryButton.Text = ResourceStrings.aSu();
-                _primaryButton.BackColor = ThemeManager.AccentColor;
+                _primaryButton.BackColor = ThemeManager.AccentColor();
                 _secondaryButton.Text = ResourceStrings.aSV();
             }
             else if (_currentTab == 1)
@@ -392,7 +392,7 @@ namespace App
                 _mainButtonsPanel.Visible = true;
                 _layoutButtonsPanel.Visible = false;
                 _primaryButton.Text = ResourceStrings.aSv();
-                _primaryButton.BackColor = ThemeManager.AccentColor;
+                _primaryButton.BackColor = ThemeManager.AccentColor();
                 _secondaryButton.Text = ResourceStrings.aSW();
             }
         }
@@ -405,10 +405,10 @@ namespace App
         /// </summary>
         private void BuildLayout()
         {
-            var header = new Panel { Dock = DockStyle.Top, Height = 54, BackColor = ThemeManager.SidebarBackground, Padding = new Padding(14, 8, 14, 6) };
-            var titleLabel = new Label { Text = _isMetric ? ResourceStrings.aSX() : ResourceStrings.aSw(), Dock = DockStyle.Top, Height = 25, Font = ThemeManager.TitleFont, ForeColor = ThemeManager.TextColor, TextAlign = ContentAlignment.MiddleLeft };
-            var subtitleLabel = new Label { Text = ResourceStrings.aSx(), Dock = DockStyle.Top, Height = 18, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.MutedTextColor, TextAlign = ContentAlignment.MiddleLeft };
-            var headerLine = new Panel { Dock = DockStyle.Bottom, Height = 2, BackColor = ThemeManager.IsLightTheme ? ThemeManager.DividerColor : ThemeManager.AccentLight };
+            var header = new Panel { Dock = DockStyle.Top, Height = 54, BackColor = ThemeManager.SidebarBackground(), Padding = new Padding(14, 8, 14, 6) };
+            var titleLabel = new Label { Text = _isMetric ? ResourceStrings.aSX() : ResourceStrings.aSw(), Dock = DockStyle.Top, Height = 25, Font = ThemeManager.TitleFont, ForeColor = ThemeManager.TextColor(), TextAlign = ContentAlignment.MiddleLeft };
+            var subtitleLabel = new Label { Text = ResourceStrings.aSx(), Dock = DockStyle.Top, Height = 18, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.MutedTextColor(), TextAlign = ContentAlignment.MiddleLeft };
+            var headerLine = new Panel { Dock = DockStyle.Bottom, Height = 2, BackColor = ThemeManager.IsLightTheme() ? ThemeManager.DividerColor() : ThemeManager.AccentLight() };
             ThemeManager.SetControlRole(titleLabel, ResourceStrings.agg());
             ThemeManager.SetControlRole(subtitleLabel, ResourceStrings.agH());
             ThemeManager.SetControlRole(headerLine, ResourceStrings.agh());
@@ -419,9 +419,9 @@ namespace App
             header.Controls.Add(headerLine);
             ThemeManager.SetControlRole(header, ResourceStrings.Sa());
 
-            var tabBar = new Panel { Dock = DockStyle.Top, Height = 44, BackColor = ThemeManager.InsetBackground, Padding = new Padding(10, 6, 10, 6) };
+            var tabBar = new Panel { Dock = DockStyle.Top, Height = 44, BackColor = ThemeManager.InsetBackground(), Padding = new Padding(10, 6, 10, 6) };
             ThemeManager.SetControlRole(tabBar, ResourceStrings.agi());
-            var tabTable = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, BackColor = ThemeManager.InsetBackground };
+            var tabTable = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, BackColor = ThemeManager.InsetBackground() };
             ThemeManager.SetControlRole(tabTable, ResourceStrings.agi());
             tabTable.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
             string[] tabNames = { ResourceStrings.aSY(), ResourceStrings.anX(), ResourceStrings.anx() };
@@ -431,7 +431,7 @@ namespace App
                 // captured i itself, every handler would see 3 once the loop had finished.
                 int index = i;
                 tabTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.33f));
-                var tabHeader = new Panel { Dock = DockStyle.Fill, Cursor = Cursors.Hand, Margin = new Padding(index == 0 ? 0 : 3, 0, index == 2 ? 0 : 3, 0), BackColor = ThemeManager.InsetBackground };
+                var tabHeader = new Panel { Dock = DockStyle.Fill, Cursor = Cursors.Hand, Margin = new Padding(index == 0 ? 0 : 3, 0, index == 2 ? 0 : 3, 0), BackColor = ThemeManager.InsetBackground() };
                 ThemeManager.SetControlRole(tabHeader, ResourceStrings.agi());
                 tabHeader.Click += (sender, e) => ShowTab(index);
                 // The header paints itself on every Paint event and uses index == _currentTab to
@@ -442,14 +442,14 @@ namespace App
             }
             tabBar.Controls.Add(tabTable);
 
-            var footer = new Panel { Dock = DockStyle.Bottom, Height = 52, BackColor = ThemeManager.CardBackground, Padding = new Padding(12, 8, 12, 8) };
-            _mainButtonsPanel = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.CardBackground };
-            var mainButtons = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, BackColor = ThemeManager.CardBackground };
+            var footer = new Panel { Dock = DockStyle.Bottom, Height = 52, BackColor = ThemeManager.CardBackground(), Padding = new Padding(12, 8, 12, 8) };
+            _mainButtonsPanel = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.CardBackground() };
+            var mainButtons = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1, BackColor = ThemeManager.CardBackground() };
             mainButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 41f));
             mainButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 41f));
             mainButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 18f));
             mainButtons.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
-            _primaryButton = ThemeManager.CreateButton(ResourceStrings.aSu(), ThemeManager.AccentColor, ThemeManager.AccentLight, true, 40);
+            _primaryButton = ThemeManager.CreateButton(ResourceStrings.aSu(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), true, 40);
             // One button serves two tabs: on tab 0 it annotates the picked polyline, and on any
             // other tab it saves and applies the styles. The layout tab hides this panel, so in
             // practice the second branch runs from tab 2.
@@ -462,7 +462,7 @@ namespace App
                 }
                 ApplyStyles();
             };
-            _secondaryButton = ThemeManager.CreateButton(ResourceStrings.aSV(), ThemeManager.SuccessColor, ThemeManager.SuccessLightColor, true, 40);
+            _secondaryButton = ThemeManager.CreateButton(ResourceStrings.aSV(), ThemeManager.SuccessColor(), ThemeManager.SuccessLightColor(), true, 40);
             // On both tabs that show this panel, the secondary button moves to the layout tab.
             _secondaryButton.Click += (sender, e) => ShowTab(1);
             Button closeButton = ThemeManager.CreateButton(ResourceStrings.agW(), ThemeManager.DangerColor, ThemeManager.DangerHoverColor, false, 40);
@@ -475,17 +475,17 @@ namespace App
             // Both footer panels fill the same footer, and ShowTab keeps exactly one of them
             // visible. This panel starts hidden until ShowTab sets the real state at the end of
             // the constructor.
-            _layoutButtonsPanel = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.CardBackground, Visible = false };
-            var layoutButtons = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1, BackColor = ThemeManager.CardBackground };
+            _layoutButtonsPanel = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.CardBackground(), Visible = false };
+            var layoutButtons = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1, BackColor = ThemeManager.CardBackground() };
             layoutButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 152f));
             layoutButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 45f));
             layoutButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 37f));
             layoutButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 18f));
             layoutButtons.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
-            _newLayoutCheck = new CheckBox { Text = ResourceStrings.aSy(), Dock = DockStyle.Fill, Checked = false, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.MutedTextColor, BackColor = ThemeManager.CardBackground };
-            _createLayoutButton = ThemeManager.CreateButton(ResourceStrings.aSZ(), ThemeManager.AccentColor, ThemeManager.AccentLight, true, 40);
+            _newLayoutCheck = new CheckBox { Text = ResourceStrings.aSy(), Dock = DockStyle.Fill, Checked = false, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.MutedTextColor(), BackColor = ThemeManager.CardBackground() };
+            _createLayoutButton = ThemeManager.CreateButton(ResourceStrings.aSZ(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), true, 40);
             _createLayoutButton.Click += (sender, e) => CreateLayout();
-            Button exportButton = ThemeManager.CreateButton(ResourceStrings.apM(), ThemeManager.TealColor, ThemeManager.SuccessLightColor, false, 40);
+            Button exportButton = ThemeManager.CreateButton(ResourceStrings.apM(), ThemeManager.TealColor(), ThemeManager.SuccessLightColor(), false, 40);
             exportButton.Click += (sender, e) => ExportReport();
             Button closeLayoutButton = ThemeManager.CreateButton(ResourceStrings.agW(), ThemeManager.DangerColor, ThemeManager.DangerHoverColor, false, 40);
             closeLayoutButton.Click += (sender, e) => Close();
@@ -497,12 +497,12 @@ namespace App
             footer.Controls.Add(_layoutButtonsPanel);
             footer.Controls.Add(_mainButtonsPanel);
 
-            var content = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.PageBackground, Padding = new Padding(8) };
+            var content = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.PageBackground(), Padding = new Padding(8) };
             // All three pages fill the same content panel, and only the page matching _currentTab
             // is visible. Page 0 starts visible so that something shows before ShowTab runs.
             for (int i = 0; i < 3; i++)
             {
-                _tabPages[i] = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.PageBackground, Visible = i == 0 };
+                _tabPages[i] = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.PageBackground(), Visible = i == 0 };
                 content.Controls.Add(_tabPages[i]);
             }
             BuildSheetTab(_tabPages[0]);
@@ -525,7 +525,7 @@ namespace App
         /// </summary>
         private void BuildSheetTab(Panel page)
         {
-            var scroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = ThemeManager.PageBackground, Padding = new Padding(4, 2, 10, 6) };
+            var scroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = ThemeManager.PageBackground(), Padding = new Padding(4, 2, 10, 6) };
 
             TableLayoutPanel typeSectionTable;
             Panel typeSection = ThemeManager.CreateSectionPanel(ResourceStrings.aSz(), out typeSectionTable);
@@ -537,15 +537,15 @@ namespace App
             // ApplySelectedLayoutType.
             _layoutTypeCombo = ThemeManager.CreateComboBox(_layoutRows.Select(row => row.Description).ToArray());
             _layoutTypeCombo.SelectedIndexChanged += OnLayoutTypeChanged;
-            _layoutInfoLabel = new Label { Text = ResourceStrings.C(), Dock = DockStyle.Fill, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.AccentLight, TextAlign = ContentAlignment.MiddleLeft };
+            _layoutInfoLabel = new Label { Text = ResourceStrings.C(), Dock = DockStyle.Fill, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.AccentLight(), TextAlign = ContentAlignment.MiddleLeft };
             ThemeManager.SetControlRole(_layoutInfoLabel, ResourceStrings.agN());
-            var polylineButtons = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = ThemeManager.CardBackground };
+            var polylineButtons = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = ThemeManager.CardBackground() };
             polylineButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
             polylineButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
             polylineButtons.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
-            Button pickButton = ThemeManager.CreateButton(ResourceStrings.asA(), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 32);
+            Button pickButton = ThemeManager.CreateButton(ResourceStrings.asA(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 32);
             pickButton.Click += OnPickPolylineClick;
-            Button orientButton = ThemeManager.CreateButton(ResourceStrings.asa(), ThemeManager.InputBackground, ThemeManager.AccentLight, false, 32);
+            Button orientButton = ThemeManager.CreateButton(ResourceStrings.asa(), ThemeManager.InputBackground(), ThemeManager.AccentLight(), false, 32);
             orientButton.Click += OnOrientClick;
             polylineButtons.Controls.Add(pickButton, 0, 0);
             polylineButtons.Controls.Add(orientButton, 1, 0);
@@ -563,7 +563,7 @@ namespace App
             // Four columns at 17/33/17/33 percent hold two label-and-field pairs per row, filled
             // by the six-argument AddRow. There are eight rows of 33 pixels, and the last one
             // holds the decimals panel spanning three columns.
-            var dataTable = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 4, RowCount = 8, BackColor = ThemeManager.CardBackground };
+            var dataTable = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 4, RowCount = 8, BackColor = ThemeManager.CardBackground() };
             dataTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 17f));
             dataTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33f));
             dataTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 17f));
@@ -590,13 +590,13 @@ namespace App
             // combo and 4 for the second.
             _primaryDecimalsCombo = ThemeManager.CreateComboBox(new[] { ResourceStrings.Nb(), ResourceStrings.ash(), ResourceStrings.XK() });
             _secondaryDecimalsCombo = ThemeManager.CreateComboBox(new[] { ResourceStrings.XK(), ResourceStrings.ash(), ResourceStrings.Nb() });
-            var vertexPanel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = ThemeManager.CardBackground };
+            var vertexPanel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = ThemeManager.CardBackground() };
             vertexPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 72f));
             vertexPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 28f));
             vertexPanel.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
             vertexPanel.Controls.Add(_vertexModeCombo, 0, 0);
             vertexPanel.Controls.Add(_vertexPrefixBox, 1, 0);
-            var decimalsPanel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1, BackColor = ThemeManager.CardBackground };
+            var decimalsPanel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1, BackColor = ThemeManager.CardBackground() };
             decimalsPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 118f));
             decimalsPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
             decimalsPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 155f));
@@ -620,8 +620,8 @@ namespace App
 
             // Hidden until ApplySelectedLayoutType finds HasBorder, IsDefault or IsLocked set on
             // the selected row.
-            _extraPanel = new Panel { Dock = DockStyle.Top, AutoSize = true, BackColor = ThemeManager.CardBackground, Visible = false, Padding = new Padding(0, 4, 0, 0) };
-            var extraTable = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 6, RowCount = 1, BackColor = ThemeManager.CardBackground };
+            _extraPanel = new Panel { Dock = DockStyle.Top, AutoSize = true, BackColor = ThemeManager.CardBackground(), Visible = false, Padding = new Padding(0, 4, 0, 0) };
+            var extraTable = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 6, RowCount = 1, BackColor = ThemeManager.CardBackground() };
             extraTable.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 95f));
             extraTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.3f));
             extraTable.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 95f));
@@ -651,12 +651,12 @@ namespace App
             Panel argumentSection = ThemeManager.CreateSectionPanel(ResourceStrings.asQ(), out argumentSectionTable);
             argumentSectionTable.ColumnCount = 1;
             argumentSectionTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-            var notePanel = new Panel { Dock = DockStyle.Top, Height = 52, BackColor = ThemeManager.InfoBackground, Padding = new Padding(10, 5, 10, 5), Margin = new Padding(0, 0, 0, 6) };
+            var notePanel = new Panel { Dock = DockStyle.Top, Height = 52, BackColor = ThemeManager.InfoBackground(), Padding = new Padding(10, 5, 10, 5), Margin = new Padding(0, 0, 0, 6) };
             ThemeManager.SetControlRole(notePanel, ResourceStrings.agL());
-            _noteLabel = new Label { Text = ResourceStrings.C(), Dock = DockStyle.Fill, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.InfoTextColor, TextAlign = ContentAlignment.MiddleLeft };
+            _noteLabel = new Label { Text = ResourceStrings.C(), Dock = DockStyle.Fill, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.InfoTextColor(), TextAlign = ContentAlignment.MiddleLeft };
             ThemeManager.SetControlRole(_noteLabel, ResourceStrings.agL());
             notePanel.Controls.Add(_noteLabel);
-            var argumentTable = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 4, RowCount = 5, BackColor = ThemeManager.CardBackground };
+            var argumentTable = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 4, RowCount = 5, BackColor = ThemeManager.CardBackground() };
             argumentTable.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 122f));
             argumentTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
             argumentTable.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 112f));
@@ -669,7 +669,7 @@ namespace App
             // array exists.
             _labelSetCombo.SelectedIndex = !_isMetric ? 1 : 0;
             _labelSetCombo.SelectedIndexChanged += OnLabelSetChanged;
-            _highlightCheck = new CheckBox { Text = ResourceStrings.asr(), Checked = true, Dock = DockStyle.Fill, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.TextColor, BackColor = ThemeManager.CardBackground };
+            _highlightCheck = new CheckBox { Text = ResourceStrings.asr(), Checked = true, Dock = DockStyle.Fill, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.TextColor(), BackColor = ThemeManager.CardBackground() };
             argumentTable.Controls.Add(ThemeManager.CreateFieldLabel(ResourceStrings.asS(), false), 0, 0);
             argumentTable.Controls.Add(_labelSetCombo, 1, 0);
             argumentTable.SetColumnSpan(_highlightCheck, 2);
@@ -686,9 +686,9 @@ namespace App
                 int index = i;
                 _argumentLabels[index] = ThemeManager.CreateFieldLabel(string.Format(ResourceStrings.asu(), index + 1), false);
                 _argumentBoxes[index] = ThemeManager.CreateTextBox(defaults[index], false);
-                Button mergeButton = ThemeManager.CreateButton(ResourceStrings.asV(), ThemeManager.InputBackground, ThemeManager.AccentLight, false, 28);
+                Button mergeButton = ThemeManager.CreateButton(ResourceStrings.asV(), ThemeManager.InputBackground(), ThemeManager.AccentLight(), false, 28);
                 mergeButton.Click += (sender, e) => MergeSelectedText(index);
-                Button placeButton = ThemeManager.CreateButton(ResourceStrings.asv(), ThemeManager.InputBackground, ThemeManager.DividerColor, false, 28);
+                Button placeButton = ThemeManager.CreateButton(ResourceStrings.asv(), ThemeManager.InputBackground(), ThemeManager.DividerColor(), false, 28);
                 placeButton.Click += (sender, e) => PlaceArgumentLabel(index);
                 argumentTable.Controls.Add(_argumentLabels[index], 0, index + 1);
                 argumentTable.Controls.Add(_argumentBoxes[index], 1, index + 1);
@@ -719,10 +719,10 @@ namespace App
             // inside the client area.
             summaryPanel.Paint += (sender, e) =>
             {
-                using (var pen = new Pen(ThemeManager.DividerColor, 1f))
+                using (var pen = new Pen(ThemeManager.DividerColor(), 1f))
                     e.Graphics.DrawRectangle(pen, 0, 0, summaryPanel.Width - 1, summaryPanel.Height - 1);
             };
-            var summaryTitle = new Label { Text = string.Concat(ResourceStrings.asW(), _isMetric ? ResourceStrings.asX() : ResourceStrings.asw()), Dock = DockStyle.Top, Height = 20, Font = ThemeManager.HeadingFont, ForeColor = ThemeManager.TextColor };
+            var summaryTitle = new Label { Text = string.Concat(ResourceStrings.asW(), _isMetric ? ResourceStrings.asX() : ResourceStrings.asw()), Dock = DockStyle.Top, Height = 20, Font = ThemeManager.HeadingFont, ForeColor = ThemeManager.TextColor() };
             ThemeManager.SetControlRole(summaryTitle, ResourceStrings.agN());
             var scaleRow = new TableLayoutPanel { Dock = DockStyle.Top, Height = 36, ColumnCount = 6, RowCount = 1, BackColor = ThemeManager.ControlBackground };
             scaleRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 48f));
@@ -738,10 +738,10 @@ namespace App
             // RefreshPlotRecommendation sets them, _loadingConfig makes UpdateScaleProfile skip.
             _sheetTypeCombo.SelectedIndexChanged += (sender, e) => UpdateScaleProfile();
             _scaleCombo.SelectedIndexChanged += (sender, e) => UpdateScaleProfile();
-            Button profileButton = ThemeManager.CreateButton(ResourceStrings.apN(), ThemeManager.AmberColor, ThemeManager.YellowColor, false, 28);
+            Button profileButton = ThemeManager.CreateButton(ResourceStrings.apN(), ThemeManager.AmberColor(), ThemeManager.YellowColor(), false, 28);
             ThemeManager.ApplyIconButtonStyle(profileButton);
             profileButton.Click += (sender, e) => ShowCalloutPopup(profileButton);
-            Button applyProfileButton = ThemeManager.CreateButton(ResourceStrings.asx(), ThemeManager.SuccessColor, ThemeManager.SuccessLightColor, false, 28);
+            Button applyProfileButton = ThemeManager.CreateButton(ResourceStrings.asx(), ThemeManager.SuccessColor(), ThemeManager.SuccessLightColor(), false, 28);
             applyProfileButton.Click += (sender, e) => ApplyScaleProfileHeights();
             scaleRow.Controls.Add(ThemeManager.CreateFieldLabel(ResourceStrings.alG(), false), 0, 0);
             scaleRow.Controls.Add(_sheetTypeCombo, 1, 0);
@@ -749,14 +749,14 @@ namespace App
             scaleRow.Controls.Add(_scaleCombo, 3, 0);
             scaleRow.Controls.Add(profileButton, 4, 0);
             scaleRow.Controls.Add(applyProfileButton, 5, 0);
-            _scaleInfoLabel = new Label { Text = ResourceStrings.C(), Dock = DockStyle.Fill, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.SecondaryTextColor, TextAlign = ContentAlignment.MiddleLeft };
+            _scaleInfoLabel = new Label { Text = ResourceStrings.C(), Dock = DockStyle.Fill, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.SecondaryTextColor(), TextAlign = ContentAlignment.MiddleLeft };
             ThemeManager.SetControlRole(_scaleInfoLabel, ResourceStrings.agM());
             summaryPanel.Controls.Add(_scaleInfoLabel);
             summaryPanel.Controls.Add(scaleRow);
             summaryPanel.Controls.Add(summaryTitle);
 
-            var pageBar = new Panel { Dock = DockStyle.Top, Height = 40, BackColor = ThemeManager.PageBackground, Padding = new Padding(0, 6, 0, 4) };
-            var pageButtons = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 6, RowCount = 1, BackColor = ThemeManager.PageBackground };
+            var pageBar = new Panel { Dock = DockStyle.Top, Height = 40, BackColor = ThemeManager.PageBackground(), Padding = new Padding(0, 6, 0, 4) };
+            var pageButtons = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 6, RowCount = 1, BackColor = ThemeManager.PageBackground() };
             pageButtons.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
             string[] pageNames = { ResourceStrings.aoa(), ResourceStrings.alE(), ResourceStrings.ald(), ResourceStrings.asY(), ResourceStrings.asy(), ResourceStrings.aoC() };
             // Icon index for each page. ShowStylePage keeps its own copy of this array, so both
@@ -766,7 +766,7 @@ namespace App
             {
                 int index = i;
                 pageButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 16.66f));
-                Button pageButton = ThemeManager.CreateButton(pageNames[index], ThemeManager.ToolbarBackground, ThemeManager.DividerColor, false, 30);
+                Button pageButton = ThemeManager.CreateButton(pageNames[index], ThemeManager.ToolbarBackground(), ThemeManager.DividerColor(), false, 30);
                 pageButton.AutoEllipsis = false;
                 // Only page 0 starts with the active icon, which matches the ShowStylePage(0) call
                 // in the constructor.
@@ -781,23 +781,23 @@ namespace App
             }
             pageBar.Controls.Add(pageButtons);
 
-            var footer = new Panel { Dock = DockStyle.Bottom, Height = 42, BackColor = ThemeManager.PageBackground, Padding = new Padding(0, 4, 0, 2) };
-            var footerTable = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = ThemeManager.PageBackground };
+            var footer = new Panel { Dock = DockStyle.Bottom, Height = 42, BackColor = ThemeManager.PageBackground(), Padding = new Padding(0, 4, 0, 2) };
+            var footerTable = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = ThemeManager.PageBackground() };
             footerTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 55f));
             footerTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 45f));
             footerTable.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
-            Button saveButton = ThemeManager.CreateButton(string.Concat(ResourceStrings.asZ(), _isMetric ? ResourceStrings.nO() : ResourceStrings.nq(), ResourceStrings.KT()), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 32);
+            Button saveButton = ThemeManager.CreateButton(string.Concat(ResourceStrings.asZ(), _isMetric ? ResourceStrings.nO() : ResourceStrings.nq(), ResourceStrings.KT()), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 32);
             saveButton.Click += (sender, e) => SaveStyles();
-            Button defaultsButton = ThemeManager.CreateButton(ResourceStrings.asz(), ThemeManager.InputBackground, ThemeManager.DividerColor, false, 32);
+            Button defaultsButton = ThemeManager.CreateButton(ResourceStrings.asz(), ThemeManager.InputBackground(), ThemeManager.DividerColor(), false, 32);
             defaultsButton.Click += (sender, e) => LoadDefaultStyles();
             footerTable.Controls.Add(saveButton, 0, 0);
             footerTable.Controls.Add(defaultsButton, 1, 0);
             footer.Controls.Add(footerTable);
 
-            var pagesHost = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.PageBackground };
+            var pagesHost = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.PageBackground() };
             for (int i = 0; i < 6; i++)
             {
-                _stylePages[i] = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = ThemeManager.PageBackground, Visible = i == 0, Padding = new Padding(2, 4, 8, 4) };
+                _stylePages[i] = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = ThemeManager.PageBackground(), Visible = i == 0, Padding = new Padding(2, 4, 8, 4) };
                 pagesHost.Controls.Add(_stylePages[i]);
             }
 
@@ -915,12 +915,12 @@ namespace App
             hatchSectionTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
             TableLayoutPanel hatchTable = CreateFieldTable(9, 34f);
             _hatchCheck = CreateCheckBox(ResourceStrings.aTQ());
-            var patternPanel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = ThemeManager.CardBackground };
+            var patternPanel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = ThemeManager.CardBackground() };
             patternPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 55f));
             patternPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 45f));
             patternPanel.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
             _hatchPatternBox = ThemeManager.CreateTextBox(ResourceStrings.Ha(), false);
-            Button patternButton = ThemeManager.CreateButton(ResourceStrings.aPC(), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 28);
+            Button patternButton = ThemeManager.CreateButton(ResourceStrings.aPC(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 28);
             patternButton.Click += (sender, e) => PickHatchPattern();
             patternPanel.Controls.Add(_hatchPatternBox, 0, 0);
             patternPanel.Controls.Add(patternButton, 1, 0);
@@ -962,7 +962,7 @@ namespace App
             _gridPeriSpacingCombo = ThemeManager.CreateComboBox(new[] { ResourceStrings.aPW(), ResourceStrings.aPw(), ResourceStrings.aPX() });
             _gridUbiSpacingCombo = ThemeManager.CreateComboBox(new[] { ResourceStrings.aPW(), ResourceStrings.aPw(), ResourceStrings.aPX() });
             _gridExternalTextCombo = ThemeManager.CreateComboBox(new[] { ResourceStrings.aPx(), ResourceStrings.aPY() });
-            Button applyGridButton = ThemeManager.CreateButton(ResourceStrings.aPy(), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 28);
+            Button applyGridButton = ThemeManager.CreateButton(ResourceStrings.aPy(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 28);
             applyGridButton.Click += (sender, e) => ApplyGridFromStyles();
             AddRow(gridTable, 0, ResourceStrings.aTv(), _gridPeriSizeBox);
             AddRow(gridTable, 1, ResourceStrings.aPz(), _gridUbiSizeBox);
@@ -994,15 +994,15 @@ namespace App
         /// </summary>
         private void BuildLayoutTab(Panel page)
         {
-            _layoutScrollPanel = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = ThemeManager.PageBackground, Padding = new Padding(4, 2, 10, 6) };
+            _layoutScrollPanel = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = ThemeManager.PageBackground(), Padding = new Padding(4, 2, 10, 6) };
             var summaryPanel = new Panel { Dock = DockStyle.Top, Height = 136, BackColor = ThemeManager.ControlBackground, Padding = new Padding(12, 8, 12, 6), Margin = new Padding(0, 0, 0, 8) };
             ThemeManager.SetControlRole(summaryPanel, ResourceStrings.agl());
             summaryPanel.Paint += (sender, e) =>
             {
-                using (var pen = new Pen(ThemeManager.DividerColor, 1f))
+                using (var pen = new Pen(ThemeManager.DividerColor(), 1f))
                     e.Graphics.DrawRectangle(pen, 0, 0, summaryPanel.Width - 1, summaryPanel.Height - 1);
             };
-            var summaryTitle = new Label { Text = ResourceStrings.aTw(), Dock = DockStyle.Top, Height = 20, Font = ThemeManager.HeadingFont, ForeColor = ThemeManager.TextColor };
+            var summaryTitle = new Label { Text = ResourceStrings.aTw(), Dock = DockStyle.Top, Height = 20, Font = ThemeManager.HeadingFont, ForeColor = ThemeManager.TextColor() };
             ThemeManager.SetControlRole(summaryTitle, ResourceStrings.agN());
             var paperRow = new TableLayoutPanel { Dock = DockStyle.Top, Height = 35, ColumnCount = 5, RowCount = 1, BackColor = ThemeManager.ControlBackground };
             paperRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 55f));
@@ -1018,7 +1018,7 @@ namespace App
             // so a change re-selects the matching drawing template. Index 0 is passed as true
             // wherever this class names the flag portrait.
             _orientationCombo.SelectedIndexChanged += (sender, e) => SelectDefaultDrawingFile();
-            Button recommendButton = ThemeManager.CreateButton(ResourceStrings.aTX(), ThemeManager.AmberColor, ThemeManager.YellowColor, false, 28);
+            Button recommendButton = ThemeManager.CreateButton(ResourceStrings.aTX(), ThemeManager.AmberColor(), ThemeManager.YellowColor(), false, 28);
             ThemeManager.ApplyIconButtonStyle(recommendButton);
             recommendButton.Click += (sender, e) => ShowCalloutPopup(recommendButton);
             paperRow.Controls.Add(ThemeManager.CreateFieldLabel(ResourceStrings.alG(), false), 0, 0);
@@ -1071,7 +1071,7 @@ namespace App
             scaleRow.Controls.Add(ThemeManager.CreateFieldLabel(ResourceStrings.apP(), false), 3, 0);
             scaleRow.Controls.Add(_secondaryScaleCombo, 4, 0);
             scaleRow.Controls.Add(_secondaryScaleBox, 5, 0);
-            _plotInfoLabel = new Label { Text = ResourceStrings.atB(), Dock = DockStyle.Fill, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.SecondaryTextColor, TextAlign = ContentAlignment.MiddleLeft };
+            _plotInfoLabel = new Label { Text = ResourceStrings.atB(), Dock = DockStyle.Fill, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.SecondaryTextColor(), TextAlign = ContentAlignment.MiddleLeft };
             ThemeManager.SetControlRole(_plotInfoLabel, ResourceStrings.agM());
             summaryPanel.Controls.Add(_plotInfoLabel);
             summaryPanel.Controls.Add(scaleRow);
@@ -1089,7 +1089,7 @@ namespace App
             // the other way round.
             _drawingSourceCombo.SelectedIndexChanged += (sender, e) => UpdateDrawingSourceState();
             _productCombo = ThemeManager.CreateComboBox(new[] { ResourceStrings.atD(), ResourceStrings.atd(), ResourceStrings.atE(), ResourceStrings.ate() });
-            var drawingFilePanel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 5, RowCount = 1, BackColor = ThemeManager.CardBackground };
+            var drawingFilePanel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 5, RowCount = 1, BackColor = ThemeManager.CardBackground() };
             drawingFilePanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 52f));
             drawingFilePanel.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 32f));
             drawingFilePanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 16f));
@@ -1097,13 +1097,13 @@ namespace App
             drawingFilePanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 16f));
             drawingFilePanel.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
             _drawingFileCombo = ThemeManager.CreateComboBox(Array.Empty<string>());
-            Button refreshDrawingsButton = ThemeManager.CreateButton(ResourceStrings.aHq(), ThemeManager.InputBackground, ThemeManager.AccentLight, false, 28);
+            Button refreshDrawingsButton = ThemeManager.CreateButton(ResourceStrings.aHq(), ThemeManager.InputBackground(), ThemeManager.AccentLight(), false, 28);
             refreshDrawingsButton.Click += (sender, e) => RefreshDrawingFiles();
-            Button openTemplateButton = ThemeManager.CreateButton(ResourceStrings.atF(), ThemeManager.InputBackground, ThemeManager.DividerColor, false, 28);
+            Button openTemplateButton = ThemeManager.CreateButton(ResourceStrings.atF(), ThemeManager.InputBackground(), ThemeManager.DividerColor(), false, 28);
             openTemplateButton.Click += (sender, e) => OpenTemplate();
-            Button saveTemplateButton = ThemeManager.CreateButton(ResourceStrings.atf(), ThemeManager.InputBackground, ThemeManager.DividerColor, false, 28);
+            Button saveTemplateButton = ThemeManager.CreateButton(ResourceStrings.atf(), ThemeManager.InputBackground(), ThemeManager.DividerColor(), false, 28);
             saveTemplateButton.Click += (sender, e) => SaveAsTemplate();
-            Button importDrawingButton = ThemeManager.CreateButton(ResourceStrings.atG(), ThemeManager.InputBackground, ThemeManager.DividerColor, false, 28);
+            Button importDrawingButton = ThemeManager.CreateButton(ResourceStrings.atG(), ThemeManager.InputBackground(), ThemeManager.DividerColor(), false, 28);
             importDrawingButton.Click += (sender, e) => ImportDrawing();
             drawingFilePanel.Controls.Add(_drawingFileCombo, 0, 0);
             drawingFilePanel.Controls.Add(refreshDrawingsButton, 1, 0);
@@ -1119,7 +1119,7 @@ namespace App
             Panel blocksSection = ThemeManager.CreateSectionPanel(ResourceStrings.atI(), out blocksSectionTable);
             blocksSectionTable.ColumnCount = 1;
             blocksSectionTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-            var blocksTable = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 4, RowCount = 7, BackColor = ThemeManager.CardBackground };
+            var blocksTable = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 4, RowCount = 7, BackColor = ThemeManager.CardBackground() };
             blocksTable.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 118f));
             blocksTable.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
             blocksTable.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 142f));
@@ -1128,9 +1128,9 @@ namespace App
                 blocksTable.RowStyles.Add(new RowStyle(SizeType.Absolute, 33f));
 
             _tableStyleCombo = ThemeManager.CreateComboBox(Array.Empty<string>());
-            Button applyTableButton = ThemeManager.CreateButton(ResourceStrings.ati(), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 30);
+            Button applyTableButton = ThemeManager.CreateButton(ResourceStrings.ati(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 30);
             applyTableButton.Click += (sender, e) => ApplySelectedTableStyle(false);
-            Button applyAllTablesButton = ThemeManager.CreateButton(ResourceStrings.atJ(), ThemeManager.InputBackground, ThemeManager.AccentLight, false, 30);
+            Button applyAllTablesButton = ThemeManager.CreateButton(ResourceStrings.atJ(), ThemeManager.InputBackground(), ThemeManager.AccentLight(), false, 30);
             applyAllTablesButton.Click += (sender, e) => ApplySelectedTableStyle(true);
             blocksTable.Controls.Add(ThemeManager.CreateFieldLabel(ResourceStrings.aQD(), false), 0, 0);
             blocksTable.Controls.Add(_tableStyleCombo, 1, 0);
@@ -1138,11 +1138,11 @@ namespace App
             blocksTable.Controls.Add(applyAllTablesButton, 3, 0);
 
             _roadSectionBlockCombo = ThemeManager.CreateComboBox(Array.Empty<string>());
-            _roadSectionButton = ThemeManager.CreateButton(ResourceStrings.atj(), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 30);
+            _roadSectionButton = ThemeManager.CreateButton(ResourceStrings.atj(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 30);
             // The first InsertBlock argument is a fixed kind string for each row. The second is
             // the combo text at click time, which InsertBlock checks before it hides the form.
             _roadSectionButton.Click += (sender, e) => InsertBlock(ResourceStrings.sZ(), _roadSectionBlockCombo.Text);
-            Button roadSectionEditButton = ThemeManager.CreateButton(ResourceStrings.atK(), ThemeManager.InputBackground, ThemeManager.AccentLight, false, 30);
+            Button roadSectionEditButton = ThemeManager.CreateButton(ResourceStrings.atK(), ThemeManager.InputBackground(), ThemeManager.AccentLight(), false, 30);
             roadSectionEditButton.Click += (sender, e) => ShowRoadSectionDialog();
             blocksTable.Controls.Add(ThemeManager.CreateFieldLabel(ResourceStrings.atk(), false), 0, 1);
             blocksTable.Controls.Add(_roadSectionBlockCombo, 1, 1);
@@ -1150,7 +1150,7 @@ namespace App
             blocksTable.Controls.Add(roadSectionEditButton, 3, 1);
 
             _legendBlockCombo = ThemeManager.CreateComboBox(Array.Empty<string>());
-            _legendButton = ThemeManager.CreateButton(ResourceStrings.atL(), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 30);
+            _legendButton = ThemeManager.CreateButton(ResourceStrings.atL(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 30);
             _legendButton.Click += (sender, e) => InsertBlock(ResourceStrings.Tb(), _legendBlockCombo.Text);
             blocksTable.Controls.Add(ThemeManager.CreateFieldLabel(ResourceStrings.atl(), false), 0, 2);
             blocksTable.Controls.Add(_legendBlockCombo, 1, 2);
@@ -1158,9 +1158,9 @@ namespace App
             blocksTable.Controls.Add(_legendButton, 2, 2);
 
             _northBlockCombo = ThemeManager.CreateComboBox(Array.Empty<string>());
-            _northButton = ThemeManager.CreateButton(ResourceStrings.atM(), ThemeManager.InputBackground, ThemeManager.AccentLight, false, 28);
+            _northButton = ThemeManager.CreateButton(ResourceStrings.atM(), ThemeManager.InputBackground(), ThemeManager.AccentLight(), false, 28);
             _northButton.Click += (sender, e) => InsertBlock(ResourceStrings.bG(), _northBlockCombo.Text);
-            Button resetNorthButton = ThemeManager.CreateButton(ResourceStrings.atm(), ThemeManager.InputBackground, ThemeManager.YellowColor, false, 28);
+            Button resetNorthButton = ThemeManager.CreateButton(ResourceStrings.atm(), ThemeManager.InputBackground(), ThemeManager.YellowColor(), false, 28);
             resetNorthButton.Click += (sender, e) => ResetNorth();
             blocksTable.Controls.Add(ThemeManager.CreateFieldLabel(ResourceStrings.atN(), false), 0, 3);
             blocksTable.Controls.Add(_northBlockCombo, 1, 3);
@@ -1168,22 +1168,22 @@ namespace App
             blocksTable.Controls.Add(resetNorthButton, 3, 3);
 
             _scaleBlockCombo = ThemeManager.CreateComboBox(Array.Empty<string>());
-            _scaleBarButton = ThemeManager.CreateButton(ResourceStrings.atn(), ThemeManager.InputBackground, ThemeManager.AccentLight, false, 30);
+            _scaleBarButton = ThemeManager.CreateButton(ResourceStrings.atn(), ThemeManager.InputBackground(), ThemeManager.AccentLight(), false, 30);
             _scaleBarButton.Click += (sender, e) => InsertBlock(ResourceStrings.BC(), _scaleBlockCombo.Text);
             blocksTable.Controls.Add(ThemeManager.CreateFieldLabel(ResourceStrings.atO(), false), 0, 4);
             blocksTable.Controls.Add(_scaleBlockCombo, 1, 4);
             blocksTable.SetColumnSpan(_scaleBarButton, 2);
             blocksTable.Controls.Add(_scaleBarButton, 2, 4);
 
-            _gridSummaryLabel = new Label { Text = ResourceStrings.ato(), Dock = DockStyle.Fill, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.MutedTextColor, TextAlign = ContentAlignment.MiddleLeft };
-            Button gridButton = ThemeManager.CreateButton(ResourceStrings.atP(), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 30);
+            _gridSummaryLabel = new Label { Text = ResourceStrings.ato(), Dock = DockStyle.Fill, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.MutedTextColor(), TextAlign = ContentAlignment.MiddleLeft };
+            Button gridButton = ThemeManager.CreateButton(ResourceStrings.atP(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 30);
             gridButton.Click += (sender, e) => ShowGridDialog();
             blocksTable.Controls.Add(ThemeManager.CreateFieldLabel(ResourceStrings.atp(), false), 0, 5);
             blocksTable.Controls.Add(_gridSummaryLabel, 1, 5);
             blocksTable.SetColumnSpan(gridButton, 2);
             blocksTable.Controls.Add(gridButton, 2, 5);
 
-            Button refreshBlocksButton = ThemeManager.CreateButton(ResourceStrings.atQ(), ThemeManager.InputBackground, ThemeManager.DividerColor, false, 28);
+            Button refreshBlocksButton = ThemeManager.CreateButton(ResourceStrings.atQ(), ThemeManager.InputBackground(), ThemeManager.DividerColor(), false, 28);
             // Reloads the block names, checks again which title-block parts exist in
             // _lastLayoutName, and rewrites the grid summary from _config.
             refreshBlocksButton.Click += (sender, e) =>
@@ -1204,18 +1204,18 @@ namespace App
             _templateSourceCombo = ThemeManager.CreateComboBox(new[] { ResourceStrings.atC(), ResourceStrings.atR() });
             _templateSourceCombo.SelectedIndex = 0;
             _templateSourceCombo.SelectedIndexChanged += (sender, e) => UpdateTemplateSourceState();
-            var templateFilePanel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1, BackColor = ThemeManager.CardBackground };
+            var templateFilePanel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1, BackColor = ThemeManager.CardBackground() };
             templateFilePanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 60f));
             templateFilePanel.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 32f));
             templateFilePanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 20f));
             templateFilePanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 20f));
             templateFilePanel.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
             _templateFileCombo = ThemeManager.CreateComboBox(Array.Empty<string>());
-            Button refreshTemplatesButton = ThemeManager.CreateButton(ResourceStrings.aHq(), ThemeManager.InputBackground, ThemeManager.AccentLight, false, 28);
+            Button refreshTemplatesButton = ThemeManager.CreateButton(ResourceStrings.aHq(), ThemeManager.InputBackground(), ThemeManager.AccentLight(), false, 28);
             refreshTemplatesButton.Click += (sender, e) => RefreshTemplateFiles();
-            Button openDocumentButton = ThemeManager.CreateButton(ResourceStrings.atr(), ThemeManager.InputBackground, ThemeManager.AccentLight, false, 28);
+            Button openDocumentButton = ThemeManager.CreateButton(ResourceStrings.atr(), ThemeManager.InputBackground(), ThemeManager.AccentLight(), false, 28);
             openDocumentButton.Click += (sender, e) => OpenDocumentTemplate();
-            Button resetDocumentButton = ThemeManager.CreateButton(ResourceStrings.atG(), ThemeManager.InputBackground, ThemeManager.DividerColor, false, 28);
+            Button resetDocumentButton = ThemeManager.CreateButton(ResourceStrings.atG(), ThemeManager.InputBackground(), ThemeManager.DividerColor(), false, 28);
             resetDocumentButton.Click += (sender, e) => ResetDocumentTemplate();
             templateFilePanel.Controls.Add(_templateFileCombo, 0, 0);
             templateFilePanel.Controls.Add(refreshTemplatesButton, 1, 0);
@@ -1248,9 +1248,9 @@ namespace App
             {
                 bool active = i == _currentStylePage;
                 _stylePages[i].Visible = active;
-                _stylePageButtons[i].BackColor = active ? ThemeManager.AccentColor : ThemeManager.ButtonBackground;
-                _stylePageButtons[i].ForeColor = active ? Color.White : ThemeManager.TextColor;
-                _stylePageButtons[i].FlatAppearance.BorderColor = active ? ThemeManager.AccentLight : ThemeManager.DividerColor;
+                _stylePageButtons[i].BackColor = active ? ThemeManager.AccentColor() : ThemeManager.ButtonBackground();
+                _stylePageButtons[i].ForeColor = active ? Color.White : ThemeManager.TextColor();
+                _stylePageButtons[i].FlatAppearance.BorderColor = active ? ThemeManager.AccentLight() : ThemeManager.DividerColor();
                 _stylePageButtons[i].Image = ThemeManager.CreateIcon(pageIcons[i], active);
                 ThemeManager.SetControlRole(_stylePageButtons[i], active ? ResourceStrings.agO() : ResourceStrings.agq());
                 _stylePageButtons[i].Invalidate();
@@ -1532,17 +1532,17 @@ namespace App
             if (present)
             {
                 button.Text = ResourceStrings.atZ() + name;
-                button.BackColor = ThemeManager.TealColor;
+                button.BackColor = ThemeManager.TealColor();
                 button.ForeColor = Color.White;
-                button.FlatAppearance.BorderColor = ThemeManager.SuccessLightColor;
+                button.FlatAppearance.BorderColor = ThemeManager.SuccessLightColor();
                 ThemeManager.SetControlRole(button, ResourceStrings.agP());
                 return;
             }
 
             button.Text = shortText ? ResourceStrings.atz() + name : ResourceStrings.atz() + name + ResourceStrings.aUA();
-            button.BackColor = ThemeManager.AccentColor;
+            button.BackColor = ThemeManager.AccentColor();
             button.ForeColor = Color.White;
-            button.FlatAppearance.BorderColor = ThemeManager.AccentLight;
+            button.FlatAppearance.BorderColor = ThemeManager.AccentLight();
             ThemeManager.SetControlRole(button, ResourceStrings.agO());
         }
 
@@ -1940,7 +1940,7 @@ namespace App
 
                     string area = FormatArea();
                     _polylineInfoLabel.Text = string.Format(ResourceStrings.aUG(), area, _polylineLength, _polylineVertexCount);
-                    _polylineInfoLabel.ForeColor = ThemeManager.GreenColor;
+                    _polylineInfoLabel.ForeColor = ThemeManager.GreenColor();
                     // Applies the recommendation for the new polyline to the paper, orientation,
                     // both scales, the drawing file, and the sheet-type and style-scale combos.
                     RefreshPlotRecommendation(true, false);
@@ -2259,13 +2259,13 @@ namespace App
                 FormBorderStyle = FormBorderStyle.FixedDialog,
                 MaximizeBox = false,
                 MinimizeBox = false,
-                BackColor = ThemeManager.PageBackground,
-                ForeColor = ThemeManager.TextColor,
+                BackColor = ThemeManager.PageBackground(),
+                ForeColor = ThemeManager.TextColor(),
                 Padding = new Padding(16)
             })
             {
-                var title = new Label { Text = ResourceStrings.aUP(), Dock = DockStyle.Top, Height = 28, Font = ThemeManager.HeadingFont, ForeColor = ThemeManager.AccentLight };
-                var grid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 9, BackColor = ThemeManager.CardBackground, Padding = new Padding(12) };
+                var title = new Label { Text = ResourceStrings.aUP(), Dock = DockStyle.Top, Height = 28, Font = ThemeManager.HeadingFont, ForeColor = ThemeManager.AccentLight() };
+                var grid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 9, BackColor = ThemeManager.CardBackground(), Padding = new Padding(12) };
                 grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 215f));
                 grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
                 for (int i = 0; i < 9; i++)
@@ -2328,11 +2328,11 @@ namespace App
                 AddGridRow(7, ResourceStrings.apc(), ubiSpacingCombo);
                 AddGridRow(8, ResourceStrings.apD(), externalTextCombo);
 
-                var buttons = new TableLayoutPanel { Dock = DockStyle.Bottom, Height = 46, ColumnCount = 3, RowCount = 1, BackColor = ThemeManager.PageBackground, Padding = new Padding(0, 8, 0, 0) };
+                var buttons = new TableLayoutPanel { Dock = DockStyle.Bottom, Height = 46, ColumnCount = 3, RowCount = 1, BackColor = ThemeManager.PageBackground(), Padding = new Padding(0, 8, 0, 0) };
                 buttons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 48f));
                 buttons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 26f));
                 buttons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 26f));
-                Button applyButton = ThemeManager.CreateButton(ResourceStrings.aUR(), ThemeManager.SuccessColor, ThemeManager.SuccessLightColor, false, 34);
+                Button applyButton = ThemeManager.CreateButton(ResourceStrings.aUR(), ThemeManager.SuccessColor(), ThemeManager.SuccessLightColor(), false, 34);
                 applyButton.Click += (sender, e) =>
                 {
                     ApplyGridSettings();
@@ -2344,14 +2344,14 @@ namespace App
                     if (count > 0)
                         dialog.Close();
                 };
-                Button saveButton = ThemeManager.CreateButton(ResourceStrings.atf(), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 34);
+                Button saveButton = ThemeManager.CreateButton(ResourceStrings.atf(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 34);
                 // Saves without drawing anything in the viewports.
                 saveButton.Click += (sender, e) =>
                 {
                     ApplyGridSettings();
                     dialog.Close();
                 };
-                Button cancelButton = ThemeManager.CreateButton(ResourceStrings.Gx(), ThemeManager.InputBackground, ThemeManager.DividerColor, false, 34);
+                Button cancelButton = ThemeManager.CreateButton(ResourceStrings.Gx(), ThemeManager.InputBackground(), ThemeManager.DividerColor(), false, 34);
                 cancelButton.Click += (sender, e) => dialog.Close();
                 buttons.Controls.Add(applyButton, 0, 0);
                 buttons.Controls.Add(saveButton, 1, 0);
@@ -2953,14 +2953,14 @@ namespace App
                 FormBorderStyle = FormBorderStyle.FixedDialog,
                 MaximizeBox = false,
                 MinimizeBox = false,
-                BackColor = ThemeManager.PageBackground,
-                ForeColor = ThemeManager.TextColor,
+                BackColor = ThemeManager.PageBackground(),
+                ForeColor = ThemeManager.TextColor(),
                 Padding = new Padding(16)
             })
             {
-                var title = new Label { Text = ResourceStrings.auJ(), Dock = DockStyle.Top, Height = 26, Font = ThemeManager.HeadingFont, ForeColor = ThemeManager.AccentLight };
-                var hint = new Label { Text = ResourceStrings.auj(), Dock = DockStyle.Top, Height = 58, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.MutedTextColor };
-                var nameRow = new TableLayoutPanel { Dock = DockStyle.Top, Height = 36, ColumnCount = 2, RowCount = 1, BackColor = ThemeManager.PageBackground, Padding = new Padding(0, 4, 0, 4) };
+                var title = new Label { Text = ResourceStrings.auJ(), Dock = DockStyle.Top, Height = 26, Font = ThemeManager.HeadingFont, ForeColor = ThemeManager.AccentLight() };
+                var hint = new Label { Text = ResourceStrings.auj(), Dock = DockStyle.Top, Height = 58, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.MutedTextColor() };
+                var nameRow = new TableLayoutPanel { Dock = DockStyle.Top, Height = 36, ColumnCount = 2, RowCount = 1, BackColor = ThemeManager.PageBackground(), Padding = new Padding(0, 4, 0, 4) };
                 nameRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 165f));
                 nameRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
                 // Starts with the combo's block, or ResourceStrings.auK() when the combo had
@@ -2969,12 +2969,12 @@ namespace App
                 nameRow.Controls.Add(ThemeManager.CreateFieldLabel(ResourceStrings.auk(), false), 0, 0);
                 nameRow.Controls.Add(nameBox, 1, 0);
 
-                var actions = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 4, BackColor = ThemeManager.PageBackground, Padding = new Padding(0, 6, 0, 0) };
+                var actions = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 4, BackColor = ThemeManager.PageBackground(), Padding = new Padding(0, 6, 0, 0) };
                 actions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
                 for (int i = 0; i < 4; i++)
                     actions.RowStyles.Add(new RowStyle(SizeType.Absolute, 42f));
 
-                Button insertButton = ThemeManager.CreateButton(ResourceStrings.auL(), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 34);
+                Button insertButton = ThemeManager.CreateButton(ResourceStrings.auL(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 34);
                 insertButton.Click += (sender, e) =>
                 {
                     dialog.Close();
@@ -2993,7 +2993,7 @@ namespace App
                         ReturnToForm();
                     }
                 };
-                Button saveButton = ThemeManager.CreateButton(ResourceStrings.aul(), ThemeManager.SuccessColor, ThemeManager.SuccessLightColor, false, 34);
+                Button saveButton = ThemeManager.CreateButton(ResourceStrings.aul(), ThemeManager.SuccessColor(), ThemeManager.SuccessLightColor(), false, 34);
                 saveButton.Click += (sender, e) =>
                 {
                     // Read before the dialog closes, so the typed name is kept for the save.
@@ -3016,7 +3016,7 @@ namespace App
                         ReturnToForm();
                     }
                 };
-                Button openButton = ThemeManager.CreateButton(ResourceStrings.auM(), ThemeManager.InputBackground, ThemeManager.AccentLight, false, 34);
+                Button openButton = ThemeManager.CreateButton(ResourceStrings.auM(), ThemeManager.InputBackground(), ThemeManager.AccentLight(), false, 34);
                 openButton.Click += (sender, e) =>
                 {
                     dialog.Close();
@@ -3024,7 +3024,7 @@ namespace App
                     bool opened = DrawingTemplates.OpenTemplateDocument(out message);
                     InfoDialog.Show(ResourceStrings.aZg(), opened ? ResourceStrings.aUZ() : ResourceStrings.zI(), message, null, opened ? ExportFormat.Text : ExportFormat.Json);
                 };
-                Button restoreButton = ThemeManager.CreateButton(ResourceStrings.aum(), ThemeManager.InputBackground, ThemeManager.DividerColor, false, 34);
+                Button restoreButton = ThemeManager.CreateButton(ResourceStrings.aum(), ThemeManager.InputBackground(), ThemeManager.DividerColor(), false, 34);
                 restoreButton.Click += (sender, e) =>
                 {
                     string message;
@@ -3184,7 +3184,7 @@ namespace App
         /// </summary>
         private static TableLayoutPanel CreateFieldTable(int rows, float labelPercent)
         {
-            var table = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, RowCount = rows, BackColor = ThemeManager.CardBackground };
+            var table = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, RowCount = rows, BackColor = ThemeManager.CardBackground() };
             table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, labelPercent));
             table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f - labelPercent));
             for (int i = 0; i < rows; i++)
@@ -3214,7 +3214,7 @@ namespace App
 
         private static CheckBox CreateCheckBox(string text)
         {
-            return new CheckBox { Text = text, Dock = DockStyle.Fill, Font = ThemeManager.InputFont, ForeColor = ThemeManager.TextColor, BackColor = ThemeManager.CardBackground };
+            return new CheckBox { Text = text, Dock = DockStyle.Fill, Font = ThemeManager.InputFont, ForeColor = ThemeManager.TextColor(), BackColor = ThemeManager.CardBackground() };
         }
 
         /// <summary>
@@ -3228,7 +3228,7 @@ namespace App
                 Dock = DockStyle.Fill,
                 ColumnCount = 2,
                 RowCount = 1,
-                BackColor = ThemeManager.CardBackground,
+                BackColor = ThemeManager.CardBackground(),
                 ColumnStyles = { new ColumnStyle(SizeType.Percent, 50f), new ColumnStyle(SizeType.Percent, 50f) },
                 RowStyles = { new RowStyle(SizeType.Percent, 100f) },
                 Controls = { { first, 0, 0 }, { second, 1, 0 } }
@@ -3248,8 +3248,8 @@ namespace App
                 AutoCompleteMode = AutoCompleteMode.SuggestAppend,
                 AutoCompleteSource = AutoCompleteSource.ListItems,
                 MaxDropDownItems = 14,
-                BackColor = ThemeManager.InputBackground,
-                ForeColor = ThemeManager.TextColor,
+                BackColor = ThemeManager.InputBackground(),
+                ForeColor = ThemeManager.TextColor(),
                 FlatStyle = FlatStyle.Flat,
                 Font = ThemeManager.InputFont,
                 Margin = new Padding(0, 3, 0, 3)
@@ -3295,16 +3295,16 @@ namespace App
                 Dock = DockStyle.Fill,
                 ColumnCount = 3,
                 RowCount = 1,
-                BackColor = ThemeManager.CardBackground,
+                BackColor = ThemeManager.CardBackground(),
                 ColumnStyles = { new ColumnStyle(SizeType.Percent, 100f), new ColumnStyle(SizeType.Absolute, 36f), new ColumnStyle(SizeType.Absolute, 32f) },
                 RowStyles = { new RowStyle(SizeType.Percent, 100f) }
             };
             var toolTip = new ToolTip();
-            Button styleCommandButton = ThemeManager.CreateButton(ResourceStrings.aqV(), ThemeManager.AccentColor, ThemeManager.AccentLight, false, 28);
+            Button styleCommandButton = ThemeManager.CreateButton(ResourceStrings.aqV(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 28);
             styleCommandButton.Margin = new Padding(4, 2, 0, 2);
             toolTip.SetToolTip(styleCommandButton, ResourceStrings.aqv());
             styleCommandButton.Click += (sender, e) => StandardsManager.RunStyleCommand();
-            Button refreshButton = ThemeManager.CreateButton(ResourceStrings.aHq(), ThemeManager.InputBackground, ThemeManager.DividerColor, false, 28);
+            Button refreshButton = ThemeManager.CreateButton(ResourceStrings.aHq(), ThemeManager.InputBackground(), ThemeManager.DividerColor(), false, 28);
             refreshButton.AutoEllipsis = false;
             refreshButton.Padding = new Padding(0);
             refreshButton.Margin = new Padding(3, 2, 0, 2);

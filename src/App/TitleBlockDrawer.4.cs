@@ -53,8 +53,8 @@ namespace App
             // = bottom + 34 and rowHeight ≈ 5.67.
             double rowHeight = (headerY - bottom) / 6.0;
             string[] leftLines = new[] {
-                ResourceStrings.aaK() + settings.Tag(), ResourceStrings.aak() + settings.Source(), ResourceStrings.aaL() + settings.Alias(),
-                ResourceStrings.aal() + settings.Key(), ResourceStrings.aaM() + settings.Category(), ResourceStrings.aam() + settings.Template() + ResourceStrings.aaN() + settings.Label() + ResourceStrings.KT()
+                ResourceStrings.aaK() + settings.Tag, ResourceStrings.aak() + settings.Source, ResourceStrings.aaL() + settings.Alias,
+                ResourceStrings.aal() + settings.Key, ResourceStrings.aaM() + settings.Category, ResourceStrings.aam() + settings.Template + ResourceStrings.aaN() + settings.Label + ResourceStrings.KT()
             };
             // rowY is the bottom edge of row i. Only the first five rows get a light separator
             // (color 8), because the sixth row's bottom edge is the frame bottom. Separators stop
@@ -79,7 +79,7 @@ namespace App
             string vc = isTemplate ? ResourceStrings.aao() : string.Format(ResourceStrings.aaO(), scale);
             string[] va = {
                 ResourceStrings.aaP(), ResourceStrings.aap() + vs, ResourceStrings.aaQ() + vc,
-                ResourceStrings.aaq(), ResourceStrings.aaR() + settings.Mode(), ResourceStrings.aar()
+                ResourceStrings.aaq(), ResourceStrings.aaR() + settings.Mode, ResourceStrings.aar()
             };
             // The right column reuses the left column's row positions. Its first entry is larger
             // (1.65) and color 5; the others are 1.5 and color 250.
@@ -107,8 +107,8 @@ namespace App
             space.AppendEntity(sideDividerLine);
             transaction.AddNewlyCreatedDBObject(sideDividerLine, true);
             AddText(database, space, transaction, ResourceStrings.aaS(), new Point3d(sideLeft + 1.8, bottom + height - 3.6, 0), 1.45, 5, ResourceStrings.Gm(), textStyleId, TextHorizontalMode.TextLeft);
-            AddText(database, space, transaction, TruncateText(isTemplate ? ResourceStrings.Yd() : settings.Prefix(), 42), new Point3d(sideLeft + 1.8, firstRowY + 2, 0), 1.5, 250, ResourceStrings.Gm(), textStyleId, TextHorizontalMode.TextLeft);
-            AddText(database, space, transaction, TruncateText(ResourceStrings.aas() + settings.Format(), 42), new Point3d(sideLeft + 1.8, secondRowY + 2.2, 0), 1.55, 1, ResourceStrings.Gm(), textStyleId, TextHorizontalMode.TextLeft);
+            AddText(database, space, transaction, TruncateText(isTemplate ? ResourceStrings.Yd() : settings.Prefix, 42), new Point3d(sideLeft + 1.8, firstRowY + 2, 0), 1.5, 250, ResourceStrings.Gm(), textStyleId, TextHorizontalMode.TextLeft);
+            AddText(database, space, transaction, TruncateText(ResourceStrings.aas() + settings.Format, 42), new Point3d(sideLeft + 1.8, secondRowY + 2.2, 0), 1.55, 1, ResourceStrings.Gm(), textStyleId, TextHorizontalMode.TextLeft);
             // Outside template mode, the third side row joins DefaultWidth, formatted by aaT, with
             // today's date, using the XI separator between them.
             string ds = isTemplate ? ResourceStrings.aat() : string.Format(ResourceStrings.aaT(), DrawingSettings.DefaultWidth());
@@ -119,7 +119,7 @@ namespace App
             AddText(database, space, transaction, ResourceStrings.aav(), new Point3d(sideLeft + 1.8, thirdRowY - 3.5, 0), 1.35, 8, ResourceStrings.Gm(), textStyleId, TextHorizontalMode.TextLeft);
             // A null or whitespace owner falls back to the aaW string. The result is cut to 32
             // characters.
-            AddText(database, space, transaction, TruncateText(string.IsNullOrWhiteSpace(settings.Owner()) ? ResourceStrings.aaW() : settings.Owner(), 32), new Point3d(sideLeft + 1.8, bottom + 2.2, 0), 1.4, 250, ResourceStrings.Gm(), textStyleId, TextHorizontalMode.TextLeft);
+            AddText(database, space, transaction, TruncateText(string.IsNullOrWhiteSpace(settings.Owner) ? ResourceStrings.aaW() : settings.Owner, 32), new Point3d(sideLeft + 1.8, bottom + 2.2, 0), 1.4, 250, ResourceStrings.Gm(), textStyleId, TextHorizontalMode.TextLeft);
             AddText(database, space, transaction, ResourceStrings.Bd(), new Point3d(sideDividerX + 10.5, secondRowY - 3.5, 0), 1.35, 250, ResourceStrings.Gm(), textStyleId, TextHorizontalMode.TextCenter);
             AddText(database, space, transaction, ResourceStrings.aaw(), new Point3d(sideDividerX + 10.5, bottom + 10.0, 0), 4.0, 1, ResourceStrings.Gm(), textStyleId, TextHorizontalMode.TextCenter);
             AddText(database, space, transaction, ResourceStrings.aaX(), new Point3d(sideDividerX + 10.5, bottom + 3.5, 0), 1.8, 5, ResourceStrings.Gm(), textStyleId, TextHorizontalMode.TextCenter);
@@ -139,8 +139,8 @@ namespace App
                 // ParseDouble receives 0.0 as the second argument for both surface values and 30.0
                 // for the percentage. share is that percentage of total; for example, total 1200
                 // and percent 30 give 360.
-                double first = LotTools.ParseDouble(settings.Prompt(), 0.0), second = LotTools.ParseDouble(settings.Message(), 0.0), sum = first + second,
-                    percent = LotTools.ParseDouble(settings.Hint(), 30.0);
+                double first = LotTools.ParseDouble(settings.Prompt, 0.0), second = LotTools.ParseDouble(settings.Message, 0.0), sum = first + second,
+                    percent = LotTools.ParseDouble(settings.Hint, 30.0);
                 double share = total * percent / 100.0;
                 using (Transaction transaction = database.TransactionManager.StartTransaction())
                 {
@@ -148,7 +148,7 @@ namespace App
                     ObjectId textStyleId = LotTools.GetTextStyleId(database, transaction, ResourceStrings.GN());
                     // When the returned style id is null, the table keeps the database default
                     // style set by SetDatabaseDefaults.
-                    ObjectId tableStyleId = GetOrCreateTableStyle(database, transaction, settings.Location(), settings.Enabled());
+                    ObjectId tableStyleId = GetOrCreateTableStyle(database, transaction, settings.Location, settings.Enabled);
                     var table = new Table();
                     table.SetDatabaseDefaults(database);
                     if (!tableStyleId.IsNull)
@@ -253,11 +253,11 @@ namespace App
                 bool clockwise = GetPolygonArea(vertices) < 0;
                 // Distance and coordinate format strings are resolved from the Width and Height
                 // settings respectively.
-                string distanceFormat = DrawingSettings.ResolveLabel(settings.Width());
-                string coordinateFormat = DrawingSettings.ResolveLabel(settings.Height());
+                string distanceFormat = DrawingSettings.ResolveLabel(settings.Width);
+                string coordinateFormat = DrawingSettings.ResolveLabel(settings.Height);
                 // showOffset and showReference each add one merged note row after the area row.
-                bool showOffset = StringExtensions.ContainsWithComparison(settings.Prefix(), ResourceStrings.VO(), StringComparison.OrdinalIgnoreCase);
-                bool showReference = TemplateCatalog.NormalizeProductCode(settings.Kind()) == ResourceStrings.VS();
+                bool showOffset = StringExtensions.ContainsWithComparison(settings.Prefix, ResourceStrings.VO(), StringComparison.OrdinalIgnoreCase);
+                bool showReference = TemplateCatalog.NormalizeProductCode(settings.Kind) == ResourceStrings.VS();
                 // The row layout is the title, the header, one row per vertex, totals, area, then
                 // the optional notes. For example, 10 vertices with only showReference give
                 // extraRows 3 and rowCount 15.
@@ -275,7 +275,7 @@ namespace App
                 {
                     BlockTableRecord space = GetCurrentLayoutBlock(database, transaction);
                     ObjectId textStyleId = LotTools.GetTextStyleId(database, transaction, ResourceStrings.GN());
-                    ObjectId tableStyleId = GetOrCreateTableStyle(database, transaction, settings.Location(), settings.Enabled());
+                    ObjectId tableStyleId = GetOrCreateTableStyle(database, transaction, settings.Location, settings.Enabled);
                     var table = new Table();
                     table.SetDatabaseDefaults(database);
                     if (!tableStyleId.IsNull)
@@ -290,7 +290,7 @@ namespace App
                     double[] columnRatios = {0.10, 0.13, 0.14, 0.19, 0.22, 0.22};
                     for (int column = 0; column < 6; column++)
                         table.Columns[column].Width = tableWidth * columnRatios[column];
-                    table.Cells[0, 0].TextString = ResourceStrings.un() + settings.Mode();
+                    table.Cells[0, 0].TextString = ResourceStrings.un() + settings.Mode;
                     string[] headers = {ResourceStrings.aBD(), ResourceStrings.FE(), ResourceStrings.aBd(), ResourceStrings.Le(), ResourceStrings.Ff(), ResourceStrings.FG()};
                     for (int column = 0; column < 6; column++)
                         table.Cells[1, column].TextString = headers[column];
@@ -305,7 +305,7 @@ namespace App
                         double angle = GetVertexAngle(previous, current, next, clockwise);
                         // Labels come from FormatSheetLabel for the index and the wrapped next
                         // index. The side column joins them with the cA string.
-                        string label = FormatSheetLabel(settings.Identifier(), settings.Reference(), index), nextLabel = FormatSheetLabel(settings.Identifier(), settings.Reference(), (index + 1) % count);
+                        string label = FormatSheetLabel(settings.Identifier, settings.Reference, index), nextLabel = FormatSheetLabel(settings.Identifier, settings.Reference, (index + 1) % count);
                         int row = index + 2;
                         table.Cells[row, 0].TextString = label;
                         table.Cells[row, 1].TextString = label + ResourceStrings.cA() + nextLabel;
@@ -328,7 +328,7 @@ namespace App
                     // The area row spans all six columns. When Enabled is set, it formats area /
                     // 10000, area and perimeter; otherwise it formats only area and perimeter.
                     table.MergeCells(CellRange.Create(table, areaRow, 0, areaRow, 5));
-                    table.Cells[areaRow, 0].TextString = settings.Enabled()
+                    table.Cells[areaRow, 0].TextString = settings.Enabled
                         ? string.Format(ResourceStrings.aBE(), area / 10000.0, area, perimeter.ToString(distanceFormat, System.Globalization.CultureInfo.InvariantCulture))
                         : string.Format(ResourceStrings.uP(), area, perimeter.ToString(distanceFormat, System.Globalization.CultureInfo.InvariantCulture));
                     // noteRow advances only after the reference note, so the offset note lands on
@@ -343,7 +343,7 @@ namespace App
                     if (showOffset)
                     {
                         table.MergeCells(CellRange.Create(table, noteRow, 0, noteRow, 5));
-                        table.Cells[noteRow, 0].TextString = string.Format(ResourceStrings.aBF(), settings.Offset(), settings.Spacing());
+                        table.Cells[noteRow, 0].TextString = string.Format(ResourceStrings.aBF(), settings.Offset, settings.Spacing);
                     }
                     // Row 0 gets 15% more height (at least 3.8) and 15% larger text (at most 2.0).
                     // Every cell is centered.
@@ -382,16 +382,16 @@ namespace App
             // exception is swallowed, returning 0 and discarding the uncommitted transaction.
             try
             {
-                double first = LotTools.ParseDouble(settings.Prompt(), 0.0),
-                    second = LotTools.ParseDouble(settings.Message(), 0.0),
+                double first = LotTools.ParseDouble(settings.Prompt, 0.0),
+                    second = LotTools.ParseDouble(settings.Message, 0.0),
                     sum = first + second,
-                    percent = LotTools.ParseDouble(settings.Hint(), 30.0);
+                    percent = LotTools.ParseDouble(settings.Hint, 30.0);
                 double share = total * percent / 100.0;
                 using (Transaction transaction = database.TransactionManager.StartTransaction())
                 {
                     BlockTableRecord space = GetCurrentLayoutBlock(database, transaction);
                     ObjectId textStyleId = LotTools.GetTextStyleId(database, transaction, ResourceStrings.GN());
-                    ObjectId tableStyleId = GetOrCreateTableStyle(database, transaction, settings.Location(), settings.Enabled());
+                    ObjectId tableStyleId = GetOrCreateTableStyle(database, transaction, settings.Location, settings.Enabled);
                     var table = new Table();
                     table.SetDatabaseDefaults(database);
                     if (!tableStyleId.IsNull)
@@ -415,7 +415,7 @@ namespace App
                     // percent into one string through the aBi format, in that argument order, with
                     // wG in the third column.
                     var tuples = new[] {
-                        (ResourceStrings.wA(), string.IsNullOrWhiteSpace(settings.Title()) ? ResourceStrings.wa() : settings.Title(), ResourceStrings.cA()),
+                        (ResourceStrings.wA(), string.IsNullOrWhiteSpace(settings.Title) ? ResourceStrings.wa() : settings.Title, ResourceStrings.cA()),
                         (ResourceStrings.wf(), total.ToString(ResourceStrings.jF(), System.Globalization.CultureInfo.InvariantCulture), ResourceStrings.wG()),
                         (ResourceStrings.wH(), first.ToString(ResourceStrings.jF(), System.Globalization.CultureInfo.InvariantCulture), ResourceStrings.wG()),
                         (ResourceStrings.aBh(), second.ToString(ResourceStrings.jF(), System.Globalization.CultureInfo.InvariantCulture), ResourceStrings.wG()),

@@ -29,14 +29,14 @@ namespace App
             {
                 // When Enabled() is true the format gets area/10000 and area, so 25000 yields 2.5
                 // and 25000; otherwise it gets only the raw area.
-                string areaText = settings.Enabled() ? string.Format(ResourceStrings.vL(), (area / 10000.0), area) : string.Format(ResourceStrings.vk(), area);
+                string areaText = settings.Enabled ? string.Format(ResourceStrings.vL(), (area / 10000.0), area) : string.Format(ResourceStrings.vk(), area);
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
                     BlockTableRecord space = GetCurrentLayoutBlock(db, tr);
                     ObjectId textStyleId = LotTools.GetTextStyleId(db, tr, ResourceStrings.GN());
                     // A null style id leaves the table on the database default style set just
                     // below.
-                    ObjectId tableStyleId = GetOrCreateTableStyle(db, tr, settings.Location(), settings.Enabled());
+                    ObjectId tableStyleId = GetOrCreateTableStyle(db, tr, settings.Location, settings.Enabled);
                     Table table = new Table();
                     table.SetDatabaseDefaults(db);
                     if (!tableStyleId.IsNull)
@@ -57,9 +57,9 @@ namespace App
                     table.Cells[1, 0].TextString = ResourceStrings.vm();
                     // A blank or whitespace-only description is replaced by a resource fallback
                     // text.
-                    table.Cells[1, 1].TextString = string.IsNullOrWhiteSpace(settings.Description()) ? ResourceStrings.vN() : settings.Description();
+                    table.Cells[1, 1].TextString = string.IsNullOrWhiteSpace(settings.Description) ? ResourceStrings.vN() : settings.Description;
                     table.Cells[2, 0].TextString = ResourceStrings.aBj();
-                    table.Cells[2, 1].TextString = settings.Footer();
+                    table.Cells[2, 1].TextString = settings.Footer;
                     table.Cells[3, 0].TextString = ResourceStrings.aBK();
                     table.Cells[3, 1].TextString = areaText;
                     // Every cell gets the same row height, text height and centring. The text
@@ -110,7 +110,7 @@ namespace App
                 {
                     BlockTableRecord space = GetCurrentLayoutBlock(db, tr);
                     ObjectId textStyleId = LotTools.GetTextStyleId(db, tr, ResourceStrings.GN());
-                    ObjectId tableStyleId = GetOrCreateTableStyle(db, tr, settings.Location(), settings.Enabled());
+                    ObjectId tableStyleId = GetOrCreateTableStyle(db, tr, settings.Location, settings.Enabled);
                     Table table = new Table();
                     table.SetDatabaseDefaults(db);
                     if (!tableStyleId.IsNull)
@@ -127,14 +127,14 @@ namespace App
                     table.Columns[1].Width = width * 0.72;
                     // A case-insensitive match of the theme against one resource string selects
                     // the alternate header and the alternate set of four row labels.
-                    bool useAltLabels = string.Equals(settings.Theme(), ResourceStrings.xm(), StringComparison.OrdinalIgnoreCase);
+                    bool useAltLabels = string.Equals(settings.Theme, ResourceStrings.xm(), StringComparison.OrdinalIgnoreCase);
                     table.Cells[0, 0].TextString = useAltLabels ? ResourceStrings.aBL() : ResourceStrings.aBk();
                     string[] labels = useAltLabels
                         ? new[] { ResourceStrings.bG(), ResourceStrings.ub(), ResourceStrings.jb(), ResourceStrings.uC() }
                         : new[] { ResourceStrings.aBl(), ResourceStrings.aBM(), ResourceStrings.aBm(), ResourceStrings.aBN() };
                     // The order here must match the label order above, because index i pairs
                     // labels[i] with values[i] in row i+1.
-                    string[] values = new[] { settings.Revision(), settings.Stamp(), settings.Creator(), settings.Notes() };
+                    string[] values = new[] { settings.Revision, settings.Stamp, settings.Creator, settings.Notes };
                     for (int i = 0; i < 4; i++)
                     {
                         table.Cells[i + 1, 0].TextString = labels[i];
@@ -176,10 +176,10 @@ namespace App
             {
                 // The config source depends on Visible(); both branches must provide the grid
                 // fields read below.
-                ConfigSflp config = settings.Visible() ? LotSplitHelper.LoadConfig().A() : StandardsManager.LoadConfig(settings.Enabled());
+                ConfigSflp config = settings.Visible ? LotSplitHelper.LoadConfig().A() : StandardsManager.LoadConfig(settings.Enabled);
                 // A null Path falls back to a resource key. The key is trimmed and upper-cased so
                 // the comparisons below ignore case and surrounding spaces.
-                string scaleKey = (settings.Path() ?? ResourceStrings.be()).Trim().ToUpperInvariant();
+                string scaleKey = (settings.Path ?? ResourceStrings.be()).Trim().ToUpperInvariant();
                 // Three recognised keys scale text heights by 0.82, 1.18 or 1.35; any other key
                 // keeps 1.0.
                 double factor = scaleKey == ResourceStrings.bF() ? 0.82 : scaleKey == ResourceStrings.bE() ? 1.18 : scaleKey == ResourceStrings.bd() ? 1.35 : 1.0;
@@ -205,7 +205,7 @@ namespace App
                 LotTools.ShowError(ResourceStrings.aBn() + ex.Message);
             }
 
-            if (settings.Visible())
+            if (settings.Visible)
             {
                 return;
             }
@@ -213,7 +213,7 @@ namespace App
             try
             {
                 // The out message is not read; only exceptions are reported.
-                ParcelCommands.A(settings.Anchor(), DrawingSettings.DefaultWidth(), settings.Identifier(), settings.Reference(), settings.Width(), out string message, settings.Template(), settings.Enabled());
+                ParcelCommands.A(settings.Anchor, DrawingSettings.DefaultWidth(), settings.Identifier, settings.Reference, settings.Width, out string message, settings.Template, settings.Enabled);
             }
             catch (Exception ex)
             {
@@ -229,8 +229,8 @@ namespace App
         {
             try
             {
-                ConfigSflp config = settings.Visible() ? LotSplitHelper.LoadConfig().A() : StandardsManager.LoadConfig(settings.Enabled());
-                string scaleKey = (settings.Path() ?? ResourceStrings.be()).Trim().ToUpperInvariant();
+                ConfigSflp config = settings.Visible ? LotSplitHelper.LoadConfig().A() : StandardsManager.LoadConfig(settings.Enabled);
+                string scaleKey = (settings.Path ?? ResourceStrings.be()).Trim().ToUpperInvariant();
                 double factor = scaleKey == ResourceStrings.bF() ? 0.82 : scaleKey == ResourceStrings.bE() ? 1.18 : scaleKey == ResourceStrings.bd() ? 1.35 : 1.0;
                 double periTextHeight = Math.Round(config.TamanoTextoGrillaPeriMm * factor, 2);
                 double ubiTextHeight = Math.Round(config.TamanoTextoGrillaUbiMm * factor, 2);

@@ -111,9 +111,9 @@ public static partial class TitleBlockDrawer
 		space.AppendEntity(stampLine);
 		tr.AddNewlyCreatedDBObject(stampLine, add: true);
 		double centerX = x + width / 2.0;
-		string title = TruncateText((settings.Suffix() ?? ResourceStrings.Nx()).ToUpperInvariant(), 48);
+		string title = TruncateText((settings.Suffix ?? ResourceStrings.Nx()).ToUpperInvariant(), 48);
 		AddText(db, space, tr, title, new Point3d(centerX, titleRowY + 3.0, 0.0), 2.4, 5, ResourceStrings.Gm(), textStyleId, TextHorizontalMode.TextCenter);
-		string subtitle = TruncateText((settings.Format() ?? ResourceStrings.Yt()).Trim().ToUpperInvariant(), 68);
+		string subtitle = TruncateText((settings.Format ?? ResourceStrings.Yt()).Trim().ToUpperInvariant(), 68);
 		// Smaller text for longer subtitles: more than 46 characters uses 1.65, 37 to 46 uses 1.85
 		// and anything shorter uses 2.1. A 40-character subtitle therefore gets 1.85.
 		double subtitleHeight = ((subtitle.Length > 46) ? 1.65 : ((subtitle.Length > 36) ? 1.85 : 2.1));
@@ -121,24 +121,24 @@ public static partial class TitleBlockDrawer
 		// The parts are joined with a separator, then spaces and hyphens are trimmed from both
 		// ends. An empty key or source therefore leaves no dangling separator at the start or end.
 		// Separators between parts are not trimmed.
-		string reference = $"{settings.Key()}{ResourceStrings.jC()}{settings.Alias()}{ResourceStrings.jC()}{settings.Source()}".Trim(' ', '-');
+		string reference = $"{settings.Key}{ResourceStrings.jC()}{settings.Alias}{ResourceStrings.jC()}{settings.Source}".Trim(' ', '-');
 		string product = TemplateCatalog.NormalizeProductCode(productCode);
 		// Picks one of four info-line layouts by the normalized product code. Any code that
 		// matches none of the three compared values gets the template-plus-description layout.
-		string infoLine = ((product == ResourceStrings.Vs()) ? (ResourceStrings.aBp() + settings.Template() + ResourceStrings.aBQ() + settings.Label() + ResourceStrings.XI() + settings.Unit()) : ((!(product == ResourceStrings.aad())) ? ((!(product == ResourceStrings.VT())) ? (ResourceStrings.aBp() + settings.Template() + ResourceStrings.aBr() + settings.Description()) : (ResourceStrings.aBR() + settings.Template() + ResourceStrings.aBq() + settings.Title())) : (ResourceStrings.aBp() + settings.Template() + ResourceStrings.XI() + settings.Label() + ResourceStrings.aBq() + settings.Title())));
+		string infoLine = ((product == ResourceStrings.Vs()) ? (ResourceStrings.aBp() + settings.Template + ResourceStrings.aBQ() + settings.Label + ResourceStrings.XI() + settings.Unit) : ((!(product == ResourceStrings.aad())) ? ((!(product == ResourceStrings.VT())) ? (ResourceStrings.aBp() + settings.Template + ResourceStrings.aBr() + settings.Description) : (ResourceStrings.aBR() + settings.Template + ResourceStrings.aBq() + settings.Title)) : (ResourceStrings.aBp() + settings.Template + ResourceStrings.XI() + settings.Label + ResourceStrings.aBq() + settings.Title)));
 		AddText(db, space, tr, TruncateText(infoLine, 64), new Point3d(x + 2.5, infoRowY + 6.2, 0.0), 1.75, 250, ResourceStrings.Gm(), textStyleId, TextHorizontalMode.TextLeft);
-		AddText(db, space, tr, TruncateText(ResourceStrings.aBS() + settings.Tag() + ResourceStrings.aBs() + reference, 64), new Point3d(x + 2.5, infoRowY + 1.8, 0.0), 1.7, 250, ResourceStrings.Gm(), textStyleId, TextHorizontalMode.TextLeft);
+		AddText(db, space, tr, TruncateText(ResourceStrings.aBS() + settings.Tag + ResourceStrings.aBs() + reference, 64), new Point3d(x + 2.5, infoRowY + 1.8, 0.0), 1.7, 250, ResourceStrings.Gm(), textStyleId, TextHorizontalMode.TextLeft);
 		// When the flag is set, the area is also shown divided by 10000 (for example, 25000
 		// becomes 2.5). Template frames print a fixed placeholder instead of numbers.
-		string areaText = (asTemplate ? ResourceStrings.aBU() : (settings.Enabled() ? string.Format(ResourceStrings.aBt(), area / 10000.0, area, perimeter) : string.Format(ResourceStrings.aBT(), area, perimeter)));
+		string areaText = (asTemplate ? ResourceStrings.aBU() : (settings.Enabled ? string.Format(ResourceStrings.aBt(), area / 10000.0, area, perimeter) : string.Format(ResourceStrings.aBT(), area, perimeter)));
 		string scaleText = (asTemplate ? ResourceStrings.aat() : string.Format(ResourceStrings.Yy(), DrawingSettings.DefaultWidth()));
 		// The date is formatted with a fixed culture, not the current one, and then upper-cased.
 		// The result is the same on every machine with that culture available.
 		string dateText = (asTemplate ? ResourceStrings.aau() : DateTime.Today.ToString(ResourceStrings.aBu(), new CultureInfo(ResourceStrings.VV())).ToUpperInvariant());
-		string owner = (string.IsNullOrWhiteSpace(settings.Owner()) ? ResourceStrings.aaW() : settings.Owner());
+		string owner = (string.IsNullOrWhiteSpace(settings.Owner) ? ResourceStrings.aaW() : settings.Owner);
 		AddText(db, space, tr, TruncateText(areaText, 54), new Point3d(x + 2.5, footerRowY + 5.2, 0.0), 1.75, 112, ResourceStrings.Gm(), textStyleId, TextHorizontalMode.TextLeft);
-		AddText(db, space, tr, TruncateText(ResourceStrings.aaR() + settings.Mode() + ResourceStrings.aBV() + scaleText + ResourceStrings.aBv() + owner, 58), new Point3d(x + 2.5, y + 6.0, 0.0), 1.55, 250, ResourceStrings.Gm(), textStyleId, TextHorizontalMode.TextLeft);
-		AddText(db, space, tr, TruncateText(ResourceStrings.aBW() + settings.Caption() + ResourceStrings.aBw() + dateText, 58), new Point3d(x + 2.5, y + 2.0, 0.0), 1.45, 8, ResourceStrings.Gm(), textStyleId, TextHorizontalMode.TextLeft);
+		AddText(db, space, tr, TruncateText(ResourceStrings.aaR() + settings.Mode + ResourceStrings.aBV() + scaleText + ResourceStrings.aBv() + owner, 58), new Point3d(x + 2.5, y + 6.0, 0.0), 1.55, 250, ResourceStrings.Gm(), textStyleId, TextHorizontalMode.TextLeft);
+		AddText(db, space, tr, TruncateText(ResourceStrings.aBW() + settings.Caption + ResourceStrings.aBw() + dateText, 58), new Point3d(x + 2.5, y + 2.0, 0.0), 1.45, 8, ResourceStrings.Gm(), textStyleId, TextHorizontalMode.TextLeft);
 		// The product lookup result is dereferenced directly, so the code must resolve to a known
 		// product.
 		string productLabel = TemplateCatalog.FindProductByCode(product).B();
@@ -325,31 +325,31 @@ public static partial class TitleBlockDrawer
 	{
 		return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
 		{
-			[ResourceStrings.Bc()] = settings.Tag(),
-			[ResourceStrings.YS()] = settings.Tag(),
-			[ResourceStrings.JG()] = settings.Template(),
-			[ResourceStrings.Ys()] = settings.Template(),
-			[ResourceStrings.YU()] = settings.Format(),
-			[ResourceStrings.Bf()] = settings.Format(),
-			[ResourceStrings.Yu()] = settings.Suffix(),
-			[ResourceStrings.Qg()] = settings.Key(),
-			[ResourceStrings.QG()] = settings.Alias(),
-			[ResourceStrings.Qf()] = settings.Source(),
-			[ResourceStrings.QO()] = settings.Category(),
-			[ResourceStrings.YW()] = settings.Category(),
-			[ResourceStrings.Jh()] = settings.Label(),
-			[ResourceStrings.Yw()] = settings.Label(),
-			[ResourceStrings.Jg()] = settings.Label(),
-			[ResourceStrings.pR()] = settings.Description(),
-			[ResourceStrings.Yx()] = settings.Mode(),
+			[ResourceStrings.Bc()] = settings.Tag,
+			[ResourceStrings.YS()] = settings.Tag,
+			[ResourceStrings.JG()] = settings.Template,
+			[ResourceStrings.Ys()] = settings.Template,
+			[ResourceStrings.YU()] = settings.Format,
+			[ResourceStrings.Bf()] = settings.Format,
+			[ResourceStrings.Yu()] = settings.Suffix,
+			[ResourceStrings.Qg()] = settings.Key,
+			[ResourceStrings.QG()] = settings.Alias,
+			[ResourceStrings.Qf()] = settings.Source,
+			[ResourceStrings.QO()] = settings.Category,
+			[ResourceStrings.YW()] = settings.Category,
+			[ResourceStrings.Jh()] = settings.Label,
+			[ResourceStrings.Yw()] = settings.Label,
+			[ResourceStrings.Jg()] = settings.Label,
+			[ResourceStrings.pR()] = settings.Description,
+			[ResourceStrings.Yx()] = settings.Mode,
 			[ResourceStrings.BC()] = string.Format(ResourceStrings.Yy(), DrawingSettings.DefaultWidth()),
 			[ResourceStrings.aBX()] = string.Format(ResourceStrings.Yy(), DrawingSettings.DefaultWidth()),
 			[ResourceStrings.aBx()] = string.Format(ResourceStrings.Yy(), DrawingSettings.MaxLength()),
-			[ResourceStrings.YZ()] = settings.Owner(),
+			[ResourceStrings.YZ()] = settings.Owner,
 			[ResourceStrings.Yz()] = DateTime.Today.ToString(ResourceStrings.aBY(), CultureInfo.InvariantCulture),
-			[ResourceStrings.YX()] = (string.IsNullOrWhiteSpace(settings.Title()) ? ResourceStrings.wa() : settings.Title()),
-			[ResourceStrings.aBy()] = TemplateCatalog.FindProductByCode(settings.Kind()).B(),
-			[ResourceStrings.lm()] = (settings.Enabled() ? string.Format(ResourceStrings.vL(), area / 10000.0, area) : string.Format(ResourceStrings.vk(), area)),
+			[ResourceStrings.YX()] = (string.IsNullOrWhiteSpace(settings.Title) ? ResourceStrings.wa() : settings.Title),
+			[ResourceStrings.aBy()] = TemplateCatalog.FindProductByCode(settings.Kind).B(),
+			[ResourceStrings.lm()] = (settings.Enabled ? string.Format(ResourceStrings.vL(), area / 10000.0, area) : string.Format(ResourceStrings.vk(), area)),
 			[ResourceStrings.jD()] = string.Format(ResourceStrings.Wo(), scale)
 		};
 	}

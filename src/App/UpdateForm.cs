@@ -83,8 +83,8 @@ namespace App
             MinimizeBox = false;
             Size = new Size(560, 490);
 
-            BackColor = ThemeManager.PageBackground;
-            ForeColor = ThemeManager.TextColor;
+            BackColor = ThemeManager.PageBackground();
+            ForeColor = ThemeManager.TextColor();
 
             BuildLayout();
             ThemeManager.RegisterForm(this, ApplyTheme);
@@ -105,7 +105,7 @@ namespace App
             {
                 Dock = DockStyle.Top,
                 Height = 72,
-                BackColor = ThemeManager.SidebarBackground,
+                BackColor = ThemeManager.SidebarBackground(),
                 Padding = new Padding(14, 10, 14, 8)
             };
 
@@ -115,7 +115,7 @@ namespace App
                 Dock = DockStyle.Top,
                 Height = 26,
                 Font = ThemeManager.TitleFont,
-                ForeColor = ThemeManager.TextColor,
+                ForeColor = ThemeManager.TextColor(),
                 TextAlign = ContentAlignment.MiddleLeft
             };
 
@@ -125,7 +125,7 @@ namespace App
                 Dock = DockStyle.Top,
                 Height = 22,
                 Font = ThemeManager.BodyFont,
-                ForeColor = ThemeManager.AccentLight,
+                ForeColor = ThemeManager.AccentLight(),
                 TextAlign = ContentAlignment.MiddleLeft
             };
 
@@ -133,7 +133,7 @@ namespace App
             {
                 Dock = DockStyle.Bottom,
                 Height = 3,
-                BackColor = ThemeManager.AccentLight
+                BackColor = ThemeManager.AccentLight()
             };
 
             // Because of the reverse docking order, panel1 takes the bottom edge first, then
@@ -151,7 +151,7 @@ namespace App
             {
                 Dock = DockStyle.Bottom,
                 Height = 56,
-                BackColor = ThemeManager.CardBackground,
+                BackColor = ThemeManager.CardBackground(),
                 Padding = new Padding(12, 8, 12, 8)
             };
             ThemeManager.SetControlRole(panel2, Resources.ResourceStrings.agj());
@@ -161,7 +161,7 @@ namespace App
                 Dock = DockStyle.Fill,
                 ColumnCount = 3,
                 RowCount = 1,
-                BackColor = ThemeManager.CardBackground
+                BackColor = ThemeManager.CardBackground()
             };
             // The three button columns share the bar's width 36/42/22, and their percentages add
             // up to 100.
@@ -170,10 +170,10 @@ namespace App
             tableLayoutPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 22F));
             tableLayoutPanel.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
 
-            checkButton = ThemeManager.CreateButton(Resources.ResourceStrings.arr(), ThemeManager.AccentColor, new System.Nullable<Color>(ThemeManager.AccentLight), false, 36);
+            checkButton = ThemeManager.CreateButton(Resources.ResourceStrings.arr(), ThemeManager.AccentColor(), new System.Nullable<Color>(ThemeManager.AccentLight()), false, 36);
             checkButton.Click += OnCheckClicked;
 
-            openButton = ThemeManager.CreateButton(Resources.ResourceStrings.arS(), ThemeManager.SuccessColor, new System.Nullable<Color>(ThemeManager.SuccessLightColor), false, 36);
+            openButton = ThemeManager.CreateButton(Resources.ResourceStrings.arS(), ThemeManager.SuccessColor(), new System.Nullable<Color>(ThemeManager.SuccessLightColor()), false, 36);
             // The open button stays disabled until a check succeeds. CheckForUpdatesAsync enables
             // it in both of its success branches.
             openButton.Enabled = false;
@@ -194,7 +194,7 @@ namespace App
             {
                 Dock = DockStyle.Fill,
                 AutoScroll = true,
-                BackColor = ThemeManager.PageBackground,
+                BackColor = ThemeManager.PageBackground(),
                 Padding = new Padding(12, 10, 12, 10)
             };
 
@@ -219,7 +219,7 @@ namespace App
                 Text = "Comprobando...",
                 Dock = DockStyle.Fill,
                 Font = ThemeManager.ButtonFont,
-                ForeColor = ThemeManager.AccentLight,
+                ForeColor = ThemeManager.AccentLight(),
                 TextAlign = ContentAlignment.MiddleLeft
             };
 
@@ -254,8 +254,8 @@ namespace App
                 ReadOnly = true,
                 ScrollBars = ScrollBars.Vertical,
                 Dock = DockStyle.Fill,
-                BackColor = ThemeManager.PageBackground,
-                ForeColor = ThemeManager.TextColor,
+                BackColor = ThemeManager.PageBackground(),
+                ForeColor = ThemeManager.TextColor(),
                 BorderStyle = BorderStyle.FixedSingle,
                 Font = ThemeManager.InputFont,
                 Text = "El repositorio de GitHub de automatizacion aun no esta configurado. Esta consulta esta lista para apuntar a tu repositorio oficial de TORRINOR."
@@ -283,8 +283,8 @@ namespace App
         {
             if (notesTextBox != null && !notesTextBox.IsDisposed)
             {
-                notesTextBox.BackColor = ThemeManager.PageBackground;
-                notesTextBox.ForeColor = ThemeManager.TextColor;
+                notesTextBox.BackColor = ThemeManager.PageBackground();
+                notesTextBox.ForeColor = ThemeManager.TextColor();
             }
         }
 
@@ -298,7 +298,7 @@ namespace App
             checkButton.Enabled = false;
             openButton.Enabled = false;
             statusLabel.Text = "Comprobando...";
-            statusLabel.ForeColor = ThemeManager.AccentLight;
+            statusLabel.ForeColor = ThemeManager.AccentLight();
 
             // Control returns to the UI thread here, because only the inner awaits use
             // ConfigureAwait(false).
@@ -316,7 +316,7 @@ namespace App
             if (aa == null || !aa.ShowBorder)
             {
                 statusLabel.Text = "Error";
-                statusLabel.ForeColor = ThemeManager.AmberColor;
+                statusLabel.ForeColor = ThemeManager.AmberColor();
                 latestVersionLabel.Text = "No se pudo contactar con GitHub";
                 detailLabel.Text = Resources.ResourceStrings.cA();
                 notesTextBox.Text = aa?.Author ?? "Revisa tu conexion a internet o verifica que el repositorio de GitHub este configurado.";
@@ -335,7 +335,7 @@ namespace App
             if (aa.ShowLabels)
             {
                 statusLabel.Text = "Actualizacion " + aa.Subtitle + " disponible";
-                statusLabel.ForeColor = ThemeManager.GreenColor;
+                statusLabel.ForeColor = ThemeManager.GreenColor();
 
                 openButton.Enabled = true;
                 CylavelRibbonBuilderService.ActualizarTextoVersion("Actualizar");
@@ -343,7 +343,7 @@ namespace App
             else
             {
                 statusLabel.Text = "Al dia";
-                statusLabel.ForeColor = ThemeManager.GreenColor;
+                statusLabel.ForeColor = ThemeManager.GreenColor();
 
                 // When the plug-in is up to date, the open button still points at downloadUrl, and
                 // its caption shows the installed version.
@@ -456,8 +456,8 @@ namespace App
                     ShowInTaskbar = false,
                     TopMost = true,
                     Size = new Size(420, 235),
-                    BackColor = ThemeManager.PageBackground,
-                    ForeColor = ThemeManager.TextColor
+                    BackColor = ThemeManager.PageBackground(),
+                    ForeColor = ThemeManager.TextColor()
                 };
 
                 // The window is placed 18 pixels inside the bottom-right corner of the primary
@@ -470,7 +470,7 @@ namespace App
                 var root = new Panel
                 {
                     Dock = DockStyle.Fill,
-                    BackColor = ThemeManager.PageBackground,
+                    BackColor = ThemeManager.PageBackground(),
                     Padding = new Padding(14, 10, 14, 10)
                 };
 
@@ -480,7 +480,7 @@ namespace App
                     Dock = DockStyle.Top,
                     Height = 24,
                     Font = ThemeManager.HeadingFont,
-                    ForeColor = ThemeManager.AccentLight,
+                    ForeColor = ThemeManager.AccentLight(),
                     TextAlign = ContentAlignment.MiddleLeft
                 };
 
@@ -491,7 +491,7 @@ namespace App
                         (string.IsNullOrWhiteSpace(resultado.Notes) ? Resources.ResourceStrings.arY() : resultado.Notes),
                     Dock = DockStyle.Fill,
                     Font = ThemeManager.BodyFont,
-                    ForeColor = ThemeManager.TextColor,
+                    ForeColor = ThemeManager.TextColor(),
                     TextAlign = ContentAlignment.TopLeft
                 };
 
@@ -501,13 +501,13 @@ namespace App
                     Height = 40,
                     ColumnCount = 2,
                     RowCount = 1,
-                    BackColor = ThemeManager.PageBackground
+                    BackColor = ThemeManager.PageBackground()
                 };
                 buttons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 58F));
                 buttons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 42F));
                 buttons.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
 
-                var openButton = ThemeManager.CreateButton(Resources.ResourceStrings.ary(), ThemeManager.SuccessColor, new System.Nullable<Color>(ThemeManager.SuccessLightColor), false, 34);
+                var openButton = ThemeManager.CreateButton(Resources.ResourceStrings.ary(), ThemeManager.SuccessColor(), new System.Nullable<Color>(ThemeManager.SuccessLightColor()), false, 34);
                 // Opening the download page also closes the popup. Either button closing the form
                 // leaves _formularioActualizacion pointing at a disposed form, which the
                 // IsDisposed checks above treat as no popup.
@@ -517,7 +517,7 @@ namespace App
                     form.Close();
                 };
 
-                var laterButton = ThemeManager.CreateButton(Resources.ResourceStrings.arZ(), ThemeManager.ButtonBackground, new System.Nullable<Color>(ThemeManager.DividerColor), false, 34);
+                var laterButton = ThemeManager.CreateButton(Resources.ResourceStrings.arZ(), ThemeManager.ButtonBackground(), new System.Nullable<Color>(ThemeManager.DividerColor()), false, 34);
                 laterButton.Click += delegate
                 {
                     form.Close();

@@ -51,8 +51,8 @@ namespace App
             MaximizeBox = false;
             MinimizeBox = false;
             Size = new Size(620, 470);
-            BackColor = ThemeManager.PageBackground;
-            ForeColor = ThemeManager.TextColor;
+            BackColor = ThemeManager.PageBackground();
+            ForeColor = ThemeManager.TextColor();
             BuildLayout();
             ThemeManager.RegisterForm(this, null);
             PopulateList(PickerKey);
@@ -62,10 +62,10 @@ namespace App
 
         private void BuildLayout()
         {
-            var header = new Panel { Dock = DockStyle.Top, Height = 56, BackColor = ThemeManager.SidebarBackground, Padding = new Padding(12, 8, 12, 6) };
-            var lblTitle = new Label { Text = ResourceStrings.PatternPickerHeader, Dock = DockStyle.Top, Height = 22, Font = ThemeManager.TitleFont, ForeColor = ThemeManager.TextColor };
-            var lblCount = new Label { Text = string.Format(ResourceStrings.PatternCountFormat, allPatterns.Count), Dock = DockStyle.Top, Height = 18, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.AccentLight };
-            var accent = new Panel { Dock = DockStyle.Bottom, Height = 2, BackColor = ThemeManager.AccentLight };
+            var header = new Panel { Dock = DockStyle.Top, Height = 56, BackColor = ThemeManager.SidebarBackground(), Padding = new Padding(12, 8, 12, 6) };
+            var lblTitle = new Label { Text = ResourceStrings.PatternPickerHeader, Dock = DockStyle.Top, Height = 22, Font = ThemeManager.TitleFont, ForeColor = ThemeManager.TextColor() };
+            var lblCount = new Label { Text = string.Format(ResourceStrings.PatternCountFormat, allPatterns.Count), Dock = DockStyle.Top, Height = 18, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.AccentLight() };
+            var accent = new Panel { Dock = DockStyle.Bottom, Height = 2, BackColor = ThemeManager.AccentLight() };
             // Docked controls are laid out from the last added to the first, so the title added
             // second ends up above the count.
             header.Controls.Add(lblCount);
@@ -76,13 +76,13 @@ namespace App
             header.Controls.Add(accent);
             ThemeManager.SetControlRole(header, ResourceStrings.HeaderRole);
 
-            var bottom = new Panel { Dock = DockStyle.Bottom, Height = 54, BackColor = ThemeManager.CardBackground, Padding = new Padding(12, 8, 12, 8) };
+            var bottom = new Panel { Dock = DockStyle.Bottom, Height = 54, BackColor = ThemeManager.CardBackground(), Padding = new Padding(12, 8, 12, 8) };
             var btnCancel = ThemeManager.CreateButton(ResourceStrings.Cancel, ThemeManager.DangerColor, ThemeManager.DangerHoverColor, false, 36);
             btnCancel.Dock = DockStyle.Right;
             btnCancel.Width = 110;
             btnCancel.Click += OnCancelClick;
-            var btnGap = new Panel { Dock = DockStyle.Right, Width = 8, BackColor = ThemeManager.CardBackground };
-            var btnApply = ThemeManager.CreateButton(ResourceStrings.ApplyPattern, ThemeManager.SuccessColor, ThemeManager.SuccessLightColor, true, 36);
+            var btnGap = new Panel { Dock = DockStyle.Right, Width = 8, BackColor = ThemeManager.CardBackground() };
+            var btnApply = ThemeManager.CreateButton(ResourceStrings.ApplyPattern, ThemeManager.SuccessColor(), ThemeManager.SuccessLightColor(), true, 36);
             btnApply.Dock = DockStyle.Right;
             btnApply.Width = 150;
             btnApply.Click += OnApplyClick;
@@ -95,13 +95,13 @@ namespace App
             bottom.Controls.Add(btnGap);
             bottom.Controls.Add(btnApply);
 
-            var main = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = ThemeManager.PageBackground, Padding = new Padding(10, 8, 10, 8) };
+            var main = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, BackColor = ThemeManager.PageBackground(), Padding = new Padding(10, 8, 10, 8) };
             main.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 52));
             main.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 48));
             main.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
 
-            var left = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.PageBackground, Padding = new Padding(0, 0, 8, 0) };
-            var searchRow = new Panel { Dock = DockStyle.Top, Height = 36, BackColor = ThemeManager.PageBackground };
+            var left = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.PageBackground(), Padding = new Padding(0, 0, 8, 0) };
+            var searchRow = new Panel { Dock = DockStyle.Top, Height = 36, BackColor = ThemeManager.PageBackground() };
 
             searchBox = ThemeManager.CreateTextBox(ResourceStrings.EmptyText(), false);
             Utilities.AttachCueBanner(searchBox, ResourceStrings.SearchHint);
@@ -110,7 +110,7 @@ namespace App
 
             // IntegralHeight is off so the list fills its docked area exactly instead of snapping
             // to whole rows.
-            patternList = new ListBox { Dock = DockStyle.Fill, BackColor = ThemeManager.InputBackground, ForeColor = ThemeManager.TextColor, BorderStyle = BorderStyle.FixedSingle, Font = ThemeManager.InputFont, IntegralHeight = false };
+            patternList = new ListBox { Dock = DockStyle.Fill, BackColor = ThemeManager.InputBackground(), ForeColor = ThemeManager.TextColor(), BorderStyle = BorderStyle.FixedSingle, Font = ThemeManager.InputFont, IntegralHeight = false };
             patternList.SelectedIndexChanged += OnSelectionChanged;
             patternList.DoubleClick += OnListDoubleClick;
 
@@ -119,9 +119,9 @@ namespace App
             left.Controls.Add(patternList);
             left.Controls.Add(searchRow);
 
-            var right = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.CardBackground, Padding = new Padding(12) };
-            nameLabel = new Label { Text = PickerKey, Dock = DockStyle.Top, Height = 28, Font = ThemeManager.TitleFont, ForeColor = ThemeManager.AccentLight, TextAlign = ContentAlignment.MiddleCenter };
-            descriptionLabel = new Label { Text = ResourceStrings.EmptyText(), Dock = DockStyle.Bottom, Height = 46, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.MutedTextColor, TextAlign = ContentAlignment.MiddleCenter };
+            var right = new Panel { Dock = DockStyle.Fill, BackColor = ThemeManager.CardBackground(), Padding = new Padding(12) };
+            nameLabel = new Label { Text = PickerKey, Dock = DockStyle.Top, Height = 28, Font = ThemeManager.TitleFont, ForeColor = ThemeManager.AccentLight(), TextAlign = ContentAlignment.MiddleCenter };
+            descriptionLabel = new Label { Text = ResourceStrings.EmptyText(), Dock = DockStyle.Bottom, Height = 46, Font = ThemeManager.BodyFont, ForeColor = ThemeManager.MutedTextColor(), TextAlign = ContentAlignment.MiddleCenter };
             previewPanel = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Margin = new Padding(8) };
             previewPanel.Paint += OnPreviewPaint;
 
@@ -323,7 +323,7 @@ namespace App
                 // Clipping is reset first because the 2 px border straddles the area's edge and
                 // half of it would otherwise be cut off.
                 g.ResetClip();
-                using (var border = new Pen(ThemeManager.AccentColor, 2f))
+                using (var border = new Pen(ThemeManager.AccentColor(), 2f))
                 {
                     g.DrawRectangle(border, area);
                 }
