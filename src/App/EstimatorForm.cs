@@ -18,6 +18,7 @@ using System.Windows.Forms;
 using CadTools;
 using Resources;
 
+using Hemisphere = CadTools.ViewMode;
 namespace App
 {
     public sealed class EstimatorForm : Form
@@ -289,7 +290,7 @@ namespace App
             // can map the selected index straight back into that array.
             foreach (Reading reading in GeoImporter.KnownDatums)
             {
-                datumComboBox.Items.Add(reading.Name());
+                datumComboBox.Items.Add(reading.Name);
             }
             datumComboBox.SelectedIndex = 0;
             datumComboBox.SelectedIndexChanged += OnDatumChanged;
@@ -436,9 +437,9 @@ namespace App
             suppressEvents = true;
             try
             {
-                datumNotesLabel.Text = datum.Notes() ?? ResourceStrings.C();
+                datumNotesLabel.Text = datum.Notes ?? ResourceStrings.C();
 
-                bool editable = datum.IsActive();
+                bool editable = datum.IsActive;
                 bool readOnly;
                 // The chained assignments give every shift, rotation and scale box the same
                 // ReadOnly value, !editable. The boxes are editable only when the datum reports
@@ -455,13 +456,13 @@ namespace App
                     // The shift values and the rotation/scale values use two different resource
                     // format strings, always with invariant culture so the decimal separator does
                     // not depend on the machine.
-                    shiftXTextBox.Text = datum.Width().ToString(ResourceStrings.aJX(), CultureInfo.InvariantCulture);
-                    shiftYTextBox.Text = datum.Height().ToString(ResourceStrings.aJX(), CultureInfo.InvariantCulture);
-                    shiftZTextBox.Text = datum.Depth().ToString(ResourceStrings.aJX(), CultureInfo.InvariantCulture);
-                    rotationXTextBox.Text = datum.Weight().ToString(ResourceStrings.aJx(), CultureInfo.InvariantCulture);
-                    rotationYTextBox.Text = datum.Cost().ToString(ResourceStrings.aJx(), CultureInfo.InvariantCulture);
-                    rotationZTextBox.Text = datum.Rate().ToString(ResourceStrings.aJx(), CultureInfo.InvariantCulture);
-                    scaleTextBox.Text = datum.Margin().ToString(ResourceStrings.aJx(), CultureInfo.InvariantCulture);
+                    shiftXTextBox.Text = datum.Width.ToString(ResourceStrings.aJX(), CultureInfo.InvariantCulture);
+                    shiftYTextBox.Text = datum.Height.ToString(ResourceStrings.aJX(), CultureInfo.InvariantCulture);
+                    shiftZTextBox.Text = datum.Depth.ToString(ResourceStrings.aJX(), CultureInfo.InvariantCulture);
+                    rotationXTextBox.Text = datum.Weight.ToString(ResourceStrings.aJx(), CultureInfo.InvariantCulture);
+                    rotationYTextBox.Text = datum.Cost.ToString(ResourceStrings.aJx(), CultureInfo.InvariantCulture);
+                    rotationZTextBox.Text = datum.Rate.ToString(ResourceStrings.aJx(), CultureInfo.InvariantCulture);
+                    scaleTextBox.Text = datum.Margin.ToString(ResourceStrings.aJx(), CultureInfo.InvariantCulture);
                 }
             }
             finally
@@ -497,7 +498,7 @@ namespace App
                 // and no repaint would happen until it returns.
                 fileInfoLabel.Refresh();
                 importResult = GeoImporter.ImportFile(dialog.FileName);
-                fileInfoLabel.Text = importResult.Filter();
+                fileInfoLabel.Text = importResult.Filter;
 
                 // Suppression stops the system and zone handlers from mirroring or previewing
                 // while four combo boxes are set in a row. UpdatePreview runs once after the flag
@@ -505,21 +506,21 @@ namespace App
                 suppressEvents = true;
                 try
                 {
-                    if (importResult.Mode().HasValue)
+                    if (importResult.Mode.HasValue)
                     {
                         // The hemisphere found in the file becomes the source and the opposite one
                         // becomes the target. For example, North gives source index 0 and target
                         // index 1.
-                        sourceSystemComboBox.SelectedIndex = importResult.Mode() == Hemisphere.North ? 0 : 1;
-                        targetSystemComboBox.SelectedIndex = importResult.Mode() == Hemisphere.North ? 1 : 0;
+                        sourceSystemComboBox.SelectedIndex = importResult.Mode == Hemisphere.North ? 0 : 1;
+                        targetSystemComboBox.SelectedIndex = importResult.Mode == Hemisphere.North ? 1 : 0;
                     }
 
-                    if (importResult.Limit().HasValue)
+                    if (importResult.Limit.HasValue)
                     {
                         // Both zone boxes get the same zone, matched on the imported Limit value
                         // and IsVisible flag. If nothing matches (-1), both zone selections stay
                         // as they were.
-                        int zoneIndex = FindZoneIndex(importResult.Limit().Value, importResult.IsVisible());
+                        int zoneIndex = FindZoneIndex(importResult.Limit.Value, importResult.IsVisible);
                         if (zoneIndex >= 0)
                         {
                             sourceZoneComboBox.SelectedIndex = zoneIndex;
@@ -566,34 +567,34 @@ namespace App
             Preferences preferences = new Preferences();
             // Trim removes stray spaces around a typed or pasted path before it reaches the
             // converter.
-            preferences.Label(includeFile ? filePathTextBox.Text.Trim() : ResourceStrings.C());
+            preferences.Label = includeFile ? filePathTextBox.Text.Trim() : ResourceStrings.C();
             // Combo index 0 maps to North and every other index maps to South, for both the source
             // and the target system.
-            preferences.PrimaryMode(sourceSystemComboBox.SelectedIndex == 0 ? Hemisphere.North : Hemisphere.South);
+            preferences.PrimaryMode = sourceSystemComboBox.SelectedIndex == 0 ? Hemisphere.North : Hemisphere.South;
             // Item2 is the zone's Eps value and Item3 its Cs2011 flag. The clamped indexes above
             // keep an unselected zone box (-1) on entry 0.
-            preferences.Size(source.Item2);
-            preferences.Enabled(source.Item3);
+            preferences.Size = source.Item2;
+            preferences.Enabled = source.Item3;
             // The == true comparison makes a null importResult count as false.
-            preferences.IsHidden(includeFile && importResult?.IsSorted() == true);
-            preferences.SecondaryMode(targetSystemComboBox.SelectedIndex == 0 ? Hemisphere.North : Hemisphere.South);
-            preferences.Priority(target.Item2);
-            preferences.IsPinned(target.Item3);
-            preferences.Anchor(datum.Origin());
-            preferences.Tooltip(datum.Code() + ResourceStrings.Ks() + datum.Unit() + ResourceStrings.KT());
+            preferences.IsHidden = includeFile && importResult?.IsSorted == true;
+            preferences.SecondaryMode = targetSystemComboBox.SelectedIndex == 0 ? Hemisphere.North : Hemisphere.South;
+            preferences.Priority = target.Item2;
+            preferences.IsPinned = target.Item3;
+            preferences.Anchor = datum.Origin;
+            preferences.Tooltip = datum.Code + ResourceStrings.Ks() + datum.Unit + ResourceStrings.KT();
             // Unparsable shift text falls back to the datum's stored value, while the rotation and
             // scale boxes fall back to 0.0. The seven boxes map in order to X, Y, Z, Scale,
             // Opacity, Spacing and Tilt.
-            preferences.X(LotTools.ParseDouble(shiftXTextBox.Text, datum.Width()));
-            preferences.Y(LotTools.ParseDouble(shiftYTextBox.Text, datum.Height()));
-            preferences.Z(LotTools.ParseDouble(shiftZTextBox.Text, datum.Depth()));
-            preferences.Scale(LotTools.ParseDouble(rotationXTextBox.Text, 0.0));
-            preferences.Opacity(LotTools.ParseDouble(rotationYTextBox.Text, 0.0));
-            preferences.Spacing(LotTools.ParseDouble(rotationZTextBox.Text, 0.0));
-            preferences.Tilt(LotTools.ParseDouble(scaleTextBox.Text, 0.0));
-            preferences.Layer((short)4);
-            preferences.IsExpanded(firstOptionCheckBox.Checked);
-            preferences.IsReadOnly(secondOptionCheckBox.Checked);
+            preferences.X = LotTools.ParseDouble(shiftXTextBox.Text, datum.Width);
+            preferences.Y = LotTools.ParseDouble(shiftYTextBox.Text, datum.Height);
+            preferences.Z = LotTools.ParseDouble(shiftZTextBox.Text, datum.Depth);
+            preferences.Scale = LotTools.ParseDouble(rotationXTextBox.Text, 0.0);
+            preferences.Opacity = LotTools.ParseDouble(rotationYTextBox.Text, 0.0);
+            preferences.Spacing = LotTools.ParseDouble(rotationZTextBox.Text, 0.0);
+            preferences.Tilt = LotTools.ParseDouble(scaleTextBox.Text, 0.0);
+            preferences.Layer = (short)4;
+            preferences.IsExpanded = firstOptionCheckBox.Checked;
+            preferences.IsReadOnly = secondOptionCheckBox.Checked;
             return preferences;
         }
 
@@ -615,8 +616,8 @@ namespace App
                 // and otherwise a fixed point chosen by the source Eps value. For example, Eps 17
                 // samples (775500, 9207500), Eps 18 samples (278500, 8667000) and any other value
                 // samples (230000, 8185000).
-                double sourceX = (imported != null && imported.MinValue().HasValue && !imported.IsSorted()) ? imported.MinValue().Value : ((preferences.Size() == 17) ? 775500.0 : ((preferences.Size() == 18) ? 278500.0 : 230000.0));
-                double sourceY = (imported != null && imported.MaxValue().HasValue && !imported.IsSorted()) ? imported.MaxValue().Value : ((preferences.Size() == 17) ? 9.2075E+06 : ((preferences.Size() == 18) ? 8667000.0 : 8185000.0));
+                double sourceX = (imported != null && imported.MinValue.HasValue && !imported.IsSorted) ? imported.MinValue.Value : ((preferences.Size == 17) ? 775500.0 : ((preferences.Size == 18) ? 278500.0 : 230000.0));
+                double sourceY = (imported != null && imported.MaxValue.HasValue && !imported.IsSorted) ? imported.MaxValue.Value : ((preferences.Size == 17) ? 9.2075E+06 : ((preferences.Size == 18) ? 8667000.0 : 8185000.0));
                 (double X, double Y) converted = GeoImporter.ConvertPoint(sourceX, sourceY, preferences);
                 double convertedX = converted.X;
                 double convertedY = converted.Y;
@@ -624,8 +625,8 @@ namespace App
                 // of 775620.5 from 775500 appears as a deltaX of 120.5.
                 double deltaX = convertedX - sourceX;
                 double deltaY = convertedY - sourceY;
-                string direction = ((preferences.PrimaryMode() == Hemisphere.North) ? ResourceStrings.IP() : ResourceStrings.Iu()) + ResourceStrings.aJz() + ((preferences.SecondaryMode() == Hemisphere.North) ? ResourceStrings.IP() : ResourceStrings.Iu());
-                previewLabel.Text = string.Format(ResourceStrings.ajA(), preferences.Tooltip(), direction, deltaX, deltaY);
+                string direction = ((preferences.PrimaryMode == Hemisphere.North) ? ResourceStrings.IP() : ResourceStrings.Iu()) + ResourceStrings.aJz() + ((preferences.SecondaryMode == Hemisphere.North) ? ResourceStrings.IP() : ResourceStrings.Iu());
+                previewLabel.Text = string.Format(ResourceStrings.ajA(), preferences.Tooltip, direction, deltaX, deltaY);
             }
             catch
             {
@@ -654,10 +655,10 @@ namespace App
             // The export format passed also differs between the two cases.
             InfoDialog.Show(success ? ResourceStrings.ajC() : ResourceStrings.gf(), Path.GetFileName(filePathTextBox.Text), message, success ? new (string, string)[4]
             {
-                (ResourceStrings.ajc(), preferences.Tooltip()),
-                (ResourceStrings.ajD(), ((preferences.PrimaryMode() == Hemisphere.North) ? ResourceStrings.IP() : ResourceStrings.Iu()) + ResourceStrings.aJz() + ((preferences.SecondaryMode() == Hemisphere.North) ? ResourceStrings.IP() : ResourceStrings.Iu())),
-                (ResourceStrings.ajd(), string.Format(ResourceStrings.ajE(), marker.Index())),
-                (ResourceStrings.aje(), marker.Text())
+                (ResourceStrings.ajc(), preferences.Tooltip),
+                (ResourceStrings.ajD(), ((preferences.PrimaryMode == Hemisphere.North) ? ResourceStrings.IP() : ResourceStrings.Iu()) + ResourceStrings.aJz() + ((preferences.SecondaryMode == Hemisphere.North) ? ResourceStrings.IP() : ResourceStrings.Iu())),
+                (ResourceStrings.ajd(), string.Format(ResourceStrings.ajE(), marker.Index)),
+                (ResourceStrings.aje(), marker.Text)
             } : null, success ? ExportFormat.Text : ExportFormat.Json);
         }
 
@@ -677,10 +678,10 @@ namespace App
                 // case-insensitively. Otherwise a failure closes silently.
                 if (success || (!string.IsNullOrWhiteSpace(message) && !StringExtensions.ContainsWithComparison(message, ResourceStrings.ajF(), StringComparison.OrdinalIgnoreCase)))
                 {
-                    InfoDialog.Show(success ? ResourceStrings.ajf() : ResourceStrings.gf(), preferences.Tooltip(), message, success ? new (string, string)[2]
+                    InfoDialog.Show(success ? ResourceStrings.ajf() : ResourceStrings.gf(), preferences.Tooltip, message, success ? new (string, string)[2]
                     {
-                        (ResourceStrings.ajG(), string.Format(ResourceStrings.ajE(), marker.Index())),
-                        (ResourceStrings.aje(), marker.Text())
+                        (ResourceStrings.ajG(), string.Format(ResourceStrings.ajE(), marker.Index)),
+                        (ResourceStrings.aje(), marker.Text)
                     } : null, success ? ExportFormat.Text : ExportFormat.Json);
                 }
             }

@@ -1861,7 +1861,7 @@ public static partial class ParcelCommands
                     BlockTableRecord modelSpace = (BlockTableRecord)tr.GetObject(
                         SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
                     ObjectId textStyleId = StandardsManager.EnsureTextStyle(db, tr, config.EstiloDistancias, config.FuenteDistancias, false, false);
-                    ObjectId tableStyleId = TitleBlockDrawer.GetOrCreateTableStyle(db, tr, config.EstiloTablaPersonalizado, StandardsManager.IsMetric());
+                    ObjectId tableStyleId = TitleBlockDrawer.GetOrCreateTableStyle(db, tr, config.EstiloTablaPersonalizado, StandardsManager.IsMetric);
 
                     Table table = new Table();
                     table.SetDatabaseDefaults(db);

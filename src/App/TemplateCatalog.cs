@@ -657,10 +657,10 @@ namespace App
         /// </summary>
         public static string ResolveTemplateCode(PageSettings ajustes)
         {
-            if (StringExtensions.ContainsWithComparison(ajustes.Prefix() ?? ResourceStrings.C(), ResourceStrings.VO(), StringComparison.OrdinalIgnoreCase))
+            if (StringExtensions.ContainsWithComparison(ajustes.Prefix ?? ResourceStrings.C(), ResourceStrings.VO(), StringComparison.OrdinalIgnoreCase))
                 return ResourceStrings.Vo();
 
-            return FindProductByCode(ajustes.Kind()).GetMembretesFolder();
+            return FindProductByCode(ajustes.Kind).GetMembretesFolder();
         }
 
         /// <summary>

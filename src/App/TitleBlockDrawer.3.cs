@@ -207,8 +207,8 @@ namespace App
 			// The page settings give the product code, the sheet size and the flag passed to
 			// GetPaperDimensions2 and ConfigurePlotSettings, so paper size and plot setup come
 			// from the same values.
-			string productCode = TemplateCatalog.NormalizeProductCode(layout.Kind());
-			var (pageWidth, pageHeight) = GetPaperDimensions2(layout.Path(), layout.Autoscale());
+			string productCode = TemplateCatalog.NormalizeProductCode(layout.Kind);
+			var (pageWidth, pageHeight) = GetPaperDimensions2(layout.Path, layout.Autoscale);
 			// Making the new layout current before the second transaction means
 			// GetCurrentLayoutBlock is called with the new layout current. The plot settings are
 			// committed in their own transaction first.
@@ -216,7 +216,7 @@ namespace App
 			layoutManager.CurrentLayout = layoutName;
 			using (Transaction transaction = database.TransactionManager.StartTransaction())
 			{
-				ConfigurePlotSettings((Layout)transaction.GetObject(pLayoutId, OpenMode.ForWrite), layout.Path(), layout.Autoscale());
+				ConfigurePlotSettings((Layout)transaction.GetObject(pLayoutId, OpenMode.ForWrite), layout.Path, layout.Autoscale);
 				transaction.Commit();
 			}
 			ObjectId viewportId;
@@ -247,15 +247,15 @@ namespace App
 				// A nonzero Tolerance value is applied as a rotation to both the main viewport and
 				// the north arrow block, so the arrow turns with the view. Values within 1E-06 of
 				// zero skip both.
-				if (Math.Abs(layout.Tolerance()) > 1E-06)
+				if (Math.Abs(layout.Tolerance) > 1E-06)
 				{
 					if (!viewportId.IsNull && transaction2.GetObject(viewportId, OpenMode.ForWrite) is Viewport viewport2)
 					{
-						TORRINOR.VinculoNorteGrilla.AplicarGiroManteniendoEncuadre(viewport2, layout.Tolerance(), legacyCenter);
+						TORRINOR.VinculoNorteGrilla.AplicarGiroManteniendoEncuadre(viewport2, layout.Tolerance, legacyCenter);
 					}
 					if (!northArrowId.IsNull && transaction2.GetObject(northArrowId, OpenMode.ForWrite) is BlockReference blockReference)
 					{
-						blockReference.Rotation = layout.Tolerance();
+						blockReference.Rotation = layout.Tolerance;
 					}
 				}
 				// The new main and locator viewport ids are handed to DrawingSettings before the
@@ -267,7 +267,7 @@ namespace App
 			LinkNorthArrows(database, layout, northArrowId);
 			// The detail table needs the Highlighted flag and at least one of revision, stamp,
 			// creator or notes to be non-blank.
-			bool showDetail = layout.Highlighted() && (!string.IsNullOrWhiteSpace(layout.Revision()) || !string.IsNullOrWhiteSpace(layout.Stamp()) || !string.IsNullOrWhiteSpace(layout.Creator()) || !string.IsNullOrWhiteSpace(layout.Notes()));
+			bool showDetail = layout.Highlighted && (!string.IsNullOrWhiteSpace(layout.Revision) || !string.IsNullOrWhiteSpace(layout.Stamp) || !string.IsNullOrWhiteSpace(layout.Creator) || !string.IsNullOrWhiteSpace(layout.Notes));
 			if (productCode == Resources.ResourceStrings.aad())
 			{
 				// For this product the two tables sit side by side under the map. With a 400 by
@@ -280,7 +280,7 @@ namespace App
 				DrawSummaryTable2(database, margin + 2.5, tableY, tableWidth * 0.48, layout, vpWidth);
 				DrawDataTable(database, margin + 2.5 + tableWidth * 0.49, tableY, tableWidth * 0.49, layout, vpWidth);
 			}
-			else if (!string.IsNullOrWhiteSpace(layout.Footer()))
+			else if (!string.IsNullOrWhiteSpace(layout.Footer))
 			{
 				// The footer summary table is drawn at the top of the side panel, and panelTopY
 				// moves down by its height plus 3 so later tables start below it.
@@ -304,11 +304,11 @@ namespace App
 			DrawTitleBlock(layout);
 			// The image path is inserted only if the file exists. A failed insert is ignored so
 			// the layout is still finished and reported.
-			if (!string.IsNullOrWhiteSpace(layout.Comment()) && File.Exists(layout.Comment()))
+			if (!string.IsNullOrWhiteSpace(layout.Comment) && File.Exists(layout.Comment))
 			{
 				try
 				{
-					FrameDrawer.InsertRasterImage(layout.Comment(), margin + 18.0, margin + 32.0, 62.0, 45.0);
+					FrameDrawer.InsertRasterImage(layout.Comment, margin + 18.0, margin + 32.0, 62.0, 45.0);
 				}
 				catch
 				{
@@ -319,7 +319,7 @@ namespace App
 			// after the regen.
 			ZoomToWindow(editor, 0.0, 0.0, pageWidth, pageHeight);
 			TemplatePathSet configuration = TemplateCatalog.FindProductByCode(productCode);
-			summary = Resources.ResourceStrings.aAF() + layoutName + Resources.ResourceStrings.aaE() + configuration.GetViasFolder() + Resources.ResourceStrings.Ks() + layout.Path() + Resources.ResourceStrings.BF() + (layout.Autoscale() ? Resources.ResourceStrings.zJ() : Resources.ResourceStrings.zi()) + Resources.ResourceStrings.rN() + string.Format(Resources.ResourceStrings.aae(), DrawingSettings.DefaultWidth(), viewportCoordinates.Count, configuration.GetBlocksFolder());
+			summary = Resources.ResourceStrings.aAF() + layoutName + Resources.ResourceStrings.aaE() + configuration.GetViasFolder() + Resources.ResourceStrings.Ks() + layout.Path + Resources.ResourceStrings.BF() + (layout.Autoscale ? Resources.ResourceStrings.zJ() : Resources.ResourceStrings.zi()) + Resources.ResourceStrings.rN() + string.Format(Resources.ResourceStrings.aae(), DrawingSettings.DefaultWidth(), viewportCoordinates.Count, configuration.GetBlocksFolder());
 			LotTools.ShowInfo(summary);
 			return true;
 		}
@@ -337,7 +337,7 @@ namespace App
 			northArrowId = ObjectId.Null;
 			// The margin is 7 when the sheet size equals the second size used by ExportDrawing,
 			// and 11 otherwise.
-			margin = ((layout.Path() == Resources.ResourceStrings.bF()) ? 7.0 : 11.0);
+			margin = ((layout.Path == Resources.ResourceStrings.bF()) ? 7.0 : 11.0);
 			double innerWidth = pageWidth - 2.0 * margin;
 			double innerHeight = pageHeight - 2.0 * margin;
 			// Three nested rectangles: the page edge, the margin frame, and a second frame 1.4
@@ -348,8 +348,8 @@ namespace App
 			// Each scale comes first from DrawingSettings if it is positive, then from the page
 			// settings if positive, and finally from the fixed fallback: 500 for the map and 2000
 			// for the locator.
-			double mainScale = ((DrawingSettings.DefaultWidth() > 0.0) ? DrawingSettings.DefaultWidth() : ((layout.MinimumLength() > 0.0) ? layout.MinimumLength() : 500.0));
-			double locatorScale = ((DrawingSettings.MaxLength() > 0.0) ? DrawingSettings.MaxLength() : ((layout.MaximumLength() > 0.0) ? layout.MaximumLength() : 2000.0));
+			double mainScale = ((DrawingSettings.DefaultWidth() > 0.0) ? DrawingSettings.DefaultWidth() : ((layout.MinimumLength > 0.0) ? layout.MinimumLength : 500.0));
+			double locatorScale = ((DrawingSettings.MaxLength() > 0.0) ? DrawingSettings.MaxLength() : ((layout.MaximumLength > 0.0) ? layout.MaximumLength : 2000.0));
 			if (productCode == Resources.ResourceStrings.Vs())
 			{
 				// Example with a 400 by 280 page and margin 11: stripHeight = 258 × 0.24 = 61.92
@@ -406,7 +406,7 @@ namespace App
 			double panelDividerX = margin + mapAreaWidth;
 			panelX = panelDividerX + 2.5;
 			panelWidth = pageWidth - margin - 2.0 - panelX;
-			stripHeight = ((layout.Path() == Resources.ResourceStrings.bF()) ? 44.0 : 58.0);
+			stripHeight = ((layout.Path == Resources.ResourceStrings.bF()) ? 44.0 : 58.0);
 			Line dividerLine = new Line(new Point3d(panelDividerX, margin + 1.4, 0.0), new Point3d(panelDividerX, pageHeight - margin - 1.4, 0.0))
 			{
 				Layer = Resources.ResourceStrings.PR(),
@@ -430,9 +430,9 @@ namespace App
 			// so the tables fit beneath it. Otherwise it starts 24 units above the margin. The
 			// Hidden flag widens every map padding.
 			double mapBottom = ((productCode == Resources.ResourceStrings.aad()) ? (innerHeight * 0.36) : 24.0);
-			double sidePadding = (layout.Hidden() ? 15.0 : 7.0);
-			double topPadding = (layout.Hidden() ? 14.0 : 6.0);
-			double bottomPadding = (layout.Hidden() ? 14.0 : 6.0);
+			double sidePadding = (layout.Hidden ? 15.0 : 7.0);
+			double topPadding = (layout.Hidden ? 14.0 : 6.0);
+			double bottomPadding = (layout.Hidden ? 14.0 : 6.0);
 			double viewWidth = Math.Max(60.0, mapAreaWidth - 2.0 * sidePadding);
 			double viewHeight = Math.Max(52.0, pageHeight - margin - topPadding - (margin + mapBottom + bottomPadding));
 			double viewX = margin + sidePadding + viewWidth / 2.0;

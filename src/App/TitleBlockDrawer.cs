@@ -273,7 +273,7 @@ namespace App
                     // a 169/136 ≈ 1.243 sheet gives −10 × ln(1.6095) ≈ −4.76.
                     double penalResAspecto = -10.0 * Math.Abs(Math.Log(Math.Max(0.1, ratioDoc / ratioSheet)));
                     var definitionDINLevel = StandardsManager.CreateScaleProfile(fmt, currentScale);
-                    double margenOptimo = Math.Max(11.5, definitionDINLevel.OffsetMm() * 5.8 + definitionDINLevel.PrimaryHeightMm() * 1.4);
+                    double margenOptimo = Math.Max(11.5, definitionDINLevel.OffsetMm * 5.8 + definitionDINLevel.PrimaryHeightMm * 1.4);
                     double margenRelativo = maxSeg / currentScale * 1000.0;
                     double vMargin = currentMargen >= margenOptimo ? 22.0 : (22.0 - 2.2 * (margenOptimo - currentMargen));
                     // Drawings with more than 6 vertices lose extra margin score when their short
@@ -310,22 +310,22 @@ namespace App
             var htmlTechResult = string.Format(ResourceStrings.zk(), docW, docH, verts, bestFormat, oriStr) +
                 string.Format(ResourceStrings.zL(), fillStatus, scale, bestVp, wMM, hMM);
             var qualityLevel = StandardsManager.CreateScaleProfile(bestFormat, scale);
-            var resDxf = ResourceStrings.zl() + string.Format(ResourceStrings.zM(), docW, docH) + string.Format(ResourceStrings.zm(), esExtenso ? string.Format(ResourceStrings.vL(), area / 10000.0, area) : string.Format(ResourceStrings.vk(), area), verts, marginM) + ResourceStrings.zN() + bestFormat + ResourceStrings.Ks() + oriStr + ResourceStrings.zn() + string.Format(ResourceStrings.zO(), scale, wMM, hMM, fillPercent) + string.Format(ResourceStrings.zo(), bestVp) + ResourceStrings.zP() + bestFormat + ResourceStrings.zp() + qualityLevel.Notes().Replace(ResourceStrings.aX(), ResourceStrings.zQ());
+            var resDxf = ResourceStrings.zl() + string.Format(ResourceStrings.zM(), docW, docH) + string.Format(ResourceStrings.zm(), esExtenso ? string.Format(ResourceStrings.vL(), area / 10000.0, area) : string.Format(ResourceStrings.vk(), area), verts, marginM) + ResourceStrings.zN() + bestFormat + ResourceStrings.Ks() + oriStr + ResourceStrings.zn() + string.Format(ResourceStrings.zO(), scale, wMM, hMM, fillPercent) + string.Format(ResourceStrings.zo(), bestVp) + ResourceStrings.zP() + bestFormat + ResourceStrings.zp() + qualityLevel.Notes.Replace(ResourceStrings.aX(), ResourceStrings.zQ());
 
             // Passes the chosen values and the two text results to the result object's setters in
             // this order.
             var result = new AppSettings();
-            result.Title(bestFormat);
-            result.Enabled(esLandscape);
-            result.LowerBound(scale);
-            result.UpperBound(bestVp);
-            result.Ratio(docW);
-            result.Offset(docH);
-            result.Gain(area);
-            result.Bias(marginM);
-            result.Limit(fillPercent);
-            result.Prefix(htmlTechResult);
-            result.Suffix(resDxf);
+            result.Title = bestFormat;
+            result.Enabled = esLandscape;
+            result.LowerBound = scale;
+            result.UpperBound = bestVp;
+            result.Ratio = docW;
+            result.Offset = docH;
+            result.Gain = area;
+            result.Bias = marginM;
+            result.Limit = fillPercent;
+            result.Prefix = htmlTechResult;
+            result.Suffix = resDxf;
             return result;
         }
 

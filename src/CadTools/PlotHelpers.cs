@@ -2324,7 +2324,7 @@ namespace CadTools
 
                 // The window's width and height decide the orientation when the orientation option
                 // is neither HORIZONTAL nor VERTICAL.
-                var (pw, ph) = PageSizeFor(options.GetTitle(), options.GetSubtitle(), area.Width(), area.Height());
+                var (pw, ph) = PageSizeFor(options.GetTitle(), options.GetSubtitle(), area.Width, area.Height);
                 // 2.834645669291339 is 72/25.4, points per millimetre. Page and drawing sizes are
                 // worked out in millimetres and converted when written.
                 var paperW = pw * 2.834645669291339;
@@ -2340,12 +2340,12 @@ namespace CadTools
                 // 594 × 420 with a 10 mm margin leaves 574 × 400, and a 200 × 100 window gives
                 // min(2.87, 4.0) = 2.87.
                 scale = options.GetShowGrid()
-                    ? Math.Min(availMm / area.Width(), availMmH / area.Height())
+                    ? Math.Min(availMm / area.Width, availMmH / area.Height)
                     : area.GetEnabled()
                         ? 1000.0 / Math.Max(1.0, options.GetTimeout())
                         : 1.0 / Math.Max(0.01, options.GetTimeout() / 100.0);
-                var usedW = area.Width() * scale;
-                var usedH = area.Height() * scale;
+                var usedW = area.Width * scale;
+                var usedH = area.Height * scale;
                 // The drawing is centred on the page. Continuing the fit example, the used size is
                 // 574 × 287, so the offsets are 10 and 66.5 mm. At a fixed scale a larger drawing
                 // gets negative offsets and is cut by the clip rectangle.
@@ -2616,7 +2616,7 @@ namespace CadTools
                     File.Delete(path);
                 }
 
-                var (pw, ph) = PageSizeFor(options.GetTitle(), options.GetSubtitle(), area.Width(), area.Height());
+                var (pw, ph) = PageSizeFor(options.GetTitle(), options.GetSubtitle(), area.Width, area.Height);
                 // Landscape when the returned width is at least the height, the same rule
                 // PageSizeFor applies.
                 var land = pw >= ph;

@@ -86,7 +86,7 @@ namespace TORRINOR
                     await LicenseManager.RefreshAsync();
                     var info = await UpdateForm.FetchUpdateInfoAsync();
                     // A popup appears only when update info came back and ShowLabels allows it.
-                    if (info != null && info.ShowLabels())
+                    if (info != null && info.ShowLabels)
                     {
                         // Ribbon text and the popup are WPF work, so they are posted back to the
                         // UI thread at ApplicationIdle priority rather than run on the pool
