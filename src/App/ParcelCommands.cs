@@ -63,7 +63,7 @@ public static partial class ParcelCommands
             : 2;
         // DrawingSettings.DefaultWidth() is passed as the label height. Both the boolean result
         // and the out message are discarded, so a failed labelling gives no feedback here.
-        LabelPolyline(polylineId, DrawingSettings.DefaultWidth(), modoVertice, prefijoVertice,
+        AnnotateParcel(polylineId, DrawingSettings.DefaultWidth(), modoVertice, prefijoVertice,
             decimalesSuperficie, out string _, ResourceStrings.C(), false);
     }
 
@@ -192,7 +192,7 @@ public static partial class ParcelCommands
         int decimalesSuperficie = DrawingSettings.InitialCount() > 0
             ? DrawingSettings.InitialCount()
             : 2;
-        LabelPolyline(polylineId, DrawingSettings.DefaultWidth(), modoVertice, prefijoVertice,
+        AnnotateParcel(polylineId, DrawingSettings.DefaultWidth(), modoVertice, prefijoVertice,
             decimalesSuperficie, out string _, ResourceStrings.C(), false);
     }
 
@@ -227,7 +227,7 @@ public static partial class ParcelCommands
             : TableCommands.CalculateScale(per.ObjectId);
         // Config defaults give the mode and prefix, and the area decimals are fixed at 2. The same
         // out message is shown as info on success and as an error on failure.
-        if (LabelPolyline(
+        if (AnnotateParcel(
             per.ObjectId, altura, config.ModoVerticeDefault, config.PrefijoVerticeDefault,
             2, out string error, ResourceStrings.C(), false))
         {

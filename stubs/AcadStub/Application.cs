@@ -25,6 +25,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public Document(Database db, string name) { Database = db; Name = name; Editor = new Editor(this); }
         public Database Database { get; }
         public Editor Editor { get; }
+        public MainWindowStandIn Window { get; } = new MainWindowStandIn();
         public string Name { get; internal set; }
         public bool IsDisposed => false;
         public string CommandInProgress { get; internal set; } = "";

@@ -423,6 +423,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         private ObjectId Reg(DBObject o) { Register(o); return o.ObjectId; }
 
+        /// <summary>Adds the named linetype from the file; the stand-in reads no .lin file, it records the name.</summary>
+        public void LoadLineTypeFile(string name, string fileName)
+        {
+            var table = (LinetypeTable)LinetypeTableId.Obj;
+            if (table.Has(name)) throw new Runtime.Exception(ErrorStatus.DuplicateRecordName);
+            table.Add(new LinetypeTableRecord { Name = name });
+        }
+
         internal void Register(DBObject o)
         {
             if (o.Db == this) return;
@@ -511,6 +519,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly List<IdPair> pairs = new List<IdPair>();
         public void Add(IdPair p) => pairs.Add(p);
         public IdPair this[ObjectId key] => pairs.First(p => p.Key == key);
+        public bool Contains(ObjectId key) => pairs.Any(p => p.Key == key);
         public IEnumerator<IdPair> GetEnumerator() => pairs.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

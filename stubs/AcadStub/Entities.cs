@@ -364,7 +364,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public CircularArc2d GetArcSegment2dAt(int i)
         {
             Geo.Arc(Pts[i], Pts[(i + 1) % Pts.Count], Bul[i], out Point2d c, out double r, out _, out _);
-            return new CircularArc2d(c, r, Pts[i], Pts[(i + 1) % Pts.Count]);
+            return new CircularArc2d(c, r, Pts[i], Pts[(i + 1) % Pts.Count]) { IsClockWise = Bul[i] < 0 };
         }
         public CircularArc3d GetArcSegmentAt(int i)
         {
@@ -407,8 +407,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum SegmentType { Line = 0, Arc = 1, Coincident = 2, Point = 3, Empty = 4 }
 
-    public class Polyline2d : Curve
+    public class Polyline2d : Curve, System.Collections.IEnumerable
     {
+        public double Elevation { get; set; }
+        /// <summary>Enumerates the ids of the vertex objects, as the host does.</summary>
+        public System.Collections.IEnumerator GetEnumerator() => Pts.Select(p => new ObjectId(new Vertex2d { Position = new Point3d(p.X, p.Y, Elevation) })).GetEnumerator();
         internal List<Point2d> Pts = new List<Point2d>();
         public Polyline2d() { }
         public Polyline2d(Poly2dType type, Point3dCollection vertices, double elevation, bool closed, double startWidth, double endWidth, DoubleCollection bulges)
@@ -424,8 +427,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum Poly2dType { SimplePoly = 0, FitCurvePoly = 1, QuadSplinePoly = 2, CubicSplinePoly = 3 }
     public enum Poly3dType { SimplePoly = 0, QuadSplinePoly = 1, CubicSplinePoly = 2 }
 
-    public class Polyline3d : Curve
+    public class Polyline3d : Curve, System.Collections.IEnumerable
     {
+        public System.Collections.IEnumerator GetEnumerator() => Pts.Select(p => new ObjectId(new PolylineVertex3d { Position = p })).GetEnumerator();
         internal List<Point3d> Pts = new List<Point3d>();
         public Polyline3d() { }
         public Polyline3d(Poly3dType type, Point3dCollection vertices, bool closed) { Pts.AddRange(vertices.Cast<Point3d>()); IsClosed = closed; }
@@ -712,9 +716,67 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override IEnumerable<Point3d> ExtentPoints() => pts;
     }
 
-    public class Wipeout : Entity { }
+    public class Wipeout : Entity
+    {
+        internal List<Point2d> Boundary = new List<Point2d>();
+        public void SetFrom(Point2dCollection points, Vector3d normal) => Boundary = points.ToList();
+        internal override IEnumerable<Point3d> ExtentPoints() => Boundary.Select(P3);
+    }
+    public class Vertex2d : Entity { public Point3d Position { get; set; } public double Bulge { get; set; } }
+    public class PolylineVertex3d : Entity { public Point3d Position { get; set; } }
+    public class RasterImageDef : DBObject
+    {
+        public string SourceFileName { get; set; } = "";
+        public bool IsLoaded { get; private set; }
+        public void Load() => IsLoaded = System.IO.File.Exists(SourceFileName);
+        public static ObjectId GetImageDictionary(Database db) { var nod = (DBDictionary)db.NamedObjectsDictionaryId.Obj; return nod.Contains("ACAD_IMAGE_DICT") ? nod.GetAt("ACAD_IMAGE_DICT") : ObjectId.Null; }
+        public static ObjectId CreateImageDictionary(Database db) => ((DBDictionary)db.NamedObjectsDictionaryId.Obj).SetAt("ACAD_IMAGE_DICT", new DBDictionary());
+    }
+    /// <summary>Base of the dimensions: the DIM* overrides the code sets.</summary>
+    public abstract class Dimension : Entity
+    {
+        public string DimensionText { get; set; } = "";
+        public ObjectId DimensionStyle { get; set; }
+        public ObjectId TextStyleId { get; set; }
+        public double Dimtxt { get; set; } = 2.5;
+        public double Dimasz { get; set; } = 2.5;
+        public double Dimgap { get; set; } = 0.625;
+        public bool Dimse1 { get; set; }
+        public bool Dimse2 { get; set; }
+        public int Dimtad { get; set; }
+        public bool Dimtih { get; set; }
+        public bool Dimtix { get; set; }
+        public int Dimaunit { get; set; }
+        public int Dimadec { get; set; }
+        public abstract double Measurement { get; }
+    }
+    /// <summary>Angle at CenterPoint between the lines to XLine1Point and XLine2Point, on the side of ArcPoint.</summary>
+    public class Point3AngularDimension : Dimension
+    {
+        public Point3AngularDimension(Point3d center, Point3d p1, Point3d p2, Point3d arcPoint, string text, ObjectId style)
+        { CenterPoint = center; XLine1Point = p1; XLine2Point = p2; ArcPoint = arcPoint; DimensionText = text; DimensionStyle = style; }
+        public Point3d CenterPoint { get; set; }
+        public Point3d XLine1Point { get; set; }
+        public Point3d XLine2Point { get; set; }
+        public Point3d ArcPoint { get; set; }
+        public override double Measurement
+        {
+            get
+            {
+                double a1 = Math.Atan2(XLine1Point.Y - CenterPoint.Y, XLine1Point.X - CenterPoint.X), a2 = Math.Atan2(XLine2Point.Y - CenterPoint.Y, XLine2Point.X - CenterPoint.X);
+                double aa = Math.Atan2(ArcPoint.Y - CenterPoint.Y, ArcPoint.X - CenterPoint.X);
+                double Ccw(double from, double to) { double d = to - from; while (d < 0) d += 2 * Math.PI; return d; }
+                double sweep = Ccw(a1, a2);
+                return Ccw(a1, aa) <= sweep ? sweep : 2 * Math.PI - sweep;
+            }
+        }
+        internal override IEnumerable<Point3d> ExtentPoints() { yield return CenterPoint; yield return XLine1Point; yield return XLine2Point; yield return ArcPoint; }
+    }
     public class RasterImage : Entity
     {
+        public CoordinateSystem3d Orientation { get; set; }
+        public static void EnableReactors(bool enable) { }
+        public void AssociateRasterDef(RasterImageDef def) => ImageDefId = def.ObjectId;
         public ObjectId ImageDefId { get; set; }
         public bool ShowImage { get; set; } = true;
     }
@@ -740,7 +802,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool NonRectClipOn { get; set; }
         public ObjectId NonRectClipEntityId { get; set; }
         public void UpdateDisplay() { }
-        public void FreezeLayersInViewport(IEnumerator<ObjectId> ids) { }
+        private readonly List<ObjectId> frozen = new List<ObjectId>();
+        public void FreezeLayersInViewport(IEnumerator<ObjectId> ids) { while (ids.MoveNext()) if (!frozen.Contains(ids.Current)) frozen.Add(ids.Current); }
+        public void ThawLayersInViewport(System.Collections.IEnumerator ids) { while (ids.MoveNext()) frozen.Remove((ObjectId)ids.Current); }
+        public ObjectIdCollection GetFrozenLayers() { var c = new ObjectIdCollection(); foreach (var id in frozen) c.Add(id); return c; }
+        public bool PerspectiveOn { get; set; }
+        public bool FrontClipOn { get; set; }
+        public bool BackClipOn { get; set; }
+        public bool GridOn { get; set; }
         internal override IEnumerable<Point3d> ExtentPoints() { yield return new Point3d(CenterPoint.X - Width / 2, CenterPoint.Y - Height / 2, 0); yield return new Point3d(CenterPoint.X + Width / 2, CenterPoint.Y + Height / 2, 0); }
     }
 

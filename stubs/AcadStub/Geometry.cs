@@ -307,6 +307,20 @@ namespace Autodesk.AutoCAD.Geometry
         public Point2d EndPoint { get; }
         public CircularArc2d(Point2d center, double radius) { Center = center; Radius = radius; }
         internal CircularArc2d(Point2d c, double r, Point2d s, Point2d e) { Center = c; Radius = r; StartPoint = s; EndPoint = e; }
+        public bool IsClockWise { get; internal set; }
+        public double StartAngle => Math.Atan2(StartPoint.Y - Center.Y, StartPoint.X - Center.X);
+        public double EndAngle => Math.Atan2(EndPoint.Y - Center.Y, EndPoint.X - Center.X);
+        private double Sweep { get { double d = IsClockWise ? StartAngle - EndAngle : EndAngle - StartAngle; while (d <= 0) d += 2 * Math.PI; return d; } }
+        /// <summary>The parameter runs over the swept angle, from 0 at the start point.</summary>
+        public Interval GetInterval() => new Interval(0, Sweep, 1e-9);
+        public Point2d EvaluatePoint(double t) { double a = StartAngle + (IsClockWise ? -t : t); return new Point2d(Center.X + Radius * Math.Cos(a), Center.Y + Radius * Math.Sin(a)); }
+    }
+
+    public class Interval
+    {
+        public Interval(double lower, double upper, double tolerance) { LowerBound = lower; UpperBound = upper; }
+        public double LowerBound { get; }
+        public double UpperBound { get; }
     }
 
     public class CircularArc3d

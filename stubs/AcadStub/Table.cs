@@ -41,7 +41,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public struct CellRange
+    public class CellRange
     {
         public int TopRow, LeftColumn, BottomRow, RightColumn;
         public static CellRange Create(Table table, int topRow, int leftColumn, int bottomRow, int rightColumn)
@@ -59,8 +59,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public CellAlignment? Alignment { get; set; }
         public Color ContentColor { get; set; }
         public Color BackgroundColor { get; set; }
+        public CellBorders Borders { get; } = new CellBorders();
         public bool? IsMerged => Owner.Merges.Any(m => Row >= m.TopRow && Row <= m.BottomRow && Col >= m.LeftColumn && Col <= m.RightColumn);
         public CellRange GetMergeRange() => Owner.Merges.FirstOrDefault(m => Row >= m.TopRow && Row <= m.BottomRow && Col >= m.LeftColumn && Col <= m.RightColumn);
+    }
+
+    public class CellBorder { public Color Color { get; set; } public bool IsVisible { get; set; } = true; }
+    public class CellBorders
+    {
+        public CellBorder Top { get; } = new CellBorder();
+        public CellBorder Bottom { get; } = new CellBorder();
+        public CellBorder Left { get; } = new CellBorder();
+        public CellBorder Right { get; } = new CellBorder();
     }
 
     public class CellsCollection
