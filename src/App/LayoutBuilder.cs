@@ -40,7 +40,7 @@ namespace App
                 return;
             }
             double x = DrawingSettings.Width();
-            double y = DrawingSettings.q();
+            double y = DrawingSettings.Height();
             Point3d membPos = new Point3d(x, y - 36.0, 0.0);
             Point3d vistaPos = new Point3d(x, y - 77.0, 0.0);
             Point3d croquisPos = new Point3d(x, y - 145.0, 0.0);
@@ -365,7 +365,7 @@ namespace App
         /// </summary>
         private static void InsertBlock(Point3d position, string path, string name)
         {
-            FrameDrawer.A(path, name, position, Resources.ResourceStrings.Gl(), 250, null);
+            FrameDrawer.InsertBlock(path, name, position, Resources.ResourceStrings.Gl(), 250, null);
         }
 
         /// <summary>

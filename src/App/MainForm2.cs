@@ -782,9 +782,9 @@ namespace App
             // BuildPathMetrics receives the raw checkbox state, not the three-point-guarded flag
             // used for the lengths above.
             metrics = PlotHelpers.BuildPathMetrics(list, _closePolygon.Checked);
-            // metrics.a() chooses the format: one shows the point count, Length(), Length()
+            // metrics.IsClosed() chooses the format: one shows the point count, Length(), Length()
             // divided by 10000 and Radius(); the other shows only the count and Radius().
-            _metrics.Text = (metrics.a() ? string.Format(Resources.ResourceStrings.amD(), list.Count, metrics.Length(), metrics.Length() / 10000d, metrics.Radius()) : string.Format(Resources.ResourceStrings.amc(), list.Count, metrics.Radius()));
+            _metrics.Text = (metrics.IsClosed() ? string.Format(Resources.ResourceStrings.amD(), list.Count, metrics.Length(), metrics.Length() / 10000d, metrics.Radius()) : string.Format(Resources.ResourceStrings.amc(), list.Count, metrics.Radius()));
             _canvas?.Invalidate();
         }
 

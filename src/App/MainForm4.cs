@@ -1263,7 +1263,7 @@ public sealed class MainForm4 : Form
 			// PlotHelpers.BuildPathMetrics builds the metrics using the close-polygon option. Its
 			// a() result chooses the format. The format with more fields also receives Length()
 			// divided by 10000.
-			summaryLabel.Text = ((!metrics.a()) ? string.Format(ResourceStrings.alu(), points.Count, metrics.Radius()) : string.Format(ResourceStrings.alV(), points.Count, metrics.Length(), metrics.Length() / 10000.0, metrics.Radius()));
+			summaryLabel.Text = ((!metrics.IsClosed()) ? string.Format(ResourceStrings.alu(), points.Count, metrics.Radius()) : string.Format(ResourceStrings.alV(), points.Count, metrics.Length(), metrics.Length() / 10000.0, metrics.Radius()));
 		}
 		previewPanel.Invalidate();
 	}

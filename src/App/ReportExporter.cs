@@ -139,7 +139,7 @@ namespace App
                 // code with the memory code, and it also decides the builder further down.
                 string productKind = TemplateCatalog.NormalizeProductCode(settings.Kind);
                 bool isMemory = StringExtensions.ContainsWithComparison(settings.Prefix ?? Strings.Empty(), Strings.MemoryPrefixKey(), StringComparison.OrdinalIgnoreCase);
-                string productCode = isMemory ? Strings.MemoryProductCode() : TemplateCatalog.FindProductByCode(productKind).TemplateCode;
+                string productCode = isMemory ? Strings.MemoryProductCode() : TemplateCatalog.FindProductByCode(productKind).GetMembretesFolder();
 
                 // The custom branch needs all three conditions: the selector equals the custom
                 // key, Filter is not blank, and Filter names an existing file. Filter then serves

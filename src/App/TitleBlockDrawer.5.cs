@@ -176,7 +176,7 @@ namespace App
             {
                 // The config source depends on Visible(); both branches must provide the grid
                 // fields read below.
-                ConfigSflp config = settings.Visible ? LotSplitHelper.LoadConfig().A() : StandardsManager.LoadConfig(settings.Enabled);
+                ConfigSflp config = settings.Visible ? LotSplitHelper.LoadConfig().ToSflpConfig() : StandardsManager.LoadConfig(settings.Enabled);
                 // A null Path falls back to a resource key. The key is trimmed and upper-cased so
                 // the comparisons below ignore case and surrounding spaces.
                 string scaleKey = (settings.Path ?? ResourceStrings.be()).Trim().ToUpperInvariant();
@@ -213,7 +213,7 @@ namespace App
             try
             {
                 // The out message is not read; only exceptions are reported.
-                ParcelCommands.A(settings.Anchor, DrawingSettings.DefaultWidth(), settings.Identifier, settings.Reference, settings.Width, out string message, settings.Template, settings.Enabled);
+                ParcelCommands.AnnotateParcel(settings.Anchor, DrawingSettings.DefaultWidth(), settings.Identifier, settings.Reference, settings.Width, out string message, settings.Template, settings.Enabled);
             }
             catch (Exception ex)
             {
@@ -229,7 +229,7 @@ namespace App
         {
             try
             {
-                ConfigSflp config = settings.Visible ? LotSplitHelper.LoadConfig().A() : StandardsManager.LoadConfig(settings.Enabled);
+                ConfigSflp config = settings.Visible ? LotSplitHelper.LoadConfig().ToSflpConfig() : StandardsManager.LoadConfig(settings.Enabled);
                 string scaleKey = (settings.Path ?? ResourceStrings.be()).Trim().ToUpperInvariant();
                 double factor = scaleKey == ResourceStrings.bF() ? 0.82 : scaleKey == ResourceStrings.bE() ? 1.18 : scaleKey == ResourceStrings.bd() ? 1.35 : 1.0;
                 double periTextHeight = Math.Round(config.TamanoTextoGrillaPeriMm * factor, 2);

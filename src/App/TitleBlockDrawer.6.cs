@@ -141,7 +141,7 @@ public static partial class TitleBlockDrawer
 		AddText(db, space, tr, TruncateText(ResourceStrings.aBW() + settings.Caption + ResourceStrings.aBw() + dateText, 58), new Point3d(x + 2.5, y + 2.0, 0.0), 1.45, 8, ResourceStrings.Gm(), textStyleId, TextHorizontalMode.TextLeft);
 		// The product lookup result is dereferenced directly, so the code must resolve to a known
 		// product.
-		string productLabel = TemplateCatalog.FindProductByCode(product).B();
+		string productLabel = TemplateCatalog.FindProductByCode(product).GetTitleFile();
 		AddText(db, space, tr, ResourceStrings.Bd(), new Point3d(stampX + 12.0, infoRowY - 4.2, 0.0), 1.5, 250, ResourceStrings.Gm(), textStyleId, TextHorizontalMode.TextCenter);
 		AddText(db, space, tr, productLabel, new Point3d(stampX + 12.0, y + 9.0, 0.0), 3.3, 1, ResourceStrings.Gm(), textStyleId, TextHorizontalMode.TextCenter);
 	}
@@ -348,7 +348,7 @@ public static partial class TitleBlockDrawer
 			[ResourceStrings.YZ()] = settings.Owner,
 			[ResourceStrings.Yz()] = DateTime.Today.ToString(ResourceStrings.aBY(), CultureInfo.InvariantCulture),
 			[ResourceStrings.YX()] = (string.IsNullOrWhiteSpace(settings.Title) ? ResourceStrings.wa() : settings.Title),
-			[ResourceStrings.aBy()] = TemplateCatalog.FindProductByCode(settings.Kind).B(),
+			[ResourceStrings.aBy()] = TemplateCatalog.FindProductByCode(settings.Kind).GetTitleFile(),
 			[ResourceStrings.lm()] = (settings.Enabled ? string.Format(ResourceStrings.vL(), area / 10000.0, area) : string.Format(ResourceStrings.vk(), area)),
 			[ResourceStrings.jD()] = string.Format(ResourceStrings.Wo(), scale)
 		};

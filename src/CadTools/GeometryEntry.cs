@@ -1,5 +1,5 @@
 /*
- * Holds one shape: a point list with a flag, a name, a length, a radius and an origin.
+ * Holds one shape: a point list with a closed flag, a name, a length, a radius and an origin.
  */
 using System.Collections.Generic;
 using Autodesk.AutoCAD.Geometry;
@@ -24,8 +24,8 @@ public sealed class GeometryEntry
 
     public List<Point3d> Points() => points;
     public void SetPoints(List<Point3d> value) => points = value;
-    public bool Flag() => flag;
-    public void SetFlag(bool value) => flag = value;
+    public bool IsClosed() => flag;
+    public void SetClosed(bool value) => flag = value;
     public string Name() => name;
     public void SetName(string value) => name = value;
     public double Length() => length;

@@ -1,6 +1,6 @@
 /*
- * Holds one measured item: an index, a code, a name, seven unnamed numeric values, a tolerance, an
- * area, a perimeter and several text fields. Each field has a getter and a setter without checks.
+ * Holds one measured item: an index, a vertex name, a segment label, seven numeric values, a tolerance, an
+ * area, a perimeter and several text fields. Each field has a property without checks.
  * Nothing here derives area or perimeter from the other values; they hold whatever was last set.
  */
 namespace CadTools;
@@ -43,38 +43,21 @@ public sealed class MeasurementRecord
     /// Getters return stored values as is; setters overwrite them, and the string setters accept
     /// null.
     /// </summary>
-    public int Index() => index;
-    public void SetIndex(int value) => index = value;
-    public string Code() => code;
-    public void SetCode(string value) => code = value;
-    public string Name() => name;
-    public void SetName(string value) => name = value;
-    public double Value1() => value1;
-    public void SetValue1(double value) => value1 = value;
-    public double Value2() => value2;
-    public void SetValue2(double value) => value2 = value;
-    public double Value3() => value3;
-    public void SetValue3(double value) => value3 = value;
-    public double Value4() => value4;
-    public void SetValue4(double value) => value4 = value;
-    public double Value5() => value5;
-    public void SetValue5(double value) => value5 = value;
-    public double Value6() => value6;
-    public void SetValue6(double value) => value6 = value;
-    public double Value7() => value7;
-    public void SetValue7(double value) => value7 = value;
-    public string Description() => description;
-    public void SetDescription(string value) => description = value;
-    public double Tolerance() => tolerance;
-    public void SetTolerance(double value) => tolerance = value;
-    public string Unit() => unit;
-    public void SetUnit(string value) => unit = value;
-    public string Category() => category;
-    public void SetCategory(string value) => category = value;
-    public double Area() => area;
-    public void SetArea(double value) => area = value;
-    public double Perimeter() => perimeter;
-    public void SetPerimeter(double value) => perimeter = value;
-    public string Notes() => notes;
-    public void SetNotes(string value) => notes = value;
+    public int Index { get => index; set => index = value; }
+    public string VertexName { get => code; set => code = value; }
+    public string SegmentLabel { get => name; set => name = value; }
+    public double X { get => value1; set => value1 = value; }
+    public double Y { get => value2; set => value2 = value; }
+    public double Z { get => value3; set => value3 = value; }
+    public double Distance { get => value4; set => value4 = value; }
+    public double DeltaX { get => value5; set => value5 = value; }
+    public double DeltaY { get => value6; set => value6 = value; }
+    public double InteriorAngle { get => value7; set => value7 = value; }
+    public string Description { get => description; set => description = value; }
+    public double Tolerance { get => tolerance; set => tolerance = value; }
+    public string Unit { get => unit; set => unit = value; }
+    public string Category { get => category; set => category = value; }
+    public double Area { get => area; set => area = value; }
+    public double Perimeter { get => perimeter; set => perimeter = value; }
+    public string Notes { get => notes; set => notes = value; }
 }

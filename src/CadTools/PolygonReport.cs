@@ -360,15 +360,13 @@ namespace CadTools
                     // Length receives the area and Radius the perimeter. BuildTable and DrawTable
                     // read them back under the same names, so both sides must change together.
                     // Name is the entity's layer, with a fallback when that is null.
-                    poligono = new GeometryEntry
-                    {
-                        Vertices = points,
-                        IsClosed = closed,
-                        Name = entity.Layer ?? Resources.ResourceStrings.aL(),
-                        Length = area,
-                        Radius = length,
-                        Origin = centroid,
-                    };
+                    poligono = new GeometryEntry();
+                    poligono.SetPoints(points);
+                    poligono.SetClosed(closed);
+                    poligono.SetName(entity.Layer ?? Resources.ResourceStrings.aL());
+                    poligono.SetLength(area);
+                    poligono.SetRadius(length);
+                    poligono.SetOrigin(centroid);
                     // Invariant-culture message: a closed shape reports vertex count, area and
                     // length; an open one reports count and length.
                     message = closed
@@ -405,10 +403,10 @@ namespace CadTools
         public static SheetData BuildTable(GeometryEntry polygon, ToolOptions options)
         {
             // HeaderText selects the orientation and PrefixText the start vertex. OrderVertices
-            // returns a new list, so polygon.Vertices is left unchanged.
-            var points = OrderVertices(polygon.Vertices, polygon.IsClosed, options.HeaderText, options.PrefixText);
+            // returns a new list, so polygon.Points() is left unchanged.
+            var points = OrderVertices(polygon.Points(), polygon.IsClosed(), options.HeaderText, options.PrefixText);
             var count = points.Count;
-            var closed = polygon.IsClosed;
+            var closed = polygon.IsClosed();
             // FooterText serves as the vertex-name prefix. After trimming, an empty prefix names
             // vertices with plain numbers 1, 2, 3 and so on.
             var prefix = (options.FooterText ?? Resources.ResourceStrings.C()).Trim();
@@ -587,14 +585,14 @@ namespace CadTools
                 ? string.Format(
                     CultureInfo.InvariantCulture,
                     Resources.ResourceStrings.KQ(),
-                    polygon.Length,
-                    polygon.Length / 10000.0,
-                    polygon.Radius,
+                    polygon.Length(),
+                    polygon.Length() / 10000.0,
+                    polygon.Radius(),
                     FormatDms(angleSum))
                 : string.Format(
                     CultureInfo.InvariantCulture,
                     Resources.ResourceStrings.Kp(),
-                    polygon.Radius,
+                    polygon.Radius(),
                     count);
 
             // Rows are string arrays aligned with Headers. Records keep the numeric values that
@@ -701,7 +699,7 @@ namespace CadTools
                     // The centroid is the reference point for pushing labels outward or inward.
                     // Reordering only changes the order of vertices along the same outline, so the
                     // centroid SelectPolyline stored still applies.
-                    var centroid = polygon.Origin;
+                    var centroid = polygon.Origin();
                     var recordCount = sheet.Records.Count;
                     var distanceFormat = Resources.ResourceStrings.KP() + global::App.Utilities.Clamp(options.MaxRows, 1, 4);
 
@@ -829,7 +827,7 @@ namespace CadTools
                     // Needs a closed shape with three or more vertices. ComputeLotFrame receives
                     // the plan outline and its extents, and its tuple supplies the label's centre,
                     // width, height and rotation.
-                    if (options.LabelArea && polygon.IsClosed && points.Count >= 3)
+                    if (options.LabelArea && polygon.IsClosed() && points.Count >= 3)
                     {
                         var outline = points.ConvertAll(vertex => new Point2d(vertex.X, vertex.Y));
                         var minX = outline.Min(vertex => vertex.X);
@@ -860,9 +858,9 @@ namespace CadTools
                             Contents = string.Format(
                                 CultureInfo.InvariantCulture,
                                 Resources.ResourceStrings.Ku(),
-                                polygon.Length,
-                                polygon.Length / 10000.0,
-                                polygon.Radius)
+                                polygon.Length(),
+                                polygon.Length() / 10000.0,
+                                polygon.Radius())
                         };
                         modelSpace.AppendEntity(areaLabel);
                         transaction.AddNewlyCreatedDBObject(areaLabel, true);

@@ -21,14 +21,9 @@ public sealed class SheetData
     /// <summary>
     /// The getters hand out the live lists, so changes made through them alter this instance.
     /// </summary>
-    public List<string> Columns() => columns;
-    public void SetColumns(List<string> value) => columns = value;
-    public List<string[]> Rows() => rows;
-    public void SetRows(List<string[]> value) => rows = value;
-    public string Title() => title;
-    public void SetTitle(string value) => title = value;
-    public List<MeasurementRecord> Records() => records;
-    public void SetRecords(List<MeasurementRecord> value) => records = value;
-    public double Total() => total;
-    public void SetTotal(double value) => total = value;
+    public List<string> Headers { get => columns; set => columns = value; }
+    public List<string[]> Rows { get => rows; set => rows = value; }
+    public string Title { get => title; set => title = value; }
+    public List<MeasurementRecord> Records { get => records; set => records = value; }
+    public double Total { get => total; set => total = value; }
 }

@@ -260,7 +260,7 @@ namespace CadTools
                 MarkRadiusMm = radioMarca,
                 OffsetMm = offset,
                 SpacingMm = espaciado,
-                Description = resumen
+                Notes = resumen
             };
         }
 

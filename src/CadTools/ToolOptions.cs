@@ -89,4 +89,28 @@ public sealed class ToolOptions
     public double Scale { get => scale; set => scale = value; }
     public string Separator { get => separator; set => separator = value; }
     public string DefaultFileName { get => defaultFileName; set => defaultFileName = value; }
+
+    /// <summary>
+    /// The plot-preview table (PlotHelpers) sets these: owner, description, column captions, unit
+    /// and where the table goes; its elevation, bearing, distance and angle switches are the
+    /// ShowZ, ShowBearing, ShowDistance and ShowInteriorAngle values above.
+    /// </summary>
+    public string Owner { get; private set; }
+    public string Description { get; private set; }
+    public string FirstColumn { get; private set; }
+    public string SecondColumn { get; private set; }
+    public string Unit { get; private set; }
+    public bool ExportCsv { get; private set; }
+    public bool DrawInModel { get; private set; }
+    public void SetOwner(string value) => Owner = value;
+    public void SetDescription(string value) => Description = value;
+    public void SetFirstColumn(string value) => FirstColumn = value;
+    public void SetSecondColumn(string value) => SecondColumn = value;
+    public void SetUnit(string value) => Unit = value;
+    public void SetShowElevation(bool value) => ShowZ = value;
+    public void SetShowBearing(bool value) => ShowBearing = value;
+    public void SetShowDistance(bool value) => ShowDistance = value;
+    public void SetShowAngle(bool value) => ShowInteriorAngle = value;
+    public void SetExportCsv(bool value) => ExportCsv = value;
+    public void SetDrawInModel(bool value) => DrawInModel = value;
 }

@@ -878,7 +878,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetPlotType(PlotSettings ps, PlotType t) => ps.PlotType = t;
         public void SetPlotWindowArea(PlotSettings ps, Extents2d e) => ps.PlotWindowArea = e;
         public void SetStdScaleType(PlotSettings ps, StdScaleType t) { }
-        public void SetUseStandardScale(PlotSettings ps, bool b) { }
+        public void SetUseStandardScale(PlotSettings ps, bool value) { }
         public void SetCustomPrintScale(PlotSettings ps, CustomScale s) { }
         public void SetCurrentStyleSheet(PlotSettings ps, string s) => ps.CurrentStyleSheet = s;
         public void RefreshLists(PlotSettings ps) { }

@@ -60,6 +60,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Color ContentColor { get; set; }
         public Color BackgroundColor { get; set; }
         public CellBorders Borders { get; } = new CellBorders();
+        public bool IsBackgroundColorNone { get; set; } = true;
         public bool? IsMerged => Owner.Merges.Any(m => Row >= m.TopRow && Row <= m.BottomRow && Col >= m.LeftColumn && Col <= m.RightColumn);
         public CellRange GetMergeRange() => Owner.Merges.FirstOrDefault(m => Row >= m.TopRow && Row <= m.BottomRow && Col >= m.LeftColumn && Col <= m.RightColumn);
     }
