@@ -1281,7 +1281,7 @@ namespace App
 
                         // The image is attached at the window's lower-left corner with the
                         // window's width and height in drawing units.
-                        AttachRasterImage(doc, ruta, xMin, yMin, xMax - xMin, yMax - yMin);
+                        CadTools.FrameDrawer.InsertRasterImage(ruta, xMin, yMin, xMax - xMin, yMax - yMin);
                         mensaje = string.Format(Textos.RasterSizeFormat(), salidaAncho, salidaAlto, zoom)
                             + string.Format(Textos.RasterExtentFormat(), huso, hemisferio, xMin, xMax, yMin, yMax)
                             + Textos.SavedToLabel() + ruta;
@@ -1317,7 +1317,7 @@ namespace App
 
             try
             {
-                AttachRasterImage(doc, rutaImagen, xMin, yMin, xMax - xMin, yMax - yMin);
+                CadTools.FrameDrawer.InsertRasterImage(rutaImagen, xMin, yMin, xMax - xMin, yMax - yMin);
                 string hemisferio = sur ? Textos.SouthHemisphere() : Textos.NorthHemisphere();
                 mensaje = string.Format(Textos.InsertedImageFormat(), huso, hemisferio)
                     + string.Format(Textos.InsertedExtentFormat(), xMin, xMax, yMin, yMax);

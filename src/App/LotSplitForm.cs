@@ -17,6 +17,7 @@ using System.Linq;
 using System.Windows.Forms;
 using CadTools;
 using TORRINOR;
+using LayoutSettings = CadTools.LayoutSettings;
 
 namespace App
 {

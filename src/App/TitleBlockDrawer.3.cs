@@ -414,7 +414,7 @@ namespace App
 			};
 			layoutRecord.AppendEntity(dividerLine);
 			transaction.AddNewlyCreatedDBObject(dividerLine, add: true);
-			DrawTitleBlock(database, layoutRecord, transaction, textStyleId, panelX, margin + 2.0, panelWidth, stripHeight, productCode, layout, vpWidth, vpHeight, sheetOnly);
+			DrawFrame(database, layoutRecord, transaction, textStyleId, panelX, margin + 2.0, panelWidth, stripHeight, productCode, layout, vpWidth, vpHeight, sheetOnly);
 			// The locator takes 32% of the height left above the title block. Example: (258 − 58 −
 			// 10) × 0.32 = 60.8, giving a height of max(34, 50.8) = 50.8, centered at y 234.1, 9.5
 			// below the top margin.
