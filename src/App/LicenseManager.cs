@@ -27,7 +27,7 @@ namespace App
         public static string ComputeHardwareId()
         {
             byte[] hash = Utilities.ComputeSha256(Encoding.UTF8.GetBytes(Environment.MachineName + "|" + Environment.UserName + "|" + Environment.OSVersion.Platform));
-            return Utilities.ToHexString(hash, 0, 16);
+            return BitConverter.ToString(hash, 0, 16).Replace("-", "");
         }
 
         /// <summary>

@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using App;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
+using CadTools;
+using ViewMode = CadTools.ViewMode;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>The jobs behind the licence gate, called as the commands call them, on the stand-in's drawing.</summary>
+    public class JobTests
+    {
+        static Document Doc => Application.DocumentManager.MdiActiveDocument ?? Application.DocumentManager.Add("test.dwt");
+
+        static void Answer(params string[] lines)
+        {
+            var queue = new Queue<string>(lines);
+            HostInput.ReadLine = () => queue.Count > 0 ? queue.Dequeue() : null;
+        }
+
+        static ObjectId Rectangle(double x, double y, double w, double h, bool closed = true)
+        {
+            var pl = new Polyline { Closed = closed };
+            foreach (var p in new[] { new Point2d(x, y), new Point2d(x + w, y), new Point2d(x + w, y + h), new Point2d(x, y + h) })
+                pl.AddVertexAt(pl.NumberOfVertices, p, 0, 0, 0);
+            using (var tr = Doc.Database.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(Doc.Database), OpenMode.ForWrite);
+                ms.AppendEntity(pl); tr.AddNewlyCreatedDBObject(pl, true); tr.Commit();
+            }
+            return pl.ObjectId;
+        }
+
+        static List<T> Entities<T>(Func<T, bool> where) where T : Entity
+        {
+            using (var tr = Doc.Database.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(Doc.Database), OpenMode.ForRead);
+                return ms.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<T>().Where(where).ToList();
+            }
+        }
+
+        static string Captured(Action action)
+        {
+            var old = Console.Out; var text = new StringWriter();
+            Console.SetOut(text);
+            try { action(); } finally { Console.SetOut(old); }
+            return text.ToString();
+        }
+
+        [Fact]
+        public void LicenceGateRefusesEveryModuleWhileAccountRegistrationIsAnswered()
+        {
+            Assert.NotNull(Doc);
+            Environment.SetEnvironmentVariable("TORRINOR_LICENSE_SERVER", null);
+            Assert.Contains("no configurado", Captured(() => Assert.False(LicenseManager.EnsureLicensed("CYLAVEL_LOTIZAR", true))));
+
+            var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
+            var server = Process.Start(new ProcessStartInfo("python3", "../../../../stubs/LicenseServer/server.py " + port) { UseShellExecute = false, RedirectStandardOutput = true });
+            try
+            {
+                server.StandardOutput.ReadLine();
+                Environment.SetEnvironmentVariable("TORRINOR_LICENSE_SERVER", "http://127.0.0.1:" + port);
+                Assert.Contains("rechazada", Captured(() => Assert.False(LicenseManager.EnsureLicensed("CYLAVEL_LOTIZAR", true))));
+                var (activated, _) = LicenseManager.ActivateAsync("CLAVE-1", "ana", "ana@example.org").GetAwaiter().GetResult();
+                Assert.False(activated);
+                Assert.False(LicenseManager.LoadLicenseState().GetIsEnabled());
+                var (registered, message) = LicenseManager.RegisterAsync("ana", "ana@example.org").GetAwaiter().GetResult();
+                Assert.True(registered);
+                Assert.Contains("ana", message);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TORRINOR_LICENSE_SERVER", null);
+                server.Kill();
+            }
+        }
+
+        [Fact]
+        public void NumberSelectedPolygonsNumbersLotsFromTheStartNumberAndStopsAtAnOpenOutline()
+        {
+            ObjectId a = Rectangle(0, 0, 20, 30), b = Rectangle(20, 0, 20, 30), open = Rectangle(40, 0, 20, 30, false);
+            Answer("5", a.Handle.ToString(), b.Handle.ToString(), open.Handle.ToString(), "cancel");
+            string output = Captured(LotTools.NumberSelectedPolygons);
+            var numbers = Entities<DBText>(t => t.Layer == LotTools.LotNumberLayer).Select(t => t.TextString).ToList();
+            Assert.Contains("5", numbers);
+            Assert.Contains("6", numbers);
+            Assert.DoesNotContain("7", numbers);
+            Assert.Contains("cerrado", output);
+            Assert.Equal(2, Entities<Polyline>(p => p.Layer == LotTools.LotLayer).Count(p => p.ObjectId == a || p.ObjectId == b));
+        }
+
+        [Fact]
+        public void AnnotateParcelWritesSidesAreaAndVertexLabelsAndRefusesAnOpenPolyline()
+        {
+            ObjectId parcel = Rectangle(1000, 1000, 40, 25);
+            Assert.True(ParcelCommands.AnnotateParcel(parcel, 500, Resources.ResourceStrings.Hf(), "P", 2, out string message, "", true));
+            var texts = Entities<DBText>(t => t.Layer == ParcelCommands.AcotadoModeloTag).Select(t => t.TextString).ToList();
+            Assert.Equal(2, texts.Count(t => t == "40.00"));
+            Assert.Equal(2, texts.Count(t => t == "25.00"));
+            Assert.Contains(texts, t => t.StartsWith("AREA = 1000.00 m2"));
+            Assert.Contains("4 vertices", message);
+            Assert.False(ParcelCommands.AnnotateParcel(Rectangle(2000, 0, 10, 10, false), 500, "", "", 2, out message, "", true));
+            Assert.Contains("cerrada", message);
+        }
+
+        [Fact]
+        public void DatumConversionShiftsPsad56ToWgs84AndBackAndKeepsAPointWithinOneSystem()
+        {
+            var forward = new Preferences { Size = 18, Enabled = false, PrimaryMode = ViewMode.South, Priority = 18, IsPinned = true, SecondaryMode = ViewMode.South, Scale = 0, Opacity = 0, Spacing = 0, Tilt = 0 };
+            var (x, y) = GeoImporter.ConvertPoint(278500, 8667000, forward);
+            double shift = Math.Sqrt((x - 278500) * (x - 278500) + (y - 8667000) * (y - 8667000));
+            Assert.InRange(shift, 200, 800);
+            var back = new Preferences { Size = 18, Enabled = true, PrimaryMode = ViewMode.South, Priority = 18, IsPinned = false, SecondaryMode = ViewMode.South, Scale = 0, Opacity = 0, Spacing = 0, Tilt = 0 };
+            var (x2, y2) = GeoImporter.ConvertPoint(x, y, back);
+            Assert.InRange(x2, 278499.99, 278500.01);
+            Assert.InRange(y2, 8666999.99, 8667000.01);
+            var same = new Preferences { Size = 18, Enabled = true, PrimaryMode = ViewMode.South, Priority = 18, IsPinned = true, SecondaryMode = ViewMode.South };
+            var (x3, y3) = GeoImporter.ConvertPoint(278500, 8667000, same);
+            Assert.InRange(x3, 278499.999, 278500.001);
+            Assert.InRange(y3, 8666999.999, 8667000.001);
+        }
+
+        static string Pdf(params string[] lines)
+        {
+            var builder = new PdfDocumentBuilder();
+            var page = builder.AddPage(PageSize.A4);
+            var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+            for (int i = 0; i < lines.Length; i++) page.AddText(lines[i], 10, new PdfPoint(40, 780 - 14 * i), font);
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdf");
+            File.WriteAllBytes(path, builder.Build());
+            return path;
+        }
+
+        [Fact]
+        public void PlanImportDrawsTheVertexTableOfAPdfAndReportsAPdfWithoutOne()
+        {
+            string plan = Pdf("CUADRO DE DATOS TECNICOS", "V1 278500.00 8667000.00", "V2 278540.00 8667000.00", "V3 278540.00 8667025.00", "V4 278500.00 8667025.00");
+            Assert.True(PlanImporter.TryImportPointsAndDraw(plan, "11002233", "UC-7", "LIMA", true, out LabelData data, out string error), error);
+            Assert.Equal(4, data.Outline.Count);
+            var parcel = Entities<Polyline>(p => p.Layer == PlanImporter.Layer).Single(p => p.ObjectId == data.EntityId);
+            Assert.True(parcel.Closed);
+            Assert.InRange(parcel.Area, 999.99, 1000.01);
+            Assert.Contains(Entities<MText>(m => m.Layer == PlanImporter.Layer), m => m.Contents.Contains("11002233") && m.Contents.Contains("UC-7") && m.Contents.Contains("1000.00"));
+            Assert.False(PlanImporter.TryImportPoints(Pdf("Sin coordenadas"), "", "", "", out _, out error));
+            Assert.Contains("vertices", error);
+        }
+    }
+}
