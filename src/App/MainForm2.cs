@@ -365,7 +365,7 @@ namespace App
             // OnOutputChanged.
             _layerMode = ThemeManager.CreateComboBox(PolygonReport.layerKeys);
             _layerMode.SelectedIndex = 0;
-            _outputDist = ThemeManager.CreateComboBox(PolygonReport.btn);
+            _outputDist = ThemeManager.CreateComboBox(PolygonReport.VisualStyles);
             _outputDist.SelectedIndex = 0;
             _outputDist.SelectedIndexChanged += OnOutputChanged;
             Button btnShowSource = ThemeManager.CreateButton(Resources.ResourceStrings.aMt(), ThemeManager.ButtonBackground(), new Color?(ThemeManager.DividerColor()), false, 25);
@@ -779,9 +779,9 @@ namespace App
             {
                 _updating = false;
             }
-            // BuildPathMetrics receives the raw checkbox state, not the three-point-guarded flag
+            // ParsePreview receives the raw checkbox state, not the three-point-guarded flag
             // used for the lengths above.
-            metrics = PlotHelpers.BuildPathMetrics(list, _closePolygon.Checked);
+            metrics = PlotHelpers.ParsePreview(list, _closePolygon.Checked);
             // metrics.IsClosed() chooses the format: one shows the point count, Length(), Length()
             // divided by 10000 and Radius(); the other shows only the count and Radius().
             _metrics.Text = (metrics.IsClosed() ? string.Format(Resources.ResourceStrings.amD(), list.Count, metrics.Length(), metrics.Length() / 10000d, metrics.Radius()) : string.Format(Resources.ResourceStrings.amc(), list.Count, metrics.Radius()));
@@ -1005,7 +1005,7 @@ namespace App
                     {
                         // Metrics are built again here with closing forced on, separately from the
                         // ones Recalculate shows in the label.
-                        GeometryEntry metrics = PlotHelpers.BuildPathMetrics(list, true);
+                        GeometryEntry metrics = PlotHelpers.ParsePreview(list, true);
                         float centerX = points.Average(p => p.X);
                         float centerY = points.Average(p => p.Y);
                         using (Font areaFont = new Font(Resources.ResourceStrings.ID(), 8.5f, FontStyle.Bold))
@@ -1698,8 +1698,8 @@ namespace App
             // size.
             string pageText = (_mapperShape != null)
                 ? string.Format(Resources.ResourceStrings.aNj(), options.GetTitle(),
-                    PlotHelpers.PageSizeFor(options.GetTitle(), options.GetSubtitle(), _mapperShape.Width(), _mapperShape.Height()).Item1,
-                    PlotHelpers.PageSizeFor(options.GetTitle(), options.GetSubtitle(), _mapperShape.Width(), _mapperShape.Height()).Item2)
+                    PlotHelpers.PageSizeFor(options.GetTitle(), options.GetSubtitle(), _mapperShape.Width, _mapperShape.Height).Item1,
+                    PlotHelpers.PageSizeFor(options.GetTitle(), options.GetSubtitle(), _mapperShape.Width, _mapperShape.Height).Item2)
                 : options.GetTitle();
             double zoomPercent = GetZoomPercent();
             // Fit mode always shows a percentage; a manual zoom within 1.5 of 100% shows a fixed
@@ -1862,8 +1862,8 @@ namespace App
             Options options = BuildMapperOptions();
             // With no region, PageSizeFor receives 420 by 297 as the shape size so an empty sheet
             // can still be previewed.
-            double shapeWidth = _mapperShape?.Width() ?? 420d;
-            double shapeHeight = _mapperShape?.Height() ?? 297d;
+            double shapeWidth = _mapperShape?.Width ?? 420d;
+            double shapeHeight = _mapperShape?.Height ?? 297d;
             (double, double) pageSize = PlotHelpers.PageSizeFor(options.GetTitle(), options.GetSubtitle(), shapeWidth, shapeHeight);
             double pageWidth = pageSize.Item1;
             double pageHeight = pageSize.Item2;
@@ -1946,12 +1946,12 @@ namespace App
             // when the region's GetEnabled() is true (500 gives 2), else 1/(denominator/100) (500
             // gives 0.2); the Math.Max floors prevent division by zero.
             double drawingScale = options.GetShowGrid()
-                ? Math.Min(usableWidth / _mapperShape.Width(), usableHeight / _mapperShape.Height())
+                ? Math.Min(usableWidth / _mapperShape.Width, usableHeight / _mapperShape.Height)
                 : (_mapperShape.GetEnabled() ? 1000d / Math.Max(1d, options.GetTimeout()) : 1d / Math.Max(0.01, options.GetTimeout() / 100d));
             // Centres the scaled region on the page, not on the printable area; with equal margins
             // on both sides the two centres coincide.
-            double offsetX = (pageWidth - _mapperShape.Width() * drawingScale) * 0.5;
-            double offsetY = (pageHeight - _mapperShape.Height() * drawingScale) * 0.5;
+            double offsetX = (pageWidth - _mapperShape.Width * drawingScale) * 0.5;
+            double offsetY = (pageHeight - _mapperShape.Height * drawingScale) * 0.5;
 
             // Region coordinates are taken relative to its start point, scaled to page units,
             // offset for centring, then scaled to pixels.

@@ -491,7 +491,7 @@ public sealed class MainForm4 : Form
 		delimiterComboBox.SelectedIndexChanged += OnDelimiterChanged;
 		// The style text drives the grid header colour in ApplyGridTheme and is passed to
 		// PlotHelpers.PlotPointsToPdf by DrawPoints.
-		styleComboBox = ThemeManager.CreateComboBox(PolygonReport.btn);
+		styleComboBox = ThemeManager.CreateComboBox(PolygonReport.VisualStyles);
 		styleComboBox.SelectedIndex = 0;
 		styleComboBox.SelectedIndexChanged += OnStyleChanged;
 		scaleTextBox = ThemeManager.CreateTextBox(ResourceStrings.aL(), false);
@@ -1259,7 +1259,7 @@ public sealed class MainForm4 : Form
 		}
 		else
 		{
-			GeometryEntry metrics = PlotHelpers.BuildPathMetrics(points, closePolygonCheckBox.Checked);
+			GeometryEntry metrics = PlotHelpers.ParsePreview(points, closePolygonCheckBox.Checked);
 			// PlotHelpers.BuildPathMetrics builds the metrics using the close-polygon option. Its
 			// a() result chooses the format. The format with more fields also receives Length()
 			// divided by 10000.
@@ -1388,7 +1388,7 @@ public sealed class MainForm4 : Form
 			// vertices.
 			if (flag && showAreaCheckBox.Checked)
 			{
-				GeometryEntry metrics = PlotHelpers.BuildPathMetrics(points, true);
+				GeometryEntry metrics = PlotHelpers.ParsePreview(points, true);
 				float x = array.Average((PointF p) => p.X);
 				float y = array.Average((PointF p) => p.Y);
 				using Font font4 = new Font(ResourceStrings.ID(), 8.5f, FontStyle.Bold);

@@ -318,7 +318,7 @@ namespace App
 
             // The preset combo both saves the settings and recolours the grid headers, because
             // ConfigureGrid picks the header colour from this combo's text.
-            comboPreset = ThemeManager.CreateComboBox(PolygonReport.btn);
+            comboPreset = ThemeManager.CreateComboBox(PolygonReport.VisualStyles);
             comboPreset.SelectedIndexChanged += delegate
             {
                 PreferenceChanged();
@@ -510,7 +510,7 @@ namespace App
             // Each fallback applies only when the value before it is null; the ?? operator does
             // not replace an empty string.
             string presetHeader = comboPreset?.Text
-                                  ?? presets.DefaultFileName()
+                                  ?? presets.DefaultFileName
                                   ?? Resources.ResourceStrings.Fh();
             // The tests run in order and the first case-insensitive match wins; a name containing
             // both the KW and the KX text gets (20, 83, 45), and a name matching none of the three
@@ -538,33 +538,33 @@ namespace App
             loading = true;
             try
             {
-                checkOmitHeader.Checked = presets.A();
-                checkHeader1.Checked = presets.a();
-                checkHeader2.Checked = presets.B();
-                checkData1.Checked = presets.b();
-                checkSchedule.Checked = presets.C();
-                checkElementProperties.Checked = presets.c();
-                checkData2.Checked = presets.D();
-                checkDoubleData.Checked = presets.d();
-                checkQuotes.Checked = presets.E();
-                checkFilters.Checked = presets.e();
-                checkSheetColumns.Checked = presets.F();
-                checkRow.Checked = presets.f();
-                checkTrimProject.Checked = presets.G();
-                checkCmCells.Checked = presets.g();
-                checkElementIds.Checked = presets.H();
-                checkLabel.Checked = presets.h();
-                checkWireframes.Checked = presets.I();
-                textLabel.Text = presets.FooterText();
+                checkOmitHeader.Checked = presets.ShowVertex;
+                checkHeader1.Checked = presets.ShowSegment;
+                checkHeader2.Checked = presets.ShowDistance;
+                checkData1.Checked = presets.ShowInteriorAngle;
+                checkSchedule.Checked = presets.ShowAzimuth;
+                checkElementProperties.Checked = presets.ShowBearing;
+                checkData2.Checked = presets.ShowX;
+                checkDoubleData.Checked = presets.ShowY;
+                checkQuotes.Checked = presets.ShowZ;
+                checkFilters.Checked = presets.ShowGeographic;
+                checkSheetColumns.Checked = presets.ShowDeltas;
+                checkRow.Checked = presets.ShowSummary;
+                checkTrimProject.Checked = presets.LabelVertices;
+                checkCmCells.Checked = presets.LabelDistances;
+                checkElementIds.Checked = presets.LabelAzimuths;
+                checkLabel.Checked = presets.LabelAngles;
+                checkWireframes.Checked = presets.LabelArea;
+                textLabel.Text = presets.FooterText;
                 // When the stored value is not one of the items, SelectedIndex stays below zero
                 // and the first item is chosen instead.
-                comboMerge.SelectedItem = presets.HeaderText();
+                comboMerge.SelectedItem = presets.HeaderText;
                 if (comboMerge.SelectedIndex < 0)
                 {
                     comboMerge.SelectedIndex = 0;
                 }
 
-                comboProject.SelectedItem = presets.SuffixText();
+                comboProject.SelectedItem = presets.SuffixText;
                 if (comboProject.SelectedIndex < 0)
                 {
                     comboProject.SelectedIndex = 0;
@@ -573,17 +573,17 @@ namespace App
                 // A positive scale is shown using the Nn format in invariant culture; zero or less
                 // shows the aL text instead, so a value SavePreferences stored as 0 after bad
                 // input reloads as that text.
-                textSeparator.Text = presets.Scale() > 0.0
-                    ? presets.Scale().ToString(
+                textSeparator.Text = presets.Scale > 0.0
+                    ? presets.Scale.ToString(
                         Resources.ResourceStrings.Nn(),
                         System.Globalization.CultureInfo.InvariantCulture)
                     : Resources.ResourceStrings.aL();
 
                 // Restores the stored preset name only if the combo lists it; otherwise the first
                 // item is selected, and an empty list leaves no selection.
-                if (comboPreset.Items.Contains(presets.DefaultFileName()))
+                if (comboPreset.Items.Contains(presets.DefaultFileName))
                 {
-                    comboPreset.SelectedItem = presets.DefaultFileName();
+                    comboPreset.SelectedItem = presets.DefaultFileName;
                 }
                 else if (comboPreset.Items.Count > 0)
                 {
@@ -608,30 +608,29 @@ namespace App
         /// </summary>
         private void SavePreferences()
         {
-            presets.A(checkOmitHeader.Checked);
-            presets.a(checkHeader1.Checked);
-            presets.B(checkHeader2.Checked);
-            presets.b(checkData1.Checked);
-            presets.C(checkSchedule.Checked);
-            presets.c(checkElementProperties.Checked);
-            presets.D(checkData2.Checked);
-            presets.d(checkDoubleData.Checked);
-            presets.E(checkQuotes.Checked);
-            presets.e(checkFilters.Checked);
-            presets.F(checkSheetColumns.Checked);
-            presets.f(checkRow.Checked);
-            presets.G(checkTrimProject.Checked);
-            presets.g(checkCmCells.Checked);
-            presets.H(checkElementIds.Checked);
-            presets.h(checkLabel.Checked);
-            presets.I(checkWireframes.Checked);
-            // These calls pass strings, so C# picks different overloads from the bool setters of
-            // the same names above.
-            presets.a(textLabel.Text.Trim());
-            presets.B(comboMerge.Text);
-            presets.C(comboProject.Text);
+            presets.ShowVertex = checkOmitHeader.Checked;
+            presets.ShowSegment = checkHeader1.Checked;
+            presets.ShowDistance = checkHeader2.Checked;
+            presets.ShowInteriorAngle = checkData1.Checked;
+            presets.ShowAzimuth = checkSchedule.Checked;
+            presets.ShowBearing = checkElementProperties.Checked;
+            presets.ShowX = checkData2.Checked;
+            presets.ShowY = checkDoubleData.Checked;
+            presets.ShowZ = checkQuotes.Checked;
+            presets.ShowGeographic = checkFilters.Checked;
+            presets.ShowDeltas = checkSheetColumns.Checked;
+            presets.ShowSummary = checkRow.Checked;
+            presets.LabelVertices = checkTrimProject.Checked;
+            presets.LabelDistances = checkCmCells.Checked;
+            presets.LabelAzimuths = checkElementIds.Checked;
+            presets.LabelAngles = checkLabel.Checked;
+            presets.LabelArea = checkWireframes.Checked;
+            // The text settings follow the switches.
+            presets.FooterText = textLabel.Text.Trim();
+            presets.HeaderText = comboMerge.Text;
+            presets.SuffixText = comboProject.Text;
             // When the preset combo is null, the Fh text is stored as the preset name.
-            presets.D(comboPreset?.Text ?? Resources.ResourceStrings.Fh());
+            presets.DefaultFileName = comboPreset?.Text ?? Resources.ResourceStrings.Fh();
 
             double separation;
             // Commas become dots so "1,5" parses as 1.5 under invariant culture; this also turns
@@ -643,13 +642,13 @@ namespace App
                     out separation))
             {
                 // Negative input is clamped, so "-2" is stored as 0.
-                presets.A(Math.Max(0.0, separation));
+                presets.Scale = Math.Max(0.0, separation);
             }
             else
             {
                 // Text that does not parse, such as an empty box, is stored as 0, and
                 // LoadDisplayPreferences shows 0 as the placeholder text.
-                presets.A(0.0);
+                presets.Scale = 0.0;
             }
         }
 
@@ -765,7 +764,7 @@ namespace App
                 string message;
                 // A capture counts only when the call returns true and also yields a table;
                 // otherwise the previous table stays and only the message changes.
-                if (PolygonReport.A(out captured, out message) && captured != null)
+                if (PolygonReport.SelectPolyline(out captured, out message) && captured != null)
                 {
                     table = captured;
                     labelContext.Text = message;
@@ -807,21 +806,21 @@ namespace App
             SheetData rendered = PolygonReport.BuildTable(table, presets);
             // Column names are Column0, Column1, …, and the header text comes from the matching
             // entry of the built table's header list.
-            for (int i = 0; i < rendered.A().Count; i++)
+            for (int i = 0; i < rendered.Headers.Count; i++)
             {
                 grid.Columns.Add(
                     string.Format("Column{0}", i),
-                    rendered.A()[i]);
+                    rendered.Headers[i]);
             }
 
-            foreach (string[] row in rendered.Rows())
+            foreach (string[] row in rendered.Rows)
             {
                 // Each string array is passed as the params object[] of Rows.Add, so its items
                 // fill the columns in order.
                 grid.Rows.Add(row);
             }
 
-            labelSummary.Text = rendered.Title();
+            labelSummary.Text = rendered.Title;
         }
 
         /// <summary>

@@ -23,5 +23,11 @@ namespace App
 
         /// <summary>Cadastre map (CYLAVEL_GEOLLACTA): the web map beside the drawing.</summary>
         public static void ShowLogDialog() => ShowSingle(() => new MainForm5());
+
+        /// <summary>Boundary points and plot to PDF (CYLAVEL_PDF): the point editor.</summary>
+        public static void ShowTooltipDialog() => ShowSingle(() => new MainForm2());
+
+        /// <summary>Vertex data tables (CYLAVEL_DATOS): the table capture and export window.</summary>
+        public static void ShowImportDialog() => ShowSingle(() => new MainForm3());
     }
 }
