@@ -72,7 +72,7 @@ namespace Tests
 
             var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
-            var server = Process.Start(new ProcessStartInfo("python3", "../../../../stubs/LicenseServer/server.py " + port) { UseShellExecute = false, RedirectStandardOutput = true });
+            var server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/LicenseServer/server.py") + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
             try
             {
                 server.StandardOutput.ReadLine();
