@@ -18,6 +18,41 @@ namespace App
             create().Show();
         }
 
+        private static void ShowModal(Form form)
+        {
+            using (form) { form.ShowDialog(); }
+        }
+
+        /// <summary>Log in, account, licence key and expiry (CYLAVEL_INGRESAR, _MI_CUENTA, _KEY, _CADUCA).</summary>
+        public static void ShowModalDialog() => ShowModal(new LoginForm());
+
+        /// <summary>Version and update check (CW_VERSION).</summary>
+        public static void ShowModalPrompt() => ShowModal(new UpdateForm());
+
+        /// <summary>About (CYLAVEL_ABOUT): the product and its version.</summary>
+        public static void ShowModalInfo() => InfoDialog.Show("TORRINOR", "TORRINOR " + UpdateForm.Version, "Herramientas de topografia para lotizacion, planos, reportes y exportacion.", new[] { ("Version", UpdateForm.Version) }, ExportFormat.Text);
+
+        /// <summary>Datum converter (CYLAVEL_CONVERSOR_DATUM).</summary>
+        public static void ShowHelpDialog() => ShowSingle(() => new EstimatorForm());
+
+        /// <summary>Lot division window on the given page (division commands).</summary>
+        public static void ShowMainDialog(int page) => ShowSingle(() => new LotSplitForm(page));
+
+        /// <summary>Lot division window on its first page (division settings commands).</summary>
+        public static void ShowMainDialogDefault() => ShowSingle(() => new LotSplitForm());
+
+        /// <summary>Sheet panel (CYLAVEL_SFLP): metric units and the first tab.</summary>
+        public static void ShowSflpPanel(bool metric, int tab) => ShowSingle(() => new SheetLayoutForm(metric, tab));
+
+        /// <summary>Rural sheet panel on tab 0 (plans), 1 (memoirs) or 2 (settings).</summary>
+        public static void ShowPrimaryPanel(int tab) => ShowSflpPanel(true, tab);
+
+        /// <summary>Urban sheet panel on tab 0 (plans), 1 (memoirs) or 2 (settings).</summary>
+        public static void HidePrimaryPanel(int tab) => ShowSflpPanel(false, tab);
+
+        /// <summary>Styles tab of the sheet panel: hatch, screen colour and SFLP settings.</summary>
+        public static void ShowCurrentPanel() => ShowSflpPanel(true, 2);
+
         /// <summary>Registry graphic viewer (CYLAVEL_VISOR_BGR): the registry search browser.</summary>
         public static void ShowReportDialog() => ShowSingle(() => new BrowserForm());
 
