@@ -161,5 +161,31 @@ namespace Tests
             Assert.False(PlanImporter.TryImportPoints(Pdf("Sin coordenadas"), "", "", "", out _, out error));
             Assert.Contains("vertices", error);
         }
+
+        [Fact]
+        public void TableImportFindsThePointColumnsAndAreaExportWritesAWorkbookOfTheSelectedLots()
+        {
+            string csv = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
+            File.WriteAllLines(csv, new[] { "PUNTO,ESTE,NORTE,COTA", "V1,500.5,8000,12", "V2,540.5,8000,13", "V3,x,8010,1" });
+            var table = TableIO.ReadTables(csv, ",").Single();
+            var (label, x, y, extra, header) = TableIO.DetectColumnMap(table);
+            Assert.Equal((0, 1, 2, 3, 1), (label, x, y, extra, header));
+            var points = TableIO.ReadPointRows(table, label, x, y, extra, header);
+            Assert.Equal(new[] { "V1", "V2" }, points.Select(p => p.Label));
+            Assert.Equal(540.5, points[1].Width);
+
+            ObjectId lot = Rectangle(5000, 0, 50, 20);
+            string book = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
+            Answer(lot.Handle.ToString());
+            Assert.True(TableIO.ExportPolylineAreas(book, 2, 4, out int count, out string detail), detail);
+            Assert.Equal(1, count);
+            using (var read = new ClosedXML.Excel.XLWorkbook(book))
+            {
+                Assert.Equal(1000.0, read.Worksheet(1).Cell(2, 3).GetDouble());
+                Assert.Equal(0.1, read.Worksheet(1).Cell(2, 4).GetDouble());
+            }
+            Answer("");
+            Assert.False(TableIO.ExportPolylineAreas(book, 2, 4, out _, out detail));
+        }
     }
 }

@@ -62,6 +62,9 @@ namespace App
         /// <summary>Boundary points and plot to PDF (CYLAVEL_PDF): the point editor.</summary>
         public static void ShowTooltipDialog() => ShowSingle(() => new MainForm2());
 
+        /// <summary>Table import and Excel export (CYLAVEL_EXCEL).</summary>
+        public static void ShowAboutDialog() => ShowSingle(() => new MainForm4());
+
         /// <summary>Vertex data tables (CYLAVEL_DATOS): the table capture and export window.</summary>
         public static void ShowImportDialog() => ShowSingle(() => new MainForm3());
     }
