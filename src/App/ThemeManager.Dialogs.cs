@@ -62,6 +62,12 @@ namespace App
         /// <summary>Boundary points and plot to PDF (CYLAVEL_PDF): the point editor.</summary>
         public static void ShowTooltipDialog() => ShowSingle(() => new MainForm2());
 
+        /// <summary>Globe export and imagery (CYLAVEL_EARTH, CYLAVEL_EARTH_IMAGEN).</summary>
+        public static void ShowSecondaryDialog() => ShowSingle(() => new EarthForm());
+
+        /// <summary>Unit converter (CYLAVEL_CONVERSOR_UNITS).</summary>
+        public static void ShowProfileDialog() => ShowSingle(() => new UnitsForm());
+
         /// <summary>Table import and Excel export (CYLAVEL_EXCEL).</summary>
         public static void ShowAboutDialog() => ShowSingle(() => new MainForm4());
 
