@@ -187,5 +187,40 @@ namespace Tests
             Answer("");
             Assert.False(TableIO.ExportPolylineAreas(book, 2, 4, out _, out detail));
         }
+
+        [Fact]
+        public void HatchAndAnnotateAreaHatchesTheLotAndLabelsItsAreaAndSides()
+        {
+            ObjectId lot = Rectangle(3000, 0, 40, 25);
+            Answer(lot.Handle.ToString(), "g", "1");
+            LotTools.HatchAndAnnotateArea();
+            Assert.Contains(Entities<Hatch>(h => h.Layer == "CYLAVEL_MINEDU"), h => h.Area > 999 && h.Area < 1001);
+            Assert.Contains(Entities<MText>(m => m.Layer == "CYLAVEL_MINEDU"), m => m.Contents.Contains("1000.0 m²") && m.Contents.Contains("130.0 m"));
+            Assert.Equal(2, Entities<DBText>(t => t.Position.X >= 2990 && t.Position.X <= 3050).Count(t => t.TextString == "40.0"));
+        }
+
+        [Fact]
+        public void TagPolylinesWritesTheOfferedLetterOrTheTypedTagAtEachFrontage()
+        {
+            ObjectId first = Rectangle(4000, 0, 10, 10), second = Rectangle(4020, 0, 10, 10);
+            Answer(first.Handle.ToString(), "", second.Handle.ToString(), "F-2", "cancel");
+            LotTools.TagPolylines();
+            var tags = Entities<DBText>(t => t.Layer == LotTools.LotLayer && t.Position.X > 3990 && t.Position.X < 4040).ToDictionary(t => t.TextString, t => t.Position.X);
+            Assert.InRange(tags["A"], 4004.9, 4005.1);
+            Assert.InRange(tags["F-2"], 4024.9, 4025.1);
+        }
+
+        [Fact]
+        public void ValidatePolylineStartsTheOutlineAtThePickedVertexAndRefusesAFarPoint()
+        {
+            ObjectId parcel = Rectangle(6000, 0, 30, 20);
+            Answer(parcel.Handle.ToString(), "6030,20");
+            ParcelPlotter.ValidatePolyline();
+            var pl = Entities<Polyline>(p => p.ObjectId == parcel).Single();
+            Assert.Equal(new Point2d(6030, 20), pl.GetPoint2dAt(0));
+            Assert.InRange(pl.Area, 599.9, 600.1);
+            Answer(parcel.Handle.ToString(), "7000,500");
+            Assert.DoesNotContain("VerticesTagged", Captured(ParcelPlotter.ValidatePolyline));
+        }
     }
 }
