@@ -222,5 +222,24 @@ namespace Tests
             Answer(parcel.Handle.ToString(), "7000,500");
             Assert.DoesNotContain("VerticesTagged", Captured(ParcelPlotter.ValidatePolyline));
         }
+
+        [Fact]
+        public void DivideIntoEqualPartsCutsTheParcelParallelToTheLineIntoPiecesOfEqualArea()
+        {
+            ObjectId parcel = Rectangle(8000, 0, 60, 20);
+            var line = new Line(new Point3d(7990, -5, 0), new Point3d(7990, 25, 0));
+            using (var tr = Doc.Database.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(Doc.Database), OpenMode.ForWrite);
+                ms.AppendEntity(line); tr.AddNewlyCreatedDBObject(line, true); tr.Commit();
+            }
+            Answer(parcel.Handle.ToString(), line.Handle.ToString(), "3");
+            PolylineCommands.DivideEntityCommand();
+            var pieces = Entities<Polyline>(p => p.Closed && p.GeometricExtents.MinPoint.X >= 7999.9 && p.GeometricExtents.MaxPoint.X <= 8060.1);
+            Assert.True(parcel.IsErased);
+            Assert.Equal(3, pieces.Count);
+            Assert.All(pieces, p => Assert.InRange(p.Area, 399.9, 400.1));
+            Assert.All(pieces, p => Assert.InRange(p.GeometricExtents.MaxPoint.X - p.GeometricExtents.MinPoint.X, 19.99, 20.01));
+        }
     }
 }
