@@ -63,6 +63,17 @@ namespace Tests
             return text.ToString();
         }
 
+        /// <summary>Starts the licence server stand-in on a free port and points the plug-in at it.</summary>
+        static Process StartLicenseServer()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
+            var server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/LicenseServer/server.py") + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
+            server.StandardOutput.ReadLine();
+            Environment.SetEnvironmentVariable("TORRINOR_LICENSE_SERVER", "http://127.0.0.1:" + port);
+            return server;
+        }
+
         [Fact]
         public void LicenceGateRefusesEveryModuleWhileAccountRegistrationIsAnswered()
         {
@@ -70,13 +81,9 @@ namespace Tests
             Environment.SetEnvironmentVariable("TORRINOR_LICENSE_SERVER", null);
             Assert.Contains("no configurado", Captured(() => Assert.False(LicenseManager.EnsureLicensed("CYLAVEL_LOTIZAR", true))));
 
-            var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
-            var server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/LicenseServer/server.py") + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
+            var server = StartLicenseServer();
             try
             {
-                server.StandardOutput.ReadLine();
-                Environment.SetEnvironmentVariable("TORRINOR_LICENSE_SERVER", "http://127.0.0.1:" + port);
                 Assert.Contains("rechazada", Captured(() => Assert.False(LicenseManager.EnsureLicensed("CYLAVEL_LOTIZAR", true))));
                 var (activated, _) = LicenseManager.ActivateAsync("CLAVE-1", "ana", "ana@example.org").GetAwaiter().GetResult();
                 Assert.False(activated);
@@ -240,6 +247,58 @@ namespace Tests
             Assert.Equal(3, pieces.Count);
             Assert.All(pieces, p => Assert.InRange(p.Area, 399.9, 400.1));
             Assert.All(pieces, p => Assert.InRange(p.GeometricExtents.MaxPoint.X - p.GeometricExtents.MinPoint.X, 19.99, 20.01));
+        }
+
+        /// <summary>Runs a form's action, answering every dialog it opens with its default button; returns the dialogs' texts.</summary>
+        static string RunWithDialogs(Func<System.Threading.Tasks.Task> action)
+        {
+            var seen = new System.Text.StringBuilder();
+            IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control c) => new[] { c }.Concat(c.Controls.Cast<System.Windows.Forms.Control>().SelectMany(All));
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += delegate
+            {
+                foreach (var dialog in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Where(f => f.Modal).ToList())
+                {
+                    seen.AppendLine(string.Join(" | ", All(dialog).OfType<System.Windows.Forms.Label>().Select(l => l.Text)));
+                    dialog.DialogResult = System.Windows.Forms.DialogResult.OK;
+                }
+            };
+            timer.Start();
+            var task = action();
+            var until = DateTime.Now.AddSeconds(20);
+            while (!task.IsCompleted && DateTime.Now < until) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(10); }
+            timer.Stop();
+            task.GetAwaiter().GetResult();
+            return seen.ToString();
+        }
+
+        [Fact]
+        public void LoginFormRegistersTheTypedAccountAndReportsTheRefusedKey()
+        {
+            var server = StartLicenseServer();
+            var form = new LoginForm();
+            try
+            {
+                form.Show();
+                T Field<T>(string name) => (T)typeof(LoginForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
+                System.Threading.Tasks.Task Call(string name) => (System.Threading.Tasks.Task)typeof(LoginForm).GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(form, null);
+                Field<System.Windows.Forms.TextBox>("userTextBox").Text = "  ana ";
+                Field<System.Windows.Forms.TextBox>("emailTextBox").Text = "ana@example.org";
+                Assert.Contains("Cuenta registrada: ana", RunWithDialogs(() => Call("SignInAsync")));
+                var account = AccountManager.LoadAccount();
+                Assert.True(account.EstaLogueado);
+                Assert.Equal("ana", account.NombreUsuario);
+                Field<System.Windows.Forms.TextBox>("keyTextBox").Text = "clave-1";
+                Assert.Contains("rechazada", RunWithDialogs(() => Call("ActivateAsync")));
+                Field<System.Windows.Forms.TextBox>("userTextBox").Text = " ";
+                Assert.DoesNotContain("Cuenta registrada", RunWithDialogs(() => Call("SignInAsync")));
+            }
+            finally
+            {
+                form.Close();
+                Environment.SetEnvironmentVariable("TORRINOR_LICENSE_SERVER", null);
+                server.Kill();
+            }
         }
     }
 }
