@@ -25,6 +25,14 @@ namespace Tests
     /// <summary>The jobs behind the licence gate, called as the commands call them, on the stand-in's drawing.</summary>
     public class JobTests
     {
+        /// <summary>The plug-in is started through the stand-in host before any job runs, as the CAD host does.</summary>
+        static JobTests()
+        {
+            var console = Console.Out;
+            Host.Program.Run(new StringReader(""), new StringWriter());
+            Console.SetOut(console);
+        }
+
         static Document Doc => Application.DocumentManager.MdiActiveDocument ?? Application.DocumentManager.Add("test.dwt");
 
         static void Answer(params string[] lines)
@@ -299,6 +307,47 @@ namespace Tests
                 Environment.SetEnvironmentVariable("TORRINOR_LICENSE_SERVER", null);
                 server.Kill();
             }
+        }
+
+        [Fact]
+        public void DrawingStandardsCreateTheLayersAndStylesOnceAndKeepAChangedLayer()
+        {
+            TextAndTableSetup.BuildDrawingStandards();
+            using (var tr = Doc.Database.TransactionManager.StartTransaction())
+            {
+                var layers = (LayerTable)tr.GetObject(Doc.Database.LayerTableId, OpenMode.ForRead);
+                var layer = (LayerTableRecord)tr.GetObject(layers[Resources.ResourceStrings.PU()], OpenMode.ForWrite);
+                Assert.Equal(152, layer.Color.ColorIndex);
+                layer.Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, 3);
+                Assert.True(((TextStyleTable)tr.GetObject(Doc.Database.TextStyleTableId, OpenMode.ForRead)).Has(Resources.ResourceStrings.GN()));
+                Assert.True(((DBDictionary)tr.GetObject(Doc.Database.TableStyleDictionaryId, OpenMode.ForRead)).Contains(Resources.ResourceStrings.PZ()));
+                tr.Commit();
+            }
+            TextAndTableSetup.BuildDrawingStandards();
+            using (var tr = Doc.Database.TransactionManager.StartTransaction())
+            {
+                var layers = (LayerTable)tr.GetObject(Doc.Database.LayerTableId, OpenMode.ForRead);
+                Assert.Equal(3, ((LayerTableRecord)tr.GetObject(layers[Resources.ResourceStrings.PU()], OpenMode.ForRead)).Color.ColorIndex);
+            }
+        }
+
+        [Fact]
+        public void KmlExportWritesAClosedRingPerEntityPlusTheWindowFrameAndRefusesAnEmptyWindow()
+        {
+            ObjectId parcel = Rectangle(278500, 8667000, 40, 25);
+            var options = new SheetOptions { Title = "predio", Priority = 18, IsVisible = true, Origin = new Point3d(278490, 8666990, 0), Extent = new Point3d(278550, 8667030, 0), Entities = new List<ObjectId> { parcel } };
+            string target = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".kml");
+            Assert.True(GeoExporter.ExportDrawingToFile(options, target, out string path, out string message), message);
+            // The KML names and number formats are resources whose text is not in this source, so
+            // the check reads the structure the export builds through those same accessors.
+            var kml = System.Xml.Linq.XDocument.Load(path);
+            var placemarks = kml.Descendants().Where(e => e.Name.LocalName == Resources.ResourceStrings.PlacemarkElementName()).ToList();
+            Assert.Equal(2, placemarks.Count);
+            string ring = placemarks[0].Descendants().Single(e => e.Name.LocalName == Resources.ResourceStrings.CoordinatesElementName()).Value;
+            Assert.Equal(5, ring.Split(new[] { Resources.ResourceStrings.CoordinateSuffix() }, StringSplitOptions.None).Length - 1);
+            options.Entities = new List<ObjectId>();
+            options.IsLocked = false;
+            Assert.False(GeoExporter.ExportDrawingToFile(options, target, out _, out message));
         }
     }
 }
