@@ -118,7 +118,6 @@ namespace Tests
             Assert.Contains("6", numbers);
             Assert.DoesNotContain("7", numbers);
             Assert.Contains("cerrado", output);
-            Assert.Equal(2, Entities<Polyline>(p => p.Layer == LotTools.LotLayer).Count(p => p.ObjectId == a || p.ObjectId == b));
         }
 
         [Fact]
@@ -348,6 +347,36 @@ namespace Tests
             options.Entities = new List<ObjectId>();
             options.IsLocked = false;
             Assert.False(GeoExporter.ExportDrawingToFile(options, target, out _, out message));
+        }
+
+        [Fact]
+        public void NumberLotTextsNumbersTheBlocksOfEachLotInsideThePickedAreaFromOne()
+        {
+            ObjectId area = Rectangle(9000, 0, 100, 50);
+            ObjectId lot = Rectangle(9000, 0, 50, 50), block1 = Rectangle(9005, 5, 20, 20), block2 = Rectangle(9025, 25, 20, 20), outside = Rectangle(9060, 5, 20, 20);
+            using (var tr = Doc.Database.TransactionManager.StartTransaction())
+            {
+                ((Entity)tr.GetObject(lot, OpenMode.ForWrite)).Layer = "CYLAVEL_LOTE";
+                foreach (var id in new[] { block1, block2, outside }) ((Entity)tr.GetObject(id, OpenMode.ForWrite)).Layer = "CYLAVEL_MANZANA";
+                tr.Commit();
+            }
+            Answer(area.Handle.ToString());
+            LotTools.NumberLotTexts();
+            var numbers = Entities<DBText>(t => t.Layer == LotTools.LotNumberLayer && t.Position.X > 9000 && t.Position.X < 9100).ToDictionary(t => t.TextString, t => t.Position);
+            Assert.Equal(2, numbers.Count);
+            Assert.InRange(numbers["1"].X, 9014.9, 9015.1);
+            Assert.InRange(numbers["2"].Y, 34.9, 35.1);
+            Answer(outside.Handle.ToString());
+            Assert.Contains("no contiene", Captured(LotTools.NumberLotTexts));
+        }
+
+        [Fact]
+        public void UnitConverterConvertsLengthsAndAreasAndRefusesMixingThem()
+        {
+            Assert.Equal(10000.0, UnitsForm.Convert(1, "ha", "m2"));
+            Assert.InRange(UnitsForm.Convert(100, "ft", "m").Value, 30.4799, 30.4801);
+            Assert.InRange(UnitsForm.Convert(1, "acre", "ha").Value, 0.40468, 0.40469);
+            Assert.Null(UnitsForm.Convert(1, "m", "m2"));
         }
     }
 }

@@ -1,6 +1,5 @@
 /*
- * Writes a lot's number inside its outline: the outline goes to the lot layer, and the number is
- * centred in the label frame of ComputeLotFrame, turned along the lot's longest edge and sized to
+ * Writes a lot's number inside its outline, on the lot-number layer: the number is centred in the label frame of ComputeLotFrame, turned along the lot's longest edge and sized to
  * fit the frame.
  */
 using System;
@@ -12,8 +11,7 @@ namespace App {
     internal static void NumberLot(ObjectId polylineId, int number) {
       var db = polylineId.Database;
       using (var tr = db.TransactionManager.StartTransaction()) {
-        var lot = (Polyline)tr.GetObject(polylineId, OpenMode.ForWrite);
-        lot.Layer = LotLayer;
+        var lot = (Polyline)tr.GetObject(polylineId, OpenMode.ForRead);
         var (ctr, w, h, ang) = ComputeLotFrame(GetPolylineVertices(lot, 8), lot.GeometricExtents);
         string text = number.ToString(CultureInfo.InvariantCulture);
         // The height fills at most half the frame's height and keeps the digits inside its width.
