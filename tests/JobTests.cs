@@ -378,5 +378,21 @@ namespace Tests
             Assert.InRange(UnitsForm.Convert(1, "acre", "ha").Value, 0.40468, 0.40469);
             Assert.Null(UnitsForm.Convert(1, "m", "m2"));
         }
+
+        [Fact]
+        public void BaseTemplatesAreCreatedOnceForEveryProductAndReportThenSkipped()
+        {
+            string sheets = TemplateCatalog.EnsureSflpFolder(), documents = TemplateCatalog.EnsureDocxFolder();
+            foreach (var product in TemplateCatalog.Products) File.Delete(Path.Combine(sheets, product.GetViasFolder() + Resources.ResourceStrings.aAW()));
+            foreach (string report in new[] { Resources.ResourceStrings.aAx(), Resources.ResourceStrings.aAY(), Resources.ResourceStrings.aAy(), Resources.ResourceStrings.Ya(), Resources.ResourceStrings.Vo() })
+                File.Delete(Path.Combine(documents, report + Resources.ResourceStrings.bp()));
+            RunWithDialogs(() => { TitleBlockDrawer.RunBatch(); return System.Threading.Tasks.Task.CompletedTask; });
+            var created = TemplateCatalog.Products.Select(p => Path.Combine(sheets, p.GetViasFolder() + Resources.ResourceStrings.aAW())).ToList();
+            Assert.All(created, path => Assert.True(File.Exists(path), path));
+            Assert.Contains(File.ReadAllLines(created[0]), line => line.Contains("Paper_Space") || line.Contains("Layout") || line.Contains("Line"));
+            DateTime stamp = File.GetLastWriteTimeUtc(created[0]);
+            RunWithDialogs(() => { TitleBlockDrawer.RunBatch(); return System.Threading.Tasks.Task.CompletedTask; });
+            Assert.Equal(stamp, File.GetLastWriteTimeUtc(created[0]));
+        }
     }
 }
