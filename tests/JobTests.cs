@@ -394,5 +394,34 @@ namespace Tests
             RunWithDialogs(() => { TitleBlockDrawer.RunBatch(); return System.Threading.Tasks.Task.CompletedTask; });
             Assert.Equal(stamp, File.GetLastWriteTimeUtc(created[0]));
         }
+
+        [Fact]
+        public void IndependenceTableGivesAdjacentLotsTheSameNumberForTheirSharedVertices()
+        {
+            // The job works in the layout whose name is the resource ak(); the stand-in's model layout takes that name here.
+            LayoutManager.Current.RenameLayout("Model", Resources.ResourceStrings.ak());
+            LayoutManager.Current.CurrentLayout = Resources.ResourceStrings.ak();
+            try
+            {
+                ObjectId first = Rectangle(11000, 0, 40, 20), second = Rectangle(11040, 0, 30, 20);
+                int before = Entities<Table>(t => true).Count;
+                Answer("11000,100", first.Handle.ToString(), second.Handle.ToString(), "");
+                TableExporter.Export();
+                var tables = Entities<Table>(t => true).Skip(before).ToList();
+                Assert.Equal(3, tables.Count);
+                string[] Labels(Table t) => Enumerable.Range(2, t.Rows.Count - 2).Select(r => t.Cells[r, 0].TextString).ToArray();
+                var a = Labels(tables[0]); var b = Labels(tables[1]);
+                Assert.Equal(4, a.Length);
+                Assert.Equal(4, b.Length);
+                Assert.Equal(2, a.Intersect(b).Count());
+                Assert.Equal(6, a.Union(b).Distinct().Count());
+                Assert.Equal(2, tables[2].Rows.Count - 3);
+            }
+            finally
+            {
+                LayoutManager.Current.RenameLayout(Resources.ResourceStrings.ak(), "Model");
+                LayoutManager.Current.CurrentLayout = "Model";
+            }
+        }
     }
 }
