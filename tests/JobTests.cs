@@ -121,17 +121,27 @@ namespace Tests
         }
 
         [Fact]
-        public void AnnotateParcelWritesSidesAreaAndVertexLabelsAndRefusesAnOpenPolyline()
+        public void DimensionParcelInModelWritesSidesAreaAndVertexLabelsAndRefusesAnOpenPolyline()
         {
-            ObjectId parcel = Rectangle(1000, 1000, 40, 25);
-            Assert.True(ParcelCommands.AnnotateParcel(parcel, 500, Resources.ResourceStrings.Hf(), "P", 2, out string message, "", true));
-            var texts = Entities<DBText>(t => t.Layer == ParcelCommands.AcotadoModeloTag).Select(t => t.TextString).ToList();
-            Assert.Equal(2, texts.Count(t => t == "40.00"));
-            Assert.Equal(2, texts.Count(t => t == "25.00"));
-            Assert.Contains(texts, t => t.StartsWith("AREA = 1000.00 m2"));
-            Assert.Contains("4 vertices", message);
-            Assert.False(ParcelCommands.AnnotateParcel(Rectangle(2000, 0, 10, 10, false), 500, "", "", 2, out message, "", true));
-            Assert.Contains("cerrada", message);
+            // The job switches to the layout whose name is the resource ak(); the stand-in's model layout takes that name here.
+            LayoutManager.Current.RenameLayout("Model", Resources.ResourceStrings.ak());
+            try
+            {
+                ObjectId parcel = Rectangle(1000, 1000, 40, 25);
+                Answer(parcel.Handle.ToString());
+                Assert.Contains("4 vertices", Captured(ParcelCommands.LabelPickedPolyline));
+                var texts = Entities<DBText>(t => t.Layer == ParcelCommands.AcotadoModeloTag && t.Position.X > 990 && t.Position.X < 1050).Select(t => t.TextString).ToList();
+                Assert.Equal(2, texts.Count(t => t == "40.00"));
+                Assert.Equal(2, texts.Count(t => t == "25.00"));
+                Assert.Contains(texts, t => t.StartsWith("AREA = 1000.00 m2"));
+                Answer(Rectangle(2000, 0, 10, 10, false).Handle.ToString());
+                Assert.Contains("cerrada", Captured(ParcelCommands.LabelPickedPolyline));
+            }
+            finally
+            {
+                LayoutManager.Current.RenameLayout(Resources.ResourceStrings.ak(), "Model");
+                LayoutManager.Current.CurrentLayout = "Model";
+            }
         }
 
         [Fact]
