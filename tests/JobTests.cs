@@ -433,5 +433,41 @@ namespace Tests
                 LayoutManager.Current.CurrentLayout = "Model";
             }
         }
+
+        [Fact]
+        public void PlanLayoutIsNamedAfterTheLotNumberInsideTheBoundaryAndIsNotMadeTwice()
+        {
+            LayoutManager.Current.RenameLayout("Model", Resources.ResourceStrings.ak());
+            LayoutManager.Current.CurrentLayout = Resources.ResourceStrings.ak();
+            try
+            {
+                DrawingSettings.FirstLayerId(ObjectId.Null);
+                ObjectId boundary = Rectangle(12000, 0, 60, 40);
+                using (var tr = Doc.Database.TransactionManager.StartTransaction())
+                {
+                    var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(Doc.Database), OpenMode.ForWrite);
+                    var number = new DBText { TextString = " 17 ", Position = new Point3d(12030, 20, 0), Layer = Resources.ResourceStrings.PV() };
+                    ms.AppendEntity(number); tr.AddNewlyCreatedDBObject(number, true); tr.Commit();
+                }
+                Answer(boundary.Handle.ToString());
+                LayoutBuilder.CreateFirstLayout();
+                string name = Resources.ResourceStrings.aCy() + "17";
+                Assert.True(LayoutManager.Current.LayoutExists(name));
+                using (var tr = Doc.Database.TransactionManager.StartTransaction())
+                {
+                    var layout = (Layout)tr.GetObject(LayoutManager.Current.GetLayoutId(name), OpenMode.ForRead);
+                    var space = (BlockTableRecord)tr.GetObject(layout.BlockTableRecordId, OpenMode.ForRead);
+                    Assert.NotEmpty(space.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Viewport>());
+                }
+                LayoutManager.Current.CurrentLayout = Resources.ResourceStrings.ak();
+                Assert.Contains(name, Captured(LayoutBuilder.CreateFirstLayout));
+            }
+            finally
+            {
+                DrawingSettings.FirstLayerId(ObjectId.Null);
+                LayoutManager.Current.RenameLayout(Resources.ResourceStrings.ak(), "Model");
+                LayoutManager.Current.CurrentLayout = "Model";
+            }
+        }
     }
 }
