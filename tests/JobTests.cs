@@ -469,5 +469,27 @@ namespace Tests
                 LayoutManager.Current.CurrentLayout = "Model";
             }
         }
+
+        [Fact]
+        public void TheCommandsWindowsOpenAndAreNotOpenedTwice()
+        {
+            var opened = new List<string>();
+            foreach (var (show, type) in new (Action, Type)[]
+            {
+                (ThemeManager.ShowHelpDialog, typeof(EstimatorForm)), (() => ThemeManager.ShowMainDialog(0), typeof(LotSplitForm)),
+                (() => ThemeManager.ShowSflpPanel(true, 0), typeof(SheetLayoutForm)), (ThemeManager.ShowSecondaryDialog, typeof(EarthForm)),
+                (ThemeManager.ShowProfileDialog, typeof(UnitsForm)), (ThemeManager.ShowTooltipDialog, typeof(MainForm2)),
+                (ThemeManager.ShowImportDialog, typeof(MainForm3)), (ThemeManager.ShowAboutDialog, typeof(MainForm4)),
+            })
+            {
+                show();
+                var form = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().SingleOrDefault(f => f.GetType() == type);
+                Assert.True(form != null, type.Name);
+                Assert.True(form.Visible && form.Controls.Count > 0, type.Name);
+                show();
+                Assert.Single(System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>(), f => f.GetType() == type);
+                form.Close();
+            }
+        }
     }
 }
