@@ -108,6 +108,37 @@ namespace Tests
         }
 
         [Fact]
+        public void LicenceGateHoldsWhenAServerSaysYesWithAnUnsignedToken()
+        {
+            Assert.NotNull(Doc);
+            var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
+            var http = new HttpListener();
+            http.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            http.Start();
+            http.BeginGetContext(result =>
+            {
+                var context = http.EndGetContext(result);
+                string hwid = LicenseManager.ComputeHardwareId();
+                string payload = "{\\\"hwid\\\":\\\"" + hwid + "\\\",\\\"estado\\\":\\\"activa\\\",\\\"es_permanente\\\":true}";
+                byte[] body = System.Text.Encoding.UTF8.GetBytes("{\"ok\":true,\"codigo\":\"ok\",\"mensaje\":\"activa\",\"token\":{\"payload\":\"" + payload + "\",\"signature\":\"AAAA\"}}");
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }, null);
+            Environment.SetEnvironmentVariable("TORRINOR_LICENSE_SERVER", "http://127.0.0.1:" + port);
+            try
+            {
+                Assert.False(LicenseManager.EnsureLicensed("CYLAVEL_LOTIZAR", false));
+                Assert.False(LicenseManager.LoadLicenseState().GetIsEnabled());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TORRINOR_LICENSE_SERVER", null);
+                http.Stop();
+            }
+        }
+
+        [Fact]
         public void NumberSelectedPolygonsNumbersLotsFromTheStartNumberAndStopsAtAnOpenOutline()
         {
             ObjectId a = Rectangle(0, 0, 20, 30), b = Rectangle(20, 0, 20, 30), open = Rectangle(40, 0, 20, 30, false);

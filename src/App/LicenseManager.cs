@@ -1,7 +1,7 @@
 /*
  * The licence client. Every licensed command asks EnsureLicensed, which has the licence server
- * validate this machine's stored key for the module; only a signed, valid answer from the server
- * lets the command run. The server address is a setting (the TORRINOR_LICENSE_SERVER environment
+ * validate this machine's stored key for the module; only an answer whose token is signed with the
+ * maker's key lets the command run. The server address is a setting (the TORRINOR_LICENSE_SERVER environment
  * variable); without it no check can pass. The last answer is kept in the user's profile so the
  * account window can show the licence state.
  */
@@ -22,6 +22,20 @@ namespace App
         private static readonly string TokenFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TORRINOR", "licencia.json");
 
         private static string? ServerUrl => Environment.GetEnvironmentVariable("TORRINOR_LICENSE_SERVER")?.TrimEnd('/');
+
+        /// <summary>
+        /// The maker's public key that signs licence tokens. It is not part of this source, so no
+        /// token verifies and no server, setting or stored file can open the gate.
+        /// </summary>
+        private const string PublicKeyPem = "";
+
+        /// <summary>True when the token's signature over its payload verifies with the maker's key.</summary>
+        private static bool IsSigned(TokenFirmadoCw? token)
+        {
+            if (token == null) { return false; }
+            try { return Utilities.VerifySignature(PublicKeyPem, Encoding.UTF8.GetBytes(token.Payload), Convert.FromBase64String(token.Signature)); }
+            catch (FormatException) { return false; }
+        }
 
         /// <summary>A stable id of this machine and user: SHA-256 of machine name, user and OS, as hex.</summary>
         public static string ComputeHardwareId()
@@ -75,7 +89,7 @@ namespace App
             record.SetStartDate(ParseUtc(claims.ServidorUtc));
             record.SetEndDate(ParseUtc(claims.FechaCaducidadUtc));
             bool expired = !claims.EsPermanente && record.GetEndDate().HasValue && record.GetEndDate()!.Value < DateTime.UtcNow;
-            record.SetIsEnabled(reply.Ok && claims.Estado == "activa" && !expired);
+            record.SetIsEnabled(reply.Ok && IsSigned(reply.Token) && claims.Estado == "activa" && !expired);
             record.SetIsHidden(expired);
             record.SetIsLocked(claims.Estado == "bloqueada");
             if (record.GetEndDate().HasValue) { record.SetPriority(Math.Max(0, (int)(record.GetEndDate()!.Value - DateTime.UtcNow).TotalDays)); }
@@ -92,8 +106,8 @@ namespace App
 
         /// <summary>
         /// Posts the request to the server and keeps its answer. The key comes from the stored
-        /// answer when none is given. A reply counts only when the server says ok and its token
-        /// carries this machine's id.
+        /// answer when none is given. A licence reply counts only when the server says ok and its
+        /// token carries this machine's id under a valid signature; a registration needs no token.
         /// </summary>
         private static async Task<(bool, string)> CallAsync(string action, string? module, string? key, string? user, string? email)
         {
@@ -109,7 +123,7 @@ namespace App
                 using HttpResponseMessage response = await Http.PostAsync(server + "/licencia/" + action, content).ConfigureAwait(false);
                 RespuestaApiLicencia reply = JsonSerializer.Deserialize<RespuestaApiLicencia>(await response.Content.ReadAsStringAsync().ConfigureAwait(false)) ?? new RespuestaApiLicencia();
                 LicenciaPayloadCw? claims = reply.Token == null ? null : JsonSerializer.Deserialize<LicenciaPayloadCw>(reply.Token.Payload);
-                bool ok = reply.Ok && (reply.Token == null ? action == "registrar" : claims?.Hwid == hwid);
+                bool ok = reply.Ok && (reply.Token == null ? action == "registrar" : claims?.Hwid == hwid && IsSigned(reply.Token));
                 if (action != "registrar" || reply.Token != null)
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(TokenFile)!);
