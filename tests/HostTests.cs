@@ -1,3 +1,4 @@
+using System.Linq;
 using System.IO;
 using Xunit;
 
@@ -15,8 +16,18 @@ namespace Tests
             Assert.Equal(0, failed);
             Assert.Contains("Loading TORRINOR", text);
             var drawing = text.Substring(text.IndexOf("Drawing:"));
-            Assert.DoesNotContain("layer=PS", drawing);
-            Assert.Contains("Polyline layer=0", drawing);
+            var handles = System.Text.RegularExpressions.Regex.Matches(text, @"PLINE (\w+) ").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value).ToList();
+            Assert.DoesNotContain("handle=" + handles[0] + " ", drawing);
+            Assert.Contains("Polyline layer=0 handle=" + handles[1] + " ", drawing);
+        }
+
+        [Fact]
+        public void NorthLinkCommandStopsAtTheLicenceGate()
+        {
+            var output = new StringWriter();
+            int failed = Host.Program.Run(new StringReader("CYLAVEL_VINCULAR_NORTE\n"), output);
+            Assert.Equal(0, failed);
+            Assert.Contains("Licencia no valida (CYLAVEL_NORTVP)", output.ToString());
         }
     }
 }
