@@ -522,5 +522,19 @@ namespace Tests
                 form.Close();
             }
         }
+
+        [Fact]
+        public void ParcelDataDrawsVertexMarksInteriorAnglesAndTheDataTable()
+        {
+            ObjectId parcel = Rectangle(13000, 0, 40, 25);
+            int tables = Entities<Table>(t => true).Count;
+            Answer(parcel.Handle.ToString(), "13000,0", "2", "13100,0");
+            ParcelPlotter.DrawParcel();
+            Assert.Equal(4, Entities<Circle>(c => c.Layer == Resources.ResourceStrings.VertexLayerName() && c.Center.X >= 13000 && c.Center.X <= 13040).Count);
+            var angles = Entities<Point3AngularDimension>(d => d.CenterPoint.X >= 13000 && d.CenterPoint.X <= 13040);
+            Assert.Equal(4, angles.Count);
+            Assert.All(angles, d => Assert.InRange(d.Measurement, Math.PI / 2 - 1e-9, Math.PI / 2 + 1e-9));
+            Assert.Equal(tables + 1, Entities<Table>(t => true).Count);
+        }
     }
 }
