@@ -536,5 +536,25 @@ namespace Tests
             Assert.All(angles, d => Assert.InRange(d.Measurement, Math.PI / 2 - 1e-9, Math.PI / 2 + 1e-9));
             Assert.Equal(tables + 1, Entities<Table>(t => true).Count);
         }
+
+        [Fact]
+        public void SubdivisionDataMarksEachVertexSharedByAdjacentLotsOnce()
+        {
+            // The job works in the layout whose name is the resource LayoutName(); the stand-in's drawing gets one.
+            if (!LayoutManager.Current.LayoutExists(Resources.ResourceStrings.LayoutName())) LayoutManager.Current.CreateLayout(Resources.ResourceStrings.LayoutName());
+            try
+            {
+                ObjectId first = Rectangle(14000, 0, 40, 20), second = Rectangle(14040, 0, 30, 20);
+                Answer("2", "2", "14200,0", first.Handle.ToString(), "14000,0", second.Handle.ToString());
+                ParcelPlotter.DrawParcelSequence();
+                var marks = Entities<Circle>(c => c.Layer == Resources.ResourceStrings.VertexLayerName() && c.Center.X >= 14000 && c.Center.X <= 14070);
+                Assert.Equal(6, marks.Count);
+                Assert.Equal(6, marks.Select(c => (c.Center.X, c.Center.Y)).Distinct().Count());
+            }
+            finally
+            {
+                LayoutManager.Current.CurrentLayout = "Model";
+            }
+        }
     }
 }
