@@ -556,5 +556,29 @@ namespace Tests
                 LayoutManager.Current.CurrentLayout = "Model";
             }
         }
+
+        [Fact]
+        public void LotDivisionWindowDividesThePickedLotIntoPartsWhoseAreasSumToIt()
+        {
+            ObjectId parcel = Rectangle(15000, 0, 60, 30);
+            int before = Entities<Polyline>(p => p.Closed).Count;
+            var form = new LotSplitForm(0);
+            try
+            {
+                form.Show();
+                T Field<T>(string name) => (T)typeof(LotSplitForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
+                void Call(string name, params object[] args) => typeof(LotSplitForm).GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(form, args);
+                Answer(parcel.Handle.ToString(), "15030,0");
+                string dialogs = RunWithDialogs(() => { Call("PickLot"); return System.Threading.Tasks.Task.CompletedTask; });
+                Assert.NotNull(Field<object>("_lot"));
+                Field<System.Windows.Forms.TextBox>("_countTextBox").Text = "3";
+                dialogs += RunWithDialogs(() => { Call("RecalculateSublots"); Call("ExecuteSubdivision", true, false); return System.Threading.Tasks.Task.CompletedTask; });
+                var lots = Entities<Polyline>(p => p.Closed && p.ObjectId != parcel && p.GeometricExtents.MinPoint.X >= 14999.9 && p.GeometricExtents.MaxPoint.X <= 15060.1 && p.GeometricExtents.MaxPoint.Y <= 30.1);
+                Assert.True(lots.Count == 3, dialogs + " lots=" + lots.Count);
+                Assert.InRange(lots.Sum(p => p.Area), 1799.9, 1800.1);
+                Assert.All(lots, p => Assert.InRange(p.Area, 599.9, 600.1));
+            }
+            finally { form.Close(); }
+        }
     }
 }
