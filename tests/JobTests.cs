@@ -580,5 +580,28 @@ namespace Tests
             }
             finally { form.Close(); }
         }
+
+        [Fact]
+        public void DivisionSettingsAreSavedAndReadBackByTheNextWindow()
+        {
+            var form = new LotSplitForm(2);
+            string saved;
+            try
+            {
+                form.Show();
+                var prefix = (System.Windows.Forms.TextBox)typeof(LotSplitForm).GetField("_labelPrefixTextBox", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
+                saved = "MZ-" + Guid.NewGuid().ToString("N").Substring(0, 4);
+                prefix.Text = saved;
+                RunWithDialogs(() => { typeof(LotSplitForm).GetMethod("SaveSettings", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(form, null); return System.Threading.Tasks.Task.CompletedTask; });
+            }
+            finally { form.Close(); }
+            Assert.Equal(saved, LotSplitHelper.LoadConfig().PrefijoDefecto);
+            var next = new LotSplitForm(2);
+            try
+            {
+                Assert.Equal(saved, ((System.Windows.Forms.TextBox)typeof(LotSplitForm).GetField("_labelPrefixTextBox", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(next)).Text);
+            }
+            finally { next.Close(); }
+        }
     }
 }
