@@ -603,5 +603,28 @@ namespace Tests
             }
             finally { next.Close(); }
         }
+
+        [Fact]
+        public void DatumWindowConvertsACoordinateFileBesideIt()
+        {
+            string input = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
+            File.WriteAllLines(input, new[] { "P1,278500,8667000,100", "P2,278540,8667025,101" });
+            var form = new EstimatorForm();
+            try
+            {
+                form.Show();
+                ((System.Windows.Forms.TextBox)typeof(EstimatorForm).GetField("filePathTextBox", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form)).Text = input;
+                string dialogs = RunWithDialogs(() => { typeof(EstimatorForm).GetMethod("ConvertFile", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(form, null); return System.Threading.Tasks.Task.CompletedTask; });
+                string output = Path.Combine(Path.GetDirectoryName(input), Path.GetFileNameWithoutExtension(input) + "_convertido.csv");
+                Assert.True(File.Exists(output), dialogs);
+                var rows = File.ReadAllLines(output).Skip(1).Select(l => l.Split(',')).ToList();
+                Assert.StartsWith("PUNTO,", File.ReadAllLines(output)[0]);
+                Assert.Equal(new[] { "P1", "P2" }, rows.Select(r => r[0]));
+                double dx = double.Parse(rows[1][1], System.Globalization.CultureInfo.InvariantCulture) - double.Parse(rows[0][1], System.Globalization.CultureInfo.InvariantCulture);
+                Assert.InRange(dx, 39.9, 40.1);
+                Assert.Equal("101.0000", rows[1][3]);
+            }
+            finally { form.Close(); }
+        }
     }
 }
