@@ -626,5 +626,23 @@ namespace Tests
             }
             finally { form.Close(); }
         }
+
+        [Fact]
+        public void BrowserWindowsOpenOnTheAddressTheirCommandAsksFor()
+        {
+            IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control c) => new[] { c }.Concat(c.Controls.Cast<System.Windows.Forms.Control>().SelectMany(All));
+            foreach (var (show, type, address) in new (Action, Type, string)[]
+            {
+                (ThemeManager.ShowReportDialog, typeof(BrowserForm), "https://sarp.example/busqueda"),
+                (ThemeManager.ShowLogDialog, typeof(MainForm5), Resources.ResourceStrings.MapHomeUrl()),
+            })
+            {
+                show();
+                var form = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Single(f => f.GetType() == type);
+                for (int i = 0; i < 50 && All(form).OfType<Microsoft.Web.WebView2.WinForms.WebView2>().Single().CoreWebView2?.Source == null; i++) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(10); }
+                Assert.Equal(address, All(form).OfType<Microsoft.Web.WebView2.WinForms.WebView2>().Single().CoreWebView2.Source);
+                form.Close();
+            }
+        }
     }
 }
