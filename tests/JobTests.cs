@@ -154,9 +154,7 @@ namespace Tests
         [Fact]
         public void DimensionParcelInModelWritesSidesAreaAndVertexLabelsAndRefusesAnOpenPolyline()
         {
-            // The job switches to the layout whose name is the resource ak(); the stand-in's model layout takes that name here.
-            LayoutManager.Current.RenameLayout("Model", Resources.ResourceStrings.ak());
-            try
+            InResourceModelLayout(() =>
             {
                 ObjectId parcel = Rectangle(1000, 1000, 40, 25);
                 Answer(parcel.Handle.ToString());
@@ -167,12 +165,7 @@ namespace Tests
                 Assert.Contains(texts, t => t.StartsWith("AREA = 1000.00 m2"));
                 Answer(Rectangle(2000, 0, 10, 10, false).Handle.ToString());
                 Assert.Contains("cerrada", Captured(ParcelCommands.LabelPickedPolyline));
-            }
-            finally
-            {
-                LayoutManager.Current.RenameLayout(Resources.ResourceStrings.ak(), "Model");
-                LayoutManager.Current.CurrentLayout = "Model";
-            }
+            });
         }
 
         [Fact]
@@ -297,6 +290,26 @@ namespace Tests
             Assert.All(pieces, p => Assert.InRange(p.GeometricExtents.MaxPoint.X - p.GeometricExtents.MinPoint.X, 19.99, 20.01));
         }
 
+        /// <summary>
+        /// Runs a job that works in the layout named by the resource ak(): the stand-in's model
+        /// layout takes that name for the run and gets its own back afterwards.
+        /// </summary>
+        static void InResourceModelLayout(Action body)
+        {
+            LayoutManager.Current.RenameLayout("Model", Resources.ResourceStrings.ak());
+            LayoutManager.Current.CurrentLayout = Resources.ResourceStrings.ak();
+            try { body(); }
+            finally
+            {
+                LayoutManager.Current.RenameLayout(Resources.ResourceStrings.ak(), "Model");
+                LayoutManager.Current.CurrentLayout = "Model";
+            }
+        }
+
+        /// <summary>A window's private field and method, as its own buttons reach them.</summary>
+        static T FieldOf<T>(object form, string name) => (T)form.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
+        static object CallOn(object form, string name, params object[] args) => form.GetType().GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(form, args);
+
         /// <summary>Runs a form's action, answering every dialog it opens with its default button; returns the dialogs' texts.</summary>
         static string RunWithDialogs(Func<System.Threading.Tasks.Task> action)
         {
@@ -328,8 +341,8 @@ namespace Tests
             try
             {
                 form.Show();
-                T Field<T>(string name) => (T)typeof(LoginForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
-                System.Threading.Tasks.Task Call(string name) => (System.Threading.Tasks.Task)typeof(LoginForm).GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(form, null);
+                T Field<T>(string name) => FieldOf<T>(form, name);
+                System.Threading.Tasks.Task Call(string name) => (System.Threading.Tasks.Task)CallOn(form, name);
                 Field<System.Windows.Forms.TextBox>("userTextBox").Text = "  ana ";
                 Field<System.Windows.Forms.TextBox>("emailTextBox").Text = "ana@example.org";
                 Assert.Contains("Cuenta registrada: ana", RunWithDialogs(() => Call("SignInAsync")));
@@ -439,10 +452,7 @@ namespace Tests
         [Fact]
         public void IndependenceTableGivesAdjacentLotsTheSameNumberForTheirSharedVertices()
         {
-            // The job works in the layout whose name is the resource ak(); the stand-in's model layout takes that name here.
-            LayoutManager.Current.RenameLayout("Model", Resources.ResourceStrings.ak());
-            LayoutManager.Current.CurrentLayout = Resources.ResourceStrings.ak();
-            try
+            InResourceModelLayout(() =>
             {
                 ObjectId first = Rectangle(11000, 0, 40, 20), second = Rectangle(11040, 0, 30, 20);
                 int before = Entities<Table>(t => true).Count;
@@ -457,20 +467,13 @@ namespace Tests
                 Assert.Equal(2, a.Intersect(b).Count());
                 Assert.Equal(6, a.Union(b).Distinct().Count());
                 Assert.Equal(2, tables[2].Rows.Count - 3);
-            }
-            finally
-            {
-                LayoutManager.Current.RenameLayout(Resources.ResourceStrings.ak(), "Model");
-                LayoutManager.Current.CurrentLayout = "Model";
-            }
+            });
         }
 
         [Fact]
         public void PlanLayoutIsNamedAfterTheLotNumberInsideTheBoundaryAndIsNotMadeTwice()
         {
-            LayoutManager.Current.RenameLayout("Model", Resources.ResourceStrings.ak());
-            LayoutManager.Current.CurrentLayout = Resources.ResourceStrings.ak();
-            try
+            InResourceModelLayout(() =>
             {
                 DrawingSettings.FirstLayerId(ObjectId.Null);
                 ObjectId boundary = Rectangle(12000, 0, 60, 40);
@@ -492,13 +495,8 @@ namespace Tests
                 }
                 LayoutManager.Current.CurrentLayout = Resources.ResourceStrings.ak();
                 Assert.Contains(name, Captured(LayoutBuilder.CreateFirstLayout));
-            }
-            finally
-            {
                 DrawingSettings.FirstLayerId(ObjectId.Null);
-                LayoutManager.Current.RenameLayout(Resources.ResourceStrings.ak(), "Model");
-                LayoutManager.Current.CurrentLayout = "Model";
-            }
+            });
         }
 
         [Fact]
@@ -566,8 +564,8 @@ namespace Tests
             try
             {
                 form.Show();
-                T Field<T>(string name) => (T)typeof(LotSplitForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
-                void Call(string name, params object[] args) => typeof(LotSplitForm).GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(form, args);
+                T Field<T>(string name) => FieldOf<T>(form, name);
+                void Call(string name, params object[] args) => CallOn(form, name, args);
                 Answer(parcel.Handle.ToString(), "15030,0");
                 string dialogs = RunWithDialogs(() => { Call("PickLot"); return System.Threading.Tasks.Task.CompletedTask; });
                 Assert.NotNull(Field<object>("_lot"));
@@ -589,17 +587,17 @@ namespace Tests
             try
             {
                 form.Show();
-                var prefix = (System.Windows.Forms.TextBox)typeof(LotSplitForm).GetField("_labelPrefixTextBox", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
+                var prefix = FieldOf<System.Windows.Forms.TextBox>(form, "_labelPrefixTextBox");
                 saved = "MZ-" + Guid.NewGuid().ToString("N").Substring(0, 4);
                 prefix.Text = saved;
-                RunWithDialogs(() => { typeof(LotSplitForm).GetMethod("SaveSettings", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(form, null); return System.Threading.Tasks.Task.CompletedTask; });
+                RunWithDialogs(() => { CallOn(form, "SaveSettings"); return System.Threading.Tasks.Task.CompletedTask; });
             }
             finally { form.Close(); }
             Assert.Equal(saved, LotSplitHelper.LoadConfig().PrefijoDefecto);
             var next = new LotSplitForm(2);
             try
             {
-                Assert.Equal(saved, ((System.Windows.Forms.TextBox)typeof(LotSplitForm).GetField("_labelPrefixTextBox", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(next)).Text);
+                Assert.Equal(saved, FieldOf<System.Windows.Forms.TextBox>(next, "_labelPrefixTextBox").Text);
             }
             finally { next.Close(); }
         }
@@ -613,8 +611,8 @@ namespace Tests
             try
             {
                 form.Show();
-                ((System.Windows.Forms.TextBox)typeof(EstimatorForm).GetField("filePathTextBox", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form)).Text = input;
-                string dialogs = RunWithDialogs(() => { typeof(EstimatorForm).GetMethod("ConvertFile", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(form, null); return System.Threading.Tasks.Task.CompletedTask; });
+                FieldOf<System.Windows.Forms.TextBox>(form, "filePathTextBox").Text = input;
+                string dialogs = RunWithDialogs(() => { CallOn(form, "ConvertFile"); return System.Threading.Tasks.Task.CompletedTask; });
                 string output = Path.Combine(Path.GetDirectoryName(input), Path.GetFileNameWithoutExtension(input) + "_convertido.csv");
                 Assert.True(File.Exists(output), dialogs);
                 var rows = File.ReadAllLines(output).Skip(1).Select(l => l.Split(',')).ToList();
