@@ -363,6 +363,55 @@ namespace Tests
         }
 
         [Fact]
+        public void EraseLotsRemovesWhatLiesOnTheLotLayersOnly()
+        {
+            var lot = Rectangle(0, 0, 40, 25);
+            using (var tr = Doc.Database.TransactionManager.StartTransaction()) { ((Entity)tr.GetObject(lot, OpenMode.ForWrite)).Layer = "PS"; tr.Commit(); }
+            var other = Rectangle(100, 0, 30, 20);
+            EntityCleaner.EraseLotEntities();
+            Assert.True(lot.IsErased);
+            Assert.False(other.IsErased);
+        }
+
+        [Fact]
+        public void AgentChatSendsThePromptToTheServerAndRunsTheActionsOfTheReply()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
+            var server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/AiServer/server.py") + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
+            server.StandardOutput.ReadLine();
+            Environment.SetEnvironmentVariable("TORRINOR_AI_SERVER", "http://127.0.0.1:" + port);
+            ThemeManager.ShowExportDialog();
+            var form = System.Windows.Forms.Application.OpenForms.OfType<MainForm>().Single();
+            try
+            {
+                var history = FieldOf<List<ChatMessage>>(form, "_history");
+                System.Threading.Tasks.Task Send(string text) => (System.Threading.Tasks.Task)CallOn(form, "SendChatAsync", text);
+                FieldOf<System.Windows.Forms.TextBox>(form, "_apiKeyBox").Text = "";
+                RunWithDialogs(() => Send("hola"));
+                Assert.Empty(history);
+
+                FieldOf<System.Windows.Forms.TextBox>(form, "_apiKeyBox").Text = "clave-de-prueba-ia";
+                FieldOf<System.Windows.Forms.CheckBox>(form, "_autoRunCheck").Checked = true;
+                RunWithDialogs(() => Send("Crea la capa. [CW_ACCION]{\"tipo\":\"create_layer\",\"layer\":\"CW_IA_PRUEBA\",\"color\":3}[/CW_ACCION] [CW_ACCION]{sin tipo}[/CW_ACCION]"));
+                Assert.Equal(2, history.Count);
+                Assert.Contains("[CW_ACCION]", history[1].Content);
+                using (var tr = Doc.Database.TransactionManager.StartTransaction())
+                {
+                    var layers = (LayerTable)tr.GetObject(Doc.Database.LayerTableId, OpenMode.ForRead);
+                    Assert.True(layers.Has("CW_IA_PRUEBA"));
+                    Assert.Equal(3, ((LayerTableRecord)tr.GetObject(layers["CW_IA_PRUEBA"], OpenMode.ForRead)).Color.ColorIndex);
+                }
+            }
+            finally
+            {
+                form.Close();
+                Environment.SetEnvironmentVariable("TORRINOR_AI_SERVER", null);
+                server.Kill();
+            }
+        }
+
+        [Fact]
         public void DrawingStandardsCreateTheLayersAndStylesOnceAndKeepAChangedLayer()
         {
             TextAndTableSetup.BuildDrawingStandards();

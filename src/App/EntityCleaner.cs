@@ -30,7 +30,6 @@ namespace App
             return (BlockTableRecord)tr.GetObject(layout.BlockTableRecordId, mode);
         }
 
-        [CommandMethod("CYLAVEL_BORRAGRILLAS")]
         public static void EraseGrillageEntities()
         {
             Document doc = Application.DocumentManager.MdiActiveDocument;
@@ -54,7 +53,6 @@ namespace App
             }
         }
 
-        [CommandMethod("CYLAVEL_BORRARLOTES")]
         public static void EraseLotEntities()
         {
             Document doc = Application.DocumentManager.MdiActiveDocument;

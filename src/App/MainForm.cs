@@ -40,7 +40,7 @@ public sealed class MainForm : Form
     /// <summary>
     /// Set only by OpenDocument, so it stays null until a file has been read successfully.
     /// </summary>
-    private SourceDocument? _document;
+    private DocumentMemory? _document;
     private WebView2? _webView;
     /// <summary>
     /// Becomes true only after the WebView2 core has finished initializing; navigation, page
@@ -997,7 +997,7 @@ public sealed class MainForm : Form
         if (AreaSplitter.ReadDocumentText(dialog.FileName, out var document, out var message) && document is not null)
         {
             _document = document;
-            _documentLabel.Text = string.Format(Resources.ResourceStrings.ahM(), document.Name, document.Length);
+            _documentLabel.Text = string.Format(Resources.ResourceStrings.ahM(), document.FileName, document.Length);
             _documentLabel.ForeColor = ThemeManager.GreenColor();
             _promptBox.Text = AreaSplitter.GetModeInstruction(Resources.ResourceStrings.cL(), _boundary, document);
             _statusLabel.Text = message;
@@ -1062,7 +1062,7 @@ public sealed class MainForm : Form
     private void LoadBoundaryText()
     {
         // On success the boundary's Summary replaces the whole prompt text.
-        if (AreaSplitter.NullableContextFlagAttribute(out var boundary, out var message) && boundary is not null)
+        if (AreaSplitter.TryExportLayoutReport(out var boundary, out var message) && boundary is not null)
         {
             _boundary = boundary;
             _boundaryLabel.Text = Resources.ResourceStrings.aHd() + boundary.Name;

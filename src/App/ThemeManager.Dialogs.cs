@@ -68,6 +68,9 @@ namespace App
         /// <summary>Unit converter (CYLAVEL_CONVERSOR_UNITS).</summary>
         public static void ShowProfileDialog() => ShowSingle(() => new UnitsForm());
 
+        /// <summary>AI agent window (CYLAVEL_AGENTE_IA).</summary>
+        public static void ShowExportDialog() => ShowSingle(() => new MainForm());
+
         /// <summary>Table import and Excel export (CYLAVEL_EXCEL).</summary>
         public static void ShowAboutDialog() => ShowSingle(() => new MainForm4());
 

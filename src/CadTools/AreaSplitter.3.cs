@@ -340,12 +340,12 @@ namespace CadTools
                     // result is built.
                     tr.Commit();
                     // The summary carries the layout name, the paper size name, the viewport count
-                    // and the total suspicious count. Detalle holds the full report text.
+                    // and the total suspicious count. Details holds the full report text.
                     contexto = new BoundaryInfo
                     {
-                        Layout = string.Format(Resources.ResourceStrings.RESUMEN_LAYOUT, layoutName, tamanoPapel, viewports.Count, escalasSuspicaces),
-                        Detalle = informe.ToString(),
-                        Entidades = entidadesPapel + entidadesModelo,
+                        Summary = string.Format(Resources.ResourceStrings.RESUMEN_LAYOUT, layoutName, tamanoPapel, viewports.Count, escalasSuspicaces),
+                        Details = informe.ToString(),
+                        EntityCount = entidadesPapel + entidadesModelo,
                         Layer = layoutName
                     };
                     diag = string.Format(Resources.ResourceStrings.DIAG_LAYOUT, layoutName, escalasSuspicaces);

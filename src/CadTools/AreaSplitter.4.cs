@@ -671,7 +671,7 @@ namespace CadTools
                     info.Summary = cerrada ? string.Format(CultureInfo.InvariantCulture, Resources.ResourceStrings.cc(), puntos.Count, area, longitud) : string.Format(CultureInfo.InvariantCulture, Resources.ResourceStrings.cC(), puntos.Count, longitud);
                     info.Details = detalle.ToString();
                     info.Center = centro;
-                    info.ObjectCount = 1;
+                    info.EntityCount = 1;
                     // Points holds the cleaned list, without near-duplicates or a repeated closing
                     // vertex. ObjectCount is 1 because a single entity was picked.
                     info.Points = puntos;

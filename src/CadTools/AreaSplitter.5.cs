@@ -22,7 +22,7 @@ namespace CadTools
         /// <summary>
         /// Resuelve la acción requerida y devuelve true/false con mensaje.
         /// </summary>
-        public static bool RunJsonCommand(ChatAction accion, BoundaryInfo estado, DocumentContext cliente, out string mensaje, out string artefacto)
+        public static bool RunJsonCommand(ChatAction accion, BoundaryInfo estado, DocumentMemory cliente, out string mensaje, out string artefacto)
         {
             mensaje = "";
             artefacto = null;
@@ -44,7 +44,7 @@ namespace CadTools
                         // =========================================================
                         case "add_area_table":
                         {
-                            if (cliente == null || string.IsNullOrWhiteSpace(cliente.GetText()))
+                            if (cliente == null || string.IsNullOrWhiteSpace(cliente.Text))
                             {
                                 mensaje = "Primero genera un plano para poder calcular las áreas.";
                                 return false;
@@ -69,7 +69,7 @@ namespace CadTools
                                 }
                             }
 
-                            bool ok = InsertAreaTable(cliente.GetText(), rooms,
+                            bool ok = InsertAreaTable(cliente.Text, rooms,
                                                       out string svgTmp, out mensaje);
                             if (ok) artefacto = svgTmp;
                             return ok;

@@ -297,7 +297,7 @@ namespace CadTools
         /// action. The method falls back to SplitFromCoordinateText only when no actions could be
         /// parsed at all.
         /// </summary>
-        public static bool ApplyResponseText(string respuestaTexto, BoundaryInfo cliente, AppConfig cfg, out string resumen, out string semanario)
+        public static bool ApplyResponseText(string respuestaTexto, BoundaryInfo cliente, DocumentMemory cfg, out string resumen, out string semanario)
         {
             resumen = "";
             semanario = null;

@@ -757,12 +757,12 @@ namespace CadTools
             httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(80) };
             Presets = new[]
             {
-                new DivisionPreset { PrimaryText = "", SecondaryText = "", TertiaryText = "", QuaternaryText = "" },
-                new DivisionPreset { PrimaryText = "", SecondaryText = "", TertiaryText = "", QuaternaryText = "" },
-                new DivisionPreset { PrimaryText = "", SecondaryText = "", TertiaryText = "", QuaternaryText = "" },
-                new DivisionPreset { PrimaryText = "", SecondaryText = "", TertiaryText = "", QuaternaryText = "" },
-                new DivisionPreset { PrimaryText = "", SecondaryText = "", TertiaryText = "", QuaternaryText = "" },
-                new DivisionPreset { PrimaryText = "", SecondaryText = "", TertiaryText = "", QuaternaryText = "" }
+                new DivisionPreset { Id = "", Name = "", Url = "", Description = "" },
+                new DivisionPreset { Id = "", Name = "", Url = "", Description = "" },
+                new DivisionPreset { Id = "", Name = "", Url = "", Description = "" },
+                new DivisionPreset { Id = "", Name = "", Url = "", Description = "" },
+                new DivisionPreset { Id = "", Name = "", Url = "", Description = "" },
+                new DivisionPreset { Id = "", Name = "", Url = "", Description = "" }
             };
         }
 

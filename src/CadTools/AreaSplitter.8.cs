@@ -47,19 +47,19 @@ namespace CadTools
                         return nestturbo;
                 }
             }
-            if (boundaryBox.Value != null && boundaryBox.Value.C().Count >= 3)
+            if (boundaryBox.Value != null && boundaryBox.Value.GetPoints().Count >= 3)
                 return new List<Autodesk.AutoCAD.Geometry.Point2d>(
-                    boundaryBox.Value.C());
-            // Reached when boundaryBox.Value is null or its C() has fewer than three entries.
+                    boundaryBox.Value.GetPoints());
+            // Reached when boundaryBox.Value is null or its GetPoints() has fewer than three entries.
             // BuildReport is passed that same value, which may be null.
             BoundaryInfo habiteless = BuildReport(boundaryBox.Value);
-            if (habiteless != null && habiteless.C().Count >= 3)
-                return new List<Autodesk.AutoCAD.Geometry.Point2d>(habiteless.C());
+            if (habiteless != null && habiteless.GetPoints().Count >= 3)
+                return new List<Autodesk.AutoCAD.Geometry.Point2d>(habiteless.GetPoints());
             string caution;
             // The last fallback. Its warning text in caution is discarded, and only the out
             // boundary is used.
-            if (ScopeMarkerAttribute(out BoundaryInfo nestinguent, out caution) && nestinguent != null && nestinguent.C().Count >= 3)
-                return nestinguent.C();
+            if (ScopeMarkerAttribute(out BoundaryInfo nestinguent, out caution) && nestinguent != null && nestinguent.GetPoints().Count >= 3)
+                return nestinguent.GetPoints();
             return null;
         }
 
@@ -114,9 +114,9 @@ namespace CadTools
         /// item is the model id that worked. On the first failed attempt, it is read as a suggested
         /// alternate model.
         /// </summary>
-        internal static async Task<(bool, string, string)> RunChatWithContextAsync(AgentSettings settings, string apiKey, List<D> messages, string prompt, BoundaryInfo boundary, e context, CancellationToken cancellationToken, bool includeContext)
+        internal static async Task<(bool, string, string)> RunChatWithContextAsync(AgentSettings settings, string apiKey, List<ChatMessage> messages, string prompt, BoundaryInfo boundary, DocumentMemory context, CancellationToken cancellationToken, bool includeContext)
         {
-            string provider = (settings.B() ?? Resources.ResourceStrings.L()).Trim().ToUpperInvariant();
+            string provider = (settings.Provider ?? Resources.ResourceStrings.L()).Trim().ToUpperInvariant();
             string HarriesInviteInject = DetectProvider(apiKey);
             // Settings are overwritten with the detected provider and its default model only when
             // all of these hold: something was detected, the provider is not m(), and the two
@@ -124,10 +124,10 @@ namespace CadTools
             if (!string.IsNullOrWhiteSpace(HarriesInviteInject) && provider != Resources.ResourceStrings.m() && !string.Equals(provider, HarriesInviteInject, StringComparison.OrdinalIgnoreCase) && (!(provider == Resources.ResourceStrings.N()) || !(HarriesInviteInject == Resources.ResourceStrings.l())))
             {
                 provider = HarriesInviteInject;
-                settings.B(provider);
-                settings.b(GetDefaultModel(provider));
+                settings.Provider = provider;
+                settings.Model = GetDefaultModel(provider);
             }
-            string model = ((!string.IsNullOrWhiteSpace(settings.b())) ? settings.b().Trim() : GetDefaultModel(provider));
+            string model = ((!string.IsNullOrWhiteSpace(settings.Model)) ? settings.Model.Trim() : GetDefaultModel(provider));
             // For any provider other than m(), a blank key fails at once without sending a
             // request. The error message names the provider.
             if (provider != Resources.ResourceStrings.m() && string.IsNullOrWhiteSpace(apiKey))
@@ -135,9 +135,9 @@ namespace CadTools
                 return (false, Resources.ResourceStrings.avF() + provider + Resources.ResourceStrings.avf() + provider + Resources.ResourceStrings.avG(), (string)null);
             }
             string requestText = prompt.Trim();
-            // Context is prepended only when the caller asks for it and settings.D() also allows
+            // Context is prepended only when the caller asks for it and settings.UseContext also allows
             // it. Blank context text leaves the prompt unchanged.
-            if (includeContext && settings.D())
+            if (includeContext && settings.UseContext)
             {
                 string key = BuildContextText(BuildReport(boundary), context);
                 if (!string.IsNullOrWhiteSpace(key))
@@ -148,7 +148,7 @@ namespace CadTools
 
             // Sends one request with the given model id to the provider chosen above. Any
             // unmatched provider falls through to the final SendRequestAsync call. For m(), the
-            // first argument comes from settings.C() when it is not blank.
+            // first argument comes from settings.Endpoint when it is not blank.
             async Task<(bool, string, string)> ResolveAsync(string modelId)
             {
                 string text = provider;
@@ -163,7 +163,7 @@ namespace CadTools
                 if (text == Resources.ResourceStrings.N())
                     return await SendRequestAsync(Resources.ResourceStrings.aZK(), Resources.ResourceStrings.fC(), apiKey.Trim(), modelId, messages, requestText, cancellationToken);
                 if (text == Resources.ResourceStrings.m())
-                    return await SendRequestAsync(((!string.IsNullOrWhiteSpace(settings.C())) ? settings.C().Trim() : Resources.ResourceStrings.e()), Resources.ResourceStrings.aZk(), apiKey.Trim(), modelId, messages, requestText, cancellationToken);
+                    return await SendRequestAsync(((!string.IsNullOrWhiteSpace(settings.Endpoint)) ? settings.Endpoint.Trim() : Resources.ResourceStrings.e()), Resources.ResourceStrings.aZk(), apiKey.Trim(), modelId, messages, requestText, cancellationToken);
                 return await SendRequestAsync(Resources.ResourceStrings.aZL(), Resources.ResourceStrings.aZl(), apiKey.Trim(), modelId, messages, requestText, cancellationToken);
             }
 
@@ -185,7 +185,7 @@ namespace CadTools
                 // the current one is used instead.
                 if (string.IsNullOrWhiteSpace(alternate) || string.Equals(alternate, model, StringComparison.OrdinalIgnoreCase))
                 {
-                    (bool, List<string>, string) rawLease = await FetchModelsAsync(provider, apiKey, settings.C(), cancellationToken);
+                    (bool, List<string>, string) rawLease = await FetchModelsAsync(provider, apiKey, settings.Endpoint, cancellationToken);
                     bool typeInfo = rawLease.Item1;
                     List<string> alternates = rawLease.Item2;
                     if (typeInfo && alternates.Count > 0)
@@ -207,11 +207,11 @@ namespace CadTools
                 (bool, string, string) Info2 = await ResolveAsync(alternate);
                 if (Info2.Item1)
                 {
-                    settings.b(alternate);
+                    settings.Model = alternate;
                     Save(settings);
                     return (true, Info2.Item2, alternate);
                 }
-                (bool, List<string>, string) rawLease2 = await FetchModelsAsync(provider, apiKey, settings.C(), cancellationToken);
+                (bool, List<string>, string) rawLease2 = await FetchModelsAsync(provider, apiKey, settings.Endpoint, cancellationToken);
                 bool typeInfo3 = rawLease2.Item1;
                 List<string> reader = rawLease2.Item2;
                 if (typeInfo3 && reader.Count > 0)
@@ -225,7 +225,7 @@ namespace CadTools
                         (bool, string, string) Info3 = await ResolveAsync(candidate);
                         if (Info3.Item1)
                         {
-                            settings.b(candidate);
+                            settings.Model = candidate;
                             Save(settings);
                             return (true, Info3.Item2, candidate);
                         }

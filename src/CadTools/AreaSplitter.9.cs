@@ -271,21 +271,21 @@ namespace CadTools {
         }
 
         /// <summary>
-        /// Runs one chat turn through RunChatWithContextAsync with an empty HatchData list,
+        /// Runs one chat turn through RunChatWithContextAsync with an empty ChatMessage list,
         /// DefaultModel, the default cancellation token and a final false argument, then turns the
         /// outcome into a status tuple.
         /// </summary>
         public static async Task<(bool Success, string Data, string Message)> TestConnectionAsync(AgentSettings settings, string prompt)
         {
-            List<HatchData> list = new List<HatchData>();
+            List<ChatMessage> list = new List<ChatMessage>();
             var (success, valueOrDefault, arg) = await RunChatWithContextAsync(settings, prompt, list, DefaultModel, null, null, default(CancellationToken), false);
             // A non-blank third result is shown in brackets with Tags appended, so 5 becomes " (5
             // Tags)".
             string text = (!string.IsNullOrWhiteSpace(arg)) ? (" (" + arg + " Tags)") : "";
-            // On success, Data is a tick line built from settings.Tag and settings.Colour; on
+            // On success, Data is a tick line built from settings.Provider and settings.Model; on
             // failure, Data passes the second result through unchanged, and in both cases Message
             // carries the third.
-            return success ? (Success: true, Data: "✅ " + settings.Tag + " / " + settings.Colour + " OK" + text + ".", Message: arg) : (Success: false, Data: valueOrDefault, Message: arg);
+            return success ? (Success: true, Data: "✅ " + settings.Provider + " / " + settings.Model + " OK" + text + ".", Message: arg) : (Success: false, Data: valueOrDefault, Message: arg);
         }
     }
 }

@@ -3,11 +3,9 @@
  * application-data folder, and encrypts API keys with AES under a key derived from the machine and
  * the Windows user. It also maps provider ids to model lists, display labels and key prefixes.
  * Load and Save use the same property names, so what Save writes Load reads back, and missing or
- * malformed entries fall back to defaults. TestConnectionAsync picks the model from the settings
- * and then sends one chat request: through ValidateKeyAsync for the Gemini connection type, or
- * through FetchModelsAsync for any other preset found in Presets. Both network methods share one
- * HttpClient with a 60-second timeout, and the file, crypto and network methods catch their
- * exceptions, reporting failure through return values or, in Save, silently.
+ * malformed entries fall back to defaults. The network methods of the other parts share one
+ * HttpClient with a 60-second timeout, and the file and crypto methods catch their exceptions,
+ * reporting failure through return values or, in Save, silently.
  */
 using System;
 using System.Collections.Generic;
@@ -45,8 +43,8 @@ namespace CadTools
         };
 
         /// <summary>
-        /// Provider catalogue searched by Id, ignoring case, in FetchModelsAsync and
-        /// TestConnectionAsync; an id absent from it makes both return the CI() message.
+        /// Chat web sites offered in the agent window's browser view, chosen by Id, ignoring case;
+        /// the window falls back to the first one.
         /// </summary>
         public static readonly IReadOnlyList<DivisionPreset> Presets;
 
@@ -116,50 +114,50 @@ namespace CadTools
                     // falls back to the paired default value.
                     if (root.TryGetProperty(Resources.ResourceStrings.G(), out var appKeyProp))
                     {
-                        config.ClaveApiConsolidada = appKeyProp.GetString() ?? Resources.ResourceStrings.c();
+                        config.Mode = appKeyProp.GetString() ?? Resources.ResourceStrings.c();
                     }
                     if (root.TryGetProperty(Resources.ResourceStrings.g(), out var appKeyV2Prop))
                     {
-                        config.ClaveApiConsolidadaV2 = appKeyV2Prop.GetString() ?? Resources.ResourceStrings.D();
+                        config.PresetId = appKeyV2Prop.GetString() ?? Resources.ResourceStrings.D();
                     }
                     if (root.TryGetProperty(Resources.ResourceStrings.H(), out var provProp))
                     {
-                        config.ProveedorApiId = provProp.GetString() ?? Resources.ResourceStrings.d();
+                        config.Provider = provProp.GetString() ?? Resources.ResourceStrings.d();
                     }
                     if (root.TryGetProperty(Resources.ResourceStrings.h(), out var keyProp))
                     {
-                        config.ClaveApiEncriptada = keyProp.GetString() ?? Resources.ResourceStrings.E();
+                        config.EncryptedApiKey = keyProp.GetString() ?? Resources.ResourceStrings.E();
                     }
 
                     // When the provider is the d() id and the stored key passes IsLocalEndpoint,
                     // the key is replaced with E(); this check depends on both fields having been
                     // read above it.
-                    if (string.Equals(config.ProveedorApiId, Resources.ResourceStrings.d(), StringComparison.OrdinalIgnoreCase) && IsLocalEndpoint(config.ClaveApiEncriptada))
+                    if (string.Equals(config.Provider, Resources.ResourceStrings.d(), StringComparison.OrdinalIgnoreCase) && IsLocalEndpoint(config.EncryptedApiKey))
                     {
-                        config.ClaveApiEncriptada = Resources.ResourceStrings.E();
+                        config.EncryptedApiKey = Resources.ResourceStrings.E();
                     }
 
                     if (root.TryGetProperty(Resources.ResourceStrings.I(), out var modProp))
                     {
                         // A JSON null keeps whatever model the AgentSettings constructor set,
                         // instead of falling back to a resource default.
-                        config.ModeloSeleccionado = modProp.GetString() ?? config.ModeloSeleccionado;
+                        config.Model = modProp.GetString() ?? config.Model;
                     }
                     if (root.TryGetProperty(Resources.ResourceStrings.i(), out var customProp))
                     {
-                        config.ModeloPersonalizado = customProp.GetString() ?? Resources.ResourceStrings.C();
+                        config.Endpoint = customProp.GetString() ?? Resources.ResourceStrings.C();
                     }
                     if (root.TryGetProperty(Resources.ResourceStrings.J(), out var memProp))
                     {
                         // Only real JSON booleans are taken; a quoted "true" or a number leaves
                         // the default, because GetBoolean would throw on them.
                         if (memProp.ValueKind == JsonValueKind.True || memProp.ValueKind == JsonValueKind.False)
-                            config.MemoriaHabilitada = memProp.GetBoolean();
+                            config.UseContext = memProp.GetBoolean();
                     }
                     if (root.TryGetProperty(Resources.ResourceStrings.j(), out var autoProp))
                     {
                         if (autoProp.ValueKind == JsonValueKind.True || autoProp.ValueKind == JsonValueKind.False)
-                            config.AutoEjecutarCad = autoProp.GetBoolean();
+                            config.AutoRunActions = autoProp.GetBoolean();
                     }
                 }
             }
@@ -182,14 +180,14 @@ namespace CadTools
                 // only form Load accepts back.
                 var dict = new Dictionary<string, object>
                 {
-                    [Resources.ResourceStrings.G()] = config.ClaveApiConsolidada ?? Resources.ResourceStrings.c(),
-                    [Resources.ResourceStrings.g()] = config.ClaveApiConsolidadaV2 ?? Resources.ResourceStrings.D(),
-                    [Resources.ResourceStrings.H()] = config.ProveedorApiId ?? Resources.ResourceStrings.d(),
-                    [Resources.ResourceStrings.h()] = config.ClaveApiEncriptada ?? Resources.ResourceStrings.E(),
-                    [Resources.ResourceStrings.I()] = config.ModeloSeleccionado ?? Resources.ResourceStrings.C(),
-                    [Resources.ResourceStrings.i()] = config.ModeloPersonalizado ?? Resources.ResourceStrings.C(),
-                    [Resources.ResourceStrings.J()] = config.MemoriaHabilitada,
-                    [Resources.ResourceStrings.j()] = config.AutoEjecutarCad
+                    [Resources.ResourceStrings.G()] = config.Mode ?? Resources.ResourceStrings.c(),
+                    [Resources.ResourceStrings.g()] = config.PresetId ?? Resources.ResourceStrings.D(),
+                    [Resources.ResourceStrings.H()] = config.Provider ?? Resources.ResourceStrings.d(),
+                    [Resources.ResourceStrings.h()] = config.EncryptedApiKey ?? Resources.ResourceStrings.E(),
+                    [Resources.ResourceStrings.I()] = config.Model ?? Resources.ResourceStrings.C(),
+                    [Resources.ResourceStrings.i()] = config.Endpoint ?? Resources.ResourceStrings.C(),
+                    [Resources.ResourceStrings.J()] = config.UseContext,
+                    [Resources.ResourceStrings.j()] = config.AutoRunActions
                 };
                 var json = JsonSerializer.Serialize(dict, new JsonSerializerOptions { WriteIndented = true });
                 // Overwrites the whole file. Because of the empty catch around it, a failed write
@@ -378,262 +376,6 @@ namespace CadTools
             }
 
             return null; // No se reconoció un prefijo
-        }
-
-        /// <summary>
-        /// Realiza la consulta mediante la API REST de Google Gemini.
-        /// </summary>
-        public static async Task<(bool ok, string textoRespuesta, List<string> modelosInstalados, string error)> ValidateKeyAsync(
-            string promptUsuario, string apiKey, string modeloActivo = "", System.Threading.CancellationToken cancel = default)
-        {
-            try
-            {
-                // A blank model falls back to CB(); otherwise the trimmed model name goes into the
-                // URL path, and the key is passed as a query parameter.
-                string m = string.IsNullOrWhiteSpace(modeloActivo) ? Resources.ResourceStrings.CB() : modeloActivo.Trim();
-                string url = $"https://generativelanguage.googleapis.com/v1beta/models/{m}:generateContent?key={apiKey}";
-
-                // An anonymous object serialized with the default System.Text.Json settings, so
-                // the C# names systemInstruction, contents, parts, text and generationConfig
-                // become the exact JSON property names in the generateContent request.
-                var body = new
-                {
-                    systemInstruction = new
-                    {
-                        parts = new[] { new { text = Resources.ResourceStrings.CC() } }
-                    },
-                    contents = new[]
-                    {
-                        new
-                        {
-                            parts = new[] { new { text = promptUsuario } }
-                        }
-                    },
-                    generationConfig = new
-                    {
-                        temperature = 0.7,
-                        maxOutputTokens = 2048,
-                        topP = 0.95
-                    }
-                };
-
-                string jsonBody = JsonSerializer.Serialize(body);
-                using var content = new StringContent(jsonBody, Encoding.UTF8, Resources.ResourceStrings.CD());
-                // The token cancels the send, and the shared client's 60-second timeout also
-                // applies.
-                using var res = await httpClient.PostAsync(url, content, cancel);
-                // The body is read whatever the status is, because error responses carry the
-                // detail extracted below.
-                string responseStr = await res.Content.ReadAsStringAsync();
-
-                if (!res.IsSuccessStatusCode)
-                {
-                    // Starts from the raw body. Only a JSON object holding Y() with a nested j()
-                    // replaces it with that string; a body that is not JSON keeps the raw text
-                    // because the parse error is swallowed.
-                    string errDetalle = responseStr;
-                    try
-                    {
-                        using var docErr = JsonDocument.Parse(responseStr);
-                        if (docErr.RootElement.TryGetProperty(Resources.ResourceStrings.Y(), out var errEl) &&
-                            errEl.TryGetProperty(Resources.ResourceStrings.j(), out var msgEl))
-                        {
-                            errDetalle = msgEl.GetString() ?? responseStr;
-                        }
-                    }
-                    catch { }
-                    return (false, Resources.ResourceStrings.BE(), new List<string>(), errDetalle);
-                }
-
-                using var doc = JsonDocument.Parse(responseStr);
-                var root = doc.RootElement;
-                // Every step of the nested lookup is optional. A missing or empty CE() array, a
-                // missing CF() or CG(), an empty CG() array or a missing A() leaves BE(), and the
-                // call still counts as success.
-                string texto = Resources.ResourceStrings.BE();
-                if (root.TryGetProperty(Resources.ResourceStrings.CE(), out var candidates) && candidates.GetArrayLength() > 0)
-                {
-                    var first = candidates[0];
-                    if (first.TryGetProperty(Resources.ResourceStrings.CF(), out var contentEl) &&
-                        contentEl.TryGetProperty(Resources.ResourceStrings.CG(), out var partsEl) &&
-                        partsEl.GetArrayLength() > 0)
-                    {
-                        texto = partsEl[0].TryGetProperty(Resources.ResourceStrings.A(), out var tEl) ? tEl.GetString() ?? Resources.ResourceStrings.BE() : Resources.ResourceStrings.BE();
-                    }
-                }
-
-                // The list holds only the model that answered, so callers get a single name rather
-                // than a catalogue.
-                return (true, texto, new List<string> { m }, Resources.ResourceStrings.BE());
-            }
-            catch (TaskCanceledException)
-            {
-                // Reached both when the caller cancels and when the client times out; both cases
-                // report the same CH() message.
-                return (false, Resources.ResourceStrings.BE(), new List<string>(), Resources.ResourceStrings.CH());
-            }
-            catch (Exception ex)
-            {
-                return (false, Resources.ResourceStrings.BE(), new List<string>(), ex.Message);
-            }
-        }
-
-        /// <summary>
-        /// Realiza la consulta a los endpoints nativos de OpenAI, Groq, xAI, DeepSeek, Anthropic y Ollama.
-        /// </summary>
-        public static async Task<(bool ok, List<string> modelosActivos, string error)> FetchModelsAsync(
-            string proveedorApiId, string clave, string modeloPreferido = "", System.Threading.CancellationToken cancel = default)
-        {
-            try
-            {
-                // Finds the preset by Id, ignoring case; its EndpointChat is the only URL this
-                // method sends to.
-                var prov = Presets.FirstOrDefault(p => p.Id.Equals(proveedorApiId, StringComparison.OrdinalIgnoreCase));
-                if (prov == null) return (false, null!, Resources.ResourceStrings.CI());
-
-                // The model sent is the provider's first entry from GetModelsFor.
-                string m = GetDefaultModel(proveedorApiId);
-                string promptUsuario = Resources.ResourceStrings.CX();
-
-                string url = prov.EndpointChat;
-
-                var reqMsg = new HttpRequestMessage(HttpMethod.Post, url);
-                var body = new Dictionary<string, object?>();
-
-                // The l() provider gets the key in the CK() header plus a fixed CL() header, 1024
-                // under CO(), and the system text CC() as a top-level CP() field rather than as a
-                // message.
-                if (string.Equals(proveedorApiId, Resources.ResourceStrings.l(), StringComparison.OrdinalIgnoreCase))
-                {
-                    reqMsg.Headers.Add(Resources.ResourceStrings.CK(), clave);
-                    reqMsg.Headers.Add(Resources.ResourceStrings.CL(), Resources.ResourceStrings.CM());
-                    body[Resources.ResourceStrings.CN()] = m;
-                    body[Resources.ResourceStrings.CO()] = 1024;
-                    body[Resources.ResourceStrings.CP()] = Resources.ResourceStrings.CC();
-                    body[Resources.ResourceStrings.AA()] = new[] { new { role = Resources.ResourceStrings.CQ(), content = promptUsuario } };
-                }
-                else
-                {
-                    // Every other provider gets a CR() header made of CS() followed by the key,
-                    // and the system text as a first message with role CP(), placed before the
-                    // user message, plus 0.7 under CT() and 2048 under CU().
-                    reqMsg.Headers.Add(Resources.ResourceStrings.CR(), Resources.ResourceStrings.CS() + clave);
-                    body[Resources.ResourceStrings.CN()] = m;
-                    body[Resources.ResourceStrings.AA()] = new[]
-                    {
-                        new { role = Resources.ResourceStrings.CP(), content = Resources.ResourceStrings.CC() },
-                        new { role = Resources.ResourceStrings.CQ(), content = promptUsuario }
-                    };
-                    body[Resources.ResourceStrings.CT()] = 0.7;
-                    body[Resources.ResourceStrings.CU()] = 2048;
-                }
-
-                // Dictionary keys are serialized exactly as given, and the anonymous message
-                // objects produce role and content properties.
-                string jsonBody = JsonSerializer.Serialize(body);
-                reqMsg.Content = new StringContent(jsonBody, Encoding.UTF8, Resources.ResourceStrings.CD());
-
-                using var res = await httpClient.SendAsync(reqMsg, cancel);
-                string responseStr = await res.Content.ReadAsStringAsync();
-
-                if (!res.IsSuccessStatusCode)
-                {
-                    // Error detail tries three shapes in order: Y() as an object holding j(), Y()
-                    // as a plain string, then a top-level j(). If none matches, or the body is not
-                    // JSON, the raw body is returned.
-                    string errDetalle = responseStr;
-                    try
-                    {
-                        using var docErr = JsonDocument.Parse(responseStr);
-                        if (docErr.RootElement.TryGetProperty(Resources.ResourceStrings.Y(), out var errEl))
-                        {
-                            if (errEl.ValueKind == JsonValueKind.Object &&
-                                errEl.TryGetProperty(Resources.ResourceStrings.j(), out var msgEl))
-                            {
-                                errDetalle = msgEl.GetString() ?? errDetalle;
-                            }
-                            else if (errEl.ValueKind == JsonValueKind.String)
-                            {
-                                errDetalle = errEl.GetString() ?? errDetalle;
-                            }
-                        }
-                        else if (docErr.RootElement.TryGetProperty(Resources.ResourceStrings.j(), out var msgTopEl))
-                        {
-                            errDetalle = msgTopEl.GetString() ?? errDetalle;
-                        }
-                    }
-                    catch { }
-                    return (false, null!, errDetalle);
-                }
-
-                using var doc = JsonDocument.Parse(responseStr);
-                var root = doc.RootElement;
-
-                string textoRespuesta = Resources.ResourceStrings.BE();
-                // Reply extraction follows the request shape. For l(), the first element of the
-                // CV() array supplies A(); otherwise, or when that array is missing or empty, the
-                // first Z() element's CQ() object supplies CG(). Any missing piece leaves BE().
-                if (string.Equals(proveedorApiId, Resources.ResourceStrings.l(), StringComparison.OrdinalIgnoreCase) && root.TryGetProperty(Resources.ResourceStrings.CV(), out var contentArr) && contentArr.GetArrayLength() > 0)
-                {
-                    textoRespuesta = contentArr[0].TryGetProperty(Resources.ResourceStrings.A(), out var tEl) ? tEl.GetString() ?? Resources.ResourceStrings.BE() : Resources.ResourceStrings.BE();
-                }
-                else if (root.TryGetProperty(Resources.ResourceStrings.Z(), out var choices) && choices.GetArrayLength() > 0)
-                {
-                    var first = choices[0];
-                    if (first.TryGetProperty(Resources.ResourceStrings.CQ(), out var msgEl))
-                    {
-                        textoRespuesta = msgEl.TryGetProperty(Resources.ResourceStrings.CG(), out var cEl) ? cEl.GetString() ?? Resources.ResourceStrings.BE() : Resources.ResourceStrings.BE();
-                    }
-                }
-
-                // On success the third tuple slot, named error, carries the reply text, and the
-                // list holds just the model that was sent.
-                return (true, new List<string> { m }, textoRespuesta);
-            }
-            catch (TaskCanceledException)
-            {
-                return (false, null!, Resources.ResourceStrings.CH());
-            }
-            catch (Exception ex)
-            {
-                return (false, null!, ex.Message);
-            }
-        }
-
-        /// <summary>
-        /// Prueba la validez de la clave con el modelo seleccionado del proveedor.
-        /// </summary>
-        public static async Task<(bool ok, string statusMsg, string? modeloUsado)> TestConnectionAsync(AgentSettings config, string claveApi)
-        {
-            // A null provider id and an id not found in Presets produce the same CI() result.
-            if (config.ProveedorApiId == null)
-                return (false, Resources.ResourceStrings.CI(), null);
-
-            var prov = Presets.FirstOrDefault(p => p.Id.Equals(config.ProveedorApiId, StringComparison.OrdinalIgnoreCase));
-            if (prov == null)
-                return (false, Resources.ResourceStrings.CI(), null);
-
-            string modelo = config.ModeloSeleccionado;
-            // When the selection equals the BELROREN() value, ignoring case, and a custom model is
-            // filled in, the trimmed custom name is used; with a blank custom name, the BELROREN()
-            // value itself stays the model.
-            if (string.Equals(modelo, Resources.ResourceStrings.CW(), StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(config.ModeloPersonalizado))
-                modelo = config.ModeloPersonalizado.Trim();
-
-            // Only the GoogleGemini connection type goes through ValidateKeyAsync with the chosen
-            // model. Every other type uses FetchModelsAsync, which sends the provider's default
-            // model, while the status text and the returned third value name modelo. No
-            // cancellation token is passed, so only the client timeout bounds the wait.
-            if (prov.TipoConexion == TipoConexionIA.GoogleGemini)
-            {
-                var resGoogle = await ValidateKeyAsync(Resources.ResourceStrings.CX(), claveApi, modelo);
-                return (resGoogle.ok, resGoogle.ok ? Resources.ResourceStrings.CY(modelo) : Resources.ResourceStrings.CZ(claveApi, resGoogle.error), modelo);
-            }
-            else
-            {
-                var res = await FetchModelsAsync(config.ProveedorApiId, claveApi);
-                return (res.ok, res.ok ? Resources.ResourceStrings.DA(modelo) : Resources.ResourceStrings.DB(prov.Nombre, modelo, res.error), modelo);
-            }
         }
     }
 }

@@ -1535,7 +1535,7 @@ namespace CadTools
         /// deltaX; zero counts as positive. A zero-length segment returns cA. For example, deltas
         /// (−3,−4) give 36.87° with the negative-Y prefix and the negative-X suffix.
         /// </summary>
-        private static string Bearing(double deltaX, double deltaY)
+        internal static string Bearing(double deltaX, double deltaY)
         {
             if (Math.Abs(deltaX) < 1e-9 && Math.Abs(deltaY) < 1e-9) {
                 return Resources.ResourceStrings.cA();

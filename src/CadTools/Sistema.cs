@@ -35,11 +35,10 @@ namespace CadTools
         public const string TableLayer5 = "CYLAVEL_TABLA5";
 
         /// <summary>
-        /// Registered as an AutoCAD command and returns quietly with no active document. Every
+        /// Run by the CYLAVEL_TEXTOS command; returns quietly with no active document. Every
         /// change goes through a single transaction committed at the end, so an exception before
         /// the commit discards everything created so far.
         /// </summary>
-        [CommandMethod("CYLAVEL_TEXTOS")]
         public static void BuildDrawingStandards()
         {
             Document doc = AcadApp.DocumentManager.MdiActiveDocument;

@@ -38,6 +38,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public abstract class Entity : DBObject
     {
+        public Autodesk.AutoCAD.Runtime.RXClass GetRXClass() => Autodesk.AutoCAD.Runtime.RXClass.GetClass(GetType());
         private string layer = "0";
         public string Layer { get => layer; set { layer = value; } }
         public ObjectId LayerId

@@ -43,6 +43,7 @@ namespace Microsoft.Web.WebView2.Core
         public bool AreDefaultContextMenusEnabled { get; set; } = true;
         public bool IsStatusBarEnabled { get; set; } = true;
         public bool AreDevToolsEnabled { get; set; } = true;
+        public string UserAgent { get; set; }
     }
 
     public class CoreWebView2CookieManager
@@ -70,7 +71,15 @@ namespace Microsoft.Web.WebView2.Core
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(true));
         }
 
+        public void Reload() => Navigate(Source);
+
         public Task<string> ExecuteScriptAsync(string script) => Task.FromResult("null");
+    }
+
+    public class CoreWebView2EnvironmentOptions
+    {
+        public CoreWebView2EnvironmentOptions(string additionalBrowserArguments) { AdditionalBrowserArguments = additionalBrowserArguments; }
+        public string AdditionalBrowserArguments { get; }
     }
 
     public enum CoreWebView2DownloadState { InProgress, Interrupted, Completed }
