@@ -371,6 +371,60 @@ namespace Tests
             EntityCleaner.EraseLotEntities();
             Assert.True(lot.IsErased);
             Assert.False(other.IsErased);
+
+            var gridLine = new Line(new Point3d(100, 0, 0), new Point3d(130, 0, 0)) { Layer = "Pr" };
+            var gridText = new DBText { TextString = "N 100", Layer = "Pr" };
+            var kept = Rectangle(100, 50, 10, 10);
+            using (var tr = Doc.Database.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(Doc.Database), OpenMode.ForWrite);
+                foreach (Entity e in new Entity[] { gridLine, gridText }) { ms.AppendEntity(e); tr.AddNewlyCreatedDBObject(e, true); }
+                ((Entity)tr.GetObject(kept, OpenMode.ForWrite)).Layer = "Pr";
+                tr.Commit();
+            }
+            EntityCleaner.EraseGrillageEntities();
+            Assert.True(gridLine.IsErased && gridText.IsErased);
+            Assert.False(kept.IsErased);
+        }
+
+        [Fact]
+        public void NumberPickedPolygonsNumbersTheLotsInTheOrderThePathCrossesThem()
+        {
+            Rectangle(25000, 0, 20, 30); Rectangle(25020, 0, 20, 30);
+            Answer("10", "25050,15", "24990,15", "");
+            LotTools.NumberPickedPolygons();
+            string NumberIn(double x0) => Entities<DBText>(t => t.Layer == LotTools.LotNumberLayer && t.Position.X > x0 && t.Position.X < x0 + 20).Single().TextString;
+            Assert.Equal("10", NumberIn(25020));
+            Assert.Equal("11", NumberIn(25000));
+        }
+
+        [Fact]
+        public void NumberTextsInPolygonsRewritesTheTextInsideEachCrossedLotAndSkipsALotWithoutText()
+        {
+            Rectangle(6000, 0, 20, 30); Rectangle(6020, 0, 20, 30); Rectangle(6040, 0, 20, 30);
+            var texts = new[] { 6005.0, 6045.0 }.Select(x => new DBText { TextString = "x", Layer = "CYLAVEL_TEXTO", Position = new Point3d(x, 10, 0) }).ToList();
+            using (var tr = Doc.Database.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(Doc.Database), OpenMode.ForWrite);
+                foreach (var t in texts) { ms.AppendEntity(t); tr.AddNewlyCreatedDBObject(t, true); }
+                tr.Commit();
+            }
+            Answer("5990,15", "6070,15", "", "1");
+            LotTools.NumberTextsInPolygons();
+            Assert.Equal(new[] { "1", "2" }, texts.Select(t => t.TextString));
+        }
+
+        [Fact]
+        public void SplitByFrontageCutsTheParcelIntoPiecesOfEqualAreaAlongThePickedEdge()
+        {
+            ObjectId parcel = Rectangle(7000, 0, 40, 20);
+            Answer(parcel.Handle.ToString(), "7020,0", "cancel", "4");
+            PolylineCommands.SplitPolygonCommand();
+            var pieces = Entities<Polyline>(p => p.Closed && p.GeometricExtents.MinPoint.X >= 6999.9 && p.GeometricExtents.MaxPoint.X <= 7040.1);
+            Assert.True(parcel.IsErased);
+            Assert.Equal(4, pieces.Count);
+            Assert.All(pieces, p => Assert.InRange(p.Area, 199.9, 200.1));
+            Assert.Empty(Entities<Line>(l => l.StartPoint.X >= 6999.9 && l.StartPoint.X <= 7040.1));
         }
 
         [Fact]

@@ -297,10 +297,12 @@ namespace CadTools
                 // Cut points sit at equal distances along the picked edges joined end to end in
                 // pick order. For example, edges of 30 and 10 with 4 parts give a step of 10, so
                 // the cut points land at 10 and 20 on the first edge and at its end point for 30.
+                // They are taken from the far end back, because each piece is the part of the
+                // remainder ahead of its cut point.
                 double step = controlSegments.Sum(s => s.Length) / parts;
 
                 List<(Point2d Point, Vector2d Direction)> cutPoints = new List<(Point2d Point, Vector2d Direction)>();
-                for (int i = 1; i < parts; i++)
+                for (int i = parts - 1; i >= 1; i--)
                 {
                     double target = step * i;
                     double walked = 0.0;

@@ -233,7 +233,8 @@ fondoData: Color.FromRgb(230, 232, 250));
                     // Shoelace formula over vertex positions only: each vertex is paired with the
                     // next, and the modulo wraps the last vertex back to the first. For the square
                     // (0,0),(1,0),(1,1),(0,1) the terms are 0, 1, 1 and 0, so area = 2 / 2 = 1,
-                    // which is positive, and the polyline is reversed.
+                    // which is positive: already counter-clockwise, so only a clockwise (negative)
+                    // polyline is reversed.
                     double area = 0;
                     int n = pl.NumberOfVertices;
                     for (int i = 0; i < n; i++)
@@ -241,7 +242,7 @@ fondoData: Color.FromRgb(230, 232, 250));
                         Point2d p1 = pl.GetPoint2dAt(i), p2 = pl.GetPoint2dAt((i + 1) % n);
                         area += (p1.X * p2.Y - p1.Y * p2.X) / 2.0;
                     }
-                    if (area > 0) pl.ReverseCurve();
+                    if (area < 0) pl.ReverseCurve();
                 }
                 tr.Commit();
             }
