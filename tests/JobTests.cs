@@ -466,6 +466,31 @@ namespace Tests
         }
 
         [Fact]
+        public void VersionWindowsShowTheInstalledVersionAndTheUpdateCheckReadsTheFeed()
+        {
+            Assert.Contains(UpdateForm.Version, RunWithDialogs(() => { ThemeManager.ShowModalInfo(); return System.Threading.Tasks.Task.CompletedTask; }));
+            using (var form = new UpdateForm())
+                Assert.Equal(UpdateForm.Version, FieldOf<System.Windows.Forms.Label>(form, "currentVersionLabel").Text);
+            var server = StartLicenseServer();
+            try
+            {
+                Environment.SetEnvironmentVariable("TORRINOR_UPDATE_URL", Environment.GetEnvironmentVariable("TORRINOR_LICENSE_SERVER") + "/actualizacion");
+                var update = UpdateForm.FetchUpdateInfoAsync().GetAwaiter().GetResult();
+                Assert.True(update.ShowBorder && update.ShowLabels);
+                Assert.Equal("v2027.2.0", update.Subtitle);
+                server.Kill(); server.WaitForExit();
+                update = UpdateForm.FetchUpdateInfoAsync().GetAwaiter().GetResult();
+                Assert.False(update.ShowBorder || update.ShowLabels);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TORRINOR_UPDATE_URL", null);
+                Environment.SetEnvironmentVariable("TORRINOR_LICENSE_SERVER", null);
+                if (!server.HasExited) server.Kill();
+            }
+        }
+
+        [Fact]
         public void DrawingStandardsCreateTheLayersAndStylesOnceAndKeepAChangedLayer()
         {
             TextAndTableSetup.BuildDrawingStandards();

@@ -362,7 +362,8 @@ namespace App
         {
             try
             {
-                string url = Resources.ResourceStrings.ayA();
+                // The setting TORRINOR_UPDATE_URL (environment variable), when given, names the feed.
+                string url = Environment.GetEnvironmentVariable("TORRINOR_UPDATE_URL") ?? Resources.ResourceStrings.ayA();
                 using var response = await HttpClient.GetAsync(url).ConfigureAwait(false);
                 // The body is read before the status is checked. A non-success status is reported
                 // using its numeric code, for example 404 formatted into the aya template.
