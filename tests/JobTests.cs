@@ -490,6 +490,60 @@ namespace Tests
             }
         }
 
+        /// <summary>Closed rectangles on the given layers, made as the drawing's lots and land uses are.</summary>
+        static ObjectId OnLayer(string layer, double x, double y, double w, double h)
+        {
+            var id = Rectangle(x, y, w, h);
+            using (var tr = Doc.Database.TransactionManager.StartTransaction()) { ((Entity)tr.GetObject(id, OpenMode.ForWrite)).Layer = layer; tr.Commit(); }
+            return id;
+        }
+
+        [Fact]
+        public void ParcelScaleIsTheSmallestStandardScaleThatFitsTheOutlineOnTheSheet()
+        {
+            Answer(Rectangle(31000, 0, 130, 80).Handle.ToString());
+            TableCommands.ReportPolylineScale();
+            Assert.Equal(750, TableCommands.GetScaleValue());
+        }
+
+        [Fact]
+        public void AreaTablesCountTheLandUsesInsideTheBoundaryAndReportABoundaryWithoutLots()
+        {
+            var boundary = Rectangle(32000, 0, 100, 100);
+            OnLayer("PU", 32010, 10, 20, 20); OnLayer("PU", 32040, 10, 20, 20); OnLayer("PW", 32010, 50, 10, 10);
+            Answer(boundary.Handle.ToString(), "32200,100");
+            TableCommands.BuildPolylineTables();
+            var tables = Entities<Table>(t => t.Position.X == 32200);
+            Assert.Equal(new[] { 6, 7 }, tables.Select(t => t.NumRows).OrderBy(n => n));
+            Assert.All(tables, t => Assert.Equal("GQ", t.Layer));
+
+            Answer(Rectangle(33000, 0, 10, 10).Handle.ToString(), "33200,0");
+            Assert.Contains("uY", Captured(TableCommands.BuildPolylineTables));
+            Assert.Empty(Entities<Table>(t => t.Position.X == 33200));
+        }
+
+        [Fact]
+        public void SummaryTablesDrawOneTablePerLotInsideTheBoundaryASummaryAndTheAreaTables()
+        {
+            var boundary = Rectangle(34000, 0, 100, 100);
+            OnLayer("PU", 34010, 10, 20, 20); OnLayer("PU", 34040, 10, 20, 20); OnLayer("PU", 34500, 10, 20, 20);
+            DrawingSettings.FirstLayerId(ObjectId.Null);
+            InResourceModelLayout(() =>
+            {
+                Answer("34200,100", boundary.Handle.ToString());
+                TableCommands.BuildSummaryTables();
+            });
+            var tables = Entities<Table>(t => t.Position.X >= 34200 && t.Position.X < 34300);
+            Assert.Equal(2 + 1 + 2, tables.Count);
+        }
+
+        [Fact]
+        public void LotTablesReportAnEmptySelection()
+        {
+            Answer("35000,0", "all");
+            Assert.Contains("aeJ", Captured(TableCommands.BuildBomTables));
+        }
+
         [Fact]
         public void DrawingStandardsCreateTheLayersAndStylesOnceAndKeepAChangedLayer()
         {
