@@ -544,6 +544,55 @@ namespace Tests
             Assert.Contains("aeJ", Captured(TableCommands.BuildBomTables));
         }
 
+        /// <summary>Saves a drawing holding one circle at the given path, as the plug-in's block and drawing files are.</summary>
+        static void SaveDrawing(string path)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+            using (var db = new Database(true, true))
+            {
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
+                    var circle = new Circle(new Point3d(0, 0, 0), Vector3d.ZAxis, 5);
+                    ms.AppendEntity(circle); tr.AddNewlyCreatedDBObject(circle, true); tr.Commit();
+                }
+                db.SaveAs(path, DwgVersion.Current);
+            }
+        }
+
+        [Fact]
+        public void FrameBlocksAreInsertedFromTheirFilesInAColumnBelowTheSheetCorner()
+        {
+            foreach (var file in new[] { "aCU", "aCV", "aCW", "aCX" }) SaveDrawing(Path.Combine("aCt", file));
+            try
+            {
+                DrawingSettings.Width(40000); DrawingSettings.Height(280);
+                LayoutBuilder.InsertFrameBlocks();
+                var blocks = Entities<BlockReference>(b => b.Position.X == 40000);
+                Assert.Equal(new[] { "aCu", "aCv", "aCw", "aCx" }, blocks.Select(b => b.Name));
+                Assert.Equal(new[] { 244.0, 203, 135, 47 }, blocks.Select(b => b.Position.Y));
+                Assert.All(blocks, b => Assert.Equal("Gl", b.Layer));
+            }
+            finally { Directory.Delete("aCt", true); }
+        }
+
+        [Fact]
+        public void LayoutReportListsTheLayoutsOfTheDrawingsFoundAndReportsNoneFound()
+        {
+            Assert.Contains("ZV", RunWithDialogs(() => { TitleBlockDrawer.OpenLayoutReport(); return System.Threading.Tasks.Task.CompletedTask; }));
+            SaveDrawing(Path.Combine("aCp", "Zt"));
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
+            try
+            {
+                RunWithDialogs(() => { TitleBlockDrawer.OpenLayoutReport(); return System.Threading.Tasks.Task.CompletedTask; });
+                Assert.True(TitleBlockDrawer.WriteLayoutReport(out var report, out _));
+                var text = File.ReadAllText(report);
+                Assert.Contains("ZXZt", text);
+                Assert.Contains("ZYModelZy", text);
+            }
+            finally { Directory.Delete("aCp", true); }
+        }
+
         [Fact]
         public void DrawingStandardsCreateTheLayersAndStylesOnceAndKeepAChangedLayer()
         {
