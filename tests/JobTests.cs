@@ -594,6 +594,14 @@ namespace Tests
         }
 
         [Fact]
+        public void LinkCommandsHandTheirAddressToTheShellAndReportIt()
+        {
+            string dialogs = "";
+            string output = Captured(() => dialogs = RunWithDialogs(() => { HelpLinks.OpenYoutubeChannel(); return System.Threading.Tasks.Task.CompletedTask; }));
+            Assert.Contains("pB", output + dialogs);
+        }
+
+        [Fact]
         public void DrawingStandardsCreateTheLayersAndStylesOnceAndKeepAChangedLayer()
         {
             TextAndTableSetup.BuildDrawingStandards();
