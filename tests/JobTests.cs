@@ -602,6 +602,16 @@ namespace Tests
         }
 
         [Fact]
+        public void SheetLayoutRefusesAParcelThatIsNoLongerInTheDrawing()
+        {
+            var erased = Rectangle(42000, 0, 10, 10);
+            using (var tr = Doc.Database.TransactionManager.StartTransaction()) { tr.GetObject(erased, OpenMode.ForWrite).Erase(); tr.Commit(); }
+            Assert.False(TitleBlockDrawer.PlaceNorthArrow(new PageSettings { Anchor = erased }, out var message, out var layout));
+            Assert.Contains("ya no está disponible", message);
+            Assert.Equal("", layout);
+        }
+
+        [Fact]
         public void DrawingStandardsCreateTheLayersAndStylesOnceAndKeepAChangedLayer()
         {
             TextAndTableSetup.BuildDrawingStandards();
