@@ -829,6 +829,27 @@ namespace Tests
         }
 
         [Fact]
+        public void LotDivisionByAreaCutsLotsOfTheTypedAreaAndLeavesTheRemainder()
+        {
+            ObjectId parcel = Rectangle(16000, 0, 60, 30);
+            var form = new LotSplitForm(0);
+            try
+            {
+                form.Show();
+                Answer(parcel.Handle.ToString(), "16030,0");
+                RunWithDialogs(() => { CallOn(form, "PickLot"); return System.Threading.Tasks.Task.CompletedTask; });
+                CallOn(form, "SelectMode", 1);
+                FieldOf<System.Windows.Forms.TextBox>(form, "_valueTextBox").Text = "500";
+                FieldOf<System.Windows.Forms.ComboBox>(form, "_repeatCombo").SelectedIndex = 1;
+                string dialogs = RunWithDialogs(() => { CallOn(form, "RecalculateSublots"); CallOn(form, "ExecuteSubdivision", true, false); return System.Threading.Tasks.Task.CompletedTask; });
+                var areas = Entities<Polyline>(p => p.Closed && p.ObjectId != parcel && p.GeometricExtents.MinPoint.X >= 15999.9 && p.GeometricExtents.MaxPoint.X <= 16060.1 && p.GeometricExtents.MaxPoint.Y <= 30.1)
+                    .Select(p => Math.Round(p.Area, 1)).OrderBy(a => a).ToList();
+                Assert.True(areas.SequenceEqual(new[] { 300.0, 500, 500, 500 }), dialogs + string.Join(" ", areas));
+            }
+            finally { form.Close(); }
+        }
+
+        [Fact]
         public void DivisionSettingsAreSavedAndReadBackByTheNextWindow()
         {
             var form = new LotSplitForm(2);
