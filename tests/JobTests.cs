@@ -612,6 +612,27 @@ namespace Tests
         }
 
         [Fact]
+        public void NorthLinkTurnsTheViewportToTheNorthBlockAndTagsBothAsLinked()
+        {
+            var viewport = new Viewport { CenterPoint = new Point3d(150, 100, 0), Width = 200, Height = 150, ViewCenter = new Point2d(43000, 50), CustomScale = 0.5, Number = 2 };
+            BlockReference north;
+            using (var tr = Doc.Database.TransactionManager.StartTransaction())
+            {
+                var blocks = (BlockTable)tr.GetObject(Doc.Database.BlockTableId, OpenMode.ForWrite);
+                var definition = new BlockTableRecord { Name = "ET_NORTE_PRUEBA" };
+                blocks.Add(definition); tr.AddNewlyCreatedDBObject(definition, true);
+                north = new BlockReference(new Point3d(280, 180, 0), definition.ObjectId) { Rotation = 0.5 };
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(Doc.Database), OpenMode.ForWrite);
+                foreach (Entity e in new Entity[] { viewport, north }) { ms.AppendEntity(e); tr.AddNewlyCreatedDBObject(e, true); }
+                tr.Commit();
+            }
+            TORRINOR.VinculoNorteGrilla.VincularNorteYViewport(Doc.Database, viewport.ObjectId, north.ObjectId, 0.05, 2.0, 250, false, true);
+            Assert.Equal(0.5, viewport.TwistAngle, 6);
+            Assert.Equal(viewport.Handle.ToString(), north.GetXDataForApplication(TORRINOR.VinculoNorteGrilla.NorthLinkTag).AsArray()[2].Value);
+            Assert.Equal(north.Handle.ToString(), viewport.GetXDataForApplication(TORRINOR.VinculoNorteGrilla.NorthLinkTag).AsArray()[2].Value);
+        }
+
+        [Fact]
         public void DrawingStandardsCreateTheLayersAndStylesOnceAndKeepAChangedLayer()
         {
             TextAndTableSetup.BuildDrawingStandards();
