@@ -633,6 +633,19 @@ namespace Tests
         }
 
         [Fact]
+        public void LayerFilterAtStartIsAddedOnceAndAChangedExpressionIsReset()
+        {
+            LayerFilterTools.ApplyCwLayerFilterToActiveDocument();
+            var tree = Doc.Database.LayerFilters;
+            var filter = tree.Root.NestedFilters.Cast<Autodesk.AutoCAD.LayerManager.LayerFilter>().Single(f => f.Name == LayerFilterTools.BrandLabel);
+            filter.FilterExpression = "NAME==\"OTRO*\"";
+            Doc.Database.LayerFilters = tree;
+            LayerFilterTools.ApplyCwLayerFilterToActiveDocument();
+            var filters = Doc.Database.LayerFilters.Root.NestedFilters.Cast<Autodesk.AutoCAD.LayerManager.LayerFilter>().Where(f => f.Name == LayerFilterTools.BrandLabel).ToList();
+            Assert.Equal("NAME==\"BELROREN*\"", Assert.Single(filters).FilterExpression);
+        }
+
+        [Fact]
         public void DrawingStandardsCreateTheLayersAndStylesOnceAndKeepAChangedLayer()
         {
             TextAndTableSetup.BuildDrawingStandards();
