@@ -450,6 +450,11 @@ namespace Tests
                 RunWithDialogs(() => Send("Crea la capa. [CW_ACCION]{\"tipo\":\"create_layer\",\"layer\":\"CW_IA_PRUEBA\",\"color\":3}[/CW_ACCION] [CW_ACCION]{sin tipo}[/CW_ACCION]"));
                 Assert.Equal(2, history.Count);
                 Assert.Contains("[CW_ACCION]", history[1].Content);
+
+                var providers = FieldOf<System.Windows.Forms.ComboBox>(form, "_providerCombo");
+                providers.Items.Add("OPENAI"); providers.SelectedItem = "OPENAI";
+                RunWithDialogs(() => (System.Threading.Tasks.Task)CallOn(form, "CheckApiKeyAsync", false));
+                Assert.Equal("gpt-eco", FieldOf<System.Windows.Forms.ComboBox>(form, "_modelCombo").Text);
                 using (var tr = Doc.Database.TransactionManager.StartTransaction())
                 {
                     var layers = (LayerTable)tr.GetObject(Doc.Database.LayerTableId, OpenMode.ForRead);

@@ -45,7 +45,7 @@ namespace CadTools {
                     // The key is escaped because it travels in the query string rather than in a
                     // header.
                     string url = "https://generativelanguage.googleapis.com/v1beta/models?key=" + Uri.EscapeDataString(key);
-                    using (HttpResponseMessage response = await httpClient.GetAsync(url, cancellationToken).ConfigureAwait(continueOnCapturedContext: false))
+                    using (HttpResponseMessage response = await httpClient.GetAsync(AgentUri(url), cancellationToken).ConfigureAwait(continueOnCapturedContext: false))
                     {
                         // The body is read before the status check so that an error response can
                         // be passed to BuildApiErrorMessage.
@@ -168,7 +168,7 @@ namespace CadTools {
                     break;
                 }
 
-                using (HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, endpoint))
+                using (HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Get, AgentUri(endpoint)))
                 {
                     // These endpoints take the key as a bearer token.
                     httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);

@@ -2,7 +2,7 @@
  * The chat side of the AI agent: builds the prompt with the boundary and document context, sends
  * it to the provider (OpenAI-style chat completions, Anthropic messages or Gemini generateContent),
  * reads the reply text back, and parses the [CW_ACCION] blocks of a reply into actions for
- * RunJsonCommand. The address of the AI service is the provider's own, unless the setting
+ * RunJsonCommand. The address of the AI service (chat and model lists) is the provider's own, unless the setting
  * TORRINOR_AI_SERVER (environment variable) names another server, which then takes every request.
  */
 using System;

@@ -5,7 +5,7 @@ Serves on 127.0.0.1 at the port given (default 8766); point the plug-in's agent 
 TORRINOR_AI_SERVER=http://127.0.0.1:PORT. It answers every chat request by echoing the last user
 message back, in the reply shapes of OpenAI-style chat completions (choices), Anthropic messages
 (content) and Gemini generateContent (candidates), so a prompt holding [CW_ACCION] blocks comes
-back as a reply holding them. A model list (GET) names one model, "eco". A request without a key
+back as a reply holding them. A model list (GET) names one model, "gpt-eco". A request without a key
 is refused with 401. Each request is logged on standard output.
 """
 import json
@@ -28,7 +28,7 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(data)
 
     def do_GET(self):
-        self.send(200, {"data": [{"id": "eco"}], "models": [{"name": "models/eco", "supportedGenerationMethods": ["generateContent"]}]})
+        self.send(200, {"data": [{"id": "gpt-eco"}], "models": [{"name": "models/gemini-eco", "supportedGenerationMethods": ["generateContent"]}]})
 
     def do_POST(self):
         body = json.loads(self.rfile.read(int(self.headers.get("Content-Length") or 0)) or b"{}")
