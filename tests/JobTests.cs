@@ -651,6 +651,20 @@ namespace Tests
         }
 
         [Fact]
+        public void SheetStylesAreSavedAndReadBackByTheNextWindow()
+        {
+            ThemeManager.ShowCurrentPanel();
+            var form = System.Windows.Forms.Application.OpenForms.OfType<SheetLayoutForm>().Single();
+            FieldOf<System.Windows.Forms.TextBox>(form, "_hatchPatternBox").Text = "ANSI37";
+            RunWithDialogs(() => { CallOn(form, "SaveStyles"); return System.Threading.Tasks.Task.CompletedTask; });
+            form.Close();
+            ThemeManager.ShowCurrentPanel();
+            form = System.Windows.Forms.Application.OpenForms.OfType<SheetLayoutForm>().Single();
+            try { Assert.Equal("ANSI37", FieldOf<System.Windows.Forms.TextBox>(form, "_hatchPatternBox").Text); }
+            finally { form.Close(); }
+        }
+
+        [Fact]
         public void DrawingStandardsCreateTheLayersAndStylesOnceAndKeepAChangedLayer()
         {
             TextAndTableSetup.BuildDrawingStandards();
