@@ -71,16 +71,18 @@ namespace Tests
             return text.ToString();
         }
 
-        /// <summary>Starts the licence server stand-in on a free port and points the plug-in at it.</summary>
-        static Process StartLicenseServer()
+        /// <summary>Starts a server stand-in of stubs/ on a free port and points the plug-in's setting at it.</summary>
+        static Process StartServer(string folder, string setting)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
-            var server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/LicenseServer/server.py") + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
+            var server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs", folder, "server.py") + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
             server.StandardOutput.ReadLine();
-            Environment.SetEnvironmentVariable("TORRINOR_LICENSE_SERVER", "http://127.0.0.1:" + port);
+            Environment.SetEnvironmentVariable(setting, "http://127.0.0.1:" + port);
             return server;
         }
+
+        static Process StartLicenseServer() => StartServer("LicenseServer", "TORRINOR_LICENSE_SERVER");
 
         [Fact]
         public void LicenceGateRefusesEveryModuleWhileAccountRegistrationIsAnswered()
@@ -430,11 +432,7 @@ namespace Tests
         [Fact]
         public void AgentChatSendsThePromptToTheServerAndRunsTheActionsOfTheReply()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
-            var server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/AiServer/server.py") + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
-            server.StandardOutput.ReadLine();
-            Environment.SetEnvironmentVariable("TORRINOR_AI_SERVER", "http://127.0.0.1:" + port);
+            var server = StartServer("AiServer", "TORRINOR_AI_SERVER");
             ThemeManager.ShowExportDialog();
             var form = System.Windows.Forms.Application.OpenForms.OfType<MainForm>().Single();
             try
