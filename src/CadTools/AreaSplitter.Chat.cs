@@ -54,9 +54,9 @@ namespace CadTools
                 using JsonDocument doc = JsonDocument.Parse(body);
                 JsonElement root = doc.RootElement;
                 if (root.TryGetProperty("error", out JsonElement error))
-                    detail = error.ValueKind == JsonValueKind.Object && error.TryGetProperty("message", out JsonElement m) ? m.GetString() : error.ToString();
+                    detail = error.ValueKind == JsonValueKind.Object && error.TryGetProperty("message", out JsonElement m) ? m.ToString() : error.ToString();
                 else if (root.TryGetProperty("message", out JsonElement message))
-                    detail = message.GetString();
+                    detail = message.ToString();
             }
             catch (JsonException) { }
             string text = "❌ " + provider + " (" + status + "): " + detail;
