@@ -663,6 +663,25 @@ namespace Tests
         }
 
         [Fact]
+        public void ParcelDataWindowPreviewsAndSavesARowPerVertexOfTheCapturedParcel()
+        {
+            var parcel = Rectangle(44000, 100, 30, 20);
+            var form = new MainForm3();
+            var file = Path.GetTempFileName();
+            try
+            {
+                form.Show();
+                Answer(parcel.Handle.ToString());
+                InResourceModelLayout(() => RunWithDialogs(() => { CallOn(form, "CaptureOnly"); return System.Threading.Tasks.Task.CompletedTask; }));
+                var grid = FieldOf<System.Windows.Forms.DataGridView>(form, "grid");
+                Assert.Equal(4, grid.Rows.Count);
+                Assert.True(PolygonReport.ExportCsv(FieldOf<GeometryEntry>(form, "table"), FieldOf<ToolOptions>(form, "presets"), file, out var detail), detail);
+                Assert.Equal(1 + 4 + 1, File.ReadAllLines(file).Length);
+            }
+            finally { form.Close(); File.Delete(file); }
+        }
+
+        [Fact]
         public void DrawingStandardsCreateTheLayersAndStylesOnceAndKeepAChangedLayer()
         {
             TextAndTableSetup.BuildDrawingStandards();
