@@ -920,6 +920,25 @@ namespace Tests
         }
 
         [Fact]
+        public void StreetCutThroughTheMiddleReportsTheTwoResidualPiecesAndTheirArea()
+        {
+            ObjectId parcel = Rectangle(16500, 0, 60, 30);
+            var form = new LotSplitForm(0);
+            try
+            {
+                form.Show();
+                Answer(parcel.Handle.ToString(), "16530,0");
+                RunWithDialogs(() => { CallOn(form, "PickLot"); return System.Threading.Tasks.Task.CompletedTask; });
+                FieldOf<System.Windows.Forms.TextBox>(form, "_cutValueTextBox").Text = "6";
+                Answer("");
+                string dialogs = RunWithDialogs(() => { CallOn(form, "CutLot"); return System.Threading.Tasks.Task.CompletedTask; });
+                string info = FieldOf<System.Windows.Forms.Label>(form, "_lotInfoLabel").Text;
+                Assert.True(info.Contains("Área residual: 720 m2 en 2 poligonos. Áreas seccionadas: 1440 m2."), dialogs + info);
+            }
+            finally { form.Close(); }
+        }
+
+        [Fact]
         public void DivisionSettingsAreSavedAndReadBackByTheNextWindow()
         {
             var form = new LotSplitForm(2);

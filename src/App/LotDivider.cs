@@ -919,12 +919,10 @@ namespace App
                     result.Vertices = predio.Vertices;
                     result.Loops = residualLoops;
                     predioConCalle = result;
-                    // firstArea and secondArea are the areas of the first two residual pieces
-                    // (secondArea is 0 when there is only one). They are shown together with the
-                    // total.
+                    // firstArea is the area of the first residual piece. It is shown together with
+                    // the number of residual pieces and the total.
                     double firstArea = Math.Abs(SignedArea(residualLoops[0].Select(p => new Vector2(p.X, p.Y)).ToList()));
-                    double secondArea = ((residualLoops.Count > 1) ? Math.Abs(SignedArea(residualLoops[1].Select(p => new Vector2(p.X, p.Y)).ToList())) : 0.0);
-                    message = string.Format("Calle Diagonal Interna trazada. Área residual: {0:0.##} m2 en {1} poligonos. Áreas seccionadas: {2:0.##} m2.", firstArea, secondArea, residualArea);
+                    message = string.Format("Calle Diagonal Interna trazada. Área residual: {0:0.##} m2 en {1} poligonos. Áreas seccionadas: {2:0.##} m2.", firstArea, residualLoops.Count, residualArea);
                     return true;
                 }
             }

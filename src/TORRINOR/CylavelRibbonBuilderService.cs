@@ -259,7 +259,7 @@ namespace TORRINOR
 
                 // ── CUENTA ─────────────────────────────────────────────────
                 var botonCuenta = CrearBoton("CYLAVEL_BTN_CWPERU_INGRESAR", "CWPERU -",
-                                                "CYLAVEL_PERU_INGRESAR",
+                                                "CYLAVEL_INGRESAR",
                                                 "cw_login_empty--fluent--32x32.png", "Ingresar con cuenta BELROREN & CALLEMEX");
 
                 // Stored so that ActualizarTextoCuenta targets the button of this build.
@@ -275,7 +275,7 @@ namespace TORRINOR
                     botonCuenta,
                     botonVersion,
                     CrearBoton("CYLAVEL_BTN_CW_IA", "BELROREN. IA",
-                               "_cw_ia",
+                               "CYLAVEL_AGENTE_IA",
                                "e-learning--fluent--16x16.png", "BELROREN IA – Chat AI"),
                     CrearBoton("CYLAVEL_BTN_CATALOGOS", "Catálogos",
                                "CYLAVEL_CATALOGOS",
