@@ -162,8 +162,9 @@ namespace Tests
                 Answer(parcel.Handle.ToString());
                 Assert.Contains("4 vertices", Captured(ParcelCommands.LabelPickedPolyline));
                 var texts = Entities<DBText>(t => t.Layer == ParcelCommands.AcotadoModeloTag && t.Position.X > 990 && t.Position.X < 1050).Select(t => t.TextString).ToList();
-                Assert.Equal(2, texts.Count(t => t == "40.00"));
-                Assert.Equal(2, texts.Count(t => t == "25.00"));
+                string suffix = StandardsManager.LoadConfig(false).SufijoDistancias;
+                Assert.Equal(2, texts.Count(t => t == "40.00" + suffix));
+                Assert.Equal(2, texts.Count(t => t == "25.00" + suffix));
                 Assert.Contains(texts, t => t.StartsWith("AREA = 1000.00 m2"));
                 Answer(Rectangle(2000, 0, 10, 10, false).Handle.ToString());
                 Assert.Contains("cerrada", Captured(ParcelCommands.LabelPickedPolyline));
@@ -659,6 +660,53 @@ namespace Tests
             ThemeManager.ShowCurrentPanel();
             form = System.Windows.Forms.Application.OpenForms.OfType<SheetLayoutForm>().Single();
             try { Assert.Equal("ANSI37", FieldOf<System.Windows.Forms.TextBox>(form, "_hatchPatternBox").Text); }
+            finally { form.Close(); }
+        }
+
+        [Fact]
+        public void AppliedSheetStylesDimensionTheParcelWithTheirSizesColoursMarksAndModelHatch()
+        {
+            var parcel = Rectangle(44500, 0, 60, 30);
+            ThemeManager.ShowCurrentPanel();
+            var form = System.Windows.Forms.Application.OpenForms.OfType<SheetLayoutForm>().Single();
+            void Set(string name, object value) => form.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(form, value);
+            List<Entity> Apply(string vertexHeight, short vertexColor, bool marks, bool hatch)
+            {
+                var before = new HashSet<ObjectId>(Entities<Entity>(e => true).Select(e => e.ObjectId));
+                FieldOf<System.Windows.Forms.TextBox>(form, "_vertexHeightBox").Text = vertexHeight;
+                Set("_vertexColor", vertexColor); Set("_angleColor", (short)4); Set("_hatchColor", (short)3);
+                foreach (var check in new[] { "_vertexCircleCheck", "_vertexCircleFillCheck", "_showAnglesCheck" }) FieldOf<System.Windows.Forms.CheckBox>(form, check).Checked = marks;
+                FieldOf<System.Windows.Forms.CheckBox>(form, "_hatchCheck").Checked = hatch;
+                FieldOf<System.Windows.Forms.TextBox>(form, "_hatchPatternBox").Text = "ANSI37";
+                FieldOf<System.Windows.Forms.TextBox>(form, "_hatchScaleBox").Text = "2";
+                RunWithDialogs(() => { CallOn(form, "ApplyStyles"); return System.Threading.Tasks.Task.CompletedTask; });
+                return Entities<Entity>(e => !before.Contains(e.ObjectId));
+            }
+            try
+            {
+                InResourceModelLayout(() =>
+                {
+                    Answer(parcel.Handle.ToString());
+                    RunWithDialogs(() => { CallOn(form, "PickPolyline"); return System.Threading.Tasks.Task.CompletedTask; });
+                    var first = Apply("2.8", 1, true, true);
+                    var second = Apply("5.6", 6, false, false);
+                    var firstVertices = first.OfType<DBText>().Where(t => t.ColorIndex == 1).ToList();
+                    var secondVertices = second.OfType<DBText>().Where(t => t.ColorIndex == 6).ToList();
+                    Assert.Equal(4, firstVertices.Count);
+                    Assert.Equal(4, secondVertices.Count);
+                    Assert.Equal(2 * firstVertices[0].Height, secondVertices[0].Height, 6);
+                    Assert.Equal(4, first.OfType<Circle>().Count());
+                    Assert.Equal(4, first.OfType<DBText>().Count(t => t.ColorIndex == 4));
+                    var parcelHatch = Assert.Single(first.OfType<Hatch>(), h => h.PatternName == "ANSI37");
+                    Assert.Equal(2.0, parcelHatch.PatternScale);
+                    Assert.Equal(3, parcelHatch.ColorIndex);
+                    Assert.Equal(1800.0, parcelHatch.Area, 6);
+                    Assert.Equal(4, first.OfType<Hatch>().Count(h => h.Area < 1800));
+                    Assert.Empty(second.OfType<Circle>());
+                    Assert.Empty(second.OfType<Hatch>());
+                    Assert.DoesNotContain(second.OfType<DBText>(), t => t.ColorIndex == 4);
+                });
+            }
             finally { form.Close(); }
         }
 

@@ -1,15 +1,20 @@
 /*
- * Dimensions a parcel in model space at a plot scale: each vertex gets its label, each side its
- * length, each corner its interior angle, and the centre the title with area and perimeter. The
- * texts are 2.5 mm high on paper at that scale, on the model dimensioning layer, and the polyline
- * is tagged so that the other commands know it was dimensioned.
+ * Dimensions a parcel in model space at a plot scale with the saved sheet styles
+ * (StandardsManager.LoadConfig): each vertex gets its label and circle, each side its length,
+ * each corner its interior angle, and the centre the title with area and perimeter, with the
+ * styles' sizes (millimetres on paper at that scale), colours and switches, on the model
+ * dimensioning layer; the polyline takes the styles' colour and weight, and the parcel their
+ * hatch. The polyline is tagged so that the other commands know it was dimensioned.
  */
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
+using CadTools;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Polyline = Autodesk.AutoCAD.DatabaseServices.Polyline;
+using ResourceStrings = Resources.ResourceStrings;
 
 namespace App;
 
@@ -31,10 +36,21 @@ public static partial class ParcelCommands
         if (verts.Count < 3) { message = "La polilinea necesita al menos 3 vertices."; return false; }
         BlockTableRecord btr = GetCurrentSpace(db, tr);
         ObjectId styleId = GetTextStyleId(db, tr, TextosKey);
-        double height = scale * 2.5 / 1000.0;
+        // The saved sheet styles give every size in millimetres on paper: times scale/1000 in the drawing.
+        TORRINOR.ConfigSflp config = StandardsManager.LoadConfig(metric);
+        double factor = scale / 1000.0;
+        double distHeight = config.AlturaDistMm * factor, vertHeight = config.AlturaVertMm * factor;
+        double angHeight = config.AlturaAngMm * factor, centerHeight = config.AlturaCentroMm * factor;
         bool isCW = SignedArea(verts) < 0;
         int n = verts.Count;
         string lengthFormat = "F" + Math.Max(0, areaDecimals).ToString(CultureInfo.InvariantCulture);
+        if (config.AplicarEstiloPolilinea)
+        {
+            pl.ColorIndex = config.ColorPolilinea;
+            // The weight in millimetres becomes the nearest standard line weight (hundredths of a millimetre).
+            pl.LineWeight = ((LineWeight[])Enum.GetValues(typeof(LineWeight))).Where(w => w >= 0)
+                .OrderBy(w => Math.Abs((int)w - config.GrosorPolilineaMm * 100)).First();
+        }
         for (int i = 0; i < n; i++)
         {
             Point2d prev = verts[(i + n - 1) % n], curr = verts[i], next = verts[(i + 1) % n];
@@ -42,28 +58,62 @@ public static partial class ParcelCommands
             Vector2d outward = ((curr - prev).GetNormal() + (curr - next).GetNormal());
             outward = outward.Length < 1e-9 ? new Vector2d(0, 1) : outward.GetNormal();
             if (InteriorAngle(prev, curr, next, isCW) > 180) outward = outward.Negate();
-            AddText(db, btr, tr, VertexLabel(labelMode, labelPrefix, i), new Point3d(curr.X + outward.X * height * 1.5, curr.Y + outward.Y * height * 1.5, 0),
-                height, 0, 7, AcotadoModeloTag, styleId, TextHorizontalMode.TextCenter, TextVerticalMode.TextVerticalMid);
-            AddText(db, btr, tr, FormatDms(InteriorAngle(prev, curr, next, isCW)), new Point3d(curr.X - outward.X * height * 2, curr.Y - outward.Y * height * 2, 0),
-                height * 0.8, 0, 3, AcotadoModeloTag, styleId, TextHorizontalMode.TextCenter, TextVerticalMode.TextVerticalMid);
-            // The side length is written at the middle of the side, turned to read along it.
+            double vertOffset = config.OffsetVertMm * factor;
+            AddText(db, btr, tr, VertexLabel(labelMode, labelPrefix, i), new Point3d(curr.X + outward.X * vertOffset, curr.Y + outward.Y * vertOffset, 0),
+                vertHeight, 0, config.ColorVertices, AcotadoModeloTag, styleId, TextHorizontalMode.TextCenter, TextVerticalMode.TextVerticalMid);
+            if (config.DibujarCirculoVertice)
+            {
+                Circle circle = new Circle(new Point3d(curr.X, curr.Y, 0), Vector3d.ZAxis, config.RadioCirculoMm * factor)
+                {
+                    ColorIndex = config.ColorCirculoVertice,
+                    Layer = AcotadoModeloTag
+                };
+                btr.AppendEntity(circle);
+                tr.AddNewlyCreatedDBObject(circle, true);
+                if (config.RellenarCirculoVertice)
+                    AddHatch(db, btr, tr, circle.ObjectId, ResourceStrings.Hv(), 1.0, config.ColorCirculoVertice, 0.0, null);
+            }
+            if (config.MostrarAngulos)
+                AddText(db, btr, tr, FormatDms(InteriorAngle(prev, curr, next, isCW)), new Point3d(curr.X - outward.X * angHeight * 2, curr.Y - outward.Y * angHeight * 2, 0),
+                    angHeight, 0, config.ColorAngulos, AcotadoModeloTag, styleId, TextHorizontalMode.TextCenter, TextVerticalMode.TextVerticalMid);
+            // The side length is written beside the middle of the side, outside it, turned to read along it.
             Vector2d side = next - curr;
+            Vector2d sideOutward = isCW ? new Vector2d(-side.Y, side.X).GetNormal() : new Vector2d(side.Y, -side.X).GetNormal();
             double rotation = Math.Atan2(side.Y, side.X);
             if (rotation > Math.PI / 2) rotation -= Math.PI;
             if (rotation <= -Math.PI / 2) rotation += Math.PI;
-            AddText(db, btr, tr, side.Length.ToString(lengthFormat, CultureInfo.InvariantCulture),
-                new Point3d((curr.X + next.X) / 2, (curr.Y + next.Y) / 2, 0), height, rotation, 2, AcotadoModeloTag, styleId,
-                TextHorizontalMode.TextCenter, TextVerticalMode.TextBottom);
+            double distOffset = config.OffsetDistMm * factor;
+            AddText(db, btr, tr, side.Length.ToString(lengthFormat, CultureInfo.InvariantCulture) + config.SufijoDistancias,
+                new Point3d((curr.X + next.X) / 2 + sideOutward.X * distOffset, (curr.Y + next.Y) / 2 + sideOutward.Y * distOffset, 0),
+                distHeight, rotation, config.ColorDistancias, AcotadoModeloTag, styleId, TextHorizontalMode.TextCenter, TextVerticalMode.TextVerticalMid);
         }
         double area = pl.Area, perimeter = pl.Length;
         string areaText = metric
             ? string.Format(CultureInfo.InvariantCulture, "AREA = {0} m2 ({1:F4} ha)", area.ToString(lengthFormat, CultureInfo.InvariantCulture), area / 10000.0)
             : "AREA = " + area.ToString(lengthFormat, CultureInfo.InvariantCulture) + " m2";
+        // The centre stacks the title and the area and perimeter, each as the saved styles ask.
+        var centerLines = new List<string>();
+        if (config.MostrarRotuloCentroModelo && !string.IsNullOrWhiteSpace(title)) centerLines.Add(title);
+        if (config.MostrarAreaYPerimetroCentro)
+        {
+            centerLines.Add(areaText);
+            centerLines.Add("PERIMETRO = " + perimeter.ToString(lengthFormat, CultureInfo.InvariantCulture) + " m");
+        }
         Point3d center = LotTools.GetPolygonCentroid(pl);
-        AddText(db, btr, tr, string.IsNullOrWhiteSpace(title) ? areaText : title, center, height * 1.4, 0, 1, AcotadoModeloTag, styleId,
-            TextHorizontalMode.TextCenter, TextVerticalMode.TextBottom);
-        AddText(db, btr, tr, string.IsNullOrWhiteSpace(title) ? "PERIMETRO = " + perimeter.ToString(lengthFormat, CultureInfo.InvariantCulture) + " m" : areaText,
-            new Point3d(center.X, center.Y - height * 2, 0), height, 0, 1, AcotadoModeloTag, styleId, TextHorizontalMode.TextCenter, TextVerticalMode.TextBottom);
+        for (int i = 0; i < centerLines.Count; i++)
+            AddText(db, btr, tr, centerLines[i], new Point3d(center.X, center.Y - i * centerHeight * 2, 0), centerHeight, 0, config.ColorCentro,
+                AcotadoModeloTag, styleId, TextHorizontalMode.TextCenter, TextVerticalMode.TextBottom);
+        if (config.DibujarHatchModelo)
+        {
+            // The parcel's hatch goes beside the parcel in its own space, made as the lot hatch is:
+            // a transparency percentage becomes an alpha between 25 and 255.
+            byte? alpha = config.TransparenciaHatchPorc > 0
+                ? (byte)Utilities.Clamp((int)Math.Round(255.0 * (100 - config.TransparenciaHatchPorc) / 100.0), 25, 255)
+                : null;
+            AddHatch(db, (BlockTableRecord)tr.GetObject(pl.OwnerId, OpenMode.ForWrite), tr, polylineId,
+                string.IsNullOrWhiteSpace(config.PatronHatch) ? "ANSI31" : config.PatronHatch,
+                Math.Max(0.05, config.EscalaHatch), config.ColorHatch, config.AnguloHatchGrados, alpha);
+        }
         SetParcelXData(pl, AcotadoModeloTag);
         tr.Commit();
         message = string.Format(CultureInfo.InvariantCulture, "{0} vertices acotados a escala 1/{1}. Area {2} m2, perimetro {3} m.", n, scale,
