@@ -41,6 +41,7 @@ public static partial class ParcelCommands
         double factor = scale / 1000.0;
         double distHeight = config.AlturaDistMm * factor, vertHeight = config.AlturaVertMm * factor;
         double angHeight = config.AlturaAngMm * factor, centerHeight = config.AlturaCentroMm * factor;
+        double distOffset = config.OffsetDistMm * factor, vertOffset = config.OffsetVertMm * factor;
         bool isCW = SignedArea(verts) < 0;
         int n = verts.Count;
         string lengthFormat = "F" + Math.Max(0, areaDecimals).ToString(CultureInfo.InvariantCulture);
@@ -58,7 +59,6 @@ public static partial class ParcelCommands
             Vector2d outward = ((curr - prev).GetNormal() + (curr - next).GetNormal());
             outward = outward.Length < 1e-9 ? new Vector2d(0, 1) : outward.GetNormal();
             if (InteriorAngle(prev, curr, next, isCW) > 180) outward = outward.Negate();
-            double vertOffset = config.OffsetVertMm * factor;
             AddText(db, btr, tr, VertexLabel(labelMode, labelPrefix, i), new Point3d(curr.X + outward.X * vertOffset, curr.Y + outward.Y * vertOffset, 0),
                 vertHeight, 0, config.ColorVertices, AcotadoModeloTag, styleId, TextHorizontalMode.TextCenter, TextVerticalMode.TextVerticalMid);
             if (config.DibujarCirculoVertice)
@@ -82,7 +82,6 @@ public static partial class ParcelCommands
             double rotation = Math.Atan2(side.Y, side.X);
             if (rotation > Math.PI / 2) rotation -= Math.PI;
             if (rotation <= -Math.PI / 2) rotation += Math.PI;
-            double distOffset = config.OffsetDistMm * factor;
             AddText(db, btr, tr, side.Length.ToString(lengthFormat, CultureInfo.InvariantCulture) + config.SufijoDistancias,
                 new Point3d((curr.X + next.X) / 2 + sideOutward.X * distOffset, (curr.Y + next.Y) / 2 + sideOutward.Y * distOffset, 0),
                 distHeight, rotation, config.ColorDistancias, AcotadoModeloTag, styleId, TextHorizontalMode.TextCenter, TextVerticalMode.TextVerticalMid);
