@@ -679,6 +679,9 @@ namespace Tests
                 FieldOf<System.Windows.Forms.CheckBox>(form, "_hatchCheck").Checked = hatch;
                 FieldOf<System.Windows.Forms.TextBox>(form, "_hatchPatternBox").Text = "ANSI37";
                 FieldOf<System.Windows.Forms.TextBox>(form, "_hatchScaleBox").Text = "2";
+                FieldOf<System.Windows.Forms.ComboBox>(form, "_vertexStyleCombo").Text = "TEST_VERTICES";
+                FieldOf<System.Windows.Forms.ComboBox>(form, "_distanceStyleCombo").Text = "TEST_DISTANCIAS";
+                FieldOf<System.Windows.Forms.TextBox>(form, "_angleArcRadiusBox").Text = "5.6"; Set("_angleArcColor", (short)2);
                 RunWithDialogs(() => { CallOn(form, "ApplyStyles"); return System.Threading.Tasks.Task.CompletedTask; });
                 return Entities<Entity>(e => !before.Contains(e.ObjectId));
             }
@@ -697,12 +700,19 @@ namespace Tests
                     Assert.Equal(2 * firstVertices[0].Height, secondVertices[0].Height, 6);
                     Assert.Equal(4, first.OfType<Circle>().Count());
                     Assert.Equal(4, first.OfType<DBText>().Count(t => t.ColorIndex == 4));
+                    Assert.All(firstVertices, t => Assert.Equal("TEST_VERTICES", t.TextStyleName));
+                    Assert.Equal(4, first.OfType<DBText>().Count(t => t.TextStyleName == "TEST_DISTANCIAS"));
+                    // Each corner's arc has twice the vertex text's height (5.6 mm against 2.8 mm) and spans its right angle.
+                    var arcs = first.OfType<Arc>().ToList();
+                    Assert.Equal(4, arcs.Count);
+                    Assert.All(arcs, a => { Assert.Equal(2 * firstVertices[0].Height, a.Radius, 6); Assert.Equal(2, a.ColorIndex); Assert.Equal(Math.PI / 2, a.TotalAngle, 6); });
                     var parcelHatch = Assert.Single(first.OfType<Hatch>(), h => h.PatternName == "ANSI37");
                     Assert.Equal(2.0, parcelHatch.PatternScale);
                     Assert.Equal(3, parcelHatch.ColorIndex);
                     Assert.Equal(1800.0, parcelHatch.Area, 6);
                     Assert.Equal(4, first.OfType<Hatch>().Count(h => h.Area < 1800));
                     Assert.Empty(second.OfType<Circle>());
+                    Assert.Empty(second.OfType<Arc>());
                     Assert.Empty(second.OfType<Hatch>());
                     Assert.DoesNotContain(second.OfType<DBText>(), t => t.ColorIndex == 4);
                 });

@@ -1,8 +1,8 @@
 /*
  * Dimensions a parcel in model space at a plot scale with the saved sheet styles
  * (StandardsManager.LoadConfig): each vertex gets its label and circle, each side its length,
- * each corner its interior angle, and the centre the title with area and perimeter, with the
- * styles' sizes (millimetres on paper at that scale), colours and switches, on the model
+ * each corner its interior angle and arc, and the centre the title with area and perimeter, with the
+ * styles' text styles, sizes (millimetres on paper at that scale), colours and switches, on the model
  * dimensioning layer; the polyline takes the styles' colour and weight, and the parcel their
  * hatch. The polyline is tagged so that the other commands know it was dimensioned.
  */
@@ -35,9 +35,12 @@ public static partial class ParcelCommands
         List<Point2d> verts = GetVertices(pl);
         if (verts.Count < 3) { message = "La polilinea necesita al menos 3 vertices."; return false; }
         BlockTableRecord btr = GetCurrentSpace(db, tr);
-        ObjectId styleId = GetTextStyleId(db, tr, TextosKey);
-        // The saved sheet styles give every size in millimetres on paper: times scale/1000 in the drawing.
+        // The saved sheet styles give each kind of text its own style, and every size in millimetres on paper: times scale/1000 in the drawing.
         TORRINOR.ConfigSflp config = StandardsManager.LoadConfig(metric);
+        ObjectId distStyleId = StandardsManager.EnsureTextStyle(db, tr, config.EstiloDistancias, config.FuenteDistancias, config.NegritaDistancias, config.CursivaDistancias);
+        ObjectId vertStyleId = StandardsManager.EnsureTextStyle(db, tr, config.EstiloVertices, config.FuenteVertices, config.NegritaVertices, config.CursivaVertices);
+        ObjectId angStyleId = StandardsManager.EnsureTextStyle(db, tr, config.EstiloAngulos, config.FuenteAngulos, config.NegritaAngulos, config.CursivaAngulos);
+        ObjectId centerStyleId = StandardsManager.EnsureTextStyle(db, tr, config.EstiloCentro, config.FuenteCentro, config.NegritaCentro, config.CursivaCentro);
         double factor = scale / 1000.0;
         double distHeight = config.AlturaDistMm * factor, vertHeight = config.AlturaVertMm * factor;
         double angHeight = config.AlturaAngMm * factor, centerHeight = config.AlturaCentroMm * factor;
@@ -60,7 +63,7 @@ public static partial class ParcelCommands
             outward = outward.Length < 1e-9 ? new Vector2d(0, 1) : outward.GetNormal();
             if (InteriorAngle(prev, curr, next, isCW) > 180) outward = outward.Negate();
             AddText(db, btr, tr, VertexLabel(labelMode, labelPrefix, i), new Point3d(curr.X + outward.X * vertOffset, curr.Y + outward.Y * vertOffset, 0),
-                vertHeight, 0, config.ColorVertices, AcotadoModeloTag, styleId, TextHorizontalMode.TextCenter, TextVerticalMode.TextVerticalMid);
+                vertHeight, 0, config.ColorVertices, AcotadoModeloTag, vertStyleId, TextHorizontalMode.TextCenter, TextVerticalMode.TextVerticalMid);
             if (config.DibujarCirculoVertice)
             {
                 Circle circle = new Circle(new Point3d(curr.X, curr.Y, 0), Vector3d.ZAxis, config.RadioCirculoMm * factor)
@@ -74,8 +77,22 @@ public static partial class ParcelCommands
                     AddHatch(db, btr, tr, circle.ObjectId, ResourceStrings.Hv(), 1.0, config.ColorCirculoVertice, 0.0, null);
             }
             if (config.MostrarAngulos)
-                AddText(db, btr, tr, FormatDms(InteriorAngle(prev, curr, next, isCW)), new Point3d(curr.X - outward.X * angHeight * 2, curr.Y - outward.Y * angHeight * 2, 0),
-                    angHeight, 0, config.ColorAngulos, AcotadoModeloTag, styleId, TextHorizontalMode.TextCenter, TextVerticalMode.TextVerticalMid);
+            {
+                double interior = InteriorAngle(prev, curr, next, isCW);
+                AddText(db, btr, tr, FormatDms(interior), new Point3d(curr.X - outward.X * angHeight * 2, curr.Y - outward.Y * angHeight * 2, 0),
+                    angHeight, 0, config.ColorAngulos, AcotadoModeloTag, angStyleId, TextHorizontalMode.TextCenter, TextVerticalMode.TextVerticalMid);
+                // The arc turns counter-clockwise through the interior: from the next side when the
+                // parcel runs counter-clockwise, from the previous side when it runs clockwise.
+                Vector2d from = isCW ? prev - curr : next - curr;
+                double startAngle = Math.Atan2(from.Y, from.X);
+                Arc arc = new Arc(new Point3d(curr.X, curr.Y, 0), config.RadioArcoAngMm * factor, startAngle, startAngle + interior * Math.PI / 180)
+                {
+                    ColorIndex = config.ColorArcoAngulo,
+                    Layer = AcotadoModeloTag
+                };
+                btr.AppendEntity(arc);
+                tr.AddNewlyCreatedDBObject(arc, true);
+            }
             // The side length is written beside the middle of the side, outside it, turned to read along it.
             Vector2d side = next - curr;
             Vector2d sideOutward = isCW ? new Vector2d(-side.Y, side.X).GetNormal() : new Vector2d(side.Y, -side.X).GetNormal();
@@ -84,7 +101,7 @@ public static partial class ParcelCommands
             if (rotation <= -Math.PI / 2) rotation += Math.PI;
             AddText(db, btr, tr, side.Length.ToString(lengthFormat, CultureInfo.InvariantCulture) + config.SufijoDistancias,
                 new Point3d((curr.X + next.X) / 2 + sideOutward.X * distOffset, (curr.Y + next.Y) / 2 + sideOutward.Y * distOffset, 0),
-                distHeight, rotation, config.ColorDistancias, AcotadoModeloTag, styleId, TextHorizontalMode.TextCenter, TextVerticalMode.TextVerticalMid);
+                distHeight, rotation, config.ColorDistancias, AcotadoModeloTag, distStyleId, TextHorizontalMode.TextCenter, TextVerticalMode.TextVerticalMid);
         }
         double area = pl.Area, perimeter = pl.Length;
         string areaText = metric
@@ -101,7 +118,7 @@ public static partial class ParcelCommands
         Point3d center = LotTools.GetPolygonCentroid(pl);
         for (int i = 0; i < centerLines.Count; i++)
             AddText(db, btr, tr, centerLines[i], new Point3d(center.X, center.Y - i * centerHeight * 2, 0), centerHeight, 0, config.ColorCentro,
-                AcotadoModeloTag, styleId, TextHorizontalMode.TextCenter, TextVerticalMode.TextBottom);
+                AcotadoModeloTag, centerStyleId, TextHorizontalMode.TextCenter, TextVerticalMode.TextBottom);
         if (config.DibujarHatchModelo)
         {
             // The parcel's hatch goes beside the parcel in its own space, made as the lot hatch is:
