@@ -61,7 +61,8 @@ public static partial class ParcelCommands
             // The vertex label sits outside the corner, along the bisector away from the interior.
             Vector2d outward = ((curr - prev).GetNormal() + (curr - next).GetNormal());
             outward = outward.Length < 1e-9 ? new Vector2d(0, 1) : outward.GetNormal();
-            if (InteriorAngle(prev, curr, next, isCW) > 180) outward = outward.Negate();
+            double interior = InteriorAngle(prev, curr, next, isCW);
+            if (interior > 180) outward = outward.Negate();
             AddText(db, btr, tr, VertexLabel(labelMode, labelPrefix, i), new Point3d(curr.X + outward.X * vertOffset, curr.Y + outward.Y * vertOffset, 0),
                 vertHeight, 0, config.ColorVertices, AcotadoModeloTag, vertStyleId, TextHorizontalMode.TextCenter, TextVerticalMode.TextVerticalMid);
             if (config.DibujarCirculoVertice)
@@ -78,7 +79,6 @@ public static partial class ParcelCommands
             }
             if (config.MostrarAngulos)
             {
-                double interior = InteriorAngle(prev, curr, next, isCW);
                 AddText(db, btr, tr, FormatDms(interior), new Point3d(curr.X - outward.X * angHeight * 2, curr.Y - outward.Y * angHeight * 2, 0),
                     angHeight, 0, config.ColorAngulos, AcotadoModeloTag, angStyleId, TextHorizontalMode.TextCenter, TextVerticalMode.TextVerticalMid);
                 // The arc turns counter-clockwise through the interior: from the next side when the
