@@ -867,7 +867,7 @@ namespace App
                         }
 
                         BlockTableRecord spaceDestino = (BlockTableRecord)trDestino.GetObject(destino.CurrentSpaceId, OpenMode.ForWrite);
-                        InsertBlockReference(spaceDestino, trDestino, idBloquePredeterminado, ppr.Value, ResourceStrings.aL());
+                        InsertBlockReference(spaceDestino, trDestino, idBloquePredeterminado, ppr.Value.TransformBy(doc.Editor.CurrentUserCoordinateSystem), ResourceStrings.aL());
                         trDestino.Commit();
                     }
                 }
@@ -981,7 +981,7 @@ namespace App
                             return false;
                         }
 
-                        anclaSeleccion = ptRes.Value;
+                        anclaSeleccion = ptRes.Value.TransformBy(doc.Editor.CurrentUserCoordinateSystem);
 
                         using (Transaction trDestino = destino.TransactionManager.StartTransaction())
                         {
