@@ -781,6 +781,26 @@ namespace Tests
         }
 
         [Fact]
+        public void ShapefileExportWritesTheOuterRingOfACounterClockwiseParcelClockwise()
+        {
+            ObjectId parcel = Rectangle(278600, 8667000, 40, 25);
+            var options = new SheetOptions { Entities = new List<ObjectId> { parcel } };
+            string target = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".shp");
+            Assert.True(GeoExporter.ExportShapefiles(options, target, out _, out string message), message);
+            // The first record's points start after the file header, the record header and the
+            // polygon's type, box, counts and part index.
+            byte[] shp = File.ReadAllBytes(target);
+            int count = BitConverter.ToInt32(shp, 148);
+            double X(int i) => BitConverter.ToDouble(shp, 156 + 16 * i);
+            double Y(int i) => BitConverter.ToDouble(shp, 164 + 16 * i);
+            double twiceArea = 0;
+            for (int i = 0; i + 1 < count; i++)
+                twiceArea += X(i) * Y(i + 1) - X(i + 1) * Y(i);
+            Assert.Equal(5, count);
+            Assert.Equal(-2000, twiceArea, 3);
+        }
+
+        [Fact]
         public void NumberLotTextsNumbersTheBlocksOfEachLotInsideThePickedAreaFromOne()
         {
             ObjectId area = Rectangle(9000, 0, 100, 50);

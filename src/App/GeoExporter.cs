@@ -1113,7 +1113,7 @@ namespace App
                     // latitude and the bottom row from the minimum.
                     int y0 = (int)Math.Floor((MercatorSemicircunferencia - mercYMax) / tam);
                     int y1 = (int)Math.Floor((MercatorSemicircunferencia - mercYMin) / tam);
-                    if (x1 - x0 + 1 <= maxTeselas && y1 - y0 + 1 <= maxTeselas)
+                    if ((x1 - x0 + 1 <= maxTeselas && y1 - y0 + 1 <= maxTeselas) || z == 13)
                     {
                         zoom = z;
                         teselaX0 = x0;
@@ -1479,7 +1479,7 @@ namespace App
 
                 // The layer name is a prefix plus the sanitised file name, cut to 38 characters;
                 // the label layer appends a suffix after the cut.
-                string capa = Textos.KmlLayerPrefix() + SanitizeFileName(Path.GetFileNameWithoutExtension(ruta));
+                string capa = Textos.KmlLayerPrefix() + SanitizeFileName(Path.GetFileNameWithoutExtension(ruta)).Replace(',', '_').Replace(';', '_').Replace('=', '_');
                 if (capa.Length > 38) capa = capa.Substring(0, 38);
                 string capaEtiquetas = capa + Textos.LabelLayerSuffix();
 
@@ -1782,7 +1782,7 @@ namespace App
                         proyectar = true;
                 }
 
-                string capa = Textos.ShapefileLayerPrefix() + SanitizeFileName(Path.GetFileNameWithoutExtension(ruta));
+                string capa = Textos.ShapefileLayerPrefix() + SanitizeFileName(Path.GetFileNameWithoutExtension(ruta)).Replace(',', '_').Replace(';', '_').Replace('=', '_');
                 if (capa.Length > 38) capa = capa.Substring(0, 38);
                 string capaEtiquetas = capa + Textos.LabelLayerSuffix();
 
@@ -2158,6 +2158,14 @@ namespace App
                         if (tipo == 5 && pts.Count >= 3
                             && (Math.Abs(pts[0].X - pts[pts.Count - 1].X) > 1e-06 || Math.Abs(pts[0].Y - pts[pts.Count - 1].Y) > 1e-06))
                             pts.Add(pts[0]);
+                        // Outer polygon rings are written clockwise.
+                        if (tipo == 5)
+                        {
+                            double areaDoble = 0.0;
+                            for (int i = 0; i + 1 < pts.Count; i++)
+                                areaDoble += pts[i].X * pts[i + 1].Y - pts[i + 1].X * pts[i].Y;
+                            if (areaDoble > 0.0) pts.Reverse();
+                        }
 
                         double rxMin = pts.Min(p => p.X);
                         double ryMin = pts.Min(p => p.Y);
