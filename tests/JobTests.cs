@@ -972,6 +972,14 @@ namespace Tests
                 Assert.True(lots.Count == 3, dialogs + " lots=" + lots.Count);
                 Assert.InRange(lots.Sum(p => p.Area), 1799.9, 1800.1);
                 Assert.All(lots, p => Assert.InRange(p.Area, 599.9, 600.1));
+                // A blank name typed into a row and left for the next cell, which opens its editor at once, gives the old name back.
+                var grid = Field<System.Windows.Forms.DataGridView>("_sublotGrid");
+                object name = grid.Rows[0].Cells[0].Value;
+                grid.CurrentCell = grid.Rows[0].Cells[0];
+                grid.EditingControl.Text = "";
+                grid.CurrentCell = grid.Rows[1].Cells[0];
+                RunWithDialogs(() => System.Threading.Tasks.Task.Delay(300));
+                Assert.Equal(name, grid.Rows[0].Cells[0].Value);
             }
             finally { form.Close(); }
         }

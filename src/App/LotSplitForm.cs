@@ -2688,8 +2688,20 @@ namespace App
         /// </summary>
         private void RefreshGrid()
         {
-            // Skipped while a cell is being edited, since clearing rows would tear down the active
-            // editor. Deferred refreshes from QueueGridRefresh run after the edit ends.
+            // An open editor, such as the next cell entered right after a commit, is ended first
+            // with its events ignored, since clearing rows would tear down the active editor.
+            if (_sublotGrid.IsCurrentCellInEditMode)
+            {
+                _refreshingGrid = true;
+                try
+                {
+                    _sublotGrid.EndEdit();
+                }
+                finally
+                {
+                    _refreshingGrid = false;
+                }
+            }
             if (_sublotGrid.IsCurrentCellInEditMode) return;
             _refreshingGrid = true;
             try
@@ -3325,6 +3337,7 @@ namespace App
                 RowStyles = { new RowStyle(SizeType.Percent, 100F) }
             };
             ToolTip toolTip = new ToolTip();
+            picker.Disposed += delegate { toolTip.Dispose(); };
             Button styleButton = ThemeManager.CreateButton(Resources.ResourceStrings.aqV(), ThemeManager.AccentColor(), ThemeManager.AccentLight(), false, 28);
             styleButton.Margin = new Padding(4, 2, 0, 2);
             toolTip.SetToolTip(styleButton, Resources.ResourceStrings.aqv());
