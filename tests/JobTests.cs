@@ -446,7 +446,8 @@ namespace Tests
 
                 FieldOf<System.Windows.Forms.TextBox>(form, "_apiKeyBox").Text = "clave-de-prueba-ia";
                 FieldOf<System.Windows.Forms.CheckBox>(form, "_autoRunCheck").Checked = true;
-                RunWithDialogs(() => Send("Crea la capa. [CW_ACCION]{\"tipo\":\"create_layer\",\"layer\":\"CW_IA_PRUEBA\",\"color\":3}[/CW_ACCION] [CW_ACCION]{sin tipo}[/CW_ACCION]"));
+                // A second prompt sent while the first awaits its reply is not sent.
+                RunWithDialogs(() => System.Threading.Tasks.Task.WhenAll(Send("Crea la capa. [CW_ACCION]{\"tipo\":\"create_layer\",\"layer\":\"CW_IA_PRUEBA\",\"color\":3}[/CW_ACCION] [CW_ACCION]{sin tipo}[/CW_ACCION]"), Send("otra")));
                 Assert.Equal(2, history.Count);
                 Assert.Contains("[CW_ACCION]", history[1].Content);
 

@@ -49,6 +49,10 @@ public sealed class MainForm : Form
     /// </summary>
     private bool _webViewReady;
     /// <summary>
+    /// True while InitializeBrowserAsync awaits the browser setup, so a second call returns at once.
+    /// </summary>
+    private bool _webViewInitializing;
+    /// <summary>
     /// True while the API view is showing; decides whether replies are read from _lastResponse or
     /// from the web page.
     /// </summary>
@@ -846,8 +850,9 @@ public sealed class MainForm : Form
     {
         // Runs the setup only once. A failed attempt leaves _webViewReady false, so the next
         // switch to the browser tab tries again.
-        if (_webViewReady || _webView == null) return;
+        if (_webViewReady || _webViewInitializing || _webView == null) return;
 
+        _webViewInitializing = true;
         try
         {
             _statusLabel.Text = Resources.ResourceStrings.aXy();
@@ -899,6 +904,10 @@ public sealed class MainForm : Form
             // Errors only reach the status line; the flag stays false, so nothing else treats the
             // browser as usable.
             _statusLabel.Text = Resources.ResourceStrings.axa() + ex.Message + Resources.ResourceStrings.axB();
+        }
+        finally
+        {
+            _webViewInitializing = false;
         }
     }
 
@@ -1503,6 +1512,7 @@ public sealed class MainForm : Form
         // hidden action bar.
         var prompt = (message ?? Resources.ResourceStrings.C()).Trim();
         if (string.IsNullOrWhiteSpace(prompt)) return;
+        if (!_sendButton.Enabled) return;
 
         _settings.Provider = _providerCombo.Text;
         _settings.Model = _modelCombo.Text.Trim();
