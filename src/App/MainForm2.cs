@@ -2076,6 +2076,7 @@ namespace App
             finally
             {
                 graphics.Clip = previousClip;
+                previousClip.Dispose();
             }
         }
 
