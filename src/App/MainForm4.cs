@@ -1296,7 +1296,7 @@ public sealed class MainForm4 : Form
 		{
 			using Font font = new Font(ResourceStrings.ID(), 9.8f, FontStyle.Bold);
 			using SolidBrush brush = new SolidBrush(Color.FromArgb(100, 116, 139));
-			StringFormat format = new StringFormat
+			using StringFormat format = new StringFormat
 			{
 				Alignment = StringAlignment.Center,
 				LineAlignment = StringAlignment.Center
@@ -1393,7 +1393,7 @@ public sealed class MainForm4 : Form
 				float y = array.Average((PointF p) => p.Y);
 				using Font font4 = new Font(ResourceStrings.ID(), 8.5f, FontStyle.Bold);
 				using SolidBrush brush6 = new SolidBrush(Color.FromArgb(12, 42, 92));
-				StringFormat format2 = new StringFormat
+				using StringFormat format2 = new StringFormat
 				{
 					Alignment = StringAlignment.Center,
 					LineAlignment = StringAlignment.Center
