@@ -894,8 +894,8 @@ namespace App
                 return;
             }
 
-            // The empty catch means a failure while building the text, setting the clipboard or
-            // showing the dialog produces no message.
+            // A failure while building the text, setting the clipboard or showing the dialog is
+            // reported with its message.
             try
             {
                 SavePreferences();
@@ -907,8 +907,14 @@ namespace App
                     null,
                     ExportFormat.Text);
             }
-            catch
+            catch (Exception ex)
             {
+                InfoDialog.Show(
+                    "Revit Extract Schedule",
+                    "Copy",
+                    ex.Message,
+                    null,
+                    ExportFormat.Json);
             }
         }
 
