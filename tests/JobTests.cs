@@ -848,6 +848,23 @@ namespace Tests
         }
 
         [Fact]
+        public void DocumentTemplateResetKeepsASettingsFileItCannotReadAndReportsIt()
+        {
+            string path = (string)typeof(TemplateCatalog).GetField("ConfigFilePath", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, "{ \"Personalizadas\": ");
+            try
+            {
+                Assert.False(TemplateCatalog.ResetMemoryTemplate("MEMORIA", out _));
+                Assert.Equal("{ \"Personalizadas\": ", File.ReadAllText(path));
+            }
+            finally { File.Delete(path); }
+            Assert.True(TemplateCatalog.ResetMemoryTemplate("MEMORIA", out string message), message);
+            Assert.True(TemplateCatalog.LoadTemplateConfig().MemoriasPersonalizadas.ContainsKey("MEMORIA"));
+            File.Delete(path);
+        }
+
+        [Fact]
         public void IndependenceTableGivesAdjacentLotsTheSameNumberForTheirSharedVertices()
         {
             InResourceModelLayout(() =>

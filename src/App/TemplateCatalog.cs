@@ -687,8 +687,8 @@ namespace App
 
         /// <summary>
         /// Reads the settings file from disk on every call; nothing is cached. A missing file,
-        /// unreadable JSON or a null result gives a new default object. A later save then writes
-        /// that default in place of the unreadable file.
+        /// unreadable JSON or a null result gives a new default object. Writers load through
+        /// LoadTemplateConfigForUpdate instead, which passes read errors on to the caller.
         /// </summary>
         public static ConfigPlantillasSflp LoadTemplateConfig()
         {
@@ -717,19 +717,28 @@ namespace App
         }
 
         /// <summary>
-        /// Writes the whole object, replacing the file. Errors are swallowed, so callers that
-        /// report success cannot tell whether the write happened.
+        /// Reads the settings file for a change that is saved back. Unlike LoadTemplateConfig, a
+        /// read or parse error reaches the caller, so the save never replaces a file it could not read.
+        /// </summary>
+        private static ConfigPlantillasSflp LoadTemplateConfigForUpdate()
+        {
+            if (!File.Exists(ConfigFilePath))
+                return new ConfigPlantillasSflp();
+            ConfigPlantillasSflp configuracion = JsonSerializer.Deserialize<ConfigPlantillasSflp>(File.ReadAllText(ConfigFilePath), JsonOptions) ?? new ConfigPlantillasSflp();
+            if (configuracion.Personalizadas == null)
+                configuracion.Personalizadas = new Dictionary<string, RegistroPlantillaPersonalizada>(StringComparer.OrdinalIgnoreCase);
+            if (configuracion.MemoriasPersonalizadas == null)
+                configuracion.MemoriasPersonalizadas = new Dictionary<string, RegistroPlantillaPersonalizada>(StringComparer.OrdinalIgnoreCase);
+            return configuracion;
+        }
+
+        /// <summary>
+        /// Writes the whole object, replacing the file. Errors are passed on to the caller.
         /// </summary>
         public static void SaveTemplateConfig(ConfigPlantillasSflp configuracion)
         {
-            try
-            {
-                Directory.CreateDirectory(ConfigFolder);
-                File.WriteAllText(ConfigFilePath, JsonSerializer.Serialize(configuracion, JsonOptions));
-            }
-            catch
-            {
-            }
+            Directory.CreateDirectory(ConfigFolder);
+            File.WriteAllText(ConfigFilePath, JsonSerializer.Serialize(configuracion, JsonOptions));
         }
 
         /// <summary>
@@ -834,7 +843,7 @@ namespace App
         public static void RegisterCustomTemplate(string codigo, string ruta, string formatoPapel, bool horizontal)
         {
             string codigoNormalizado = NormalizeProductCode(codigo);
-            ConfigPlantillasSflp configuracion = LoadTemplateConfig();
+            ConfigPlantillasSflp configuracion = LoadTemplateConfigForUpdate();
             configuracion.Personalizadas[codigoNormalizado] = new RegistroPlantillaPersonalizada
             {
                 Codigo = codigoNormalizado,
@@ -850,20 +859,28 @@ namespace App
         /// <summary>
         /// Stores a disabled record with no path rather than deleting the entry. That makes
         /// TryGetCustomTemplate return false without falling back to files in the working folders.
-        /// It reports success even if the save silently failed.
+        /// It reports failure when the settings cannot be read or saved.
         /// </summary>
         public static bool ResetCustomTemplate(string codigo, out string mensaje)
         {
             string codigoNormalizado = NormalizeProductCode(codigo);
-            ConfigPlantillasSflp configuracion = LoadTemplateConfig();
-            configuracion.Personalizadas[codigoNormalizado] = new RegistroPlantillaPersonalizada
+            try
             {
-                Codigo = codigoNormalizado,
-                RutaArchivo = ResourceStrings.C(),
-                UsarComoPredefinida = false,
-                UltimaEdicionIso = DateTime.Now.ToString(ResourceStrings.adC())
-            };
-            SaveTemplateConfig(configuracion);
+                ConfigPlantillasSflp configuracion = LoadTemplateConfigForUpdate();
+                configuracion.Personalizadas[codigoNormalizado] = new RegistroPlantillaPersonalizada
+                {
+                    Codigo = codigoNormalizado,
+                    RutaArchivo = ResourceStrings.C(),
+                    UsarComoPredefinida = false,
+                    UltimaEdicionIso = DateTime.Now.ToString(ResourceStrings.adC())
+                };
+                SaveTemplateConfig(configuracion);
+            }
+            catch (Exception ex)
+            {
+                mensaje = ex.Message;
+                return false;
+            }
             mensaje = ResourceStrings.adc() + codigoNormalizado + ResourceStrings.adD();
             return true;
         }
@@ -1064,7 +1081,7 @@ namespace App
 
                 // The record is saved before the file is opened. If opening throws, the
                 // registration is still kept, but the method returns false.
-                ConfigPlantillasSflp configuracion = LoadTemplateConfig();
+                ConfigPlantillasSflp configuracion = LoadTemplateConfigForUpdate();
                 configuracion.MemoriasPersonalizadas[codigoMemoria] = new RegistroPlantillaPersonalizada
                 {
                     Codigo = codigoMemoria,
@@ -1093,15 +1110,23 @@ namespace App
         public static bool ResetMemoryTemplate(string codigo, out string mensaje)
         {
             string codigoMemoria = (codigo ?? ResourceStrings.Ya()).Trim().ToUpperInvariant();
-            ConfigPlantillasSflp configuracion = LoadTemplateConfig();
-            configuracion.MemoriasPersonalizadas[codigoMemoria] = new RegistroPlantillaPersonalizada
+            try
             {
-                Codigo = codigoMemoria,
-                RutaArchivo = ResourceStrings.C(),
-                UsarComoPredefinida = false,
-                UltimaEdicionIso = DateTime.Now.ToString(ResourceStrings.adC())
-            };
-            SaveTemplateConfig(configuracion);
+                ConfigPlantillasSflp configuracion = LoadTemplateConfigForUpdate();
+                configuracion.MemoriasPersonalizadas[codigoMemoria] = new RegistroPlantillaPersonalizada
+                {
+                    Codigo = codigoMemoria,
+                    RutaArchivo = ResourceStrings.C(),
+                    UsarComoPredefinida = false,
+                    UltimaEdicionIso = DateTime.Now.ToString(ResourceStrings.adC())
+                };
+                SaveTemplateConfig(configuracion);
+            }
+            catch (Exception ex)
+            {
+                mensaje = ex.Message;
+                return false;
+            }
             mensaje = ResourceStrings.adJ() + codigoMemoria + ResourceStrings.adj();
             return true;
         }
