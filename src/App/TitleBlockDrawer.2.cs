@@ -189,9 +189,10 @@ namespace App
                     else
                     {
                         // The name prefix is the template file name in upper case when Scope
-                        // matches zt(). Otherwise it is one of two resource texts, chosen by
-                        // Enabled.
+                        // matches zt() and Note is set. Otherwise it is one of two resource
+                        // texts, chosen by Enabled.
                         string prefijo = opciones.Scope.Equals(ResourceStrings.zt(), StringComparison.OrdinalIgnoreCase)
+                            && !string.IsNullOrWhiteSpace(opciones.Note)
                             ? System.IO.Path.GetFileNameWithoutExtension(opciones.Note).ToUpperInvariant()
                             : opciones.Enabled ? ResourceStrings.zu() : ResourceStrings.zU();
                         // Both parts pass through SanitizeFileName and are joined by a resource
