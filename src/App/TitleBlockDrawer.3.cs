@@ -24,7 +24,7 @@ namespace App
 		/// <summary>
 		/// Returns true and a success summary once the file is saved; any exception becomes false
 		/// with the message in summary. The process-wide working database is switched to the new
-		/// drawing while it is built and restored in the finally block, even on the early return.
+		/// drawing while it is built and restored before that drawing is disposed, even on the early return.
 		/// </summary>
 		public static bool ExportDrawing(string altText, string exportedLayout, bool bim360Offset, string outputPath, out string summary)
 		{
@@ -44,88 +44,95 @@ namespace App
 				using (Database database = new Database(buildDefaultDrawing: true, noDocument: true))
 				{
 					HostApplicationServices.WorkingDatabase = database;
-					using (Transaction transaction = database.TransactionManager.StartTransaction())
+					try
 					{
-						// This runs before any layout is touched, so the layers and the text style
-						// used by the frame already exist in this database.
-						ObjectId textStyleId = EnsureLayersAndStyles(database, transaction);
-						DBDictionary dBDictionary = (DBDictionary)transaction.GetObject(database.LayoutDictionaryId, OpenMode.ForRead);
-						List<Layout> layouts = new List<Layout>();
-						foreach (DBDictionaryEntry item in dBDictionary)
+						using (Transaction transaction = database.TransactionManager.StartTransaction())
 						{
-							// Skips the one layout whose key matches a fixed resource string,
-							// compared case-insensitively; every other layout is opened for
-							// writing.
-							if (!item.Key.Equals(Resources.ResourceStrings.ak(), StringComparison.OrdinalIgnoreCase))
+							// This runs before any layout is touched, so the layers and the text style
+							// used by the frame already exist in this database.
+							ObjectId textStyleId = EnsureLayersAndStyles(database, transaction);
+							DBDictionary dBDictionary = (DBDictionary)transaction.GetObject(database.LayoutDictionaryId, OpenMode.ForRead);
+							List<Layout> layouts = new List<Layout>();
+							foreach (DBDictionaryEntry item in dBDictionary)
 							{
-								layouts.Add((Layout)transaction.GetObject(item.Value, OpenMode.ForWrite));
-							}
-						}
-						if (layouts.Count == 0)
-						{
-							summary = Resources.ResourceStrings.aAU();
-							return false;
-						}
-						string[] sheetSizes = new string[2]
-						{
-							Resources.ResourceStrings.be(),
-							Resources.ResourceStrings.bF()
-						};
-						// Only as many layouts as there are sheet sizes get a sheet. With three
-						// usable layouts, only the first two are used, in dictionary order, and
-						// the third is left as it is.
-						int count = Math.Min(layouts.Count, sheetSizes.Length);
-						for (int i = 0; i < count; i++)
-						{
-							// Each layout is paired with the sheet size at the same index, so the
-							// first layout gets the first size and the second layout gets the
-							// second.
-							Layout layout = layouts[i];
-							string sheetSize = sheetSizes[i];
-							(double width, double height) tuple = GetPaperDimensions2(sheetSize, input.cos);
-							double pageWidth = tuple.width;
-							double pageHeight = tuple.height;
-							ConfigurePlotSettings(layout, sheetSize, input.cos);
-							BlockTableRecord layoutRecord = (BlockTableRecord)transaction.GetObject(layout.BlockTableRecordId, OpenMode.ForWrite);
-							ObjectId pViewportId = ObjectId.Null;
-							// If reading the viewports throws, pViewportId stays null, and the
-							// loop below erases every viewport except number 1.
-							try
-							{
-								ObjectIdCollection viewports = layout.GetViewports();
-								if (viewports != null && viewports.Count > 0)
+								// Skips the one layout whose key matches a fixed resource string,
+								// compared case-insensitively; every other layout is opened for
+								// writing.
+								if (!item.Key.Equals(Resources.ResourceStrings.ak(), StringComparison.OrdinalIgnoreCase))
 								{
-									pViewportId = viewports[0];
+									layouts.Add((Layout)transaction.GetObject(item.Value, OpenMode.ForWrite));
 								}
 							}
-							catch
+							if (layouts.Count == 0)
 							{
+								summary = Resources.ResourceStrings.aAU();
+								return false;
 							}
-							foreach (ObjectId item2 in layoutRecord)
+							string[] sheetSizes = new string[2]
 							{
-								// Viewport number 1 is the layout's own paper-space viewport, so
-								// it is kept along with the first listed viewport. All other
-								// viewports are erased so the frame draws onto an empty sheet.
-								if (transaction.GetObject(item2, OpenMode.ForWrite) is Viewport viewport && item2 != pViewportId && viewport.Number != 1)
+								Resources.ResourceStrings.be(),
+								Resources.ResourceStrings.bF()
+							};
+							// Only as many layouts as there are sheet sizes get a sheet. With three
+							// usable layouts, only the first two are used, in dictionary order, and
+							// the third is left as it is.
+							int count = Math.Min(layouts.Count, sheetSizes.Length);
+							for (int i = 0; i < count; i++)
+							{
+								// Each layout is paired with the sheet size at the same index, so the
+								// first layout gets the first size and the second layout gets the
+								// second.
+								Layout layout = layouts[i];
+								string sheetSize = sheetSizes[i];
+								(double width, double height) tuple = GetPaperDimensions2(sheetSize, input.cos);
+								double pageWidth = tuple.width;
+								double pageHeight = tuple.height;
+								ConfigurePlotSettings(layout, sheetSize, input.cos);
+								BlockTableRecord layoutRecord = (BlockTableRecord)transaction.GetObject(layout.BlockTableRecordId, OpenMode.ForWrite);
+								ObjectId pViewportId = ObjectId.Null;
+								// If reading the viewports throws, pViewportId stays null, and the
+								// loop below erases every viewport except number 1.
+								try
 								{
-									viewport.Erase();
+									ObjectIdCollection viewports = layout.GetViewports();
+									if (viewports != null && viewports.Count > 0)
+									{
+										pViewportId = viewports[0];
+									}
 								}
+								catch
+								{
+								}
+								foreach (ObjectId item2 in layoutRecord)
+								{
+									// Viewport number 1 is the layout's own paper-space viewport, so
+									// it is kept along with the first listed viewport. All other
+									// viewports are erased so the frame draws onto an empty sheet.
+									if (transaction.GetObject(item2, OpenMode.ForWrite) is Viewport viewport && item2 != pViewportId && viewport.Number != 1)
+									{
+										viewport.Erase();
+									}
+								}
+								PageSettings settings = CreateLayoutSettings(sheetSize, ref input, ref spec);
+								// sheetOnly is true with a zero view size and the origin as center, so
+								// the frame draws fixed headings and placeholder labels instead of
+								// plan data. The out values are not needed here and are discarded.
+								DrawSheetFrame(database, layoutRecord, transaction, textStyleId, pageWidth, pageHeight, input.Name, settings, Point3d.Origin, 0.0, 0.0, true, out _, out _, out _, out _, out _, out _, out _, out _, out _);
 							}
-							PageSettings settings = CreateLayoutSettings(sheetSize, ref input, ref spec);
-							// sheetOnly is true with a zero view size and the origin as center, so
-							// the frame draws fixed headings and placeholder labels instead of
-							// plan data. The out values are not needed here and are discarded.
-							DrawSheetFrame(database, layoutRecord, transaction, textStyleId, pageWidth, pageHeight, input.Name, settings, Point3d.Origin, 0.0, 0.0, true, out _, out _, out _, out _, out _, out _, out _, out _, out _);
+							transaction.Commit();
 						}
-						transaction.Commit();
+						// The output folder is created first, so SaveAs does not fail for a missing
+						// directory. The save happens after the commit so the file holds the finished
+						// sheets.
+						Directory.CreateDirectory(Path.GetDirectoryName(outputPath));
+						database.SaveAs(outputPath, DwgVersion.AC1032);
+						summary = Resources.ResourceStrings.aAu() + input.Name + Resources.ResourceStrings.aAV() + outputPath + Resources.ResourceStrings.LR();
+						return true;
 					}
-					// The output folder is created first, so SaveAs does not fail for a missing
-					// directory. The save happens after the commit so the file holds the finished
-					// sheets.
-					Directory.CreateDirectory(Path.GetDirectoryName(outputPath));
-					database.SaveAs(outputPath, DwgVersion.AC1032);
-					summary = Resources.ResourceStrings.aAu() + input.Name + Resources.ResourceStrings.aAV() + outputPath + Resources.ResourceStrings.LR();
-					return true;
+					finally
+					{
+						HostApplicationServices.WorkingDatabase = workingDatabase;
+					}
 				}
 			}
 			catch (Exception ex)
