@@ -175,9 +175,9 @@ namespace App
                     // than the percentage use the jF format with the invariant culture, so
                     // separators don't follow the machine's locale.
                     var tuples = new[] {
-                        (ResourceStrings.aBA(), first.ToString(ResourceStrings.jF(), System.Globalization.CultureInfo.InvariantCulture), ResourceStrings.jF(), first.ToString(ResourceStrings.jF(), System.Globalization.CultureInfo.InvariantCulture)),
-                        (ResourceStrings.aBa(), second.ToString(ResourceStrings.jF(), System.Globalization.CultureInfo.InvariantCulture), ResourceStrings.jF(), second.ToString(ResourceStrings.jF(), System.Globalization.CultureInfo.InvariantCulture)),
-                        (ResourceStrings.aBB(), sum.ToString(ResourceStrings.jF(), System.Globalization.CultureInfo.InvariantCulture), ResourceStrings.jF(), sum.ToString(ResourceStrings.jF(), System.Globalization.CultureInfo.InvariantCulture)),
+                        (ResourceStrings.aBA(), first.ToString(ResourceStrings.jF(), System.Globalization.CultureInfo.InvariantCulture), ResourceStrings.cA(), first.ToString(ResourceStrings.jF(), System.Globalization.CultureInfo.InvariantCulture)),
+                        (ResourceStrings.aBa(), second.ToString(ResourceStrings.jF(), System.Globalization.CultureInfo.InvariantCulture), ResourceStrings.cA(), second.ToString(ResourceStrings.jF(), System.Globalization.CultureInfo.InvariantCulture)),
+                        (ResourceStrings.aBB(), sum.ToString(ResourceStrings.jF(), System.Globalization.CultureInfo.InvariantCulture), ResourceStrings.cA(), sum.ToString(ResourceStrings.jF(), System.Globalization.CultureInfo.InvariantCulture)),
                         (ResourceStrings.aBb(), ResourceStrings.cA(), ResourceStrings.cA(), total.ToString(ResourceStrings.jF(), System.Globalization.CultureInfo.InvariantCulture)),
                         (ResourceStrings.aBC(), string.Format(ResourceStrings.aBc(), percent), ResourceStrings.cA(), share.ToString(ResourceStrings.jF(), System.Globalization.CultureInfo.InvariantCulture))
                     };
