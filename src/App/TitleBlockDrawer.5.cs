@@ -97,7 +97,7 @@ namespace App
         /// </summary>
         private static void DrawDetailTable(Database db, PageSettings settings, double x, double y, double width, double height)
         {
-            // Any exception is swallowed silently; the transaction is then disposed without
+            // Any exception is reported; the transaction is then disposed without
             // Commit, so no table is added.
             try
             {
@@ -161,8 +161,9 @@ namespace App
                     tr.Commit();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                LotTools.ShowError(ex.Message);
             }
         }
 
