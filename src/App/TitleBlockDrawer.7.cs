@@ -103,7 +103,7 @@ namespace App
                     {
                         try
                         {
-                            capa.UpgradeOpen();
+                            if (!capa.IsWriteEnabled) capa.UpgradeOpen();
                             capa.Color = Color.FromColorIndex(ColorMethod.ByAci, 7);
                             capa.IsPlottable = true;
                         }
