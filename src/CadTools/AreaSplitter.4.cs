@@ -441,6 +441,8 @@ namespace CadTools
             }
             catch (System.Exception ex)
             {
+                try { System.IO.File.Delete(rutaSalida); } catch { }
+                rutaSalida = Resources.ResourceStrings.C();
                 mensaje = Resources.ResourceStrings.bu() + ex.Message;
                 return false;
             }
@@ -625,7 +627,7 @@ namespace CadTools
                     // cleaned points remain and its raw start and end points lie within 1E-3. The
                     // area is computed only in that case; otherwise it is 0.
                     bool cerrada = polilinea.Closed || (puntos.Count >= 3 && polilinea.StartPoint.DistanceTo(polilinea.EndPoint) <= 1E-3);
-                    double area = cerrada ? AreaSplitter.PolygonArea(puntos) : 0d;
+                    double area = cerrada ? polilinea.Area : 0d;
                     // Length comes from the polyline itself, so it follows any arc segments. The
                     // table distances below are straight chords between vertices.
                     double longitud = polilinea.Length;
