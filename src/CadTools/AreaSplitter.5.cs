@@ -470,7 +470,7 @@ namespace CadTools
                             using (var lck = doc.LockDocument())
                             {
                                 var layoutManager = LayoutManager.Current;
-                                if (!layoutManager.CurrentLayout.Equals("Layout1", StringComparison.OrdinalIgnoreCase))
+                                if (layoutManager.LayoutExists("Layout1") && !layoutManager.CurrentLayout.Equals("Layout1", StringComparison.OrdinalIgnoreCase))
                                     layoutManager.CurrentLayout = "Layout1";
 
                                 using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
