@@ -134,6 +134,8 @@ namespace CadTools
             {
                 return (false, Resources.ResourceStrings.avF() + provider + Resources.ResourceStrings.avf() + provider + Resources.ResourceStrings.avG(), (string)null);
             }
+            if (apiKey == null)
+                apiKey = string.Empty;
             string requestText = prompt.Trim();
             // Context is prepended only when the caller asks for it and settings.UseContext also allows
             // it. Blank context text leaves the prompt unchanged.
