@@ -757,7 +757,7 @@ public static class GridLookup
 			// The size line is split on spaces and tabs; the first token is the width (columns)
 			// and the second the height (rows).
 			string[] parts = sizeLine.Split(new char[2] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-			if (parts.Length < 2 || !int.TryParse(parts[0], out var width) || !int.TryParse(parts[1], out var height))
+			if (parts.Length < 2 || !int.TryParse(parts[0], out var width) || !int.TryParse(parts[1], out var height) || width < 1 || height < 2)
 			{
 				return null;
 			}
