@@ -443,7 +443,7 @@ public static class ParcelImporter
                         // label, otherwise the default text from ResourceStrings.C().
                         polyline.XData = new ResultBuffer(
                             new TypedValue(1001, ResourceStrings.pm()),
-                            new TypedValue(1000, feature.SecondaryText ?? feature.PrimaryText ?? ResourceStrings.C()));
+                            new TypedValue(1000, !string.IsNullOrWhiteSpace(feature.SecondaryText) ? feature.SecondaryText : feature.PrimaryText ?? ResourceStrings.C()));
 
                         // GeometricExtents is read after the polyline is in the database and has
                         // all its vertices.
