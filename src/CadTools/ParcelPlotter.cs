@@ -838,9 +838,10 @@ namespace CadTools
 			//    Probamos ambos signos (la convención del desplazamiento depende del AutoCAD).
 			foreach (double offset in new[] { dist, -dist })
 			{
+				DBObjectCollection offsets = null;
 				try
 				{
-					using DBObjectCollection offsets = pline.GetOffsetCurves(offset);
+					offsets = pline.GetOffsetCurves(offset);
 					if (offsets.Count != 1)
 						continue;
 					if (offsets[0] is not Polyline offsetPl)
@@ -862,6 +863,15 @@ namespace CadTools
 					}
 				}
 				catch { }	// Por si AutoCAD no soporta GetOffsetCurves para este tipo de objeto
+				finally
+				{
+					if (offsets != null)
+					{
+						foreach (DBObject o in offsets)
+							o.Dispose();
+						offsets.Dispose();
+					}
+				}
 			}
 			// 2. Fallback manual: bisectriz en cada vértice
 			List<Point2d> extended = new List<Point2d>(n);
@@ -959,7 +969,7 @@ namespace CadTools
 
 		/// <summary>
 		/// Splits non-negative decimal degrees into degrees, minutes and seconds. positive false
-		/// rounds to whole seconds, while true keeps three decimals and carries from 59.995 up.
+		/// rounds to whole seconds, while true keeps three decimals and carries from 59.9995 up.
 		/// </summary>
 		static string FormatLatOrLon(double angleDeg, bool positive)
 		{
@@ -985,7 +995,7 @@ namespace CadTools
 				}
 				return string.Format(ResourceStrings.DmsFormat(), deg, min_int, sec_0);
 			}
-			if (sec >= 59.995)
+			if (sec >= 59.9995)
 			{
 				sec = 0.0;
 				min_int += 1;
