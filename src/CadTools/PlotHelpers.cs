@@ -55,8 +55,8 @@ namespace CadTools
             var ts = (tamano ?? "A3").Trim().ToUpperInvariant();
             if (ts == "A3")
             {
-                w = 297.0;
-                h = 210.0;
+                w = 420.0;
+                h = 297.0;
             }
             else if (ts == "A2")
             {
@@ -903,7 +903,7 @@ namespace CadTools
             // Only numbers written with a decimal point are collected, so plain integers on a line
             // never count as coordinates.
             var rx = new Regex(@"-?\d+\.\d+", RegexOptions.Compiled);
-            var rxN = new Regex(@"^\s*([\d\.\-]+)\s*$", RegexOptions.Compiled);
+            var rxN = new Regex(@"^\s*([\w\.\-]+)\s+", RegexOptions.Compiled);
             foreach (var ln in lineas)
             {
                 var t = ln.Trim();
@@ -941,9 +941,9 @@ namespace CadTools
                     continue;
                 }
 
-                // A label is taken only when the whole trimmed line matches the single-token
-                // pattern of digits, dots and dashes, is at most five characters long, and is
-                // neither NORTE nor ESTE.
+                // A label is taken only when the trimmed line starts with a token of letters,
+                // digits, dots and dashes followed by whitespace, and that token is at most five
+                // characters long and neither NORTE nor ESTE.
                 var lab = string.Empty;
                 var mt = rxN.Match(t);
                 if (mt.Success)
