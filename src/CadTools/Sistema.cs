@@ -79,7 +79,7 @@ namespace CadTools
                     {
                         // The table is opened for read and upgraded to write only when a layer
                         // actually has to be added.
-                        lt.UpgradeOpen();
+                        if (!lt.IsWriteEnabled) lt.UpgradeOpen();
                         var ltr = new LayerTableRecord();
                         ltr.Name = nombre;
                         ltr.Color = Color.FromColorIndex(ColorMethod.ByAci, colorIdx);
@@ -157,7 +157,7 @@ fondoData: Color.FromRgb(230, 232, 250));
             }
             else
             {
-                tst.UpgradeOpen();
+                if (!tst.IsWriteEnabled) tst.UpgradeOpen();
                 tstr = new TextStyleTableRecord();
                 tstr.Name = nombre;
                 // Add returns the new record's ObjectId, which becomes the method's result.
