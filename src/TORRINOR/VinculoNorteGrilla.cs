@@ -840,10 +840,14 @@ namespace TORRINOR
                 {
                     foreach (ObjectId id in ids)
                     {
-                        // An exception from any id is swallowed by the catch below and ends the
-                        // batch; ids not yet reached are already out of the queue.
-                        if (!id.IsNull && !id.IsErased)
-                            ProcesarCambioVinculado(doc, id);
+                        // An exception from one id is swallowed here, and the batch goes on with
+                        // the remaining ids.
+                        try
+                        {
+                            if (!id.IsNull && !id.IsErased)
+                                ProcesarCambioVinculado(doc, id);
+                        }
+                        catch { }
                     }
                 }
             }
