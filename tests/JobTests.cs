@@ -427,6 +427,7 @@ namespace Tests
             Assert.True(parcel.IsErased);
             Assert.Equal(4, pieces.Count);
             Assert.All(pieces, p => Assert.InRange(p.Area, 199.9, 200.1));
+            Assert.All(pieces, p => Assert.InRange(p.GeometricExtents.MaxPoint.X - p.GeometricExtents.MinPoint.X, 9.9, 10.1));
             Assert.Empty(Entities<Line>(l => l.StartPoint.X >= 6999.9 && l.StartPoint.X <= 7040.1));
         }
 
