@@ -1353,7 +1353,7 @@ namespace App
         {
             LayerTable capas = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
             if (capas.Has(nombre)) return;
-            capas.UpgradeOpen();
+            if (!capas.IsWriteEnabled) capas.UpgradeOpen();
             var capa = new LayerTableRecord
             {
                 Name = nombre,

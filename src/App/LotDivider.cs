@@ -2889,7 +2889,7 @@ namespace App
             LayerTable layers = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
             if (!layers.Has(layerName))
             {
-                layers.UpgradeOpen();
+                if (!layers.IsWriteEnabled) layers.UpgradeOpen();
                 LayerTableRecord layer = new LayerTableRecord
                 {
                     Name = layerName,

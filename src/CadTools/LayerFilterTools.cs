@@ -190,7 +190,7 @@ namespace CadTools
                 return existingId;
             }
 
-            layerTable.UpgradeOpen();
+            if (!layerTable.IsWriteEnabled) layerTable.UpgradeOpen();
 
             // The colour is an ACI index, e.g. 1 for red, and the layer is plottable unless the
             // caller passes false.

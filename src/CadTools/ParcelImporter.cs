@@ -1399,7 +1399,7 @@ public static class ParcelImporter
             return;
         }
 
-        layerTable.UpgradeOpen();
+        if (!layerTable.IsWriteEnabled) layerTable.UpgradeOpen();
         LayerTableRecord layer = new()
         {
             Name = name,

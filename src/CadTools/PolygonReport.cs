@@ -878,7 +878,7 @@ namespace CadTools
                         var layers = (LayerTable)transaction.GetObject(document.Database.LayerTableId, OpenMode.ForRead);
                         if (!layers.Has(layerName))
                         {
-                            layers.UpgradeOpen();
+                            if (!layers.IsWriteEnabled) layers.UpgradeOpen();
                             var layerRecord = new LayerTableRecord
                             {
                                 Name = layerName,

@@ -425,7 +425,7 @@ namespace CadTools
             {
                 // The table is opened for read above and upgraded only when a record must be
                 // added.
-                tst.UpgradeOpen();
+                if (!tst.IsWriteEnabled) tst.UpgradeOpen();
                 var ts = new AcDb.TextStyleTableRecord();
                 ts.Name = estilo;
                 ts.TextSize = 0.0;
