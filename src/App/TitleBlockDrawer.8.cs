@@ -109,7 +109,7 @@ public static partial class TitleBlockDrawer
                     ResourceStrings.abQ()
                         + etiqueta + ResourceStrings.Ks() + nombreBloque + ResourceStrings.abq());
                 if (ptOpt.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) { mensaje = ResourceStrings.Gz(); return false; }
-                punto = ptOpt.Value;
+                punto = ptOpt.Value.TransformBy(editor.CurrentUserCoordinateSystem);
             }
 
             // Reemplazar bloque 
