@@ -898,7 +898,7 @@ namespace App
                 {
                     using (SolidBrush solidBrush = new SolidBrush(Color.FromArgb(100, 116, 139)))
                     {
-                        StringFormat stringFormat = new StringFormat
+                        using StringFormat stringFormat = new StringFormat
                         {
                             Alignment = StringAlignment.Center,
                             LineAlignment = StringAlignment.Center
@@ -1012,7 +1012,7 @@ namespace App
                         {
                             using (SolidBrush areaBrush = new SolidBrush(Color.FromArgb(12, 42, 92)))
                             {
-                                StringFormat stringFormat2 = new StringFormat
+                                using StringFormat stringFormat2 = new StringFormat
                                 {
                                     Alignment = StringAlignment.Center,
                                     LineAlignment = StringAlignment.Center
@@ -1927,7 +1927,7 @@ namespace App
                 {
                     using (SolidBrush solidBrush = new SolidBrush(Color.FromArgb(100, 116, 139)))
                     {
-                        StringFormat stringFormat = new StringFormat
+                        using StringFormat stringFormat = new StringFormat
                         {
                             Alignment = StringAlignment.Center,
                             LineAlignment = StringAlignment.Center
