@@ -1460,7 +1460,8 @@ public static partial class ParcelCommands
         {
             try
             {
-                using (DBObjectCollection offsets = pl.GetOffsetCurves(dist))
+                DBObjectCollection offsets = pl.GetOffsetCurves(dist);
+                try
                 {
                     // More than one curve means the offset split the shape. Such results are
                     // skipped because they cannot be matched vertex by vertex.
@@ -1483,6 +1484,12 @@ public static partial class ParcelCommands
                             return result;
                         }
                     }
+                }
+                finally
+                {
+                    // The offset curves are not in the database, so each is disposed here.
+                    foreach (DBObject offset in offsets) offset.Dispose();
+                    offsets.Dispose();
                 }
             }
             catch
