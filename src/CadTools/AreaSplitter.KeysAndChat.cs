@@ -117,13 +117,13 @@ namespace CadTools
         internal static async Task<(bool, string, string)> RunChatWithContextAsync(AgentSettings settings, string apiKey, List<ChatMessage> messages, string prompt, BoundaryInfo boundary, DocumentMemory context, CancellationToken cancellationToken, bool includeContext)
         {
             string provider = (settings.Provider ?? Resources.ResourceStrings.L()).Trim().ToUpperInvariant();
-            string HarriesInviteInject = DetectProvider(apiKey);
+            string detectedProvider = DetectProvider(apiKey);
             // Settings are overwritten with the detected provider and its default model only when
             // all of these hold: something was detected, the provider is not m(), and the two
             // differ. The pairing of provider N() with detected l() is left unchanged.
-            if (!string.IsNullOrWhiteSpace(HarriesInviteInject) && provider != Resources.ResourceStrings.m() && !string.Equals(provider, HarriesInviteInject, StringComparison.OrdinalIgnoreCase) && (!(provider == Resources.ResourceStrings.N()) || !(HarriesInviteInject == Resources.ResourceStrings.l())))
+            if (!string.IsNullOrWhiteSpace(detectedProvider) && provider != Resources.ResourceStrings.m() && !string.Equals(provider, detectedProvider, StringComparison.OrdinalIgnoreCase) && (!(provider == Resources.ResourceStrings.N()) || !(detectedProvider == Resources.ResourceStrings.l())))
             {
-                provider = HarriesInviteInject;
+                provider = detectedProvider;
                 settings.Provider = provider;
                 settings.Model = GetDefaultModel(provider);
             }
