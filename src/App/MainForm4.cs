@@ -1306,91 +1306,91 @@ public sealed class MainForm4 : Form
 		else
 		{
 			double minX = points.Min((Frame p) => p.GetWidth());
-			double num = points.Max((Frame p) => p.GetWidth());
+			double maxX = points.Max((Frame p) => p.GetWidth());
 			double minY = points.Min((Frame p) => p.GetHeight());
-			double num2 = points.Max((Frame p) => p.GetHeight());
+			double maxY = points.Max((Frame p) => p.GetHeight());
 			// The 0.001 floor keeps the scale finite when every point shares the same X or the
 			// same Y.
-			double num3 = Math.Max(0.001, num - minX);
-			double num4 = Math.Max(0.001, num2 - minY);
-			float num5 = 34f;
+			double rangeX = Math.Max(0.001, maxX - minX);
+			double rangeY = Math.Max(0.001, maxY - minY);
+			float margin = 34f;
 			// The 40-pixel minimum keeps the fit area positive in a very small panel.
-			float width = Math.Max(40f, (float)previewPanel.Width - 2f * num5);
-			float height = Math.Max(40f, (float)previewPanel.Height - 2f * num5);
-			float num6 = (float)Math.Min((double)width / num3, (double)height / num4);
-			float scale = num6 * (float)zoom;
-			float offsetX = ((float)previewPanel.Width - (float)num3 * scale) * 0.5f + panX;
-			float offsetY = ((float)previewPanel.Height - (float)num4 * scale) * 0.5f - panY;
-			PointF[] array = points.Select((Frame p) => new PointF(offsetX + (float)((p.GetWidth() - minX) * (double)scale), (float)previewPanel.Height - (offsetY + (float)((p.GetHeight() - minY) * (double)scale)))).ToArray();
+			float width = Math.Max(40f, (float)previewPanel.Width - 2f * margin);
+			float height = Math.Max(40f, (float)previewPanel.Height - 2f * margin);
+			float fitScale = (float)Math.Min((double)width / rangeX, (double)height / rangeY);
+			float scale = fitScale * (float)zoom;
+			float offsetX = ((float)previewPanel.Width - (float)rangeX * scale) * 0.5f + panX;
+			float offsetY = ((float)previewPanel.Height - (float)rangeY * scale) * 0.5f - panY;
+			PointF[] screenPoints = points.Select((Frame p) => new PointF(offsetX + (float)((p.GetWidth() - minX) * (double)scale), (float)previewPanel.Height - (offsetY + (float)((p.GetHeight() - minY) * (double)scale)))).ToArray();
 			// A closed outline needs at least three vertices. With two points, the option falls
 			// back to a single open line.
-			bool flag = closePolygonCheckBox.Checked && array.Length >= 3;
-			if (flag)
+			bool closed = closePolygonCheckBox.Checked && screenPoints.Length >= 3;
+			if (closed)
 			{
 				using SolidBrush brush2 = new SolidBrush(Color.FromArgb(40, 14, 116, 194));
-				graphics.FillPolygon(brush2, array);
+				graphics.FillPolygon(brush2, screenPoints);
 			}
 			using (Pen pen2 = new Pen(Color.FromArgb(12, 42, 92), 2.2f))
 			{
-				if (flag)
+				if (closed)
 				{
-					graphics.DrawPolygon(pen2, array);
+					graphics.DrawPolygon(pen2, screenPoints);
 				}
 				else
 				{
-					graphics.DrawLines(pen2, array);
+					graphics.DrawLines(pen2, screenPoints);
 				}
 			}
 			// A closed outline has as many edges as points, and the modulo below supplies the
 			// closing edge from the last point to the first. An open path has one edge fewer.
-			int num7 = (flag ? array.Length : (array.Length - 1));
+			int edgeCount = (closed ? screenPoints.Length : (screenPoints.Length - 1));
 			using Font font2 = new Font(ResourceStrings.ID(), 7.8f, FontStyle.Regular);
 			using SolidBrush brush3 = new SolidBrush(Color.FromArgb(30, 64, 175));
-			for (int k = 0; k < num7; k++)
+			for (int k = 0; k < edgeCount; k++)
 			{
-				PointF pointF = array[k];
-				PointF pointF2 = array[(k + 1) % array.Length];
-				float num8 = pointF2.X - pointF.X;
-				float num9 = pointF2.Y - pointF.Y;
+				PointF edgeStart = screenPoints[k];
+				PointF edgeEnd = screenPoints[(k + 1) % screenPoints.Length];
+				float dx = edgeEnd.X - edgeStart.X;
+				float dy = edgeEnd.Y - edgeStart.Y;
 				// Edge lengths are shown only when the edge is longer than 30 screen pixels, to
 				// avoid crowding. The number itself comes from the model coordinates, so zooming
 				// changes where it appears but not its value.
-				if (Math.Sqrt(num8 * num8 + num9 * num9) > 30.0 && showLengthsCheckBox.Checked)
+				if (Math.Sqrt(dx * dx + dy * dy) > 30.0 && showLengthsCheckBox.Checked)
 				{
 					Frame start = points[k];
 					Frame end = points[(k + 1) % points.Count];
-					double num10 = Math.Sqrt((end.GetWidth() - start.GetWidth()) * (end.GetWidth() - start.GetWidth()) + (end.GetHeight() - start.GetHeight()) * (end.GetHeight() - start.GetHeight()));
-					graphics.DrawString(string.Format(ResourceStrings.mI(), num10), font2, brush3, (pointF.X + pointF2.X) * 0.5f - 16f, (pointF.Y + pointF2.Y) * 0.5f - 8f);
+					double edgeLength = Math.Sqrt((end.GetWidth() - start.GetWidth()) * (end.GetWidth() - start.GetWidth()) + (end.GetHeight() - start.GetHeight()) * (end.GetHeight() - start.GetHeight()));
+					graphics.DrawString(string.Format(ResourceStrings.mI(), edgeLength), font2, brush3, (edgeStart.X + edgeEnd.X) * 0.5f - 16f, (edgeStart.Y + edgeEnd.Y) * 0.5f - 8f);
 				}
 			}
 			// The selected grid row's index is used as the point index to highlight. It is -1 when
 			// no row is selected, so no point is highlighted.
-			int num11 = ((pointsGrid.SelectedRows.Count > 0) ? pointsGrid.SelectedRows[0].Index : (-1));
+			int selectedIndex = ((pointsGrid.SelectedRows.Count > 0) ? pointsGrid.SelectedRows[0].Index : (-1));
 			using Font font3 = new Font(ResourceStrings.ID(), 8.5f, FontStyle.Bold);
 			using SolidBrush brush4 = new SolidBrush(Color.FromArgb(185, 28, 28));
-			for (int l = 0; l < array.Length; l++)
+			for (int l = 0; l < screenPoints.Length; l++)
 			{
-				PointF pointF3 = array[l];
-				bool flag2 = l == num11;
+				PointF vertex = screenPoints[l];
+				bool selected = l == selectedIndex;
 				// The selected point gets a larger dot in amber. The first point is green, and all
 				// others are red.
-				float num12 = ((l == num11) ? 5.5f : 4f);
-				using SolidBrush brush5 = new SolidBrush((flag2 ? Color.FromArgb(245, 158, 11) : ((l == 0) ? Color.FromArgb(22, 163, 74) : Color.FromArgb(220, 38, 38))));
-				graphics.FillEllipse(brush5, pointF3.X - num12, pointF3.Y - num12, num12 * 2f, num12 * 2f);
-				graphics.DrawEllipse(Pens.White, pointF3.X - num12, pointF3.Y - num12, num12 * 2f, num12 * 2f);
+				float dotRadius = ((l == selectedIndex) ? 5.5f : 4f);
+				using SolidBrush brush5 = new SolidBrush((selected ? Color.FromArgb(245, 158, 11) : ((l == 0) ? Color.FromArgb(22, 163, 74) : Color.FromArgb(220, 38, 38))));
+				graphics.FillEllipse(brush5, vertex.X - dotRadius, vertex.Y - dotRadius, dotRadius * 2f, dotRadius * 2f);
+				graphics.DrawEllipse(Pens.White, vertex.X - dotRadius, vertex.Y - dotRadius, dotRadius * 2f, dotRadius * 2f);
 				if (showLabelsCheckBox.Checked)
 				{
-					graphics.DrawString(points[l].GetLabel(), font3, (l == 0) ? Brushes.DarkGreen : brush4, pointF3.X + 6f, pointF3.Y - 12f);
+					graphics.DrawString(points[l].GetLabel(), font3, (l == 0) ? Brushes.DarkGreen : brush4, vertex.X + 6f, vertex.Y - 12f);
 				}
 			}
 			// The area label needs a closed outline and the area option. Its metrics are rebuilt
 			// with closing forced on, and it is centred on the mean screen position of the
 			// vertices.
-			if (flag && showAreaCheckBox.Checked)
+			if (closed && showAreaCheckBox.Checked)
 			{
 				GeometryEntry metrics = PlotHelpers.ParsePreview(points, true);
-				float x = array.Average((PointF p) => p.X);
-				float y = array.Average((PointF p) => p.Y);
+				float x = screenPoints.Average((PointF p) => p.X);
+				float y = screenPoints.Average((PointF p) => p.Y);
 				using Font font4 = new Font(ResourceStrings.ID(), 8.5f, FontStyle.Bold);
 				using SolidBrush brush6 = new SolidBrush(Color.FromArgb(12, 42, 92));
 				using StringFormat format2 = new StringFormat
