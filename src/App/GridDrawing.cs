@@ -31,12 +31,12 @@ namespace App
         {
             // The spacing factor times 1000 is roughly the paper distance between lines: 0.1 gives
             // about 100 units when ColorIndex() returns 1, otherwise 0.05 gives about 50.
-            double aa = DrawingSettings.ColorIndex() == 1 ? 0.1 : 0.05;
+            double spacingFactor = DrawingSettings.ColorIndex() == 1 ? 0.1 : 0.05;
             // The id from ThirdLayerId() is passed as the viewport to grid, Scale() as the text
             // height with 2.0 as fallback, and LineWeightIndex() as the text colour index with 250
-            // as fallback; labels go inside the line ends (ae false) at both ends of vertical and
+            // as fallback; labels go inside the line ends (outsideLabels false) at both ends of vertical and
             // horizontal lines, and the viewport stays unlocked.
-            DrawGrid(DrawingSettings.ThirdLayerId(), aa, DrawingSettings.Scale() > 0 ? DrawingSettings.Scale() : 2.0, DrawingSettings.LineWeightIndex() > 0 ? DrawingSettings.LineWeightIndex() : (short)250, false, true, true, true, true, false, 0, null, 0.0);
+            DrawGrid(DrawingSettings.ThirdLayerId(), spacingFactor, DrawingSettings.Scale() > 0 ? DrawingSettings.Scale() : 2.0, DrawingSettings.LineWeightIndex() > 0 ? DrawingSettings.LineWeightIndex() : (short)250, false, true, true, true, true, false, 0, null, 0.0);
         }
 
         public static void DrawViewportGridPlain()
@@ -56,10 +56,10 @@ namespace App
 
         public static void DrawViewportGridLabeled()
         {
-            // Same spacing rule as DrawViewportGrid, but ae is true, so labels are placed beyond
+            // Same spacing rule as DrawViewportGrid, but outsideLabels is true, so labels are placed beyond
             // the line ends rather than inside them.
-            double aa = DrawingSettings.ColorIndex() == 1 ? 0.1 : 0.05;
-            DrawGrid(DrawingSettings.ThirdLayerId(), aa, DrawingSettings.Scale() > 0 ? DrawingSettings.Scale() : 2.0, DrawingSettings.LineWeightIndex() > 0 ? DrawingSettings.LineWeightIndex() : (short)250, true, true, true, true, true, false, 0, null, 0.0);
+            double spacingFactor = DrawingSettings.ColorIndex() == 1 ? 0.1 : 0.05;
+            DrawGrid(DrawingSettings.ThirdLayerId(), spacingFactor, DrawingSettings.Scale() > 0 ? DrawingSettings.Scale() : 2.0, DrawingSettings.LineWeightIndex() > 0 ? DrawingSettings.LineWeightIndex() : (short)250, true, true, true, true, true, false, 0, null, 0.0);
         }
 
         public static void DrawViewportGridNarrow()
@@ -208,83 +208,83 @@ namespace App
         }
 
         /// <summary>
-        /// Public entry for one viewport: ab is the spacing factor, ac the text height, ad the text
-        /// colour, ae selects outside labels, af the line colour, ag the linetype name and ah the
-        /// linetype scale; all four line ends are labelled and the viewport is not locked.
+        /// Public entry for one viewport with the given spacing factor, text height and colour, line
+        /// colour, linetype name and linetype scale; outsideLabels selects outside labels, all four
+        /// line ends are labelled and the viewport is not locked.
         /// </summary>
-        public static void RenderViewportGrid(ObjectId aa, double ab = 0.1, double ac = 2.0, short ad = 250, bool ae = true, short af = 0, string ag = null, double ah = 0)
+        public static void RenderViewportGrid(ObjectId viewportId, double spacingFactor = 0.1, double textHeight = 2.0, short textColor = 250, bool outsideLabels = true, short lineColor = 0, string linetype = null, double linetypeScale = 0)
         {
             // Null or erased ids return before the document is touched.
-            if (aa.IsNull || aa.IsErased) { return; }
+            if (viewportId.IsNull || viewportId.IsErased) { return; }
 
-            Document ai = Application.DocumentManager.MdiActiveDocument;
-            if (ai == null) { return; }
+            Document doc = Application.DocumentManager.MdiActiveDocument;
+            if (doc == null) { return; }
 
-            Database aj = ai.Database;
-            DrawGrid(aa, ab, ac, ad, ae, true, true, true, true, false, af, ag, ah);
+            Database db = doc.Database;
+            DrawGrid(viewportId, spacingFactor, textHeight, textColor, outsideLabels, true, true, true, true, false, lineColor, linetype, linetypeScale);
             // In a layout with the system variable named by so() above 1, UpdateScreen is used
             // instead of a full Regen.
-            if (!aj.TileMode && Convert.ToInt32(Application.GetSystemVariable(global::Resources.ResourceStrings.so())) > 1)
+            if (!db.TileMode && Convert.ToInt32(Application.GetSystemVariable(global::Resources.ResourceStrings.so())) > 1)
             {
-                ai.Editor.UpdateScreen();
+                doc.Editor.UpdateScreen();
                 return;
             }
 
-            ai.Editor.Regen();
+            doc.Editor.Regen();
         }
 
         /// <summary>
         /// Elimina grillas + texto externo ligadas a uno o todos los viewports.
         /// </summary>
-        public static void EraseGridEntities(Database aa, string ab, ObjectId ac = default, Point3d? ad = default, double ae = 0, double af = 0)
+        public static void EraseGridEntities(Database db, string vpHandle, ObjectId blockId = default, Point3d? center = default, double width = 0, double height = 0)
         {
-            // Wraps the worker in its own transaction and commits it; ab is the viewport handle to
-            // match, ac the block to search (Null means current layout), and ad, ae, af the
-            // viewport centre, width and height for the proximity sweep.
-            using (var ag = aa.TransactionManager.StartTransaction())
+            // Wraps the worker in its own transaction and commits it; vpHandle is the viewport
+            // handle to match, blockId the block to search (Null means current layout), and
+            // center, width and height describe the viewport for the proximity sweep.
+            using (var tr = db.TransactionManager.StartTransaction())
             {
-                EraseGridEntities(aa, ag, ab, ac, ad, ae, af);
-                ag.Commit();
+                EraseGridEntities(db, tr, vpHandle, blockId, center, width, height);
+                tr.Commit();
             }
         }
 
-        private static void EraseGridEntities(Database aa, Transaction ab, string ac, ObjectId ad, Point3d? ae, double af, double ag)
+        private static void EraseGridEntities(Database db, Transaction tr, string vpHandle, ObjectId blockId, Point3d? center, double width, double height)
         {
             // The owner block is opened for write because matching entities are erased from it.
-            BlockTableRecord av = ad.IsNull
-                ? GetCurrentLayoutSpace(aa, ab)
-                : (BlockTableRecord)ab.GetObject(ad, OpenMode.ForWrite);
+            BlockTableRecord space = blockId.IsNull
+                ? GetCurrentLayoutSpace(db, tr)
+                : (BlockTableRecord)tr.GetObject(blockId, OpenMode.ForWrite);
 
-            double ah = 0, ai = 0, aj = 0, ak = 0;
+            double minX = 0, maxX = 0, minY = 0, maxY = 0;
             // The proximity sweep runs only when a centre is given and both sizes exceed 1; its
             // box is the viewport rectangle grown by 20 units on every side, e.g. centre
             // (200,150), 100 by 80 gives x 130..270 and y 90..210.
-            bool al = ae.HasValue && af > 1.0 && ag > 1.0;
-            if (al)
+            bool sweep = center.HasValue && width > 1.0 && height > 1.0;
+            if (sweep)
             {
-                ah = ae.Value.X - af / 2.0 - 20.0;
-                ai = ae.Value.X + af / 2.0 + 20.0;
-                aj = ae.Value.Y - ag / 2.0 - 20.0;
-                ak = ae.Value.Y + ag / 2.0 + 20.0;
+                minX = center.Value.X - width / 2.0 - 20.0;
+                maxX = center.Value.X + width / 2.0 + 20.0;
+                minY = center.Value.Y - height / 2.0 - 20.0;
+                maxY = center.Value.Y + height / 2.0 + 20.0;
             }
 
-            foreach (ObjectId ao in av)
+            foreach (ObjectId id in space)
             {
-                Entity ap = ab.GetObject(ao, OpenMode.ForRead) as Entity;
-                if (ap == null || ap.IsErased) { continue; }
+                Entity entity = tr.GetObject(id, OpenMode.ForRead) as Entity;
+                if (entity == null || entity.IsErased) { continue; }
 
                 // Entities carrying the grid application's XData are judged only by that tag:
                 // index 0 is the application name and index 1 the viewport handle, compared
                 // case-insensitively.
-                using (ResultBuffer aq = ap.GetXDataForApplication(global::Resources.ResourceStrings.sP()))
+                using (ResultBuffer xdata = entity.GetXDataForApplication(global::Resources.ResourceStrings.sP()))
                 {
-                    if (aq != null)
+                    if (xdata != null)
                     {
-                        TypedValue[] ar = aq.AsArray();
-                        if (ar.Length >= 2 && string.Equals(ar[1].Value?.ToString(), ac, StringComparison.OrdinalIgnoreCase))
+                        TypedValue[] values = xdata.AsArray();
+                        if (values.Length >= 2 && string.Equals(values[1].Value?.ToString(), vpHandle, StringComparison.OrdinalIgnoreCase))
                         {
-                            ap.UpgradeOpen();
-                            ap.Erase();
+                            entity.UpgradeOpen();
+                            entity.Erase();
                         }
                         // Tagged entities linked to another viewport are kept and never reach the
                         // proximity test below.
@@ -294,291 +294,290 @@ namespace App
                     // Untagged entities are erased only in sweep mode, only when they are a Line
                     // or DBText on the grid layer from Pr(), and only when their reference point
                     // lies in the box.
-                    if (!al) { continue; }
-                    if (!(ap is Line || ap is DBText)) { continue; }
-                    if (!ap.Layer.Equals(global::Resources.ResourceStrings.Pr(), StringComparison.OrdinalIgnoreCase)) { continue; }
+                    if (!sweep) { continue; }
+                    if (!(entity is Line || entity is DBText)) { continue; }
+                    if (!entity.Layer.Equals(global::Resources.ResourceStrings.Pr(), StringComparison.OrdinalIgnoreCase)) { continue; }
 
-                    Point3d @as = Point3d.Origin;
-                    Line at = ap as Line;
-                    if (at != null)
+                    Point3d point = Point3d.Origin;
+                    Line line = entity as Line;
+                    if (line != null)
                     {
-                        @as = new Point3d((at.StartPoint.X + at.EndPoint.X) / 2.0, (at.StartPoint.Y + at.EndPoint.Y) / 2.0, 0);
+                        point = new Point3d((line.StartPoint.X + line.EndPoint.X) / 2.0, (line.StartPoint.Y + line.EndPoint.Y) / 2.0, 0);
                     }
                     else
                     {
-                        DBText au = ap as DBText;
-                        if (au != null)
+                        DBText text = entity as DBText;
+                        if (text != null)
                         {
                             // Text justified other than left/baseline is placed by its alignment
                             // point, so that point is tested; otherwise Position is.
-                            @as = au.HorizontalMode != TextHorizontalMode.TextLeft || au.VerticalMode != TextVerticalMode.TextBase
-                                ? au.AlignmentPoint
-                                : au.Position;
+                            point = text.HorizontalMode != TextHorizontalMode.TextLeft || text.VerticalMode != TextVerticalMode.TextBase
+                                ? text.AlignmentPoint
+                                : text.Position;
                         }
                     }
 
-                    if (@as.X >= ah && @as.X <= ai && @as.Y >= aj && @as.Y <= ak)
+                    if (point.X >= minX && point.X <= maxX && point.Y >= minY && point.Y <= maxY)
                     {
-                        ap.UpgradeOpen();
-                        ap.Erase();
+                        entity.UpgradeOpen();
+                        entity.Erase();
                     }
                 }
             }
         }
 
         /// <summary>
-        /// aa is the viewport id, ab the spacing factor, ac the text height, ad the text colour, ae
-        /// selects outside labels; af/ag label the lower/upper ends of vertical lines, ah/ai the
-        /// left/right ends of horizontal lines; aj locks the viewport and regenerates; ak, al, am
-        /// are line colour, linetype and linetype scale, each falling back to the loaded config
-        /// when unset.
+        /// outsideLabels selects outside labels; labelLowerEnds/labelUpperEnds label the ends of
+        /// vertical lines, labelLeftEnds/labelRightEnds the ends of horizontal lines; lockViewport
+        /// locks the viewport and regenerates; lineColor, linetype and linetypeScale each fall back
+        /// to the loaded config when unset.
         /// </summary>
-        private static void DrawGrid(ObjectId aa, double ab, double ac, short ad, bool ae, bool af, bool ag, bool ah, bool ai, bool aj, short ak = 0, string al = null, double am = 0)
+        private static void DrawGrid(ObjectId viewportId, double spacingFactor, double textHeight, short textColor, bool outsideLabels, bool labelLowerEnds, bool labelUpperEnds, bool labelLeftEnds, bool labelRightEnds, bool lockViewport, short lineColor = 0, string linetype = null, double linetypeScale = 0)
         {
-            if (aa.IsNull || aa.IsErased) { return; }
+            if (viewportId.IsNull || viewportId.IsErased) { return; }
 
-            Document an = Application.DocumentManager.MdiActiveDocument;
-            if (an == null) { return; }
+            Document doc = Application.DocumentManager.MdiActiveDocument;
+            if (doc == null) { return; }
 
-            Database ao = an.Database;
-            Editor ap = an.Editor;
+            Database db = doc.Database;
+            Editor editor = doc.Editor;
             // Text height at or below 0.1 becomes 2.0 and a non-positive colour becomes 250.
-            if (ac <= 0.1) { ac = 2.0; }
-            if (ad <= 0) { ad = 250; }
+            if (textHeight <= 0.1) { textHeight = 2.0; }
+            if (textColor <= 0) { textColor = 250; }
 
-            using (Transaction aq = ao.TransactionManager.StartTransaction())
+            using (Transaction tr = db.TransactionManager.StartTransaction())
             {
-                Viewport ar = aq.GetObject(aa, OpenMode.ForRead) as Viewport;
+                Viewport viewport = tr.GetObject(viewportId, OpenMode.ForRead) as Viewport;
                 // Returning here leaves the transaction uncommitted, so it is rolled back on
                 // dispose; ids that are not viewports draw nothing.
-                if (ar == null || ar.IsErased) { return; }
+                if (viewport == null || viewport.IsErased) { return; }
 
                 // A switched-off viewport is turned on so its grid is visible; any later commit
                 // keeps this change.
-                if (!ar.On)
+                if (!viewport.On)
                 {
-                    ar.UpgradeOpen();
-                    ar.On = true;
+                    viewport.UpgradeOpen();
+                    viewport.On = true;
                 }
 
                 // The handle string is the link key written into each new entity's XData and
                 // matched by EraseGridEntities.
-                string @as = ar.Handle.ToString();
-                ObjectId at = ar.OwnerId;
+                string vpHandle = viewport.Handle.ToString();
+                ObjectId ownerId = viewport.OwnerId;
                 // Old grid entities are erased first, in the same transaction, so a redraw
                 // replaces rather than stacks grids; the application name is then registered,
                 // which XData needs before it can be attached.
-                EraseGridEntities(ao, aq, @as, at, ar.CenterPoint, ar.Width, ar.Height);
-                VinculoNorteGrilla.AsegurarRegApp(ao, aq, global::Resources.ResourceStrings.sP());
+                EraseGridEntities(db, tr, vpHandle, ownerId, viewport.CenterPoint, viewport.Width, viewport.Height);
+                VinculoNorteGrilla.AsegurarRegApp(db, tr, global::Resources.ResourceStrings.sP());
 
-                Point2d au; double av; Point3d aw; double ax; Vector3d ay;
+                Point2d viewCenter; double viewHeight; Point3d viewTarget; double viewTwist; Vector3d viewDirection;
                 // When the layout is active, the system variable from so() exceeds 1 and this
                 // viewport is the editor's current one, the view comes from the editor so the grid
                 // matches what is shown; otherwise the viewport's stored view is used.
-                if (!ao.TileMode && Convert.ToInt32(Application.GetSystemVariable(global::Resources.ResourceStrings.so())) > 1 && ap.CurrentViewportObjectId == aa)
+                if (!db.TileMode && Convert.ToInt32(Application.GetSystemVariable(global::Resources.ResourceStrings.so())) > 1 && editor.CurrentViewportObjectId == viewportId)
                 {
-                    using (ViewTableRecord cl = ap.GetCurrentView())
+                    using (ViewTableRecord view = editor.GetCurrentView())
                     {
-                        au = cl.CenterPoint; av = cl.Height; aw = cl.Target; ax = cl.ViewTwist; ay = cl.ViewDirection;
+                        viewCenter = view.CenterPoint; viewHeight = view.Height; viewTarget = view.Target; viewTwist = view.ViewTwist; viewDirection = view.ViewDirection;
                     }
                 }
                 else
                 {
-                    au = ar.ViewCenter; av = ar.ViewHeight; aw = ar.ViewTarget; ax = ar.TwistAngle; ay = ar.ViewDirection;
+                    viewCenter = viewport.ViewCenter; viewHeight = viewport.ViewHeight; viewTarget = viewport.ViewTarget; viewTwist = viewport.TwistAngle; viewDirection = viewport.ViewDirection;
                 }
 
                 // Degenerate heights stop here but still commit, keeping the erase and any On
                 // change.
-                if (av <= 1.0e-09 || ar.Height <= 1.0e-09) { aq.Commit(); return; }
-                // az is paper units per model unit; e.g. viewport height 200 showing 1000 model
-                // units gives az 0.2, ba 5000 and, with ab 0.1, a model spacing bb of 500, which
-                // is 100 paper units.
-                double az = ar.Height / av;
-                double ba = Math.Round(1000 / az, 1);
-                double bb = ab * ba;
+                if (viewHeight <= 1.0e-09 || viewport.Height <= 1.0e-09) { tr.Commit(); return; }
+                // paperPerModel is paper units per model unit; e.g. viewport height 200 showing 1000
+                // model units gives 0.2, a scaleDenominator of 5000 and, with a spacing factor of
+                // 0.1, a modelSpacing of 500, which is 100 paper units.
+                double paperPerModel = viewport.Height / viewHeight;
+                double scaleDenominator = Math.Round(1000 / paperPerModel, 1);
+                double modelSpacing = spacingFactor * scaleDenominator;
                 // A tiny or non-positive spacing would be divided by below, so drawing stops with
                 // a commit.
-                if (bb <= 1.0e-06) { aq.Commit(); return; }
+                if (modelSpacing <= 1.0e-06) { tr.Commit(); return; }
 
-                // bc maps model points into the viewport's paper rectangle; its inverse maps the
+                // modelToPaper maps model points into the viewport's paper rectangle; its inverse maps the
                 // rectangle's corners (top-left, top-right, bottom-right, bottom-left) into model
                 // space, where a twisted view yields a rotated outline.
-                Matrix3d bc = ModelToPaperTransform(ar.CenterPoint, ar.Height, au, av, aw, ax, ay);
-                Matrix3d bd = bc.Inverse();
-                double be = ar.Width, bf = ar.Height;
-                Point3d bg = ar.CenterPoint;
-                Point3d bh = new Point3d(bg.X - be / 2.0, bg.Y + bf / 2.0, 0).TransformBy(bd);
-                Point3d bi = new Point3d(bg.X + be / 2.0, bg.Y + bf / 2.0, 0).TransformBy(bd);
-                Point3d bj = new Point3d(bg.X + be / 2.0, bg.Y - bf / 2.0, 0).TransformBy(bd);
-                Point3d bk = new Point3d(bg.X - be / 2.0, bg.Y - bf / 2.0, 0).TransformBy(bd);
+                Matrix3d modelToPaper = ModelToPaperTransform(viewport.CenterPoint, viewport.Height, viewCenter, viewHeight, viewTarget, viewTwist, viewDirection);
+                Matrix3d paperToModel = modelToPaper.Inverse();
+                double vpWidth = viewport.Width, vpHeight = viewport.Height;
+                Point3d vpCenter = viewport.CenterPoint;
+                Point3d topLeft = new Point3d(vpCenter.X - vpWidth / 2.0, vpCenter.Y + vpHeight / 2.0, 0).TransformBy(paperToModel);
+                Point3d topRight = new Point3d(vpCenter.X + vpWidth / 2.0, vpCenter.Y + vpHeight / 2.0, 0).TransformBy(paperToModel);
+                Point3d bottomRight = new Point3d(vpCenter.X + vpWidth / 2.0, vpCenter.Y - vpHeight / 2.0, 0).TransformBy(paperToModel);
+                Point3d bottomLeft = new Point3d(vpCenter.X - vpWidth / 2.0, vpCenter.Y - vpHeight / 2.0, 0).TransformBy(paperToModel);
 
                 // The outline polyline stays outside the database and is disposed in the finally
                 // block; only its extents and intersections are used.
-                Polyline bl = new Polyline(4);
+                Polyline outline = new Polyline(4);
                 try
                 {
-                    bl.AddVertexAt(0, new Point2d(bh.X, bh.Y), 0, 0, 0);
-                    bl.AddVertexAt(1, new Point2d(bi.X, bi.Y), 0, 0, 0);
-                    bl.AddVertexAt(2, new Point2d(bj.X, bj.Y), 0, 0, 0);
-                    bl.AddVertexAt(3, new Point2d(bk.X, bk.Y), 0, 0, 0);
-                    bl.Closed = true;
+                    outline.AddVertexAt(0, new Point2d(topLeft.X, topLeft.Y), 0, 0, 0);
+                    outline.AddVertexAt(1, new Point2d(topRight.X, topRight.Y), 0, 0, 0);
+                    outline.AddVertexAt(2, new Point2d(bottomRight.X, bottomRight.Y), 0, 0, 0);
+                    outline.AddVertexAt(3, new Point2d(bottomLeft.X, bottomLeft.Y), 0, 0, 0);
+                    outline.Closed = true;
 
-                    Extents3d bm = bl.GeometricExtents;
-                    double bn = bm.MinPoint.X, bo = bm.MinPoint.Y, bp = bm.MaxPoint.X, bq = bm.MaxPoint.Y;
+                    Extents3d extents = outline.GeometricExtents;
+                    double minX = extents.MinPoint.X, minY = extents.MinPoint.Y, maxX = extents.MaxPoint.X, maxY = extents.MaxPoint.Y;
 
                     // Each bound is rounded to the nearest spacing multiple, then stepped inward
-                    // when rounding fell outside the extents, so bv..bw and bx..by are the first
+                    // when rounding fell outside the extents, so firstX..lastX and firstY..lastY are the first
                     // and last multiples inside the outline's box.
-                    double br = Math.Round(bn / bb) * bb, bs = Math.Round(bp / bb) * bb;
-                    double bt = Math.Round(bo / bb) * bb, bu = Math.Round(bq / bb) * bb;
-                    double bv = br < bn ? br + bb : br;
-                    double bw = bs > bp ? bs - bb : bs;
-                    double bx = bt < bo ? bt + bb : bt;
-                    double by = bu > bq ? bu - bb : bu;
+                    double roundedMinX = Math.Round(minX / modelSpacing) * modelSpacing, roundedMaxX = Math.Round(maxX / modelSpacing) * modelSpacing;
+                    double roundedMinY = Math.Round(minY / modelSpacing) * modelSpacing, roundedMaxY = Math.Round(maxY / modelSpacing) * modelSpacing;
+                    double firstX = roundedMinX < minX ? roundedMinX + modelSpacing : roundedMinX;
+                    double lastX = roundedMaxX > maxX ? roundedMaxX - modelSpacing : roundedMaxX;
+                    double firstY = roundedMinY < minY ? roundedMinY + modelSpacing : roundedMinY;
+                    double lastY = roundedMaxY > maxY ? roundedMaxY - modelSpacing : roundedMaxY;
 
                     // More than 300 lines per direction, or a negative count from an outline
                     // narrower than one spacing, abandons drawing but still commits the erase.
-                    int bz = (int)Math.Round((bw - bv) / bb);
-                    int ca = (int)Math.Round((by - bx) / bb);
-                    if (bz < 0 || bz > 300 || ca < 0 || ca > 300) { aq.Commit(); return; }
+                    int columnCount = (int)Math.Round((lastX - firstX) / modelSpacing);
+                    int rowCount = (int)Math.Round((lastY - firstY) / modelSpacing);
+                    if (columnCount < 0 || columnCount > 300 || rowCount < 0 || rowCount > 300) { tr.Commit(); return; }
 
                     // New entities go into the block that owns the viewport, falling back to the
                     // current layout space.
-                    BlockTableRecord cb = !at.IsNull
-                        ? (BlockTableRecord)aq.GetObject(at, OpenMode.ForWrite)
-                        : GetCurrentLayoutSpace(ao, aq);
-                    ObjectId cc = GetTextStyleId(ao, aq, global::Resources.ResourceStrings.GN());
-                    ConfigSflp cd = StandardsManager.LoadConfig(null);
+                    BlockTableRecord space = !ownerId.IsNull
+                        ? (BlockTableRecord)tr.GetObject(ownerId, OpenMode.ForWrite)
+                        : GetCurrentLayoutSpace(db, tr);
+                    ObjectId textStyleId = GetTextStyleId(db, tr, global::Resources.ResourceStrings.GN());
+                    ConfigSflp config = StandardsManager.LoadConfig(null);
                     // An explicit linetype, a colour in 1..255 and a positive scale take
                     // precedence over the values in the loaded config.
-                    string ce = !string.IsNullOrWhiteSpace(al) ? al : cd.TipoLineaGrilla;
-                    string cf = ResolveLinetype(ao, aq, ce);
-                    short cg = ak >= 1 && ak <= 255 ? ak : cd.ColorLineaGrilla;
-                    double ch = am > 0 ? am : cd.EscalaLineaGrilla;
+                    string linetypeName = !string.IsNullOrWhiteSpace(linetype) ? linetype : config.TipoLineaGrilla;
+                    string resolvedLinetype = ResolveLinetype(db, tr, linetypeName);
+                    short lineColorIndex = lineColor >= 1 && lineColor <= 255 ? lineColor : config.ColorLineaGrilla;
+                    double lineScale = linetypeScale > 0 ? linetypeScale : config.EscalaLineaGrilla;
 
-                    // ci is the gap beyond a line end for outside labels, at least 1.4 or three
-                    // quarters of the text height; cj is the 2-unit inset for inside labels.
-                    double ci = Math.Max(1.4, ac * 0.75);
-                    double cj = 2.0;
+                    // outsideGap is the gap beyond a line end for outside labels, at least 1.4 or three
+                    // quarters of the text height; insideInset is the 2-unit inset for inside labels.
+                    double outsideGap = Math.Max(1.4, textHeight * 0.75);
+                    double insideInset = 2.0;
 
-                    for (int co = 0; co <= bz; co++)
+                    for (int column = 0; column <= columnCount; column++)
                     {
-                        double cp = bv + bb * co;
+                        double lineX = firstX + modelSpacing * column;
                         // The probe spans the outline's box plus 1 unit on each side so it crosses
                         // the outline completely.
-                        using (Line cq = new Line(new Point3d(cp, bq + 1.0, 0), new Point3d(cp, bo - 1.0, 0)))
+                        using (Line probe = new Line(new Point3d(lineX, maxY + 1.0, 0), new Point3d(lineX, minY - 1.0, 0)))
                         {
-                            Point3dCollection cr = new Point3dCollection();
-                            bl.IntersectWith(cq, Intersect.OnBothOperands, cr, IntPtr.Zero, IntPtr.Zero);
-                            if (cr.Count < 2) { continue; }
+                            Point3dCollection hits = new Point3dCollection();
+                            outline.IntersectWith(probe, Intersect.OnBothOperands, hits, IntPtr.Zero, IntPtr.Zero);
+                            if (hits.Count < 2) { continue; }
 
                             // Hits are mapped back to paper; chords shorter than 14 paper units
                             // get neither a line nor labels.
-                            Point3d cs = cr[0].TransformBy(bc);
-                            Point3d ct = cr[1].TransformBy(bc);
-                            double cu = cs.DistanceTo(ct);
-                            if (cu < 14.0) { continue; }
+                            Point3d hitStart = hits[0].TransformBy(modelToPaper);
+                            Point3d hitEnd = hits[1].TransformBy(modelToPaper);
+                            double chord = hitStart.DistanceTo(hitEnd);
+                            if (chord < 14.0) { continue; }
 
-                            AddGridLine(cb, aq, cs, ct, cf, cg, ch, @as);
+                            AddGridLine(space, tr, hitStart, hitEnd, resolvedLinetype, lineColorIndex, lineScale, vpHandle);
 
-                            // cv is the lower end and cx points from it to the upper end; the
-                            // label angle is folded into the readable range, and cz tells whether
-                            // the text runs with cx or against it.
-                            Point3d cv = cs.Y <= ct.Y ? cs : ct;
-                            Point3d cw = cs.Y <= ct.Y ? ct : cs;
-                            Vector3d cx = (cw - cv).GetNormal();
-                            double cy = NormalizeTextAngle(Math.Atan2(cx.Y, cx.X));
-                            bool cz = Math.Cos(cy) * cx.X + Math.Sin(cy) * cx.Y >= 0.0;
-                            string da = string.Format(global::Resources.ResourceStrings.sn(), Math.Round(cp, 2));
+                            // direction points from the lower end to the upper end; the label angle
+                            // is folded into the readable range, and alongDirection tells whether
+                            // the text runs with direction or against it.
+                            Point3d lowerEnd = hitStart.Y <= hitEnd.Y ? hitStart : hitEnd;
+                            Point3d upperEnd = hitStart.Y <= hitEnd.Y ? hitEnd : hitStart;
+                            Vector3d direction = (upperEnd - lowerEnd).GetNormal();
+                            double angle = NormalizeTextAngle(Math.Atan2(direction.Y, direction.X));
+                            bool alongDirection = Math.Cos(angle) * direction.X + Math.Sin(angle) * direction.Y >= 0.0;
+                            string label = string.Format(global::Resources.ResourceStrings.sn(), Math.Round(lineX, 2));
 
-                            // Outside labels sit ci beyond the lower end and are justified so the
-                            // text extends away from the line; inside labels sit cj inward, extend
-                            // along the line and have their bottom at it.
-                            if (af)
+                            // Outside labels sit outsideGap beyond the lower end and are justified so
+                            // the text extends away from the line; inside labels sit insideInset inward,
+                            // extend along the line and have their bottom at it.
+                            if (labelLowerEnds)
                             {
-                                Point3d dc = ae ? cv - cx * ci : cv + cx * cj;
-                                TextHorizontalMode dd = ae
-                                    ? cz ? TextHorizontalMode.TextRight : TextHorizontalMode.TextLeft
-                                    : cz ? TextHorizontalMode.TextLeft : TextHorizontalMode.TextRight;
-                                TextVerticalMode de = ae ? TextVerticalMode.TextVerticalMid : TextVerticalMode.TextBottom;
-                                AddGridText(cb, aq, ao, da, dc, ac, cy, ad, cc, dd, de, @as);
+                                Point3d lowerLabelPoint = outsideLabels ? lowerEnd - direction * outsideGap : lowerEnd + direction * insideInset;
+                                TextHorizontalMode lowerHorizontalMode = outsideLabels
+                                    ? alongDirection ? TextHorizontalMode.TextRight : TextHorizontalMode.TextLeft
+                                    : alongDirection ? TextHorizontalMode.TextLeft : TextHorizontalMode.TextRight;
+                                TextVerticalMode lowerVerticalMode = outsideLabels ? TextVerticalMode.TextVerticalMid : TextVerticalMode.TextBottom;
+                                AddGridText(space, tr, db, label, lowerLabelPoint, textHeight, angle, textColor, textStyleId, lowerHorizontalMode, lowerVerticalMode, vpHandle);
                             }
 
                             // The second label needs a chord of at least 28 paper units, twice the
                             // minimum, so both ends have room.
-                            if (ag && cu >= 28.0)
+                            if (labelUpperEnds && chord >= 28.0)
                             {
-                                Point3d df = ae ? cw + cx * ci : cw - cx * cj;
-                                TextHorizontalMode dg = ae
-                                    ? cz ? TextHorizontalMode.TextLeft : TextHorizontalMode.TextRight
-                                    : cz ? TextHorizontalMode.TextRight : TextHorizontalMode.TextLeft;
-                                TextVerticalMode dh = ae ? TextVerticalMode.TextVerticalMid : TextVerticalMode.TextBottom;
-                                AddGridText(cb, aq, ao, da, df, ac, cy, ad, cc, dg, dh, @as);
+                                Point3d upperLabelPoint = outsideLabels ? upperEnd + direction * outsideGap : upperEnd - direction * insideInset;
+                                TextHorizontalMode upperHorizontalMode = outsideLabels
+                                    ? alongDirection ? TextHorizontalMode.TextLeft : TextHorizontalMode.TextRight
+                                    : alongDirection ? TextHorizontalMode.TextRight : TextHorizontalMode.TextLeft;
+                                TextVerticalMode upperVerticalMode = outsideLabels ? TextVerticalMode.TextVerticalMid : TextVerticalMode.TextBottom;
+                                AddGridText(space, tr, db, label, upperLabelPoint, textHeight, angle, textColor, textStyleId, upperHorizontalMode, upperVerticalMode, vpHandle);
                             }
                         }
                     }
 
-                    for (int di = 0; di <= ca; di++)
+                    for (int row = 0; row <= rowCount; row++)
                     {
-                        // Horizontal lines run from the top multiple downward; dp is the left end
-                        // and dr points right, mirroring the vertical case.
-                        double dj = by - bb * di;
-                        using (Line dk = new Line(new Point3d(bn - 1.0, dj, 0), new Point3d(bp + 1.0, dj, 0)))
+                        // Horizontal lines run from the top multiple downward; direction points from
+                        // leftEnd to the right, mirroring the vertical case.
+                        double lineY = lastY - modelSpacing * row;
+                        using (Line probe = new Line(new Point3d(minX - 1.0, lineY, 0), new Point3d(maxX + 1.0, lineY, 0)))
                         {
-                            Point3dCollection dl = new Point3dCollection();
-                            bl.IntersectWith(dk, Intersect.OnBothOperands, dl, IntPtr.Zero, IntPtr.Zero);
-                            if (dl.Count < 2) { continue; }
+                            Point3dCollection hits = new Point3dCollection();
+                            outline.IntersectWith(probe, Intersect.OnBothOperands, hits, IntPtr.Zero, IntPtr.Zero);
+                            if (hits.Count < 2) { continue; }
 
-                            Point3d dm = dl[0].TransformBy(bc);
-                            Point3d dn = dl[1].TransformBy(bc);
-                            double @do = dm.DistanceTo(dn);
-                            if (@do < 14.0) { continue; }
+                            Point3d hitStart = hits[0].TransformBy(modelToPaper);
+                            Point3d hitEnd = hits[1].TransformBy(modelToPaper);
+                            double chord = hitStart.DistanceTo(hitEnd);
+                            if (chord < 14.0) { continue; }
 
-                            AddGridLine(cb, aq, dm, dn, cf, cg, ch, @as);
+                            AddGridLine(space, tr, hitStart, hitEnd, resolvedLinetype, lineColorIndex, lineScale, vpHandle);
 
-                            Point3d dp = dm.X <= dn.X ? dm : dn;
-                            Point3d dq = dm.X <= dn.X ? dn : dm;
-                            Vector3d dr = (dq - dp).GetNormal();
-                            double ds = NormalizeTextAngle(Math.Atan2(dr.Y, dr.X));
-                            bool dt = Math.Cos(ds) * dr.X + Math.Sin(ds) * dr.Y >= 0.0;
-                            string du = string.Format(global::Resources.ResourceStrings.sO(), Math.Round(dj, 2));
+                            Point3d leftEnd = hitStart.X <= hitEnd.X ? hitStart : hitEnd;
+                            Point3d rightEnd = hitStart.X <= hitEnd.X ? hitEnd : hitStart;
+                            Vector3d direction = (rightEnd - leftEnd).GetNormal();
+                            double angle = NormalizeTextAngle(Math.Atan2(direction.Y, direction.X));
+                            bool alongDirection = Math.Cos(angle) * direction.X + Math.Sin(angle) * direction.Y >= 0.0;
+                            string label = string.Format(global::Resources.ResourceStrings.sO(), Math.Round(lineY, 2));
 
-                            if (ah)
+                            if (labelLeftEnds)
                             {
-                                Point3d dv = ae ? dp - dr * ci : dp + dr * cj;
-                                TextHorizontalMode dw = ae
-                                    ? dt ? TextHorizontalMode.TextRight : TextHorizontalMode.TextLeft
-                                    : dt ? TextHorizontalMode.TextLeft : TextHorizontalMode.TextRight;
-                                TextVerticalMode dx = ae ? TextVerticalMode.TextVerticalMid : TextVerticalMode.TextBottom;
-                                AddGridText(cb, aq, ao, du, dv, ac, ds, ad, cc, dw, dx, @as);
+                                Point3d leftLabelPoint = outsideLabels ? leftEnd - direction * outsideGap : leftEnd + direction * insideInset;
+                                TextHorizontalMode leftHorizontalMode = outsideLabels
+                                    ? alongDirection ? TextHorizontalMode.TextRight : TextHorizontalMode.TextLeft
+                                    : alongDirection ? TextHorizontalMode.TextLeft : TextHorizontalMode.TextRight;
+                                TextVerticalMode leftVerticalMode = outsideLabels ? TextVerticalMode.TextVerticalMid : TextVerticalMode.TextBottom;
+                                AddGridText(space, tr, db, label, leftLabelPoint, textHeight, angle, textColor, textStyleId, leftHorizontalMode, leftVerticalMode, vpHandle);
                             }
 
-                            if (ai && @do >= 28.0)
+                            if (labelRightEnds && chord >= 28.0)
                             {
-                                Point3d dy = ae ? dq + dr * ci : dq - dr * cj;
-                                TextHorizontalMode dz = ae
-                                    ? dt ? TextHorizontalMode.TextLeft : TextHorizontalMode.TextRight
-                                    : dt ? TextHorizontalMode.TextRight : TextHorizontalMode.TextLeft;
-                                TextVerticalMode ea = ae ? TextVerticalMode.TextVerticalMid : TextVerticalMode.TextBottom;
-                                AddGridText(cb, aq, ao, du, dy, ac, ds, ad, cc, dz, ea, @as);
+                                Point3d rightLabelPoint = outsideLabels ? rightEnd + direction * outsideGap : rightEnd - direction * insideInset;
+                                TextHorizontalMode rightHorizontalMode = outsideLabels
+                                    ? alongDirection ? TextHorizontalMode.TextLeft : TextHorizontalMode.TextRight
+                                    : alongDirection ? TextHorizontalMode.TextRight : TextHorizontalMode.TextLeft;
+                                TextVerticalMode rightVerticalMode = outsideLabels ? TextVerticalMode.TextVerticalMid : TextVerticalMode.TextBottom;
+                                AddGridText(space, tr, db, label, rightLabelPoint, textHeight, angle, textColor, textStyleId, rightHorizontalMode, rightVerticalMode, vpHandle);
                             }
                         }
                     }
 
-                    // The viewport is locked only when aj is set, and the regen then follows the
+                    // The viewport is locked only when lockViewport is set, and the regen then follows the
                     // commit so it shows the committed entities.
-                    if (aj)
+                    if (lockViewport)
                     {
-                        ar.UpgradeOpen();
-                        ar.Locked = true;
+                        viewport.UpgradeOpen();
+                        viewport.Locked = true;
                     }
 
-                    aq.Commit();
-                    if (aj) { an.Editor.Regen(); }
+                    tr.Commit();
+                    if (lockViewport) { doc.Editor.Regen(); }
                 }
                 finally
                 {
-                    bl?.Dispose();
+                    outline?.Dispose();
                 }
             }
         }
@@ -587,14 +586,14 @@ namespace App
         /// Folds an angle into (-90°, 90°] so labels never read upside down: e.g. 200° becomes 20°
         /// and 300° becomes -60°, and the 1E-06 margin maps an exact 90° or 270° to 90°.
         /// </summary>
-        private static double NormalizeTextAngle(double aa)
+        private static double NormalizeTextAngle(double angle)
         {
-            double ab = aa % (2 * Math.PI);
-            if (ab < 0) { ab += 2 * Math.PI; }
+            double folded = angle % (2 * Math.PI);
+            if (folded < 0) { folded += 2 * Math.PI; }
 
-            if (ab > Math.PI / 2 + 1E-06 && ab <= 3 * Math.PI / 2 + 1E-06) { ab -= Math.PI; }
-            else if (ab > 3 * Math.PI / 2 + 1E-06) { ab -= 2 * Math.PI; }
-            return ab;
+            if (folded > Math.PI / 2 + 1E-06 && folded <= 3 * Math.PI / 2 + 1E-06) { folded -= Math.PI; }
+            else if (folded > 3 * Math.PI / 2 + 1E-06) { folded -= 2 * Math.PI; }
+            return folded;
         }
 
         /// <summary>
@@ -602,50 +601,50 @@ namespace App
         /// direction, rotates by the twist, subtracts the view centre, scales by paper height over
         /// view height, then moves to the viewport centre; the matrices apply right to left.
         /// </summary>
-        private static Matrix3d ModelToPaperTransform(Point3d aa, double ab, Point2d ac, double ad, Point3d ae, double af, Vector3d ag)
+        private static Matrix3d ModelToPaperTransform(Point3d paperCenter, double paperHeight, Point2d viewCenter, double viewHeight, Point3d viewTarget, double viewTwist, Vector3d viewDirection)
         {
-            double ah = ab / ad;
-            Matrix3d ai = Matrix3d.Rotation(af, Vector3d.ZAxis, Point3d.Origin)
-                        * Matrix3d.WorldToPlane(ag)
-                        * Matrix3d.Displacement(Point3d.Origin - ae);
-            return Matrix3d.Displacement(aa.GetAsVector()) * Matrix3d.Scaling(ah, Point3d.Origin) * Matrix3d.Displacement(new Vector3d(-ac.X, -ac.Y, 0.0)) * ai;
+            double scale = paperHeight / viewHeight;
+            Matrix3d modelToView = Matrix3d.Rotation(viewTwist, Vector3d.ZAxis, Point3d.Origin)
+                        * Matrix3d.WorldToPlane(viewDirection)
+                        * Matrix3d.Displacement(Point3d.Origin - viewTarget);
+            return Matrix3d.Displacement(paperCenter.GetAsVector()) * Matrix3d.Scaling(scale, Point3d.Origin) * Matrix3d.Displacement(new Vector3d(-viewCenter.X, -viewCenter.Y, 0.0)) * modelToView;
         }
 
         /// <summary>
         /// Shortcut used by the circular grid: linetype HC() or sp(), colour 8 and linetype scale
         /// 10.
         /// </summary>
-        private static void AddGridLine(BlockTableRecord aa, Transaction ab, Point3d ac, Point3d ad, bool ae, string vpHandle)
+        private static void AddGridLine(BlockTableRecord space, Transaction tr, Point3d start, Point3d end, bool dashed, string vpHandle)
         {
-            AddGridLine(aa, ab, ac, ad, ae ? global::Resources.ResourceStrings.HC() : global::Resources.ResourceStrings.sp(), (short)8, 10.0, vpHandle);
+            AddGridLine(space, tr, start, end, dashed ? global::Resources.ResourceStrings.HC() : global::Resources.ResourceStrings.sp(), (short)8, 10.0, vpHandle);
         }
 
-        private static void AddGridLine(BlockTableRecord aa, Transaction ab, Point3d ac, Point3d ad, string ae, short af, double ag, string vpHandle)
+        private static void AddGridLine(BlockTableRecord space, Transaction tr, Point3d start, Point3d end, string linetype, short colorIndex, double linetypeScale, string vpHandle)
         {
             // Colours outside 1..255 fall back to 8.
-            short ah = (af >= 1 && af <= 255) ? af : (short)8;
-            Line ai = new Line(ac, ad);
-            ai.Layer = global::Resources.ResourceStrings.Pr();
-            ai.Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, ah);
-            ai.ColorIndex = ah;
-            ai.LinetypeScale = ag > 0 ? ag : 10.0;
+            short color = (colorIndex >= 1 && colorIndex <= 255) ? colorIndex : (short)8;
+            Line line = new Line(start, end);
+            line.Layer = global::Resources.ResourceStrings.Pr();
+            line.Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, color);
+            line.ColorIndex = color;
+            line.LinetypeScale = linetypeScale > 0 ? linetypeScale : 10.0;
             // A blank name or the sQ() name leaves the default linetype, and a name the line
             // rejects is ignored.
-            if (!string.IsNullOrWhiteSpace(ae) && !ae.Equals(global::Resources.ResourceStrings.sQ(), StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrWhiteSpace(linetype) && !linetype.Equals(global::Resources.ResourceStrings.sQ(), StringComparison.OrdinalIgnoreCase))
             {
-                try { ai.Linetype = ae; }
+                try { line.Linetype = linetype; }
                 catch { }
             }
 
             // The line is appended and handed to the transaction before XData is set; a null or
             // blank handle leaves it unlinked, as in DrawGridLines.
-            aa.AppendEntity(ai);
-            ab.AddNewlyCreatedDBObject(ai, true);
+            space.AppendEntity(line);
+            tr.AddNewlyCreatedDBObject(line, true);
             if (string.IsNullOrWhiteSpace(vpHandle)) { return; }
 
             // Group 1001 holds the application name and group 1000 the viewport handle, the pair
             // EraseGridEntities reads back.
-            ai.XData = new ResultBuffer(new TypedValue[]
+            line.XData = new ResultBuffer(new TypedValue[]
             {
                 new TypedValue(1001, global::Resources.ResourceStrings.sP()),
                 new TypedValue(1000, vpHandle)
@@ -657,18 +656,18 @@ namespace App
         /// otherwise loading from the files named by sq() and then Py() is tried with errors
         /// ignored, and the last fallback is HC() if present, else sp().
         /// </summary>
-        private static string ResolveLinetype(Database aa, Transaction ab, string nombre)
+        private static string ResolveLinetype(Database db, Transaction tr, string nombre)
         {
-            string ac = string.IsNullOrWhiteSpace(nombre) ? global::Resources.ResourceStrings.HC() : nombre.Trim();
-            if (ac.Equals(global::Resources.ResourceStrings.sQ(), StringComparison.OrdinalIgnoreCase)) { return global::Resources.ResourceStrings.sp(); }
+            string name = string.IsNullOrWhiteSpace(nombre) ? global::Resources.ResourceStrings.HC() : nombre.Trim();
+            if (name.Equals(global::Resources.ResourceStrings.sQ(), StringComparison.OrdinalIgnoreCase)) { return global::Resources.ResourceStrings.sp(); }
 
-            LinetypeTable ad = (LinetypeTable)ab.GetObject(aa.LinetypeTableId, OpenMode.ForRead);
-            if (ad.Has(ac)) { return ac; }
+            LinetypeTable linetypes = (LinetypeTable)tr.GetObject(db.LinetypeTableId, OpenMode.ForRead);
+            if (linetypes.Has(name)) { return name; }
 
             try
             {
-                aa.LoadLineTypeFile(ac, global::Resources.ResourceStrings.sq());
-                if (ad.Has(ac)) { return ac; }
+                db.LoadLineTypeFile(name, global::Resources.ResourceStrings.sq());
+                if (linetypes.Has(name)) { return name; }
             }
             catch
             {
@@ -676,149 +675,148 @@ namespace App
 
             try
             {
-                aa.LoadLineTypeFile(ac, global::Resources.ResourceStrings.Py());
-                if (ad.Has(ac)) { return ac; }
+                db.LoadLineTypeFile(name, global::Resources.ResourceStrings.Py());
+                if (linetypes.Has(name)) { return name; }
             }
             catch
             {
             }
 
-            return ad.Has(global::Resources.ResourceStrings.HC()) ? global::Resources.ResourceStrings.HC() : global::Resources.ResourceStrings.sp();
+            return linetypes.Has(global::Resources.ResourceStrings.HC()) ? global::Resources.ResourceStrings.HC() : global::Resources.ResourceStrings.sp();
         }
 
         /// <summary>
         /// Genera grillas en todos los viewport del layout actual.
         /// </summary>
-        /// <param name="aa">Configuración SFLP a usar.</param>
-        /// <param name="ab">Mensaje de resultado de salida.</param>
+        /// <param name="config">Configuración SFLP a usar.</param>
+        /// <param name="message">Mensaje de resultado de salida.</param>
         /// <returns>Cantidad de viewports procesados.</returns>
-        public static int ApplyGridToViewports(ConfigSflp aa, out string ab)
+        public static int ApplyGridToViewports(ConfigSflp config, out string message)
         {
             // Starts with the message from C(); without a document, or when the layout is tiled or
             // named ak(), it returns 0 with another message.
-            ab = global::Resources.ResourceStrings.C();
+            message = global::Resources.ResourceStrings.C();
 
-            Document ac = Application.DocumentManager.MdiActiveDocument;
-            if (ac == null)
+            Document doc = Application.DocumentManager.MdiActiveDocument;
+            if (doc == null)
             {
-                ab = global::Resources.ResourceStrings.GU();
+                message = global::Resources.ResourceStrings.GU();
                 return 0;
             }
 
-            Database ad = ac.Database;
-            if (ad.TileMode || LayoutManager.Current.CurrentLayout.Equals(global::Resources.ResourceStrings.ak(), StringComparison.OrdinalIgnoreCase))
+            Database db = doc.Database;
+            if (db.TileMode || LayoutManager.Current.CurrentLayout.Equals(global::Resources.ResourceStrings.ak(), StringComparison.OrdinalIgnoreCase))
             {
-                ab = global::Resources.ResourceStrings.sR();
+                message = global::Resources.ResourceStrings.sR();
                 return 0;
             }
 
-            List<(ObjectId vp, double area)> ae = new List<(ObjectId, double)>();
+            List<(ObjectId vp, double area)> viewports = new List<(ObjectId, double)>();
 
             // The document lock covers both the collecting transaction and the per-viewport
             // drawing, since RenderViewportGrid opens its own transactions.
-            using (ac.LockDocument())
+            using (doc.LockDocument())
             {
-                using (Transaction ag = ad.TransactionManager.StartTransaction())
+                using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
-                    LayoutManager at = LayoutManager.Current;
-                    ObjectId ah = at.GetLayoutId(at.CurrentLayout);
-                    Layout ai = (Layout)ag.GetObject(ah, OpenMode.ForRead);
+                    LayoutManager layoutManager = LayoutManager.Current;
+                    ObjectId layoutId = layoutManager.GetLayoutId(layoutManager.CurrentLayout);
+                    Layout layout = (Layout)tr.GetObject(layoutId, OpenMode.ForRead);
 
-                    ObjectId aj = ObjectId.Null;
+                    ObjectId paperViewportId = ObjectId.Null;
                     try
                     {
                         // The first id from GetViewports is excluded below; if the list cannot be
                         // read, only Number 1 excludes a viewport.
-                        ObjectIdCollection al = ai.GetViewports();
-                        if (al != null && al.Count > 0) { aj = al[0]; }
+                        ObjectIdCollection viewportIds = layout.GetViewports();
+                        if (viewportIds != null && viewportIds.Count > 0) { paperViewportId = viewportIds[0]; }
                     }
                     catch { }
 
                     // Viewports whose width or height reaches 94% of the larger paper side are
                     // skipped; e.g. a 420 by 297 sheet gives a limit of 394.8, and paper whose
                     // larger side is below about 160 uses a limit of 280.
-                    double ak = Math.Max(ai.PlotPaperSize.X, ai.PlotPaperSize.Y) * 0.94;
-                    if (ak < 150.0) { ak = 280.0; }
+                    double sizeLimit = Math.Max(layout.PlotPaperSize.X, layout.PlotPaperSize.Y) * 0.94;
+                    if (sizeLimit < 150.0) { sizeLimit = 280.0; }
 
-                    BlockTableRecord am = (BlockTableRecord)ag.GetObject(ai.BlockTableRecordId, OpenMode.ForRead);
-                    foreach (ObjectId ao in am)
+                    BlockTableRecord space = (BlockTableRecord)tr.GetObject(layout.BlockTableRecordId, OpenMode.ForRead);
+                    foreach (ObjectId id in space)
                     {
-                        Viewport ap = ag.GetObject(ao, OpenMode.ForRead) as Viewport;
-                        if (ap == null || ap.IsErased) { continue; }
+                        Viewport viewport = tr.GetObject(id, OpenMode.ForRead) as Viewport;
+                        if (viewport == null || viewport.IsErased) { continue; }
                         // In AutoCAD, viewport number 1 is the layout's paper-space viewport, so
                         // it gets no grid.
-                        if (ao == aj || ap.Number == 1) { continue; }
-                        if (ap.Width >= ak || ap.Height >= ak) { continue; }
+                        if (id == paperViewportId || viewport.Number == 1) { continue; }
+                        if (viewport.Width >= sizeLimit || viewport.Height >= sizeLimit) { continue; }
 
-                        ae.Add((ao, ap.Width * ap.Height));
+                        viewports.Add((id, viewport.Width * viewport.Height));
                     }
 
-                    ag.Commit();
+                    tr.Commit();
                 }
 
                 // Largest area first: index 0 gets FactorEspaciadoGrillaPeri and
                 // TamanoTextoGrillaPeriMm, all others the Ubi values.
-                ae.Sort((a, b) => b.area.CompareTo(a.area));
+                viewports.Sort((a, b) => b.area.CompareTo(a.area));
 
-                for (int af = 0; af < ae.Count; af++)
+                for (int index = 0; index < viewports.Count; index++)
                 {
-                    bool ay = af == 0;
-                    double ar = af == 0 ? aa.FactorEspaciadoGrillaPeri : aa.FactorEspaciadoGrillaUbi;
-                    double @as = ay ? aa.TamanoTextoGrillaPeriMm : aa.TamanoTextoGrillaUbiMm;
+                    bool first = index == 0;
+                    double spacingFactor = index == 0 ? config.FactorEspaciadoGrillaPeri : config.FactorEspaciadoGrillaUbi;
+                    double textHeight = first ? config.TamanoTextoGrillaPeriMm : config.TamanoTextoGrillaUbiMm;
                     // Each viewport is gridded in its own transaction, then linked through
                     // VinculoNorteGrilla with the same settings.
-                    RenderViewportGrid(ae[af].vp, ar, @as, aa.ColorTextoGrilla, aa.GrillaTextosExternos, aa.ColorLineaGrilla, aa.TipoLineaGrilla, aa.EscalaLineaGrilla);
-                    VinculoNorteGrilla.VincularNorteYViewport(ad, ae[af].vp, ObjectId.Null, ar, @as,
-                        aa.ColorTextoGrilla, aa.GrillaTextosExternos, false,
-                        aa.ColorLineaGrilla, aa.TipoLineaGrilla, aa.EscalaLineaGrilla);
+                    RenderViewportGrid(viewports[index].vp, spacingFactor, textHeight, config.ColorTextoGrilla, config.GrillaTextosExternos, config.ColorLineaGrilla, config.TipoLineaGrilla, config.EscalaLineaGrilla);
+                    VinculoNorteGrilla.VincularNorteYViewport(db, viewports[index].vp, ObjectId.Null, spacingFactor, textHeight,
+                        config.ColorTextoGrilla, config.GrillaTextosExternos, false,
+                        config.ColorLineaGrilla, config.TipoLineaGrilla, config.EscalaLineaGrilla);
                 }
             }
 
             // The returned count equals the number of viewports gridded, and it chooses between
             // the sr() and sS() messages.
-            if (ae.Count == 0)
+            if (viewports.Count == 0)
             {
-                ab = global::Resources.ResourceStrings.sr();
+                message = global::Resources.ResourceStrings.sr();
             }
             else
             {
-                ab = string.Format(global::Resources.ResourceStrings.sS(), ae.Count, LayoutManager.Current.CurrentLayout);
+                message = string.Format(global::Resources.ResourceStrings.sS(), viewports.Count, LayoutManager.Current.CurrentLayout);
             }
-            return ae.Count;
+            return viewports.Count;
         }
 
         /// <summary>
         /// Creates one label on the grid layer; text justified other than left/baseline is placed
         /// by its alignment point, so the insertion point is copied there.
         /// </summary>
-        private static void AddGridText(BlockTableRecord aa, Transaction ab, Database ac, string ad, Point3d ae, double af, double ag, short ah, ObjectId ai, TextHorizontalMode aj, TextVerticalMode ak, string vpHandle)
+        private static void AddGridText(BlockTableRecord space, Transaction tr, Database db, string text, Point3d position, double height, double rotation, short colorIndex, ObjectId styleId, TextHorizontalMode horizontalMode, TextVerticalMode verticalMode, string vpHandle)
         {
-            DBText am = new DBText
+            DBText label = new DBText
             {
-                TextString = ad,
-                Height = af,
-                Rotation = ag,
-                ColorIndex = ah,
+                TextString = text,
+                Height = height,
+                Rotation = rotation,
+                ColorIndex = colorIndex,
                 Layer = global::Resources.ResourceStrings.Pr(),
-                Position = ae,
-                HorizontalMode = aj,
-                VerticalMode = ak
+                Position = position,
+                HorizontalMode = horizontalMode,
+                VerticalMode = verticalMode
             };
-            DBText al = am;
 
-            if (!ai.IsNull) { al.TextStyleId = ai; }
-            if (aj != TextHorizontalMode.TextLeft || ak != TextVerticalMode.TextBase) { al.AlignmentPoint = ae; }
+            if (!styleId.IsNull) { label.TextStyleId = styleId; }
+            if (horizontalMode != TextHorizontalMode.TextLeft || verticalMode != TextVerticalMode.TextBase) { label.AlignmentPoint = position; }
 
-            aa.AppendEntity(al);
-            ab.AddNewlyCreatedDBObject(al, true);
+            space.AppendEntity(label);
+            tr.AddNewlyCreatedDBObject(label, true);
             // AdjustAlignment recomputes Position from the alignment point against the given
             // database, and its errors are ignored.
-            try { al.AdjustAlignment(ac); }
+            try { label.AdjustAlignment(db); }
             catch { }
 
             // When a handle is given, the label is tagged the same way as grid lines.
             if (string.IsNullOrWhiteSpace(vpHandle)) { return; }
-            al.XData = new ResultBuffer(new TypedValue[]
+            label.XData = new ResultBuffer(new TypedValue[]
             {
                 new TypedValue(1001, global::Resources.ResourceStrings.sP()),
                 new TypedValue(1000, vpHandle)
@@ -829,27 +827,27 @@ namespace App
         /// Opens the current layout's block for write, since callers append or erase entities in
         /// it.
         /// </summary>
-        private static BlockTableRecord GetCurrentLayoutSpace(Database aa, Transaction ab)
+        private static BlockTableRecord GetCurrentLayoutSpace(Database db, Transaction tr)
         {
-            LayoutManager ae = LayoutManager.Current;
-            ObjectId ac = ae.GetLayoutId(ae.CurrentLayout);
-            Layout ad = (Layout)ab.GetObject(ac, OpenMode.ForRead);
-            return (BlockTableRecord)ab.GetObject(ad.BlockTableRecordId, OpenMode.ForWrite);
+            LayoutManager layoutManager = LayoutManager.Current;
+            ObjectId layoutId = layoutManager.GetLayoutId(layoutManager.CurrentLayout);
+            Layout layout = (Layout)tr.GetObject(layoutId, OpenMode.ForRead);
+            return (BlockTableRecord)tr.GetObject(layout.BlockTableRecordId, OpenMode.ForWrite);
         }
 
-        private static ObjectId GetTextStyleId(Database aa, Transaction ab, string ac)
+        private static ObjectId GetTextStyleId(Database db, Transaction tr, string name)
         {
-            TextStyleTable ad = (TextStyleTable)ab.GetObject(aa.TextStyleTableId, OpenMode.ForRead);
+            TextStyleTable styles = (TextStyleTable)tr.GetObject(db.TextStyleTableId, OpenMode.ForRead);
             // Returns ObjectId.Null when the style is missing, which AddGridText treats as keeping
             // the default style.
-            return !ad.Has(ac) ? ObjectId.Null : ad[ac];
+            return !styles.Has(name) ? ObjectId.Null : styles[name];
         }
 
-        private static bool HasLinetype(Database aa, Transaction ab, string ac)
+        private static bool HasLinetype(Database db, Transaction tr, string name)
         {
             // Only checks the table; nothing is loaded.
-            LinetypeTable ad = (LinetypeTable)ab.GetObject(aa.LinetypeTableId, OpenMode.ForRead);
-            return ad.Has(ac);
+            LinetypeTable linetypes = (LinetypeTable)tr.GetObject(db.LinetypeTableId, OpenMode.ForRead);
+            return linetypes.Has(name);
         }
     }
 }
