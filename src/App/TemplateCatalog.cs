@@ -687,27 +687,14 @@ namespace App
 
         /// <summary>
         /// Reads the settings file from disk on every call; nothing is cached. A missing file,
-        /// unreadable JSON or a null result gives a new default object. Writers load through
-        /// LoadTemplateConfigForUpdate instead, which passes read errors on to the caller.
+        /// unreadable JSON or a null result gives a new default object. Writers call
+        /// LoadTemplateConfigForUpdate directly, so read errors reach them.
         /// </summary>
         public static ConfigPlantillasSflp LoadTemplateConfig()
         {
             try
             {
-                if (File.Exists(ConfigFilePath))
-                {
-                    ConfigPlantillasSflp configuracion = JsonSerializer.Deserialize<ConfigPlantillasSflp>(File.ReadAllText(ConfigFilePath), JsonOptions);
-                    if (configuracion != null)
-                    {
-                        // Dictionaries absent from the JSON are replaced with case-insensitive
-                        // ones, so callers can index them without null checks.
-                        if (configuracion.Personalizadas == null)
-                            configuracion.Personalizadas = new Dictionary<string, RegistroPlantillaPersonalizada>(StringComparer.OrdinalIgnoreCase);
-                        if (configuracion.MemoriasPersonalizadas == null)
-                            configuracion.MemoriasPersonalizadas = new Dictionary<string, RegistroPlantillaPersonalizada>(StringComparer.OrdinalIgnoreCase);
-                        return configuracion;
-                    }
-                }
+                return LoadTemplateConfigForUpdate();
             }
             catch
             {
@@ -725,6 +712,8 @@ namespace App
             if (!File.Exists(ConfigFilePath))
                 return new ConfigPlantillasSflp();
             ConfigPlantillasSflp configuracion = JsonSerializer.Deserialize<ConfigPlantillasSflp>(File.ReadAllText(ConfigFilePath), JsonOptions) ?? new ConfigPlantillasSflp();
+            // Dictionaries absent from the JSON are replaced with case-insensitive ones, so
+            // callers can index them without null checks.
             if (configuracion.Personalizadas == null)
                 configuracion.Personalizadas = new Dictionary<string, RegistroPlantillaPersonalizada>(StringComparer.OrdinalIgnoreCase);
             if (configuracion.MemoriasPersonalizadas == null)
