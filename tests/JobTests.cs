@@ -991,6 +991,12 @@ namespace Tests
                 Assert.True(lots.Count == 3, dialogs + " lots=" + lots.Count);
                 Assert.InRange(lots.Sum(p => p.Area), 1799.9, 1800.1);
                 Assert.All(lots, p => Assert.InRange(p.Area, 599.9, 600.1));
+                // The vertex tables list the rectangular lots clockwise; every corner reads as its interior 90°.
+                Answer("15000,-100");
+                RunWithDialogs(() => { Call("DrawAreaTable"); return System.Threading.Tasks.Task.CompletedTask; });
+                var vertexTables = Entities<Table>(t => t.Layer == "CYLAVEL_TABLAS_LD" && t.Position.X == 15000);
+                Assert.Equal(4, vertexTables.Count);
+                Assert.All(vertexTables, t => Assert.All(Enumerable.Range(2, 4), r => Assert.Equal("90°00'00\"", t.Cells[r, 3].TextString)));
                 // A blank name typed into a row and left for the next cell, which opens its editor at once, gives the old name back.
                 var grid = Field<System.Windows.Forms.DataGridView>("_sublotGrid");
                 object name = grid.Rows[0].Cells[0].Value;

@@ -2454,8 +2454,8 @@ namespace App
                                 string nextNm = LabelForVertex((i + 1) % nVerts, cfg);
 
                                 double d = (next - curr).Length;
-                                // InteriorAngle measures from the direction to the next vertex
-                                // round to the direction to the previous one.
+                                // InteriorAngle measures from the direction to the previous vertex
+                                // round to the direction to the next one.
                                 double angle = InteriorAngle(prev, curr, next);
 
                                 int row = i + 2;
@@ -2610,9 +2610,9 @@ namespace App
                     {
                         hText * 6.2,   // N° LOTE
                         hText * 19.5,  // DESCRIPCIÓN DEL LOTE
-                        hText * 10.0,  // AREA
-                        hText * 11.0,  // PERIM.
-                        hText * 11.8,  // PROF.
+                        hText * 10.0,  // FRENTE
+                        hText * 11.0,  // AREA
+                        hText * 11.8,  // PERIM.
                         hText * 9.2    // %
                     };
                     using (Transaction tr = db.TransactionManager.StartTransaction())
@@ -2653,7 +2653,7 @@ namespace App
                             consolidatedTable.Cells[0, 0].TextStyleId = textStyleId;
                         }
 
-                        string[] headers = new string[] { "N° LOTE", "DESCRIPCIÓN DEL LOTE", "AREA", "PERIM.", "PROF.", "%" };
+                        string[] headers = new string[] { "N° LOTE", "DESCRIPCIÓN DEL LOTE", "FRENTE", "AREA", "PERIM.", "%" };
                         for (int c = 0; c < 6; c++)
                         {
                             consolidatedTable.Cells[1, c].TextString = headers[c];
@@ -3081,15 +3081,15 @@ namespace App
         }
 
         /// <summary>
-        /// Angle in degrees, turning counterclockwise from the direction toward next to the
-        /// direction toward previous, in the range [0, 360). Example: next along +X and previous
-        /// along +Y gives 90.
+        /// Angle in degrees, turning counterclockwise from the direction toward previous to the
+        /// direction toward next, in the range [0, 360): the interior angle of a clockwise outline.
+        /// Example: previous along +X and next along +Y gives 90.
         /// </summary>
         private static double InteriorAngle(Vector2 previous, Vector2 current, Vector2 next)
         {
             Vector2 toPrevious = (previous - current).Normalized();
             Vector2 toNext = (next - current).Normalized();
-            double angle = Math.Atan2(toNext.Cross(toPrevious), toNext.Dot(toPrevious)) * 180.0 / Math.PI;
+            double angle = Math.Atan2(toPrevious.Cross(toNext), toNext.Dot(toPrevious)) * 180.0 / Math.PI;
             if (angle < 0.0)
             {
                 angle += 360.0;
